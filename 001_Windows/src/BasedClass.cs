@@ -1,0 +1,14 @@
+using MongoDB.Driver;
+using norveRio;
+
+namespace norveRio
+{
+    /// <summary>
+    /// 集合类
+    /// </summary>
+    public class wCollectionBase2Attribute : Attribute
+    {
+        public string databaseName;
+        public string collectionName;
+    }
+}

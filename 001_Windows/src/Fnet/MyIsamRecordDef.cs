@@ -1,0 +1,7 @@
+namespace BelvoVex.Utils.Fnet
+{
+    sealed class MyIsamRecordDef
+    {
+        public int type, length, nullBit, nullPos;
+    }
+}
