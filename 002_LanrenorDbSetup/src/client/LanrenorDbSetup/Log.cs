@@ -1,0 +1,77 @@
+namespace LanrenorDbSetup;
+
+/// <summary>
+/// 설치 도구의 기록. --root 가 주어지면 그 아래 log 폴더의 파일에, 없으면 콘솔에 쓴다.
+///
+/// 비밀번호처럼 addSecret 으로 등록한 문자열은 어느 줄에서든 가린다 — 설치 로그는
+/// 지원 요청 때 그대로 전달되는 일이 많다.
+/// </summary>
+internal static class Log
+{
+    public const string fileName = "LanrenorDbSetup.log";
+    private const string mask = "********";
+
+    private static readonly object gate = new();
+    private static readonly List<string> secrets = [];
+    private static string verbName = "";
+    private static string? logPath;
+
+    public static void initialize(string verb, string? root)
+    {
+        lock (gate)
+        {
+            verbName = verb;
+            logPath = string.IsNullOrWhiteSpace(root) ? null : Path.Combine(root, "log", fileName);
+        }
+    }
+
+    public static void addSecret(string? secret)
+    {
+        if (string.IsNullOrEmpty(secret))
+        {
+            return;
+        }
+        lock (gate)
+        {
+            secrets.Add(secret);
+        }
+    }
+
+    public static void write(string message)
+    {
+        append(message);
+    }
+
+    public static void write(Exception exception, string message)
+    {
+        append($"{message}{Environment.NewLine}{exception}");
+    }
+
+    private static void append(string text)
+    {
+        lock (gate)
+        {
+            foreach (var secret in secrets)
+            {
+                text = text.Replace(secret, mask);
+            }
+            var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [{verbName}] {text}";
+
+            if (logPath == null)
+            {
+                Console.WriteLine(line);
+                return;
+            }
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(logPath)!);
+                File.AppendAllText(logPath, line + Environment.NewLine);
+            }
+            catch (Exception problem) when (problem is IOException or UnauthorizedAccessException)
+            {
+                // 로그 파일조차 못 쓰는 상황(권한, 잠금)에서도 원인은 남아야 한다.
+                Console.Error.WriteLine(line);
+            }
+        }
+    }
+}
