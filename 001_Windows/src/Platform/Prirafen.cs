@@ -441,7 +441,7 @@ public static partial class Prirafen
       {
         wLogger.log($"[Integrity] A seat reports corrupt binaries. " +
           $"(seat={client.number}, ip={ipLongToString(client.ip)}, version={version}, files={integrityFiles})");
-        Models.SystemLog.write(Models.SystemLogAction.ClientIntegrityFailed,
+        Models.SystemLog.write(Models.SystemLogAction.SeatIntegrityError,
           Models.Session.buildSeatLabel(client.number, client.name),
           new System.Collections.Generic.Dictionary<string, string> { ["files"] = integrityFiles });
       }

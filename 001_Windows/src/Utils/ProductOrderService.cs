@@ -373,7 +373,7 @@ public static partial class ProductOrderService {
 
 
     WalletFailReason walletReason = await Wallet.checkSpendRoomAsync(order._accountId, amount);
-    if (walletReason != WalletFailReason.Ok) {
+    if (walletReason != WalletFailReason.None) {
       result.reason = walletReason;
       return result;
     }

@@ -1,4 +1,5 @@
 using norveRio;
+using BelvoVex.Models;
 
 
 namespace BelvoVex.Utils

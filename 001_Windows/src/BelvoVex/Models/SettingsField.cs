@@ -2,6 +2,62 @@ using Lanrenor;
 
 namespace BelvoVex.Models;
 
+// 설정 변경 기록의 항목 (SystemLog.codes["field"])
+public enum SettingsField
+{
+    MinimumCharge,
+    GraceMinutes,
+    ClientPayMethods,
+    ChargeUnits,
+    ClientMaxCharge,
+    ChargeWaitMinutes,
+    CanMoveSeatBySelf,
+    SeatMoveWaitMinutes,
+    CanEditMemberInfoBySelf,
+    ClientDefaultLanguage,
+    ClientUnlockMode,
+    ClientUnlockPw,
+    ClientEndWarnMinutes,
+    ClientAutoOff,
+    ClientKeepOnDisconnect,
+    Wallpaper,
+    WallpaperFit,
+    Notice,
+    NoticeShown,
+    SeatFee,
+    ComboFee,
+    ClientIpRange,
+    ClientName,
+    BackupEnabled,
+    BackupTime,
+    BackupKeepDays,
+    BackupCycle,
+    BackupDayOfWeek,
+    BackupDirectory,
+    RetentionChargeRequest,
+    RetentionSystemLog,
+    RetentionClientLog,
+    RetentionMessage,
+    RetentionChargeRequestOn,
+    RetentionSystemLogOn,
+    RetentionClientLogOn,
+    RetentionMessageOn,
+    ReceiptPrinter,
+    ReceiptPaperMm,
+    ReceiptLanguage,
+    VoicePcStart,
+    VoiceSeatMove,
+    VoiceMessage,
+    VoiceProductOrder,
+    VoiceChargeRequest,
+    VoiceComboRequest,
+    ClientEndVoiceMinutes,
+    TimeZone,
+    CanPauseBySelf,
+    PauseMinutes,
+    CanScreenLockBySelf,
+}
+
 public static class SettingsFields
 {
     public static SystemLogAction getAction(SettingsField field)

@@ -116,7 +116,7 @@ public static class PayMethodChange
 			snapshot: new Dictionary<string, long> { ["amount"] = Math.Abs(after.getAmount()) },
 			index: new Dictionary<string, int> { ["fromMethod"] = before.method, ["method"] = after.method },
 			ownerId: after._accountId,
-			refType: order != null ? SystemLogRef.Order : SystemLogRef.Ledger,
+			refType: order != null ? SystemLogRef.ProductOrder : SystemLogRef.Ledger,
 			refId: order != null ? order._id : after._id
 		);
 	}

@@ -450,7 +450,7 @@ namespace BelvoVex.Utils {
                     Dictionary<string, long>      dip = new() { ["documents"] = applied.documents, ["collections"] = applied.collections, ["failedDocuments"] = applied.failedDocuments, ["images"] = imagesRestored, ["indexFailures"] = indexFailures };
                     Dictionary<string, int>       end = new() { ["rollback"] = isRollback ? 1 : 0, ["migrated"] = isMigration ? 1 : 0 };
                     end["keepAdmin"] = options.keepCurrentAdmin && !isRollback ? 1 : 0;
-                    await SystemLog.writeAndWait(SystemLogAction.RestoreCompleted, fileName, dim, dip, end);
+                    await SystemLog.writeAndWait(SystemLogAction.RestoreRun, fileName, dim, dip, end);
                 }
                 catch (Exception exception) {
                     wLogger.log(exception, "[Restore] Failed to write the audit record.");

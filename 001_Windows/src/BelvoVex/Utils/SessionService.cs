@@ -1594,7 +1594,7 @@ namespace BelvoVex.Utils
             {
                 case ScreenUnlockBy.Staff:
                 case ScreenUnlockBy.SeatKey:
-                    SystemLog.write(by == ScreenUnlockBy.Staff ? SystemLogAction.SeatScreenUnlock : SystemLogAction.SeatScreenUnlockBySeatKey,
+                    SystemLog.write(by == ScreenUnlockBy.Staff ? SystemLogAction.SeatScreenUnlock : SystemLogAction.SeatScreenUnlockByKey,
                         session.getSeatLabel(),
                         new Dictionary<string, string> { ["member"] = session.loginId ?? "" },
                         targetAccountId: session._accountId, @ref: SystemLogRef.Session, refId: session._id,

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
-using Product;
 using System.IO.Compression;
 using System.Net.Http;
 using System.Net.Http.Json;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BelvoVex.Utils;
-using Product;
 
 namespace BelvoVex
 {

@@ -263,7 +263,7 @@ namespace BelvoVex.Windows {
             if (!result.isOk) {
                 if (result.from != null) {
                     SystemLog.writeWallet(SystemLogAction.TransferCancel, _fromAccount.loginId, _fromAccount._id, amount, Lanrenor.PayMethod.None, result.from.ledgerId,
-                        remark:of(result.isRollbackFailed ? AutoNote.rollback : AutoNote.guard)); //로그:송금 취소(송금 정보 오류 또는 송금 취소 실패)
+                        autoNotes: AutoNotes.of(result.isRollbackFailed ? AutoNote.TransferRollback : AutoNote.TransferGuard)); //로그:송금 취소(송금 정보 오류 또는 송금 취소 실패)
                 }
 
                 showMessage(result.getMessage());

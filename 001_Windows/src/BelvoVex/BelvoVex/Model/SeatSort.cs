@@ -1,5 +1,18 @@
 namespace BelvoVex.Models
 {
+    /* 座位排序方式 */
+    public enum SeatSort
+    {
+        IpAsc,
+        IpDesc,
+        NameAsc,
+        NameDesc,
+        NumberAsc,
+        NumberDesc,
+        LabelAsc,
+        LabelDesc
+    }
+
     public static class SeatSorts
     {
         /* 排序样式名（i18n 查表） */

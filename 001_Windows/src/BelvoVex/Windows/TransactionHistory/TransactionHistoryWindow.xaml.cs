@@ -64,14 +64,14 @@ namespace BelvoVex.Windows
                 new LedgerTypeFilterItem { nameKey = "Common_All", types = null },
                 new LedgerTypeFilterItem { nameKey = "Tx_FilterManual", types = Ledger.manualTypes },
                 new LedgerTypeFilterItem { ledgerType = (int)LedgerType.Charge, types = new int[] { (int)LedgerType.Charge } },
-                new LedgerTypeFilterItem { ledgerType = (int)LedgerType.WalletExchange, types = new int[] { (int)LedgerType.WalletExchange } },
-                new LedgerTypeFilterItem { ledgerType = (int)LedgerType.Usage, types = new int[] { (int)LedgerType.Usage } },
+                new LedgerTypeFilterItem { ledgerType = (int)LedgerType.ComboExchange, types = new int[] { (int)LedgerType.ComboExchange } },
+                new LedgerTypeFilterItem { ledgerType = (int)LedgerType.Use, types = new int[] { (int)LedgerType.Use } },
                 new LedgerTypeFilterItem { ledgerType = (int)LedgerType.Adjust, types = new int[] { (int)LedgerType.Adjust } },
                 new LedgerTypeFilterItem { ledgerType = (int)LedgerType.Refund, types = new int[] { (int)LedgerType.Refund } },
                 new LedgerTypeFilterItem { nameKey = "Tx_FilterTransfer", types = Ledger.transferTypes },
                 new LedgerTypeFilterItem { ledgerType = (int)LedgerType.TransferOut, types = new int[] { (int)LedgerType.TransferOut } },
-                new LedgerTypeFilterItem { ledgerType = (int)LedgerType.TransferIn, types = new int[] { (int)LedgerType.TransferIn, (int)LedgerType.TransferInReversal } },
-                new LedgerTypeFilterItem { ledgerType = (int)LedgerType.TransferCancel, types = new int[] { (int)LedgerType.TransferCancel, (int)LedgerType.TransferCancelIn, (int)LedgerType.TransferCancelReversal } },
+                new LedgerTypeFilterItem { ledgerType = (int)LedgerType.TransferIn, types = new int[] { (int)LedgerType.TransferIn } },
+                new LedgerTypeFilterItem { ledgerType = (int)LedgerType.TransferCancel, types = new int[] { (int)LedgerType.TransferCancel } },
             };
             cmbType.ItemsSource = typeItems;
             cmbType.SelectedIndex = 0;

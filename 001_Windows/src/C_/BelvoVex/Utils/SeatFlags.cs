@@ -55,7 +55,7 @@ namespace BelvoVex.Utils
 
             Lanrenor.SeatBlock newValue = block == Lanrenor.SeatBlock.None ? previous : block;
             if (block != Lanrenor.SeatBlock.None || previousReservation == null)
-                SystemLog.write(block == Lanrenor.SeatBlock.None ? SystemLogAction.SeatUnblocked : SystemLogAction.SeatBlocked,
+                SystemLog.write(block == Lanrenor.SeatBlock.None ? SystemLogAction.SeatUnblock : SystemLogAction.SeatBlock,
                     seatLabel, null, null, new Dictionary<string, int> { ["seatState"] = (int)toState(newValue) });
 
             string cleared = previousReservation == null ? ""

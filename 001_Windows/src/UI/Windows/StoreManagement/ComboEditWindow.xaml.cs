@@ -460,7 +460,7 @@ public partial class ComboEditWindow : Window
 				await Combo.replaceOne(Combo.Fid(combo._id), false, combo);
 			}
 
-			SystemLog.write((isNew ? BelvoVex.Models.SystemLogAction.ComboCreated : BelvoVex.Models.SystemLogAction.ComboUpdated), combo.name);
+			SystemLog.write((isNew ? BelvoVex.Models.SystemLogAction.ComboCreated : BelvoVex.Models.SystemLogAction.ComboEdited), combo.name);
 
 			norveRio.wLogger.log($"[Combo] Saved a combo. (_id={combo._id}, name={combo.name}, type={combo.getType()}, price={combo.price}, timePrice={combo.getTimePrice()}, products={combo.products.Count})");
 		}

@@ -832,7 +832,7 @@ namespace BelvoVex.Windows.ProductManagement
                 }
 
                 SystemLog.write(
-                    isSideMode ? SystemLogAction.ProductSideDelete : SystemLogAction.ProductDelete,
+                    isSideMode ? SystemLogAction.ProductSideDeleted : SystemLogAction.ProductDeleted,
                     item.name);
                 wLogger.log($"[Product] Deleted a product. (_id={item._id}, name={item.name}, isSide={isSideMode}, refs={refCount})");
                 return true;

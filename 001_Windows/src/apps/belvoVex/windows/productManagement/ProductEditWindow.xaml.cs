@@ -742,8 +742,8 @@ public partial class ProductEditWindow: Window {
 			if (isNew) await norveRio.wCollectionBase2<Product>.insert(product);
 			else await norveRio.wCollectionBase2<Product>.replaceOne(norveRio.wCollectionBase2<Product>.Fid(product._id), false, product);
 			SystemLog.write(_isSide
-				? (isNew ? SystemLogAction.SideCreated : SystemLogAction.SideUpdated)
-				: (isNew ? SystemLogAction.ProductCreated : SystemLogAction.ProductUpdated),
+				? (isNew ? SystemLogAction.ProductSideCreated : SystemLogAction.ProductSideEdited)
+				: (isNew ? SystemLogAction.ProductCreated : SystemLogAction.ProductEdited),
 				product.name);
 		} catch (Exception e) {
 			// image changes leave the old image untouched - only the new one can be dangling

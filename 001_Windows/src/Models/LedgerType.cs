@@ -1,0 +1,40 @@
+namespace BelvoVex.Models;
+
+// 원장 변동 타입 (Ledger.type)
+public enum LedgerType
+{
+    Charge,
+    ChargeRevoke,
+    Bonus,
+    BonusRevoke,
+    Refund,
+    Use,
+    TransferOut,
+    TransferIn,
+    TransferCancel,
+    Adjust,
+    ProductSale,
+    ComboSale,
+    ComboSaleCancel,
+    ProductSaleCancel,
+    ComboExchange,
+    WalkInFee,
+}
+
+// 거래 내역에서 원거래/연결 거래와의 관계
+public enum LedgerRefKind
+{
+    None,
+    Origin,
+    OriginNotFound,
+    Refunded,
+    Refunds,
+    RefundOrigin,
+    RefundOriginLost,
+    TransferOut,
+    TransferIn,
+    TransferCancel,
+    TransferTo,
+    TransferFrom,
+    TransferCanceled,
+}

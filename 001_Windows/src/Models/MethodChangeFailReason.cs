@@ -1,0 +1,18 @@
+namespace BelvoVex.Models;
+
+// 결제 수단 변경 불가/실패 사유
+public enum MethodChangeFailReason
+{
+    None,
+    NotFound,
+    LedgerNotFound,
+    NotChangeable,
+    InvalidMethod,
+    WalletPunishment,
+    HasRefundLedger,
+    Reversed,
+    Tampered,
+    Conflict,
+    OrderSyncFailed,
+    DbError,
+}
