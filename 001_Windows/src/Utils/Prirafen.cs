@@ -260,7 +260,7 @@ namespace BelvoVex
             RemoteSupportState state,
             RemoteSupportError error,
             int progress,
-            byte[] sealedBytes)
+            byte[] sealedBytes = null)
         {
             try
             {
