@@ -10,5 +10,8 @@ namespace norveRio
     {
         public string databaseName;
         public string collectionName;
+
+        public wCollectionBase2Attribute() { }
+        public wCollectionBase2Attribute(string collectionName) { this.collectionName = collectionName; }
     }
 }

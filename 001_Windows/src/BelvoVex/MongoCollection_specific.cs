@@ -28,7 +28,7 @@ namespace norveRio
         /// <summary>
         /// Database name
         /// </summary>
-        public static string databaseName = attribute?.databaseName ?? wDB.defaultDatabaseName;
+        public static string databaseName => attribute?.databaseName ?? wDB.defaultDatabaseName;
 
         /// <summary>
         /// Collection name
@@ -38,7 +38,7 @@ namespace norveRio
         /// <summary>
         /// Database cache
         /// </summary>
-        public static IMongoDatabase database = wDB.getDatabase(databaseName);
+        public static IMongoDatabase database => wDB.getDatabase(databaseName);
 
         /// <summary>
         /// _id type
@@ -48,7 +48,7 @@ namespace norveRio
         /// <summary>
         /// Mongo C# Driver Collection Cache
         /// </summary>
-        public static IMongoCollection<TDocument> C = database.GetCollection<TDocument>(collectionName);
+        public static IMongoCollection<TDocument> C => database.GetCollection<TDocument>(collectionName);
 
         /// <summary>
         /// Builders

@@ -11,8 +11,7 @@ using Lanrenor;
 using BelvoVex.Models;
 
 using wCommon		= norveRio.wCommon;
-using F				= norveRio.wCollectionBase2<BelvoVex.Models.ChargeRequest>.F;
-using U				= norveRio.wCollectionBase2<BelvoVex.Models.ChargeRequest>.U;
+using static norveRio.wCollectionBase2<BelvoVex.Models.ChargeRequest>;
 
 namespace BelvoVex.Utils;
 

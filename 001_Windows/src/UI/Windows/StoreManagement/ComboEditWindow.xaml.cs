@@ -6,7 +6,6 @@ using System.Windows;
 using BelvoVex.Controls;
 using BelvoVex.Models;
 using BelvoVex.Utils;
-using norveRio.Utils;
 using Lanrenor;
 
 namespace BelvoVex.Windows.StoreManagement;

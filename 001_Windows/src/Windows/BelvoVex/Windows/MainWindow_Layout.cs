@@ -11,7 +11,6 @@ using BelvoVex.Models;
 using BelvoVex.Utils;
 
 using norveRio;
-using static norveRio.w;
 
 namespace BelvoVex.Windows;
 

@@ -1,4 +1,3 @@
-using BelvoVex.Windows.Settings;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
