@@ -51,6 +51,9 @@ function scalar(text) {
 
 function readOptions(argv) {
     const o = { port: 27017, bindIp: '127.0.0.1', replSet: '', auth: false, keyFile: '', dbPath: '' };
+    // The config file is read first: options on the command line win over it, as with mongod.
+    const at = argv.findIndex(a => a === '--config' || a === '-f');
+    if (at >= 0) argv = [...argv.slice(at, at + 2), ...argv.slice(0, at), ...argv.slice(at + 2)];
     for (let i = 0; i < argv.length; i++) {
         const a = argv[i], next = () => argv[++i];
         if (a === '--config' || a === '-f') {
