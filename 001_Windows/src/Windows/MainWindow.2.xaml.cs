@@ -52,6 +52,78 @@ namespace BelvoVex.Windows {
 
 		private static readonly int[] _scaleSteps = new int[] { 50, 60, 70, 80, 90, 100, 110, 120, 130, 140, 150, 160, 170, 180, 190, 200 };
 
+		private const int _wmGetMinMaxInfo = 0x0024; // WM_GETMINMAXINFO
+		private const int _salesRefreshSeconds = 60; // 상태바 매출 갱신 주기(초)
+		private const int _snapGapMax = 20; // 맞댐 간격 최대(px)
+
+		// 열린 창 (하나씩만 띄운다)
+		private SystemSettingsWindow _systemSettingsWindow;
+		private NotificationWindow _notificationWindow;
+		private StoreManagementWindow _storeManagementWindow;
+		private MemberManagementWindow _memberManagementWindow;
+		private TransactionHistoryWindow _transactionHistoryWindow;
+		private StoreLogWindow _storeLogWindow;
+		private ProductManagementWindow _productManagementWindow;
+		private ProductSalesWindow _productSalesWindow;
+		private DailySalesWindow _dailySalesWindow;
+		private MessageListWindow _messageWindow;
+
+		// 트레이 아이콘과 메뉴
+		private norveRio.wNotifyIcon _notifyIcon;
+		private norveRio.wNotifyIcon.Menu _trayLogoutMenu;
+		private norveRio.wNotifyIcon.Menu _trayExitMenu;
+
+		// 시계·매출
+		private DispatcherTimer _clockTimer;
+		private int _salesTick;
+		private bool _isSalesLoading;
+		private Shift _openShift;
+		private bool _isLoggingOut;
+
+		// 좌석 정렬·필터·배치
+		private bool _isFilling;
+		private bool _isLoadingLanguages;
+		private SeatSort _sort;
+		private int[] _filterStates;
+		private bool _isManualLayout;
+		private bool _showLayoutGuides;
+		private int _zTop;
+
+		// 배치 편집 (선택·드래그·리사이즈)
+		private Point _pressPoint;
+		private Point _lastDragPoint;
+		private bool _isPressed;
+		private bool _isDragging;
+		private bool _isRubberBanding;
+		private Seat _pressSeat;
+		private Seat _resizeSeat;
+		private int _resizeStartScale;
+		private List<(Seat seat, int scale)> _resizeOrigins;
+		private List<(Seat seat, double x, double y)> _dragOrigins;
+		private HashSet<Seat> _rubberBandBase;
+
+		// 스냅
+		private Rect _snapBox;
+		private List<Rect> _snapStatics;
+		private bool _isAltUsedForSnap;
+
+		// 좌석 이동 드래그
+		private Seat _moveSource;
+		private Seat _moveTarget;
+		private Point _movePressPoint;
+		private bool _isMoveDragging;
+		private bool _isSeatMoveBusy;
+		private FrameworkElement _moveContainer;
+		private TranslateTransform _moveTransform;
+
+		// 좌석 고르기 (클릭·사각형)
+		private string _pickAnchorId;
+		private Seat _pickClickSeat;
+		private Point _pickPressPoint;
+		private bool _isPickPressed;
+		private bool _isPickBanding;
+		private HashSet<Seat> _pickBandBase;
+
 		// 좌석 정렬 선택 항목
 		private sealed class SeatSortChoice {
 			public SeatSort sort { get; init; }

@@ -210,7 +210,7 @@ namespace BelvoVex.Windows {
 		}
 
 		// 새 상품 주문 도착 → 음성 안내와 토스트 (토스트를 누르면 상품 주문 내역을 연다)
-		private void onProductOrderAdded(ProductOrder order) {
+		private void onProductOrderAdded(BelvoVex.Models.ProductOrder order) {
 			CounterVoice.announce(VoiceEvent.ProductOrder, order.seatNumber);
 			string detail = order.isGift() ?
 				ProductOrderKinds.getName(order.getKind()) :

@@ -10,8 +10,6 @@ using Microsoft.Win32;
 using BelvoVex.Controls;
 using BelvoVex.Models;
 using BelvoVex.Utils;
-using BelvoVex.Windows.Account;
-using BelvoVex.Windows.ConfigItem;
 using BelvoVex.Windows.MemberManagement;
 using BelvoVex.Windows.Message;
 using BelvoVex.Windows.ProductOrder;

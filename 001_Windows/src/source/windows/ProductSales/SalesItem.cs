@@ -9,7 +9,7 @@ namespace BelvoVex.Windows.ProductSales {
   /// </summary>
   public class SalesItem {
     /// <summary>원본 ProductOrder(상세 다이얼로그 등에 전달).</summary>
-    public ProductOrder source { get; init; }
+    public BelvoVex.Models.ProductOrder source { get; init; }
     /// <summary>UI를 위한 날짜 텍스트.</summary>
     public string dateText { get; init; } = "";
     /// <summary>UI를 위한 시간 텍스트.</summary>
