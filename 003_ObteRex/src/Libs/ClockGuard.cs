@@ -131,7 +131,7 @@ static class ClockGuard
 		lastCheckMs = CounterServiceProtocol.nowMs( );
 		if( !result.isAgreed )
 		{
-			state = result.readingCount == 0 ? (int)CounterServiceClockState.Offline : (int)CounterServiceClockState.Disagreed;	// no network vs servers fighting
+			state = result.readingCount == 0 ? (int)CounterServiceClockState.Unreachable : (int)CounterServiceClockState.SingleSource;	// no network vs servers fighting
 			if( !isJump ) norveRio.wLogger.log( $"[Clock] Time servers did not agree. (answers={result.readingCount})" );
 			return false;
 		}
@@ -140,7 +140,7 @@ static class ClockGuard
 
 		if( Math.Abs( result.offsetMs ) < _thresholdMs )
 		{
-			state = (int)CounterServiceClockState.InSync;	// the time was fine - just proved it
+			state = (int)CounterServiceClockState.Ok;	// the time was fine - just proved it
 			reanchor( );
 			return true;
 		}

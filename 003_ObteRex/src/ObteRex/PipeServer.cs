@@ -56,6 +56,60 @@ internal static class PipeServer
             _maxInstances, PipeTransmissionMode.Byte, options, 4096, 4096, security);
     }
 
+    /// <summary>
+    /// 연결을 기다려 하나씩 serveAsync에 넘긴다. 응대 중인 인스턴스가 있는 동안 다음 인스턴스를 열어 두므로
+    /// 이름이 비는 틈이 없다. 이름을 남이 먼저 차지했으면 잠시 뒤 다시 시도한다.
+    /// </summary>
+    public static void run(CancellationToken token)
+    {
+        var security = buildSecurity();
+        var serving = new List<Task>();
+        while (!token.IsCancellationRequested)
+        {
+            serving.RemoveAll(task => task.IsCompleted);
+            var first = serving.Count == 0;
+            NamedPipeServerStream pipe;
+            try
+            {
+                pipe = create(security, first);
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+                if (first)
+                {
+                    wLogger.log($"[Pipe] Another process holds the pipe name. Retrying later. ({exception.GetType().Name})");
+                }
+
+                if (token.WaitHandle.WaitOne(first ? _squatRetryMs : 1000))
+                {
+                    break;
+                }
+
+                continue;
+            }
+
+            try
+            {
+                pipe.WaitForConnectionAsync(token).GetAwaiter().GetResult();
+            }
+            catch (OperationCanceledException)
+            {
+                pipe.Dispose();
+                break;
+            }
+            catch (IOException exception)
+            {
+                pipe.Dispose();
+                wLogger.log($"[Pipe] Failed to accept a connection. ({exception.Message})");
+                continue;
+            }
+
+            serving.Add(serveAsync(pipe, token));
+        }
+
+        Task.WaitAll(serving.ToArray(), _ioTimeoutMs);
+    }
+
     private static async Task serveAsync(NamedPipeServerStream pipe, CancellationToken token)
     {
         using (pipe)

@@ -212,7 +212,7 @@ internal static class RustDeskSetup
         var current = state;
         if (current is wService.ServiceState.Stopped or wService.ServiceState.Unknown) return true;
 
-        int error = wService.stop(serviceName, waitUntilStop: false);
+        int error = wService.stop(serviceName, wait: false);
         if (error != 0) wLogger.log($"[RustDesk] Failed to ask SCM to stop the service. (error={error})");
 
         return waitFor(wService.ServiceState.Stopped, timeoutMs, token);

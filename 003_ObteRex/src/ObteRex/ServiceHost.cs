@@ -90,7 +90,7 @@ internal static class ServiceHost
                     return;
             }
 
-            Guard.start(serviceRun: true, requestStop: requestStop);
+            Guard.start(isService: true, requestStop: requestStop);
 
             _stopRequested.WaitOne();
 
@@ -121,7 +121,7 @@ internal static class ServiceHost
             case Native.SERVICE_CONTROL_INTERROGATE:
                 return Native.NO_ERROR;
 
-            case Native.SERVICE_CONTROL_TIME_CHANGE:
+            case Native.SERVICE_CONTROL_TIMECHANGE:
                 ClockGuard.onTimeChanged();
                 return Native.NO_ERROR;
 
@@ -156,7 +156,7 @@ internal static class ServiceHost
                 dwControlsAccepted = state == Native.SERVICE_START_PENDING
                     ? 0
                     : Native.SERVICE_ACCEPT_STOP | Native.SERVICE_ACCEPT_SHUTDOWN
-                        | Native.SERVICE_ACCEPT_POWEREVENT | Native.SERVICE_ACCEPT_TIME_CHANGE,
+                        | Native.SERVICE_ACCEPT_POWEREVENT | Native.SERVICE_ACCEPT_TIMECHANGE,
                 dwWin32ExitCode = exitCode,
                 dwWaitHint = waitHint,
                 // Progress counter for SCM hang detection: raised on every

@@ -26,7 +26,7 @@ internal static class ServiceSetup
         // A service that is running holds its file in exclusive use and would also go on holding it, so it
         // has to be down before those files are rewritten.
         if (wService.getState(_serviceName) == wService.ServiceState.Running) {
-            wService.stop(_serviceName, waitForStop: true);
+            wService.stop(_serviceName, wait: true);
             UpdateGuard.waitForState(wService.ServiceState.Stopped, timeoutMs: 30000);
         }
 
@@ -43,7 +43,7 @@ internal static class ServiceSetup
         if (!ZoneGuard.isValidZone(Config.timeZoneId)) {
             var result = ZoneGuard.pin(zone, "installer", null, out _);
 
-            if (result != Lanrenor.CounterServiceResult.ok) {
+            if (result != Lanrenor.CounterServiceResult.Ok) {
                 wLogger.log($"[Setup] Failed to pin the time zone. ({result})");
             }
         } else {
@@ -84,8 +84,8 @@ internal static class ServiceSetup
     {
         wLogger.log("[Setup] Uninstalling.");
 
-        if (wService.getState(_serviceName) != wService.ServiceState.NotInstalled) {
-            wService.stop(_serviceName, waitForStop: true);
+        if (wService.getState(_serviceName) != wService.ServiceState.Unknown) {
+            wService.stop(_serviceName, wait: true);
             UpdateGuard.waitForState(wService.ServiceState.Stopped, timeoutMs: 30000);
         }
 
