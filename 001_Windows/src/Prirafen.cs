@@ -186,7 +186,7 @@ public static partial class Prirafen
                 else
                 {
                     (start, var session) = await SessionService.startAsync(id1, login.accountId);
-                    if (start == Lanrenor.SessionStartResult.OK && session is not null)// Success to login
+                    if (start == Lanrenor.SessionStartResult.Ok && session is not null)// Success to login
                     {
                         if (session.isScreenLocked())
                             await SessionService.unlockScreenAsync(session, 0, SessionService.ScreenUnlockBy.Relogin);
@@ -523,7 +523,7 @@ public static partial class Prirafen
             using var packet = new wPacket2(sign, (byte)1, (byte)ClientCommand.RES__PAUSE);
             packet.write(requestId);
             packet.write((byte)result);
-            if (result == Lanrenor.ClientPauseResult.OK && session != null)
+            if (result == Lanrenor.ClientPauseResult.Ok && session != null)
             {
                 packet.write(Billing.toEpochMs(session.getPendingDeadline()));
                 packet.write(session.pauseMinutes);

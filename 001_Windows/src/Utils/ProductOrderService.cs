@@ -412,7 +412,7 @@ public static partial class ProductOrderService {
       }
 
       UpdateDefinition<ProductOrder> update = ProductOrder.U
-          .Set(i => i.state, (int)ProductOrderState.Prepared)
+          .Set(i => i.state, (int)ProductOrderState.Preparing)
           .Set(i => i.preparedAt, preparedAt)
           .SetOrUnset(i => i._ledgerId, ledgerId)
           .Set(i => i.method, (int)method)
@@ -499,7 +499,7 @@ public static partial class ProductOrderService {
     try {
       delivered = await ProductOrder.updateAndGet(
         ProductOrder.Fid(order._id) &
-        ProductOrder.F.Eq(i => i.state, (int)ProductOrderState.Prepared),
+        ProductOrder.F.Eq(i => i.state, (int)ProductOrderState.Preparing),
         false, false,
         ProductOrder.U
           .Set(i => i.state, (int)ProductOrderState.Delivered)
@@ -633,7 +633,7 @@ public static partial class ProductOrderService {
         & ProductOrder.F.Eq(i => i._ledgerId, null),
         false, false,
         ProductOrder.U
-          .Set(i => i.state, (int)ProductOrderState.Prepared)
+          .Set(i => i.state, (int)ProductOrderState.Preparing)
           .Unset(i => i.deliveredAt)
           .SetOrUnset(i => i._counterAccountId, before._counterAccountId)
       );

@@ -555,7 +555,7 @@ namespace BelvoVex.Utils
             var (result, current) = await Busy.runAsync(owner, L.i["Seat_MoveBusyMoving"],
                 () => SessionService.moveSeatAsync(session, toClientId, DateTime.UtcNow, isCharging: false, onlyTicket: null, isLocked: true));
 
-            if (result != SessionStartResult.Success)
+            if (result != SessionStartResult.Ok)
             {
                 Alert.info(owner, L.i[getMessageKey(result)], title);
                 return (false, null);

@@ -227,7 +227,7 @@ namespace BelvoVex.Windows
                 L.i["Seat_BusyStarting"],
                 () => SessionService.startAsync(_clientId, _member._id, false, autoEndMinutes));
 
-            if (result != SessionStartResult.Success)
+            if (result != SessionStartResult.Ok)
             {
                 Alert.info(this, L.i[getMessageKey(result)], L.i["Seat_MenuMemberLogin"]);
                 return;

@@ -88,7 +88,7 @@ namespace BelvoVex.Utils
                         if (mine.isComboActive())
                         {
                             wLogger.log($"[Session] Rejected a move from a paused seat. A combo is in use. (loginId={mine.loginId}, seat={mine.getSeatLabel()}, combo={mine.comboName})");
-                            return (SessionStartResult.PausedComboInUse, null);
+                            return (SessionStartResult.PausedWithCombo, null);
                         }
 
                         return await moveSeatAsync(mine, client._id, now, bySeat);
@@ -249,7 +249,7 @@ namespace BelvoVex.Utils
             if (seatRate <= 0)
             {
                 wLogger.log($"[Session] Rejected. The fee is not configured. (seat={client.number}, seatGroup={client._seatGroupId}, memberGroup={account._memberGroupId})");
-                return (SessionStartResult.NoRate, null);
+                return (SessionStartResult.FeeNotConfigured, null);
             }
 
             ComboResolution combo = await ComboService.resolveAsync(accountId, client._seatGroupId, seatRate, now, null);
@@ -267,7 +267,7 @@ namespace BelvoVex.Utils
                 if (balance < entryCost)
                 {
                     wLogger.log($"[Session] Rejected. The balance is below the entry cost. (loginId={account.loginId}, balance={balance}, entry={entryCost})");
-                    return (SessionStartResult.NotEnoughBalance, null);
+                    return (SessionStartResult.InsufficientBalance, null);
                 }
             }
 
@@ -742,7 +742,7 @@ namespace BelvoVex.Utils
             if (session.segments.Count >= 20)
             {
                 wLogger.log($"[Session] Rejected a seat move. Reached the segment limit. (seat={session.getSeatLabel()}, loginId={session.loginId})");
-                return (SessionStartResult.SegmentLimit, null);
+                return (SessionStartResult.TooManySeatMoves, null);
             }
 
             ClientLocal target;
@@ -775,7 +775,7 @@ namespace BelvoVex.Utils
                 if (seatRate <= 0)
                 {
                     wLogger.log($"[Session] Rejected a seat move. The fee is not configured. (seat={target.number}, seatGroup={target._seatGroupId})");
-                    return (SessionStartResult.NoRate, null);
+                    return (SessionStartResult.FeeNotConfigured, null);
                 }
             }
 
@@ -816,7 +816,7 @@ namespace BelvoVex.Utils
                 if (remain < needed)
                 {
                     wLogger.log($"[Session] Rejected a seat move. The balance is short for the new rate. (loginId={session.loginId}, remain={remain}, rate={seatRate})");
-                    return (SessionStartResult.NotEnoughBalance, null);
+                    return (SessionStartResult.InsufficientBalance, null);
                 }
             }
 
@@ -1463,8 +1463,8 @@ namespace BelvoVex.Utils
 
             ClientState state = reason == PendingReason.SeatMove ? ClientState.SeatMovePending
                 : reason == PendingReason.Pause ? ClientState.Paused
-                : reason == PendingReason.ChargeWait ? ClientState.ChargeWaiting
-                : session.isStaff() ? ClientState.StaffReserved : ClientState.UnconfirmedDisconnect;
+                : reason == PendingReason.ChargeWait ? ClientState.ChargeWait
+                : session.isStaff() ? ClientState.StaffPending : ClientState.Pending;
             await ClientLog.transitAsync(Prirafen.getClient(session._clientId), state, atUtc, session);
 
             wLogger.log($"[Session] Pending. (seat={session.getSeatLabel()}, loginId={session.loginId}, reason={reason})");

@@ -60,7 +60,7 @@ namespace BelvoVex.Models
         public bool hasLayout() => layoutX != null && layoutY != null;
 
         /// <summary>
-        /// 現在の利用ブロック（既定は<see cref="Lanrenor.SeatBlock.Available"/>＝空席）。
+        /// 現在の利用ブロック（既定は<see cref="Lanrenor.SeatBlock.None"/>＝空席）。
         /// </summary>
         [_BsonIgnoreIfDefault] public int seatBlock { get; set; }
         public Lanrenor.SeatBlock getSeatBlock() => (Lanrenor.SeatBlock)(byte)seatBlock;
@@ -87,13 +87,13 @@ namespace BelvoVex.Models
         [_BsonIgnoreIfDefault] public bool needsCleaning { get; set; }
 
         /// <summary>
-        /// <see cref="seatBlock"/> を上書きする（<see cref="Lanrenor.SeatBlock.Available"/> なら空席として未設定に戻す）。予約は解除する。
+        /// <see cref="seatBlock"/> を上書きする（<see cref="Lanrenor.SeatBlock.None"/> なら空席として未設定に戻す）。予約は解除する。
         /// </summary>
         public static async Task setSeatBlock(ClientLocal client, Lanrenor.SeatBlock block)
         {
             await updateOneById(client._id,
                 false,
-                block == Lanrenor.SeatBlock.Available
+                block == Lanrenor.SeatBlock.None
                     ? U.Unset(i => i.seatBlock).Unset(i => i.reservation)
                     : U.Set(i => i.seatBlock, (int)block).Unset(i => i.reservation));
             client.seatBlock = (byte)block;
@@ -144,7 +144,7 @@ namespace BelvoVex.Models
             }
             if (client.reservation != null && client.reservation.atUtc == atUtc)
             {
-                client.seatBlock = (int)Lanrenor.SeatBlock.Available;
+                client.seatBlock = (int)Lanrenor.SeatBlock.None;
                 client.reservation = null;
             }
             return true;

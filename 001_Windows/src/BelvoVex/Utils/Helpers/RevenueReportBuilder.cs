@@ -49,7 +49,7 @@ namespace BelvoVex.Utils
         public static bool isRevenueMethod(int method) => PayMethods.isSelectable((PayMethod) method, false);
 
         // 실 결제 수단의 표출 순서 : 현금 > 카드 > 계좌이체. 알려진 순서 외 항목은 뒤로 밀린다.
-        private static readonly int[] _methodOrder = [(int) PayMethod.Cash, (int) PayMethod.Card, (int) PayMethod.Account];
+        private static readonly int[] _methodOrder = [(int) PayMethod.Cash, (int) PayMethod.Card, (int) PayMethod.Bank];
         public static readonly IReadOnlyList<int> methodsInOrder = PayMethods.realMethods.OrderBy(getMethodOrder).ToArray();
 
         private static int getMethodOrder(int method)

@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using BelvoVex.Controls;
-using BelvoVex.Lanrenor;
+using Lanrenor;
 using BelvoVex.Models;
 using BelvoVex.Utils;
 using BelvoVex.Windows.Message;

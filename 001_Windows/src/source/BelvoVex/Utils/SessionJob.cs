@@ -250,8 +250,8 @@ public static class SessionJob
             // disconnect grace. The old seat stays connected, usually idle, so
             // its heartbeat keeps refreshing and the grace would never fire.
             // The connected seat confirming the takeover is what closes it.
-            case PendingReason.Hold:
-            case PendingReason.ReplaceHold:
+            case PendingReason.SeatMove:
+            case PendingReason.Pause:
                 await checkHeldAsync(session, now, canJudgeDisconnect);
                 return;
 
