@@ -221,7 +221,7 @@ namespace BelvoVex
         {
             try
             {
-                using wPacket2 reply = new wPacket2(sign, 1, (byte)Lanrenor.ServerSender.onClientWallpaper);
+                using wPacket2 reply = new wPacket2(sign, 1, (byte)PrirafenPacketId.ClientWallpaperResponse);
                 if (image != null)
                     reply.reserve(image.Length + 64);
                 reply.write(requestId);
