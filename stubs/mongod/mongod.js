@@ -268,8 +268,7 @@ const actionOf = {
     find: 'read', getMore: 'read', killCursors: 'read', count: 'read', distinct: 'read', aggregate: 'read',
     listIndexes: 'read', listCollections: 'read', dbStats: 'read',
     insert: 'write', update: 'write', delete: 'write', findAndModify: 'write', createIndexes: 'write', drop: 'write',
-    dropDatabase: 'write', create: 'write',
-    createUser: 'userAdmin', usersInfo: 'userAdmin',
+    dropDatabase: 'write', createUser: 'userAdmin',
     replSetInitiate: 'cluster', replSetGetStatus: 'clusterMonitor', replSetGetConfig: 'clusterMonitor'
 };
 const noAuthCommands = new Set(['hello', 'isMaster', 'ismaster', 'saslStart', 'saslContinue', 'ping', 'buildInfo', 'buildinfo', 'endSessions', 'logout']);
@@ -586,7 +585,8 @@ function aggregateCommand(db, cmd) {
     };
     if (typeof name !== 'string') throw err(73, 'InvalidNamespace', `{aggregate: 1} is not supported by this stand-in`);
     // A leading $match only reads; the documents it lets through are copied, because mingo's stages change their input.
-    const filter = pipeline[0]?.$match && !JSON.stringify(pipeline[0].$match).includes('"$expr"') ? pipeline.shift().$match : {};
+    if (pipeline.some(stage => stage.$out || stage.$merge)) throw err(40324, 'Location40324', '$out and $merge are not supported by this stand-in');
+    const filter = pipeline[0]?.$match ? pipeline.shift().$match : {};
     const input = matching(collection(db, name, false), filter, null, options).map(clone);
     const docs = mingo.aggregate(input, pipeline, options);
     return cursorReply(`${db}.${name}`, docs, cmd.cursor?.batchSize);
