@@ -17,6 +17,16 @@ namespace Lanrenor
         public List<ClientHardwareNic>? nics { get; set; }
         public List<ClientHardwareMonitor>? monitors { get; set; }
         public string? os { get; set; }
+        // 센서 읽기용 PawnIO 드라이버 상태(버전). 없으면 비어 있음
+        public string? pawnIo { get; set; }
+        // 읽지 못한 항목의 키 이름("cpus", "gpus", "memories", "board", "disks" ...)
+        public List<string>? failed { get; set; }
+
+        // 이 항목을 읽지 못했는지 - 읽지 못한 항목은 변경 비교에서 뺌
+        public bool isFailed(string name)
+        {
+            return failed != null && failed.Contains(name);
+        }
     }
 
     public class ClientHardwareCpu

@@ -123,6 +123,15 @@ namespace Lanrenor
         DbError,
     }
 
+    // 콤보 목록 요청 결과
+    public enum ClientComboListResult : byte
+    {
+        Ok,
+        SeatNotFound,
+        Forbidden,
+        DbError,
+    }
+
     // 상품 목록 요청 결과
     public enum ClientProductListResult : byte
     {

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -26,14 +27,20 @@ namespace Lanrenor
         /// <summary>표시용 결제 수단명</summary>
         public static string getName(PayMethod method)
         {
+            return getName(method, (key, fallback) => Localize.t(key, fallback));
+        }
+
+        /// <summary>결제 수단명을 주어진 번역(키, 기본 문구)으로 만듦 - 영수증처럼 화면과 다른 언어로 쓸 때</summary>
+        public static string getName(PayMethod method, Func<string, string, string> translate)
+        {
             switch (method)
             {
-                case PayMethod.None: return Localize.t("PayMethod_None", "무료");
-                case PayMethod.Cash: return Localize.t("PayMethod_Cash", "현금");
-                case PayMethod.Bank: return Localize.t("PayMethod_Bank", "계좌이체");
-                case PayMethod.Card: return Localize.t("PayMethod_Card", "카드");
-                case PayMethod.Wallet: return Localize.t("PayMethod_Wallet", "포인트");
-                case PayMethod.Qr: return Localize.t("PayMethod_Qr", "QR");
+                case PayMethod.None: return translate("PayMethod_None", "무료");
+                case PayMethod.Cash: return translate("PayMethod_Cash", "현금");
+                case PayMethod.Bank: return translate("PayMethod_Bank", "계좌이체");
+                case PayMethod.Card: return translate("PayMethod_Card", "카드");
+                case PayMethod.Wallet: return translate("PayMethod_Wallet", "포인트");
+                case PayMethod.Qr: return translate("PayMethod_Qr", "QR");
             }
             return "";
         }

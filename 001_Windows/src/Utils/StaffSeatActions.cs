@@ -157,7 +157,7 @@ namespace BelvoVex.Utils
                 // 충전 대기만 종료할 때는 여전히 충전 대기 중인 세션만 닫는다.
                 FilterDefinition<Session>? closeFilter = chargeWaitOnly
                     ? Session.F.Eq(i => i.state, (int)SessionState.PendingClose)
-                      & Session.F.Eq(i => i.pendingReason, (int)PendingCloseReason.ChargeNeeded)
+                      & Session.F.Eq(i => i.pendingReason, (int)PendingReason.ChargeWait)
                     : null;
 
                 Session? closedSession = await SessionService.closeAsync(

@@ -17,7 +17,7 @@ public static class Visits {
 			range &= Session.F.Eq(i => i._accountId, _accountId);
 
 		Task<Dictionary<string, MemberVisit>> closedTask = getClosedAsync(range);
-		Task<List<Session>> liveTask = Session.getList(range & Session.F.Ne(i => i.state, SESSION_STATE.End));
+		Task<List<Session>> liveTask = Session.getList(range & Session.F.Ne(i => i.state, (int)Lanrenor.SessionState.Closed));
 		Task<Dictionary<string, long>> revenueTask = getRevenueByMemberAsync(from, to, _accountId);
 		await Task.WhenAll(closedTask, liveTask, revenueTask);
 
@@ -41,7 +41,7 @@ public static class Visits {
 	}
 
 	private static async Task<Dictionary<string, MemberVisit>> getClosedAsync(FilterDefinition<Session> range) {
-		FilterDefinition<Session> closed = range & Session.F.Eq(i => i.state, SESSION_STATE.End);
+		FilterDefinition<Session> closed = range & Session.F.Eq(i => i.state, (int)Lanrenor.SessionState.Closed);
 		BsonDocument group = new BsonDocument {
 			{"_id", new BsonDocument { { "a", "$_accountId" },
 				{ "d", Ledger.buildLocalDay("$startedAtUtc") } } },

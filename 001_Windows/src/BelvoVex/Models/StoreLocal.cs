@@ -160,7 +160,7 @@ public class StoreLocal : wCollectionBase2<StoreLocal>
     // 충전 가능 금액 단위 목록(오름차순). null이면 기본 단위(Money.defaultUnits).
     [BsonIgnoreIfNull]
     public List<long> chargeUnits { get; set; }
-    public IReadOnlyList<long> getChargeUnits() => chargeUnits ?? Money.defaultUnits;
+    public IReadOnlyList<long> getChargeUnits() => chargeUnits ?? (IReadOnlyList<long>)Money.defaultUnits;
 
     // 클라이언트 충전 금액 상한. 누락된 경우 기본 20,000,000.
     [BsonIgnoreIfNull]

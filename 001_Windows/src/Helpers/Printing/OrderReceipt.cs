@@ -208,7 +208,7 @@ public static class OrderReceipt
             _id = MongoDB.Bson.ObjectId.GenerateNewId().ToString(),
             seatNumber = 1, loginId = "TEST",
             lines = lines, totalAmount = lines.Sum(x => x.getSubtotal()),
-            method = (int)PayMethod.Cash, kind = (int)OrderKind.PostPaid,
+            method = (int)PayMethod.Cash, kind = (int)ProductOrderKind.SeatOrder,
             requestedAt = now, preparedAt = now,
             _ledgerId = "sample", _counterAccountId = Global.currentAccount?._id,
         };
