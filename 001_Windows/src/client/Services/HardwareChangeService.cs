@@ -91,7 +91,7 @@ public static class HardwareChangeService
                 change._lastAccountId = last._accountId;
                 change._lastStaffId = last.isUnlock ? null : last._staffId;
                 change.lastIsUnlock = last.isUnlock;
-                change.lastClosedAtUtc = last.state == Session.state_.Closed ? last.closedAtUtc : null;
+                change.lastClosedAtUtc = last.state == (int)Lanrenor.SessionState.Closed ? last.closedAtUtc : null;
             }
         }
         catch (Exception e)

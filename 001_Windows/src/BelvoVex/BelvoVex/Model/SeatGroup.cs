@@ -1,4 +1,5 @@
 using MongoDB.Bson;
+using MongoDB.Driver;
 using MongoDB.Bson.Serialization.Attributes;
 using System;
 using System.Collections.Generic;

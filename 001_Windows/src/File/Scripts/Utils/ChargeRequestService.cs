@@ -12,6 +12,7 @@ using BelvoVex.Models;
 
 using wCommon		= norveRio.wCommon;
 using static norveRio.wCollectionBase2<BelvoVex.Models.ChargeRequest>;
+using State			= Lanrenor.ChargeRequestState;
 
 namespace BelvoVex.Utils;
 
@@ -207,7 +208,7 @@ public static partial class ChargeRequestService
 
 			// 접수 상태만 취소한다.처리 중인 요청은 건드리지 않는다.
 			ChargeRequest? request									= await wCollectionBase2<ChargeRequest>.updateAndGet(
-				wCollectionBase2<ChargeRequest>.Fid<string>(chargeId) & F.Eq(i => i.state, (int)State.Active),
+				wCollectionBase2<ChargeRequest>.Fid<string>(chargeId) & F.Eq(i => i.state, (int)State.Pending),
 				isUpsert: false,
 				updateAndGetNew: false,
 				U.Set(i => i.state, (int)State.Canceled)
@@ -257,7 +258,7 @@ public static partial class ChargeRequestService
 		try
 		{
 			ChargeRequest? claimed									= await wCollectionBase2<ChargeRequest>.updateAndGet(
-				wCollectionBase2<ChargeRequest>.Fid<string>(request._id) & F.Eq(i => i.state, (int)State.Active),
+				wCollectionBase2<ChargeRequest>.Fid<string>(request._id) & F.Eq(i => i.state, (int)State.Pending),
 				isUpsert: false,
 				updateAndGetNew: false,
 				U.Set(i => i.state, (int)State.Approving)
@@ -286,7 +287,7 @@ public static partial class ChargeRequestService
 					& F.Eq(i => i._counterAccountId, Global.currentAccount?._id),
 				isUpsert: false,
 				updateAndGetNew: false,
-				U.Set(i => i.state, (int)State.Active)
+				U.Set(i => i.state, (int)State.Pending)
 					.Unset(i => i.claimedAt)
 					.Unset(i => i._counterAccountId));
 			if (released != null) ChargeRequestCache.put(released, false);
@@ -402,7 +403,7 @@ public static partial class ChargeRequestService
 			long released											= getModifiedCount(await wCollectionBase2<ChargeRequest>.updateMany(
 				F.Eq(i => i.state, (int)State.Approving) & F.Eq(i => i._ledgerId, (string?)null),
 				isUpsert: false,
-				U.Set(i => i.state, (int)State.Active)
+				U.Set(i => i.state, (int)State.Pending)
 					.Unset(i => i.claimedAt)
 					.Unset(i => i._counterAccountId)));
 			if (released > 0) wLogger.log($"[Charge] Released claims left by the previous run. (count={released})");
@@ -420,7 +421,7 @@ public static partial class ChargeRequestService
 
 		try
 		{
-			FilterDefinition<ChargeRequest> expireFilter				= F.Eq(i => i.state, (int)State.Active)
+			FilterDefinition<ChargeRequest> expireFilter				= F.Eq(i => i.state, (int)State.Pending)
 				& F.Lt(i => i.requestedAt, nowUtc.AddMinutes(-30));
 			List<ChargeRequest> expiring								= await wCollectionBase2<ChargeRequest>.getList(expireFilter, null, null);
 
@@ -443,7 +444,7 @@ public static partial class ChargeRequestService
 				F.Eq(i => i.state, (int)State.Approving) & F.Eq(i => i._ledgerId, (string?)null)
 				& F.Lt(i => i.claimedAt, nowUtc.AddMinutes(-30)),
 				isUpsert: false,
-				U.Set(i => i.state, (int)State.Active)
+				U.Set(i => i.state, (int)State.Pending)
 					.Unset(i => i.claimedAt)
 					.Unset(i => i._counterAccountId)));
 			if (expired + swept == 0) return;

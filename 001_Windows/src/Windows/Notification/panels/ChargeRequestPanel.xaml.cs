@@ -236,7 +236,7 @@ public partial class ChargeRequestPanel : UserControl, ILocalizable
         var occupied = session != null && session._accountId != i._accountId;
 
         // 회신금액이 있으면 실제 충전된 금액으로 보여준다.
-        var amount = i.state == ChargeRequestStates.Approved && i.chargedAmount > 0
+        var amount = i.state == (int)ChargeRequestState.Approved && i.chargedAmount > 0
             ? i.chargedAmount
             : i.amount;
 
@@ -258,7 +258,7 @@ public partial class ChargeRequestPanel : UserControl, ILocalizable
             counterText = i._counterAccountId ?? "",
             occupantText = occupied ? L.i.f("ChargeReq_OccupantFormat", session!.loginId) : "",
 
-            canApprove = i.state == ChargeRequestStates.Pending && canApproveKind(i),
+            canApprove = i.state == (int)ChargeRequestState.Pending && canApproveKind(i),
             approveDeniedTip = canApproveKind(i) ? null : L.i["Perm_Denied"],
             canReject = i.isOpen(),
         };

@@ -36,13 +36,13 @@ namespace BelvoVex.Windows.StoreManagement
         /// <summary>"Name (id)" when a name is registered, "id" alone when it's empty.</summary>
         public static string format(Account account)
         {
-            return string.IsNullOrWhiteSpace(account.name)
+            return string.IsNullOrWhiteSpace(account.getName())
                 ? account._id
-                : account.name + " (" + account._id + ")";
+                : account.getName() + " (" + account._id + ")";
         }
 
         /// <summary>For the hover tooltip; null while the account has no phone.</summary>
-        public string phone => string.IsNullOrWhiteSpace(account.phone) ? null : account.phone;
+        public string phone => string.IsNullOrWhiteSpace(account.getPhone()) ? null : account.getPhone();
         public bool hasPhone => !string.IsNullOrWhiteSpace(account.phone);
 
         /// <summary>Sets the mobile binding state and tells the row.</summary>

@@ -74,7 +74,7 @@ namespace BelvoVex.Windows.StoreLog {
           // 집계는 날짜별(byDay)만 — 오늘/어제 합계는 거기서 날짜로 가른다.
           Task<List<LedgerDatedSummary>> rowsTask = Ledger.getSummaryByDay(filter);
           Task<SalesRanks>               ranksTask = SalesRanking.getAsync(today, today,
-                                                                           (ProductType?) null, staffId);
+                                                                           (string) null, staffId);
           await Task.WhenAll(rowsTask, ranksTask);
 
           RevenueTotals todayTotal     = Revenue.fold(rowsTask.Result.Where(i => i.date == today));
