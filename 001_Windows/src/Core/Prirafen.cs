@@ -1,6 +1,5 @@
 using Concentus;
 using MongoDB.Bson;
-using SevenZip.Compression.LZMA;
 using BelvoVex.Models;
 using BelvoVex.Utils;
 using BelvoVex.Windows;
@@ -29,8 +28,6 @@ using System.Web;
 using System.Windows;
 using System.Windows.Interop;
 using norveRio;
-using Graphics.LYUV;
-using BelvoVex.Workers;
 
 namespace BelvoVex
 {

@@ -27,10 +27,8 @@ using System.Windows.Documents;
 using System.Windows;
 using System.Windows.Threading;
 using norveRio;
-using static Lanrenor.Transaction;
 using static BelvoVex.Models.SystemLog;
 using static System.Runtime.InteropServices.JavaScript.JSType;
-using static System.Windows.Forms.VisualStyles.VisualStyleElement.TrackBar;
 using static norveRio.wLogger;
 
 namespace BelvoVex

@@ -9,7 +9,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using Concentus.Enums;
-using Concentus.Oggfile;
 using Concentus.Structs;
 using BelvoVex.Models;
 using BelvoVex.Utils;

@@ -1,5 +1,4 @@
 using BelvoVex.Controls;
-using BelvoVex.Controls.Layouts;
 using BelvoVex.Models;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using BelvoVex.Localization;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization.Attributes;
 using MongoDB.Driver;

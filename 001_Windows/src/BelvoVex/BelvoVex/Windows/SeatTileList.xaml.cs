@@ -1,5 +1,4 @@
 using BelvoVex.Models;
-using BelvoVex.Services;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using norveRio;

@@ -8,7 +8,6 @@ using MongoDB.Bson;
 using MongoDB.Bson.Serialization.Attributes;
 using MongoDB.Driver;
 using norveRio;
-using static BelvoVex.Database.DB;
 
 namespace BelvoVex.Models;
 

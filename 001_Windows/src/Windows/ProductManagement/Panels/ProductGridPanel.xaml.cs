@@ -1,6 +1,5 @@
 using Lanrenor;
 using BelvoVex.Controls;
-using BelvoVex.Common;
 using BelvoVex.Models;
 using BelvoVex.Utils;
 using System;

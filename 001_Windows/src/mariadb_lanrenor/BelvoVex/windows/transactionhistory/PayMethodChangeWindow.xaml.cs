@@ -1,7 +1,6 @@
 using Lanrenor;
 using BelvoVex.Controls;
 using BelvoVex.Models;
-using BelvoVex.Services;
 using BelvoVex.Utils;
 using System;
 using System.Collections.Generic;
