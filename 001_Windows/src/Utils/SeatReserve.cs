@@ -233,7 +233,7 @@ namespace BelvoVex.Utils
             var seatLabel = Session.buildSeatLabel(client.number, client.name);
             SystemLog.write(SystemLogAction.SeatMemberReserve, seatLabel,
                             new Dictionary<string, string> { ["member"] = reservation.loginId },
-                            new Dictionary<string, long> { ["minutes"] = minutes }, accountId: account._id);
+                            new Dictionary<string, long> { ["minutes"] = minutes }, _accountId: account._id);
 
             wLogger.log($"[SeatReserve] Reserved a seat for a member. (seat={seatLabel}, loginId={reservation.loginId}, " +
                         $"minutes={minutes}, staff={Global.currentAccount?._id})");
@@ -345,7 +345,7 @@ namespace BelvoVex.Utils
             {
                 SystemLog.write(SystemLogAction.SeatMemberReserveRelease, seatLabel,
                                 new Dictionary<string, string> { ["member"] = reservation.loginId },
-                                accountId: reservation._accountId);
+                                _accountId: reservation._accountId);
             }
         }
 

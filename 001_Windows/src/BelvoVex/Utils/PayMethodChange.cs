@@ -112,12 +112,12 @@ public static class PayMethodChange
 		SystemLog.write(
 			action,
 			target,
-			from: null,
-			snapshot: new Dictionary<string, long> { ["amount"] = Math.Abs(after.getAmount()) },
-			index: new Dictionary<string, int> { ["fromMethod"] = before.method, ["method"] = after.method },
-			ownerId: after._accountId,
-			refType: order != null ? SystemLogRef.ProductOrder : SystemLogRef.Ledger,
-			refId: order != null ? order._id : after._id
+			texts: null,
+			numbers: new Dictionary<string, long> { ["amount"] = Math.Abs(after.getAmount()) },
+			codes: new Dictionary<string, int> { ["fromMethod"] = before.method, ["method"] = after.method },
+			_accountId: after._accountId,
+			refKind: order != null ? SystemLogRef.ProductOrder : SystemLogRef.Ledger,
+			_refId: order != null ? order._id : after._id
 		);
 	}
 

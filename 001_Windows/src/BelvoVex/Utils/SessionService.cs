@@ -478,7 +478,7 @@ namespace BelvoVex.Utils
                 SystemLog.write(SystemLogAction.SeatPause, session.getSeatLabel(),
                     new Dictionary<string, string> { ["member"] = session.loginId ?? "" },
                     new Dictionary<string, long> { ["minutes"] = minutes },
-                    targetAccountId: session._accountId, @ref: SystemLogRef.Session, refId: session._id);
+                    _accountId: session._accountId, refKind: SystemLogRef.Session, _refId: session._id);
 
             return ClientPauseResult.Ok;
         }
@@ -499,7 +499,7 @@ namespace BelvoVex.Utils
             if (byStaff)
                 SystemLog.write(SystemLogAction.SeatPauseRelease, session.getSeatLabel(),
                     new Dictionary<string, string> { ["member"] = session.loginId ?? "" },
-                    targetAccountId: session._accountId, @ref: SystemLogRef.Session, refId: session._id);
+                    _accountId: session._accountId, refKind: SystemLogRef.Session, _refId: session._id);
 
             return true;
         }
@@ -856,7 +856,7 @@ namespace BelvoVex.Utils
 
             SystemLog.write(SystemLogAction.SeatMove, previousLabel,
                 new Dictionary<string, string> { ["toSeat"] = session.getSeatLabel(), ["member"] = session.loginId ?? "" },
-                targetAccountId: session._accountId, @ref: SystemLogRef.Session, refId: session._id);
+                _accountId: session._accountId, refKind: SystemLogRef.Session, _refId: session._id);
 
             wLogger.log($"[Session] Moved. (loginId={session.loginId}, {previousLabel}({previousRate}) → {session.getSeatLabel()}({session.segmentRate}))");
 
@@ -1541,7 +1541,7 @@ namespace BelvoVex.Utils
                 SystemLog.write(SystemLogAction.SeatScreenLock, session.getSeatLabel(),
                     new Dictionary<string, string> { ["member"] = session.loginId ?? "" },
                     new Dictionary<string, long> { ["minutes"] = autoEndMinutes },
-                    targetAccountId: session._accountId, @ref: SystemLogRef.Session, refId: session._id);
+                    _accountId: session._accountId, refKind: SystemLogRef.Session, _refId: session._id);
 
             return ClientScreenLockResult.Ok;
         }
@@ -1597,8 +1597,8 @@ namespace BelvoVex.Utils
                     SystemLog.write(by == ScreenUnlockBy.Staff ? SystemLogAction.SeatScreenUnlock : SystemLogAction.SeatScreenUnlockByKey,
                         session.getSeatLabel(),
                         new Dictionary<string, string> { ["member"] = session.loginId ?? "" },
-                        targetAccountId: session._accountId, @ref: SystemLogRef.Session, refId: session._id,
-                        isSeatKey: by == ScreenUnlockBy.SeatKey);
+                        _accountId: session._accountId, refKind: SystemLogRef.Session, _refId: session._id,
+                        isSelfService: by == ScreenUnlockBy.SeatKey);
                     break;
             }
             return true;
@@ -1698,7 +1698,7 @@ namespace BelvoVex.Utils
             SystemLog.write(SystemLogAction.SeatUsedAfterClose, session.getSeatLabel(),
                 new Dictionary<string, string> { ["member"] = session.loginId ?? "" },
                 new Dictionary<string, long> { ["minutes"] = minutes },
-                targetAccountId: session._accountId, @ref: SystemLogRef.Session, refId: session._id);
+                _accountId: session._accountId, refKind: SystemLogRef.Session, _refId: session._id);
 
             wLogger.log($"[Session] A seat kept using a session after it was closed. (seat={session.getSeatLabel()}, loginId={session.loginId}, minutes={minutes})");
         }
@@ -1798,7 +1798,7 @@ namespace BelvoVex.Utils
 
             SystemLog.write(SystemLogAction.SeatSessionSwitched, session.getSeatLabel(),
                 new Dictionary<string, string> { ["previous"] = previousLoginId.Length > 0 ? previousLoginId : "-", ["member"] = session.loginId ?? "" },
-                targetAccountId: session._accountId, @ref: SystemLogRef.Session, refId: session._id, isSeatKey: true);
+                _accountId: session._accountId, refKind: SystemLogRef.Session, _refId: session._id, isSelfService: true);
 
             wLogger.log($"[Session] A reconnected seat was holding another session. Continuing with the session opened while it was not connected. (seat={session.getSeatLabel()}, previous={previousLoginId}, loginId={session.loginId})");
 
@@ -1898,7 +1898,7 @@ namespace BelvoVex.Utils
                 SystemLog.write(SystemLogAction.SeatForceClose, session.getSeatLabel(),
                     new Dictionary<string, string> { ["member"] = session.loginId ?? "" },
                     new Dictionary<string, long> { ["amount"] = finalAmount },
-                    targetAccountId: session._accountId, @ref: SystemLogRef.Session, refId: session._id);
+                    _accountId: session._accountId, refKind: SystemLogRef.Session, _refId: session._id);
 
             wLogger.log($"[Session] Closed. (seat={session.getSeatLabel()}, loginId={session.loginId}, reason={reason}, minutes={billedMinutes}, amount={finalAmount})");
             return session;
@@ -2049,9 +2049,9 @@ namespace BelvoVex.Utils
             => SystemLog.write(SystemLogAction.SessionUnpaid, session.getSeatLabel(),
                 new Dictionary<string, string> { ["member"] = session.loginId ?? "" },
                 new Dictionary<string, long> { ["amount"] = charged, ["unpaid"] = unpaid },
-                targetAccountId: session._accountId,
-                @ref: string.IsNullOrEmpty(pendingLedgerId) ? SystemLogRef.Session : SystemLogRef.Ledger,
-                refId: string.IsNullOrEmpty(pendingLedgerId) ? session._id : pendingLedgerId);
+                _accountId: session._accountId,
+                refKind: string.IsNullOrEmpty(pendingLedgerId) ? SystemLogRef.Session : SystemLogRef.Ledger,
+                _refId: string.IsNullOrEmpty(pendingLedgerId) ? session._id : pendingLedgerId);
 
         /// <summary>Applies combo usage - the minutes of the last segment if it used the attached combo.</summary>
         private static async Task<bool> settleComboAsync(Session session)

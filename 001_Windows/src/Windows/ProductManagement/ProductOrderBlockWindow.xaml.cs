@@ -130,7 +130,7 @@ namespace BelvoVex.Windows.ProductManagement
 
             // 감사 로그에는 개수와, 활성일 때만 적용한 시간을 기록
             SystemLog.write(SystemLogAction.ProductOrderBlockApplied,
-                            text: ids.Count == 1 ? _targets[0].name : null,
+                            target: ids.Count == 1 ? _targets[0].name : null,
                             texts: enabled ? new Dictionary<string, string> { ["ranges"] = rangesText } : null,
                             numbers: new Dictionary<string, long>
                             {

@@ -277,7 +277,7 @@ namespace BelvoVex.Windows {
             isSaved = true;
             SystemLog.write(SystemLogAction.Transfer, _fromAccount.loginId, new Dictionary<string, string> {
                 ["peer"] = _to.loginId,
-            }, new Dictionary<string, long> { ["amount"] = amount }, client:_fromAccount._id, refType:SystemLogRef.Ledger, refId:result.from.ledgerId, note:note); //로그:송금 완료
+            }, new Dictionary<string, long> { ["amount"] = amount }, _accountId:_fromAccount._id, refKind:SystemLogRef.Ledger, _refId:result.from.ledgerId, note:note); //로그:송금 완료
 
             Alert.info(this, L.i.f("Transfer_ResultFormat", Lanrenor.Money.format(amount), Lanrenor.Money.format(result.from.getRemainMoney()), Lanrenor.Money.format(result.to.getRemainMoney())),
                 L.i["Transfer_Title"]);

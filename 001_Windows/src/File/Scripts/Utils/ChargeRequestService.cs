@@ -363,7 +363,7 @@ public static partial class ChargeRequestService
 			// 거부 기록을 남긴다.
 			SystemLog.write(SystemLogAction.ChargeRejected, rejected.loginId, null,
 				new Dictionary<string, long> { ["amount"] = rejected.amount },
-				accountId: rejected._accountId, refType: SystemLogRef.ChargeRequest, refId: rejected._id);
+				_accountId: rejected._accountId, refKind: SystemLogRef.ChargeRequest, _refId: rejected._id);
 
 			wLogger.log("[Charge] Rejected a charge request. (seat=" + rejected.seatNumber +
 				", loginId=" + rejected.loginId + ", amount=" + rejected.amount + ")");
@@ -435,8 +435,8 @@ public static partial class ChargeRequestService
 			{
 				SystemLog.write(SystemLogAction.ChargeExpired, item.loginId, null,
 					new Dictionary<string, long> { ["amount"] = item.amount },
-					accountId: item._accountId, refType: SystemLogRef.ChargeRequest, refId: item._id,
-					blameCustomer: true);
+					_accountId: item._accountId, refKind: SystemLogRef.ChargeRequest, _refId: item._id,
+					isSelfService: true);
 			}
 
 			// 처리 중으로 30분 넘게 남은 요청을 다시 접수 상태로 돌린다.
