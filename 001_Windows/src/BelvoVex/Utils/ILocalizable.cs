@@ -1,4 +1,4 @@
-namespace BelvoVex;
+namespace BelvoVex.Utils;
 
 /// <summary>
 /// 언어를 바꾸면 LanguageSwitch 가 다시 그리게 하는 창·패널.

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Media;
 using Lanrenor;
 using BelvoVex.Models;
-using BelvoVex.Resources.Strings;
 using norveRio;
 
 namespace BelvoVex.Windows.Notification

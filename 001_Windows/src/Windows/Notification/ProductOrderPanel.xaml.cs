@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using BelvoVex.Resources.Strings;
 using Lanrenor;
 using BelvoVex.Utils;
 using BelvoVex.Utils.Printing;

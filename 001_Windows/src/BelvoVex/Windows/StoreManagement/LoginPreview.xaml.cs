@@ -57,7 +57,7 @@ public partial class LoginPreview : UserControl
     /// </summary>
     public void setLanguage(string? code)
     {
-        ClientLanguage? language = ClientLanguages.find(code);
+        ClientLanguages.Item? language = ClientLanguages.find(code);
         languageBox.SelectedValue = language?.code ?? "vi-vn";
     }
 

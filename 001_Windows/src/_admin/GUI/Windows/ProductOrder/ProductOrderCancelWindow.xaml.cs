@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using BelvoVex.Controls;
 using BelvoVex.Models;
-using BelvoVex.Properties;
 using BelvoVex.Utils;
 using Lanrenor;
 using norveRio;

@@ -4,7 +4,6 @@ using System.Windows;
 using BelvoVex.Controls;
 using BelvoVex.Models;
 using BelvoVex.Utils;
-using BelvoVex.Properties;
 
 namespace BelvoVex.Windows.ProductOrder;
 

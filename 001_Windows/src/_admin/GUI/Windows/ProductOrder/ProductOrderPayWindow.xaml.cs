@@ -5,7 +5,6 @@ using System.Windows;
 using Lanrenor;
 using BelvoVex.Controls;
 using BelvoVex.Models;
-using BelvoVex.Properties;
 using BelvoVex.Utils;
 using norveRio;
 
