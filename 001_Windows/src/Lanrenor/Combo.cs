@@ -6,10 +6,10 @@ using BelvoVex.Models;
 
 namespace Lanrenor
 {
-    // 콤보 종류(Combo.type)
+    // 콤보 종류(Combo.type). 0 = 콤보 없음(Session.comboType)
     public enum ComboType : byte
     {
-        Window,     // 시간대 - 정해진 시간대 안에서 무제한
+        Window = 1, // 시간대 - 정해진 시간대 안에서 무제한
         Duration,   // 시간 - 정해진 분만큼 사용
     }
 
