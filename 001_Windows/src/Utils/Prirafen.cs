@@ -430,7 +430,7 @@ respond:
                 return true;
             }
 
-            Account account = await Collections.accounts.getById(ticket.counterAccountId);
+            Account account = await Account.getById(ticket.counterAccountId);
 
             return account != null && MobileAccountGateway.regMs(account) == ticket.counterAccountRegMs;
         }
@@ -696,10 +696,10 @@ respond:
 
             try
             {
-                UpdateDefinition<StoreLocal> update = Collections.storeLocals
+                UpdateDefinition<StoreLocal> update = StoreLocal
                     .U.Set(i => i.wallpaperRevision, next)
                     .Set(i => i.hasWallpaper, false);
-                await Collections.storeLocals.updateOneById(storeId, true, update);
+                await StoreLocal.updateOneById(storeId, true, update);
             }
             catch (Exception ex)
             {

@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using BelvoVex.Controls;
 using BelvoVex.Models;
 using BelvoVex.Utils;
+using MongoDB.Driver;
 
 namespace BelvoVex.Windows.StoreManagement
 {
