@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using BelvoVex.Controls;
 using MongoDB.Driver;
-using Lanrenor = BelvoVex.Utils;
 
 namespace BelvoVex.Utils;
 
