@@ -204,7 +204,7 @@ namespace BelvoVex
             }
             catch (Exception ex)
             {
-                wLogger.log(in ex, "[Wallpaper] Failed to handle a wallpaper request.");
+                wLogger.log(ex, "[Wallpaper] Failed to handle a wallpaper request.");
             }
         }
         private static void sendWallpaperResponse(
@@ -248,7 +248,7 @@ namespace BelvoVex
             {
                 if (token != 0u)
                     releaseSlot(token);
-                wLogger.log(in ex, "[Wallpaper] Failed to send the wallpaper response.");
+                wLogger.log(ex, "[Wallpaper] Failed to send the wallpaper response.");
             }
         }
         private static bool sendTracked(
@@ -276,7 +276,7 @@ namespace BelvoVex
             }
             catch (Exception ex)
             {
-                wLogger.log(in ex, "[Send] Failed to send.");
+                wLogger.log(ex, "[Send] Failed to send.");
                 return false;
             }
             finally

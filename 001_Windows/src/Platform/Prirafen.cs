@@ -93,14 +93,13 @@ public static partial class Prirafen
     var list = new System.Collections.Generic.List<Models.ChargeRequest>();
     try
     {
-      bool ok = recvPacket.read(out byte mode)
+      if (!(recvPacket.read(out byte mode)
         && recvPacket.read(out byte kind)
         && recvPacket.readString(out string amountText, uint.MaxValue)
         && recvPacket.readString(out string comboId, uint.MaxValue)
         && recvPacket.read(out long quantity)
         && recvPacket.read(out byte method)
-        && recvPacket.readString(out string memo, uint.MaxValue);
-      if (!ok)
+        && recvPacket.readString(out string memo, uint.MaxValue)))
         result = ChargeRequestResult.InvalidRequest;
       else
       {

@@ -153,7 +153,7 @@ public static class ExcelExport
                     for (var i = 0; i < values.Length; i++)
                         values[i] = job.columns[i].value(row);
 
-                    writer.writeRow(values, job.rowStyle?.Invoke(row) ?? XlsxRowStyle.normal);
+                    writer.writeRow(values, job.rowStyle?.Invoke(row) ?? XlsxRowStyle.Normal);
                 }
 
                 writer.complete();

@@ -53,7 +53,7 @@ public static class ClientSession
     /// A malformed, undecryptable, or structurally invalid token is treated as invalid
     /// rather than throwing.
     /// </summary>
-    public static (string? id, bool isStaff) getSubject(string? token)
+    public static (string? subjectId, bool isStaff) getSubject(string? token)
     {
         if (string.IsNullOrEmpty(token))
         {

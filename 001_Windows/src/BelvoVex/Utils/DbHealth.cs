@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Threading;
 using Lanrenor;
-using static CounterServiceLink;
+using static BelvoVex.Utils.CounterServiceLink;
 
 namespace BelvoVex.Utils;
 

@@ -77,12 +77,12 @@ namespace BelvoVex
                         return (userLoad.result, null);
 
                     var match = user.matchPassword(pwHash, legacyHash);
-                    if (!match.matched)
+                    if (!match.ok)
                     {
                         wLogger.log($"[ScreenLock] Wrong password on the lock screen. (seat={session.getSeatLabel()}, loginId={session.loginId})");
                         return (Lanrenor.ClientScreenLockResult.WrongPassword, null);
                     }
-                    if (match.viaLegacy && pwHash.Length == 64)
+                    if (match.legacy && pwHash.Length == 64)
                         upgradeLegacyPasswordAsync(user._id, user.loginId, legacyHash, pwHash);
 
                     var unlocked = await SessionService.unlockScreenAsync(session, lockMs, SessionService.ScreenUnlockBy.Password);

@@ -1,0 +1,141 @@
+using System.IO;
+using BelvoVex.Models;
+using Lanrenor;
+using norveRio;
+
+namespace BelvoVex.Utils;
+
+/// <summary>
+/// Asks the counter service for its status every <see cref="_pollMs"/>, keeps the last answer in <see cref="latest"/>
+/// and writes the service's new events into the system log (once each, by the service's seq).
+/// </summary>
+public static class CounterServiceJob {
+    /// <summary>The interval between polls (ms).</summary>
+    const int _pollMs = 60_000;
+    /// <summary>Where the last logged event is kept: "guardId seq".</summary>
+    const string _seqFileName = "CounterService.seq";
+
+    static CancellationTokenSource? _cts;
+    static Task? _loop;
+    static readonly SemaphoreSlim _pollGate = new(1, 1);
+    static string? _guardId;
+    static long _lastSeq = -1;
+    static CounterServiceLink.Availability? _lastAvailability;
+
+    /// <summary>The last answer of the service. <c>null</c> before the first poll.</summary>
+    public static CounterServiceLink.Reply? latest { get; private set; }
+
+    /// <summary>Raised after each poll.</summary>
+    public static event Action? changed;
+
+    public static void start() {
+        if (_loop is { IsCompleted: false }) { return; }
+        _cts = new CancellationTokenSource();
+        CancellationToken token = _cts.Token;
+        _loop = Task.Run(() => loop(token));
+        wLogger.log("[CounterService] Started watching the counter service.");
+    }
+
+    public static void stop() {
+        _cts?.Cancel();
+        _cts = null;
+        _loop = null;
+    }
+
+    static async Task loop(CancellationToken token) {
+        try {
+            while (!token.IsCancellationRequested) {
+                await pollNowAsync();
+                await Task.Delay(_pollMs, token);
+            }
+        } catch (OperationCanceledException) {
+        } catch (Exception e) {
+            wLogger.log(e, "[CounterService] The watch loop stopped by an error.");
+        }
+    }
+
+    /// <summary>Asks the service right away (after a change made through it).</summary>
+    public static async Task pollNowAsync() {
+        await _pollGate.WaitAsync();
+        try {
+            if (_lastSeq < 0) { loadSeq(); }
+            CounterServiceLink.Reply reply = await CounterServiceLink.statusAsync(Math.Max(_lastSeq, 0), ensure: false);
+            latest = reply;
+            onAvailability(reply.availability);
+            if (reply.response != null) { recordEvents(reply.response); }
+        } catch (Exception e) {
+            wLogger.log(e, "[CounterService] Failed to poll the counter service.");
+        } finally {
+            _pollGate.Release();
+        }
+
+        try { changed?.Invoke(); } catch (Exception e) { wLogger.log(e, "[CounterService] A watcher failed to handle the change."); }
+    }
+
+    /// <summary>Logs the service becoming unusable once per change of the reason.</summary>
+    static void onAvailability(CounterServiceLink.Availability availability) {
+        if (_lastAvailability == availability) { return; }
+        bool wasOk = _lastAvailability is null or CounterServiceLink.Availability.Ok;
+        _lastAvailability = availability;
+        if (availability == CounterServiceLink.Availability.Ok) {
+            if (!wasOk) { wLogger.log("[CounterService] The counter service answers again."); }
+            return;
+        }
+        wLogger.log($"[CounterService] The counter service can't be used. ({availability})");
+        if (Global.isDbReady) {
+            SystemLog.write(SystemLogAction.CounterServiceUnavailable,
+                codes: new Dictionary<string, int> { ["guardReason"] = (int)availability });
+        }
+    }
+
+    static void recordEvents(CounterServiceResponse response) {
+        if (!string.Equals(response.guardId, _guardId, StringComparison.Ordinal)) {
+            // * Another installation numbers its events anew.
+            _guardId = response.guardId;
+            _lastSeq = 0;
+        }
+        if (!Global.isDbReady) { return; }
+
+        long last = _lastSeq;
+        foreach (CounterServiceEvent item in (response.events ?? []).Where(e => e.seq > _lastSeq).OrderBy(e => e.seq)) {
+            last = Math.Max(last, item.seq);
+            CounterServiceText.Mapped? mapped = CounterServiceText.map(item);
+            if (mapped == null) { continue; }
+            var codes = new Dictionary<string, int>(mapped.codes);
+            var texts = new Dictionary<string, string>(mapped.texts);
+            if (!string.IsNullOrEmpty(response.guardId)) { texts["guardId"] = response.guardId; }
+            SystemLog.write(mapped.action, texts: texts,
+                numbers: new Dictionary<string, long> { ["seq"] = item.seq },
+                codes: codes.Count > 0 ? codes : null,
+                recordDate: item.atMs > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(item.atMs).UtcDateTime : null);
+        }
+        if (last != _lastSeq) {
+            _lastSeq = last;
+            saveSeq();
+        }
+    }
+
+    static string seqPath => Path.Combine(wCommon.baseDirectory, _seqFileName);
+
+    static void loadSeq() {
+        _lastSeq = 0;
+        try {
+            if (!File.Exists(seqPath)) { return; }
+            string[] parts = File.ReadAllText(seqPath).Trim().Split(' ');
+            if (parts.Length == 2 && long.TryParse(parts[1], out long seq)) {
+                _guardId = parts[0];
+                _lastSeq = seq;
+            }
+        } catch (Exception e) {
+            wLogger.log(e, "[CounterService] Failed to read the last logged event.");
+        }
+    }
+
+    static void saveSeq() {
+        try {
+            File.WriteAllText(seqPath, $"{_guardId} {_lastSeq}");
+        } catch (Exception e) {
+            wLogger.log(e, "[CounterService] Failed to keep the last logged event.");
+        }
+    }
+}
