@@ -75,7 +75,7 @@ namespace norveRio
         /// <summary>
         /// Run the given write models as one bulk write
         /// </summary>
-        public static Task<BulkWriteResult<TDocument>> bulkWrite(IEnumerable<WriteModel<TDocument>> writeModels, bool isOrdered)
+        public static Task<BulkWriteResult<TDocument>> bulkWrite(IEnumerable<WriteModel<TDocument>> writeModels, bool isOrdered = true)
         {
             return C.BulkWriteAsync(writeModels, !isOrdered ? new BulkWriteOptions { IsOrdered = isOrdered } : null);
         }
@@ -102,7 +102,7 @@ namespace norveRio
         /// <summary>
         /// Count the number of documents in collection, that match given query. 
         /// </summary>
-        public static Task<long> count(FilterDefinition<TDocument> filter, int skip = 0, int limit = 0)
+        public static Task<long> count(FilterDefinition<TDocument> filter = null, int skip = 0, int limit = 0)
         {
             return C.CountDocumentsAsync(filter ?? emptyBsonDocument, (skip == 0 && limit == 0) ? null : new CountOptions() { Skip = skip, Limit = limit });
         }

@@ -46,7 +46,7 @@ namespace BelvoVex.Utils {
             _isRunning = true;
             _cts       = new CancellationTokenSource();
             _loop      = Task.Run(() => loop(_cts.Token));
-            BelvoVex.Utils.norveRio.wLogger.log("[StoreSync] Started.");
+            norveRio.wLogger.log("[StoreSync] Started.");
         }
 
         /// <summary>
@@ -95,7 +95,7 @@ namespace BelvoVex.Utils {
             }
             catch (OperationCanceledException) { /* stopped */ }
             catch (Exception ex) {
-                BelvoVex.Utils.norveRio.wLogger.log(ex, "[StoreSync] Loop terminated by error.");
+                norveRio.wLogger.log(ex, "[StoreSync] Loop terminated by error.");
             }
         }
 
@@ -168,7 +168,7 @@ namespace BelvoVex.Utils {
         }
 
         private static void kickToAuthKey(DeviceAuth.Result result) {
-            BelvoVex.Utils.norveRio.wLogger.log($"[StoreSync] Hard auth failure ({result}). Kicking to re-activation.");
+            norveRio.wLogger.log($"[StoreSync] Hard auth failure ({result}). Kicking to re-activation.");
 
             // Pick the message based on the actual cause instead of always showing the generic copy
             var messageKey = DeviceAuth.hardFailMessageKey(result) ?? "Login_ReauthRequired";
@@ -209,7 +209,7 @@ namespace BelvoVex.Utils {
         /// out and returns to the login window. Store services stay up.
         /// </summary>
         private static void lockForLeaseExpiry() {
-            BelvoVex.Utils.norveRio.wLogger.log($"[StoreSync] The offline period is over. Locking the counter. (lease until {DeviceAuth.leaseExpiresUtc:O})");
+            norveRio.wLogger.log($"[StoreSync] The offline period is over. Locking the counter. (lease until {DeviceAuth.leaseExpiresUtc:O})");
 
             JobControl.stop();
             Global.currentAccount = null;
