@@ -148,7 +148,7 @@ public partial class App : Application
 
     wLogger.log( $"[App] Startup. authenticated={Global.isAuthenticated}, dbReady={Global.isDbReady}" );
 
-    SystemLog.write( SystemLogAction.AppStarted, details: new() { ["version"] = Global.version } );
+    SystemLog.write( SystemLogAction.AppStarted, texts: new() { ["version"] = Global.version } );
 
     window.Show( );
   }

@@ -464,8 +464,8 @@ namespace BelvoVex
             // 레거시 해시로만 검증된 계정은 새 비밀번호를 넣지 않은 편집에서도 SHA-256으로 올립니다.
             if (okLegacy && newPwHash.Length == 0 && curPwHash.Length == 64) _ = upgradeLegacyPasswordAsync(account._id, account.loginId, curLegacyHash, curPwHash);
 
-            SystemLog.write(SystemLogAction.MemberEdit, account.loginId, memberId: account._id);
-            if (newPwHash.Length > 0) SystemLog.write(SystemLogAction.MemberPasswordReset, account.loginId, memberId: account._id);
+            SystemLog.write(SystemLogAction.MemberEdit, account.loginId, _accountId: account._id);
+            if (newPwHash.Length > 0) SystemLog.write(SystemLogAction.MemberPasswordReset, account.loginId, _accountId: account._id);
             wLogger.log($"[Client] Member updated the profile by self. (loginId={account.loginId}, password={newPwHash.Length > 0}, unified={withUnified})");
             return (ClientProfileResult.Ok, name, phone, email);
         }
@@ -507,7 +507,7 @@ namespace BelvoVex
             Session session = null;
             try
             {
-                (result, session) = await handleScreenLockAsync(id1, mode, sessionToken, sessionId, autoEndMinutes, lockMs, pwHash ?? "", legacyHash ?? "");
+                (result, session) = await lockAsync(id1, sessionId, sessionToken, mode, autoEndMinutes, pwHash ?? "", legacyHash ?? "", lockMs);
             }
             catch (Exception ex)
             {

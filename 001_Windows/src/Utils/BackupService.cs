@@ -138,7 +138,7 @@ namespace BelvoVex.Utils
                 var elapsed = DateTime.Now - startedAt;
 
                 wLogger.log($"[Backup] Wrote a backup. (file={fileName}, bytes={bytes}, collections={entries.Count}, elapsed={(int)elapsed.TotalSeconds}s, trigger={trigger})");
-                SystemLog.write(SystemLogAction.BackupRun, fileName, bytes: wCommon.byteSizeToString(bytes), system: trigger == BackupTrigger.Scheduled);
+                SystemLog.write(SystemLogAction.BackupRun, fileName, texts: new Dictionary<string, string> { ["bytes"] = wCommon.byteSizeToString(bytes) }, isSelfService: trigger == BackupTrigger.Scheduled);
 
                 return new BackupOutcome
                 {

@@ -85,7 +85,7 @@ namespace BelvoVex.Utils
                        & Ledger.F.Lt(i => i.recordDate, asOfUtc);
 
             // 구간 전체 합계는 일별 집계에서 같이 얻는다.
-            var rowsTask = Ledger.getSummaryByDay(filter, includeDate: false);
+            var rowsTask = Ledger.getSummaryByDay(filter);
             var baselineTask = getBaselineAsync(from, to, mode, _accountIds, _counterAccountId); // 커스텀은 null
 
             await Task.WhenAll(rowsTask, baselineTask);

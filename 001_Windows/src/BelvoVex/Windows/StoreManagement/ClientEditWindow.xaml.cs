@@ -358,7 +358,7 @@ public partial class ClientEditWindow : Window
                 await ClientLocal.insert(models, true);
                 SystemLog.write(SystemLogAction.SeatCreated,
                     wCommon.ipUIntToString(start) + "~" + wCommon.ipUIntToString(end),
-                    count: new Dictionary<string, long> { ["count"] = count });
+                    numbers: new Dictionary<string, long> { ["count"] = count });
                 wLogger.log($"[Client] Registered clients. (count={count}, ip={wCommon.ipUIntToString(start)}~{wCommon.ipUIntToString(end)})");
             }
             catch (Exception e)

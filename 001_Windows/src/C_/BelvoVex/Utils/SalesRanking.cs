@@ -173,7 +173,7 @@ namespace BelvoVex.Utils
         /// <summary>콤보별 판매 순위를 조회한다.</summary>
         public static Task<List<ComboSaleRank>> getCombosAsync(SalesRankQuery query, int limit)
             => ComboTicket.getSaleRanking(query.from, query.to, limit,
-                _counterAccountId: query._counterAccountId, _accountId: query._accountId,
+                _issuedByAccountId: query._counterAccountId, _accountId: query._accountId,
                 asOfUtc: query.asOfUtc);
 
         private static FilterDefinition<Ledger> buildChargeFilter(SalesRankQuery query)
@@ -190,10 +190,9 @@ namespace BelvoVex.Utils
         private static FilterDefinition<ProductOrder> buildOrderFilter(SalesRankQuery query)
         {
             var filter = ProductOrder.buildFilter(
-                    from: query.from, to: query.to,
-                    statuses: new[] { (int)Lanrenor.OrderStatus.Delivered },
-                    finances: new[] { (int)Lanrenor.OrderFinance.Closed, (int)Lanrenor.OrderFinance.AccountTransferred },
-                    _openedById: query._counterAccountId)
+                    null, null, query.from, query.to,
+                    new[] { (int)Lanrenor.ProductOrderState.Delivered },
+                    _counterAccountId: query._counterAccountId)
                 & wCollectionBase2<ProductOrder>.F.Lt(i => i.deliveredAt, query.asOfUtc);
             if (!string.IsNullOrEmpty(query._accountId))
                 filter &= wCollectionBase2<ProductOrder>.F.Eq(i => i._accountId, query._accountId);

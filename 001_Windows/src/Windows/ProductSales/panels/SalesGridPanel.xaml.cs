@@ -231,12 +231,12 @@ namespace BelvoVex.Windows.ProductSales
 			if (!isRefresh) _page = 0;
 
 			// 판매 취소 내역 화면은 취소건만, 매출은 실판매만 본다
-			var reasons = new[] { isCancelView ? (int)ProductOrderProgress.Canceled : (int)ProductOrderProgress.Delivered };
+			var reasons = new[] { isCancelView ? (int)ProductOrderState.Canceled : (int)ProductOrderState.Delivered };
 
 			var kinds = (cmbKind.SelectedItem as NamedFilterItem)?.kinds;
-			var filter = ProductOrder.buildFilter(progresses: reasons, search: txtSearch.Text.Trim(),
+			var filter = ProductOrder.buildFilter(null, states: reasons, keyword: txtSearch.Text.Trim(),
 				fromDate: dateFrom.SelectedDate, toDate: dateTo.SelectedDate,
-				kinds: kinds, accountLoginIds: StaffFilter.getSelected(cmbStaff));
+				kinds: kinds, _counterAccountId: StaffFilter.getSelected(cmbStaff));
 
 			try
 			{

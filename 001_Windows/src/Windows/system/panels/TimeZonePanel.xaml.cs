@@ -175,9 +175,9 @@ public partial class TimeZonePanel: UserControl, ILocalizable
 
             SystemLog.write(SettingsFields.getAction(SettingsField.TimeZone),
                 texts: texts,
-                codes: new Dictionary<string, long> { ["seq"] = response.createdSeq },
-                codes2: new Dictionary<string, int> { ["field"] = (int) SettingsField.TimeZone },
-                createdAt: null);
+                numbers: new Dictionary<string, long> { ["seq"] = response.createdSeq },
+                codes: new Dictionary<string, int> { ["field"] = (int) SettingsField.TimeZone },
+                recordDate: null);
         }
 
         TimeZoneInfo.ClearCachedData();

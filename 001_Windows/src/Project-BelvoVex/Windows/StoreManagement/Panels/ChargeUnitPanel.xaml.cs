@@ -69,7 +69,7 @@ namespace BelvoVex.Windows.StoreManagement
 
             try
             {
-                _store = await Store.getById(storeId);
+                _store = await StoreLocal.getById(storeId);
             }
             catch (System.Exception ex)
             {
@@ -221,10 +221,10 @@ namespace BelvoVex.Windows.StoreManagement
             try
             {
                 var updates = new List<UpdateDefinition<StoreLocal>>();
-                if (unitsChanged) updates.Add(Store.U.Set(i => i.chargeUnits, units));
-                if (clientMaxChargeChanged) updates.Add(Store.U.Set(i => i.clientMaxCharge, clientMaxCharge));
+                if (unitsChanged) updates.Add(StoreLocal.U.Set(i => i.chargeUnits, units));
+                if (clientMaxChargeChanged) updates.Add(StoreLocal.U.Set(i => i.clientMaxCharge, clientMaxCharge));
 
-                await Store.updateOneById(storeId, true, Store.U.Combine(updates));
+                await StoreLocal.updateOneById(storeId, true, StoreLocal.U.Combine(updates));
             }
             catch (System.Exception ex)
             {

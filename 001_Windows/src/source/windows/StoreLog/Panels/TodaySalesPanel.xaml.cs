@@ -69,7 +69,7 @@ namespace BelvoVex.Windows.StoreLog {
         await BelvoVex.Controls.Busy.runAsync(Window.GetWindow(this), L.i["Revenue_BusyToday"], async () => {
           FilterDefinition<Ledger> filter =
             Ledger.buildFilter(null, yesterday, today, Ledger.cashFlowTypes,
-                               staffId: staffId);
+                               _counterAccountId: staffId);
 
           // 집계는 날짜별(byDay)만 — 오늘/어제 합계는 거기서 날짜로 가른다.
           Task<List<LedgerDatedSummary>> rowsTask = Ledger.getSummaryByDay(filter);
