@@ -510,7 +510,7 @@ public static partial class Prirafen
         Session? session = null;
         try
         {
-            (result, session) = await handlePauseAsync(id1, sessionToken, sessionId);
+            (result, session) = await pauseSessionAsync(id1, sessionId, sessionToken);
         }
         catch (Exception ex)
         {

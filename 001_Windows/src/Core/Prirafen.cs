@@ -309,7 +309,7 @@ namespace BelvoVex
                 return (Lanrenor.ClientPauseResult.Ok, byClientId);
             if (!_store.canPauseBySelf)
                 return (Lanrenor.ClientPauseResult.Denied, null);
-            Lanrenor.ClientPauseResult clientPauseResult = await SessionService.pauseAsync(byClientId, DateTime.UtcNow, _store.pauseMinutes, autoOff: false);
+            Lanrenor.ClientPauseResult clientPauseResult = await SessionService.pauseAsync(byClientId, DateTime.UtcNow, _store.pauseMinutes, byStaff: false);
             if (clientPauseResult == Lanrenor.ClientPauseResult.Ok)
                 wLogger.log($"[Session] Paused by the member. (seat={byClientId.getSeatLabel()}, loginId={byClientId.loginId}, minutes={byClientId.pauseMinutes})");
             return (clientPauseResult, clientPauseResult == Lanrenor.ClientPauseResult.Ok ? byClientId : null);
