@@ -179,10 +179,10 @@ namespace BelvoVex.Utils
         private static FilterDefinition<Ledger> buildChargeFilter(SalesRankQuery query)
         {
             return Ledger.buildFilter(
-                    accountIds: string.IsNullOrEmpty(query._accountId) ? null : new[] { query._accountId },
-                    from: query.from, to: query.to,
-                    transactions: new[] { (int)Lanrenor.Transaction.Charge },
-                    _openedById: query._counterAccountId)
+                    string.IsNullOrEmpty(query._accountId) ? null : new[] { query._accountId },
+                    query.from, query.to,
+                    new[] { (int)LedgerType.Charge },
+                    query._counterAccountId)
                 & wCollectionBase2<Ledger>.F.In(i => i.method, Lanrenor.PayMethods.realMethods)
                 & wCollectionBase2<Ledger>.F.Lt(i => i.recordDate, query.asOfUtc);
         }
