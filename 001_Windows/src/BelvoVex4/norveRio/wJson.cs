@@ -67,7 +67,7 @@ namespace norveRio
 			return false;
 		}
 
-		public static string serialize(object data, bool indent)
+		public static string serialize(object data, bool indent = false)
 		{
 			JsonSerializerOptions options = new()
 			{
