@@ -50,6 +50,11 @@ public static partial class Prirafen
         return _store.counterVoices;
     }
 
+    public static IReadOnlyList<PayMethod> getClientPayMethods()
+    {
+        return _store.clientPayMethods.Select(i => (PayMethod)i).ToList();
+    }
+
     public static int getPauseMinutes()
     {
         return _store.pauseMinutes;

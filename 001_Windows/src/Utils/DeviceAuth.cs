@@ -169,7 +169,7 @@ namespace BelvoVex.Utils {
 
 			ActivateResponse res;
 			try {
-				string decrypted = Global.encDec.decryptDecompress(http.responseContentBytes);
+				string decrypted = Global.encDec.decryptDecompressStr(http.responseContentBytes);
 				if (!wJson.deserialize(out res, decrypted) || res == null || res.counter?._id == null || res.store?._id == null) {
 					return Result.CentralUnreachable;
 				}
@@ -326,7 +326,7 @@ namespace BelvoVex.Utils {
 
 			ActivateResponse res;
 			try {
-				string decrypted = Global.encDec.decryptDecompress(http.responseContentBytes);
+				string decrypted = Global.encDec.decryptDecompressStr(http.responseContentBytes);
 				if (!wJson.deserialize(out res, decrypted) || res == null || res.counter?._id == null || res.store?._id == null) {
 					return Result.CentralUnreachable;
 				}

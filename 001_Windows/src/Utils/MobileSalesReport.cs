@@ -72,9 +72,9 @@ public static class MobileSalesReport
         var baselineTask = range.baseStart.HasValue && range.baseEnd.HasValue ? Revenue.getBetweenAsync(range.baseStart.Value.ToUniversalTime(), range.baseEnd.Value.ToUniversalTime()) : Task.FromResult<RevenueTotals?>(null);
         var staffTask = StaffFilter.loadAsync("Sales");
         var rankQuery = new SalesRankQuery(range.from, range.to, null, null, now.ToUniversalTime());
-        var productRankTask = SalesRanking.getProductsAsync(rankQuery);
-        var chargeRankTask = SalesRanking.getChargesAsync(rankQuery);
-        var comboRankTask = SalesRanking.getCombosAsync(rankQuery);
+        var productRankTask = SalesRanking.getProductsAsync(rankQuery, SalesRanking.limit);
+        var chargeRankTask = SalesRanking.getChargesAsync(rankQuery, SalesRanking.limit);
+        var comboRankTask = SalesRanking.getCombosAsync(rankQuery, SalesRanking.limit);
         await Task.WhenAll(rowsTask, baselineTask, staffTask, productRankTask, chargeRankTask, comboRankTask);
         var rows = rowsTask.Result;
         var totals = Revenue.fold(rows);

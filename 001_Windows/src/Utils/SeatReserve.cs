@@ -183,7 +183,7 @@ namespace BelvoVex.Utils
 
             var now = DateTime.UtcNow;
 
-            var heldTeam = SeatTeam.findSeatOf(accountId, now);
+            var heldTeam = SeatTeam.findSeatOf(accountId, now, null);
             if (heldTeam != null)
             {
                 return (ReserveResult.MemberInTeam, Session.buildSeatLabel(heldTeam.number, heldTeam.name));

@@ -396,7 +396,7 @@ namespace BelvoVex.Utils
                     seatGroupId,
                     rate,
                     DateTime.UtcNow,
-                    onlyTicket: null);
+                    preferTicketId: null);
             }
             catch (Exception e)
             {
@@ -553,7 +553,7 @@ namespace BelvoVex.Utils
             string fromLabel = session.getSeatLabel();
 
             var (result, current) = await Busy.runAsync(owner, L.i["Seat_MoveBusyMoving"],
-                () => SessionService.moveSeatAsync(session, toClientId, DateTime.UtcNow, isCharging: false, onlyTicket: null, isLocked: true));
+                () => SessionService.moveSeatAsync(session, toClientId, DateTime.UtcNow, bySeat: false, preferTicketId: null, allowTakeover: false));
 
             if (result != SessionStartResult.Ok)
             {

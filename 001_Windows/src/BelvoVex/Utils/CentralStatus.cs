@@ -23,8 +23,8 @@ public static class CentralStatus
     {
         switch (r)
         {
-            case DeviceAuth.Result.Ok:
-            case DeviceAuth.Result.AlreadyConfigured:
+            case DeviceAuth.Result.Success:
+            case DeviceAuth.Result.Unchanged:
                 if (offlineSinceUtc != null)
                 {
                     wLogger.log($"[Central] Reconnected to the central server. (offline since {offlineSinceUtc:O})");

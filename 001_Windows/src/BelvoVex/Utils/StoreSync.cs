@@ -116,9 +116,9 @@ namespace BelvoVex.Utils {
                 }
 
                 switch (result) {
-                    case DeviceAuth.Result.Unauthorized:
-                    case DeviceAuth.Result.ReauthRequired:
-                    case DeviceAuth.Result.SeatLimitExceeded:
+                    case DeviceAuth.Result.NotFound:
+                    case DeviceAuth.Result.MacMismatch:
+                    case DeviceAuth.Result.Disabled:
                         // Stop first so the loop cannot keep syncing while the dialog is up and the
                         // store services are being torn down.
                         _isHalted = true;
@@ -199,8 +199,8 @@ namespace BelvoVex.Utils {
 
                 //Show the failure reason as an Alert over AuthKeyWindow
                 BelvoVex.Controls.Alert.info(authWindow,
-                    BelvoVex.Localization.L.i[messageKey],
-                    BelvoVex.Localization.L.i["Login_ReauthTitle"]);
+                    BelvoVex.L.i[messageKey],
+                    BelvoVex.L.i["Login_ReauthTitle"]);
             });
         }
 
