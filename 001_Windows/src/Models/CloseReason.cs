@@ -1,13 +1,12 @@
 namespace BelvoVex.Models;
 
-// 세션 종료 사유 (Session.closeReason)
+// 세션 종료 사유 (Session.closeReason, 0 = 종료 전)
 public enum CloseReason
 {
-    UserLogout,
-    StaffForced,
-    InsufficientBalance,
-    LowBalance,
+    UserLogout = 1,
     GraceExpired,
+    InsufficientBalance,
+    StaffForced,
     Takeover,
     SeatNotConnected,
     ScreenLockAutoEnd,

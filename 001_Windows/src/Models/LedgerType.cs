@@ -3,7 +3,7 @@ namespace BelvoVex.Models;
 // 원장 변동 타입 (Ledger.type)
 public enum LedgerType
 {
-    Charge,
+    Charge = 1,
     ChargeRevoke,
     Bonus,
     BonusRevoke,

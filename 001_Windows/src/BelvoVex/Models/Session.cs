@@ -380,7 +380,7 @@ public class Session : wCollectionBase2<Session>
         var conditions = new List<FilterDefinition<Session>>
         {
             F.Eq(i => i.state, (int)Lanrenor.SessionState.Closed),
-            F.Eq(i => i.closeReason, (int)CloseReason.LowBalance) | F.Eq(i => i.pendingReason, (int)Lanrenor.PendingReason.ChargeWait)
+            F.Eq(i => i.closeReason, (int)CloseReason.InsufficientBalance) | F.Eq(i => i.pendingReason, (int)Lanrenor.PendingReason.ChargeWait)
         };
         
         if (!string.IsNullOrEmpty(_clientId))
