@@ -40,11 +40,11 @@ public partial class Notify
     };
   }
 
-  public static void show(string title, string message, Action? onClick = null, string? hint = null)
+  public static void show(string title, string message, Action? action = null, string? hint = null)
   {
     while (_items.Count >= _maxCount)
       _items[0].Close();
-    var i = new Notify(title, message, onClick, hint);
+    var i = new Notify(title, message, action, hint);
     _items.Add(i);
     i.Show();
     layout();

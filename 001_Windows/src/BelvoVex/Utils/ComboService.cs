@@ -372,7 +372,7 @@ public static partial class ComboService
     /// ticket that has already been used - that guard is what keeps a cancel and a seat start
     /// from racing. The refund then reverses the original sale's ledger.
     /// </summary>
-    public static async Task<ComboResult> cancelAsync(ComboTicket ticket, string? note)
+    public static async Task<ComboResult> cancelAsync(ComboTicket ticket, string? note = null)
     {
         if (!Global.isDbReady) return ComboResult.fail(ComboFailReason.DbError);
 

@@ -161,7 +161,7 @@ namespace BelvoVex.Windows
       lblProductValue.Text = $"{Money.format (totals.product)} ₫";
 
       var tiles = new List<SalesTile> ();
-      foreach (var method in Revenue.methodsInOrder)
+      foreach (PayMethod method in Revenue.methodsInOrder)
       {
         tiles.Add (new SalesTile
         {

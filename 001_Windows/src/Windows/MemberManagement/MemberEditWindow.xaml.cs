@@ -1,5 +1,6 @@
 using System.Windows;
 using BelvoVex.Models;
+using Lanrenor;
 using BelvoVex.Utils;
 using norveRio;
 

@@ -258,7 +258,7 @@ namespace BelvoVex.Windows.ProductOrder
                         _kind, _target._accountId, _target._clientId,
                         _target.seatNumber, _target.seatName,
                         lines, method, note: note,
-                        orderId: _orderId, printCount: _printCount, printedAtUtc: _printedAtUtc));
+                        orderId: _orderId, printCount: _printCount, printedAt: _printedAtUtc));
 
                 if (result.shortage != null)
                 {

@@ -24,7 +24,7 @@ namespace BelvoVex.Windows
 			List<Seat> failed = new List<Seat>();
 			foreach(Seat seat in seats)
 			{
-				if((await SessionService.startStaffAsync(seat._clientId, staff)).Item1 != ErrorCode.Ok) failed.Add(seat);
+				if((await SessionService.startStaffAsync(seat._clientId, staff)).Item1 != Lanrenor.SessionStartResult.Ok) failed.Add(seat);
 			}
 			return failed;
 		}

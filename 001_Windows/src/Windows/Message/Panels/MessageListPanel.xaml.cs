@@ -287,7 +287,7 @@ namespace BelvoVex.Windows.Message
                 lastText = BelvoVex.Models.Message.summarize(thread.lastText, 60),
                 senderText = MessageSenders.getName(thread.getLastSender()),
                 sentText = local.ToString("MM-dd HH:mm"),
-                elapsedText = ProductOrder.formatElapsed(thread.lastAtUtc, nowUtc),
+                elapsedText = BelvoVex.Models.ProductOrder.formatElapsed(thread.lastAtUtc, nowUtc),
                 unreadCount = thread.counterUnread,
                 lastAtUtc = thread.lastAtUtc,
 
@@ -446,7 +446,7 @@ namespace BelvoVex.Windows.Message
                 lastText = BelvoVex.Models.Message.summarize(message.text, 60),
                 senderText = MessageSenders.getName(message.getSender()),
                 sentText = local.ToString("MM-dd HH:mm"),
-                elapsedText = ProductOrder.formatElapsed(message.sentAtUtc, nowUtc),
+                elapsedText = BelvoVex.Models.ProductOrder.formatElapsed(message.sentAtUtc, nowUtc),
                 unreadCount = (isFromCounter || message.isRead()) ? 0 : 1,
                 lastAtUtc = message.sentAtUtc,
             };

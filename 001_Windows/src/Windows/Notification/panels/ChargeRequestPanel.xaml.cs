@@ -460,7 +460,7 @@ public partial class ChargeRequestPanel : UserControl, ILocalizable
                 var chargeWindow = new ChargeWindow(
                     ChargeTarget.from(account),
                     ChargeMode.Charge,
-                    depositor: null,
+                    refund: null,
                     preset: new ChargePreset
                     {
                         amount = request.amount,

@@ -54,7 +54,7 @@ namespace BelvoVex.Windows.StoreLog {
       try {
         await BelvoVex.Controls.Busy.runAsync(Window.GetWindow(this), L.i["Utilization_BusyToday"], async () => {
           UtilizationTotals totals = await Utilization.getAsync(today, today);
-          view.render(totals);
+          view.render(totals, false);
         });
       } catch (Exception e) {
         wLogger.log(e, $"[Utilization] Failed to load today's PC utilization. (date={today:yyyy-MM-dd})");
