@@ -3,7 +3,7 @@ namespace BelvoVex.Models;
 // 입장권 상태 (ComboTicket.state)
 public enum ComboTicketState
 {
-    Active,
+    Active = 1,
     Canceled,
     Exchanged,
 }
