@@ -1,13 +1,5 @@
 namespace BelvoVex.Models;
 
-// 판매 순위 종류
-public enum SalesRankKind
-{
-    Product,
-    Combo,
-    Charge,
-}
-
 // 기간 선택 방식
 public enum PeriodMode
 {

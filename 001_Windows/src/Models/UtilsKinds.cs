@@ -1,5 +1,13 @@
 namespace BelvoVex.Utils;
 
+// 판매 순위 종류
+public enum SalesRankKind
+{
+    Product,
+    Combo,
+    Charge,
+}
+
 // 보관 기간 정리 대상 (여러 개를 묶어 넘긴다)
 [Flags]
 public enum PurgeTarget
