@@ -48,8 +48,8 @@ public class Shift : wCollectionBase2<Shift>
     {
         var result = await updateOne(
             Fid(_id) & F.Eq(i => i.endDate, null),
-            upsert: false,
-            updateFields: U.Set(i => i.endDate, endUtc)
+            isUpsert: false,
+            update: U.Set(i => i.endDate, endUtc)
                 .SetOrUnset(i => i._nextAccountId, _nextAccountId)
                 .SetOrUnset(i => i._closedByAccountId, _closedByAccountId)
                 .Set(i => i.cash, cash)
