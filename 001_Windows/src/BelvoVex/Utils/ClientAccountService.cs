@@ -49,6 +49,66 @@ public static class ClientAccountService
         return ClientAccountResult.Ok;
     }
 
+    /// <summary>
+    /// Creates a member account from a seat. With <paramref name="claim"/> set ("1") the same
+    /// id is also created as a unified account; when that fails the local account is rolled back.
+    /// </summary>
+    public static async Task<SignupResult> signupAsync(
+        string loginId,
+        string pwHash,
+        string name,
+        string phone,
+        string claim)
+    {
+        loginId = ClientAccount.normalizeLoginId(loginId);
+        if (loginId.Length < 4 || loginId.Length > 20 || pwHash.Length != 64)
+        {
+            return SignupResult.fail(ClientAccountResult.WrongArgs);
+        }
+
+        string email = "";
+        if (!validateProfile(ref name, ref phone, ref email))
+        {
+            return SignupResult.fail(ClientAccountResult.InvalidInput);
+        }
+
+        ClientAccountResult check = await checkLoginIdAsync(loginId);
+        if (check != ClientAccountResult.Ok)
+        {
+            return SignupResult.fail(check);
+        }
+
+        bool wantsUnified = !string.IsNullOrEmpty(claim) && claim != "0";
+
+        ClientAccount account;
+        try
+        {
+            account = await ClientAccount.insert(loginId, pwHash, name, phone, email, "", "");
+        }
+        catch (Exception ex)
+        {
+            wLogger.log(ex, "[Client] Failed to create an account from a seat.");
+            return SignupResult.fail(ClientAccountResult.DbError);
+        }
+
+        wLogger.log($"[Client] A member signed up at a seat. (loginId={account.loginId}, unified={wantsUnified})");
+        if (!wantsUnified)
+        {
+            return new SignupResult { result = ClientAccountResult.Ok, account = account };
+        }
+
+        (ClientAccountResult linked, string unifiedId) = await createUnifiedAccount(account, loginId, pwHash);
+        if (linked != ClientAccountResult.Ok)
+        {
+            await rollbackLocalAccount(account._id, account.loginId, linked);
+            return SignupResult.fail(linked, isUnifiedFailure: true);
+        }
+
+        account.unifiedId = unifiedId;
+        account.unifiedLoginId = loginId;
+        return new SignupResult { result = ClientAccountResult.Ok, account = account, unifiedId = unifiedId };
+    }
+
     public class SignupResult
     {
         public ClientAccountResult result { get; set; }
