@@ -69,7 +69,7 @@ namespace BelvoVex.Windows.ProductSales
 			_isFillingFilter = true;
 			try
 			{
-				StaffFilter.fill(cmbStaff, staffData.view);
+				StaffFilter.fill(cmbStaff, staffData.items);
 			}
 			finally
 			{
