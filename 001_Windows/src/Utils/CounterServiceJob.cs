@@ -1,4 +1,3 @@
-using System.IO;
 using BelvoVex.Models;
 using Lanrenor;
 using norveRio;
@@ -7,13 +6,12 @@ namespace BelvoVex.Utils;
 
 /// <summary>
 /// Asks the counter service for its status every <see cref="_pollMs"/>, keeps the last answer in <see cref="latest"/>
-/// and writes the service's new events into the system log (once each, by the service's seq).
+/// and writes the service's new events into the system log (once each: the largest seq already logged for the
+/// service's guardId is read back from the system log).
 /// </summary>
 public static class CounterServiceJob {
     /// <summary>The interval between polls (ms).</summary>
     const int _pollMs = 60_000;
-    /// <summary>Where the last logged event is kept: "guardId seq".</summary>
-    const string _seqFileName = "CounterService.seq";
 
     static CancellationTokenSource? _cts;
     static Task? _loop;
@@ -58,11 +56,10 @@ public static class CounterServiceJob {
     public static async Task pollNowAsync() {
         await _pollGate.WaitAsync();
         try {
-            if (_lastSeq < 0) { loadSeq(); }
             CounterServiceLink.Reply reply = await CounterServiceLink.statusAsync(Math.Max(_lastSeq, 0), ensure: false);
             latest = reply;
             onAvailability(reply.availability);
-            if (reply.response != null) { recordEvents(reply.response); }
+            if (reply.response != null) { await recordEventsAsync(reply.response); }
         } catch (Exception e) {
             wLogger.log(e, "[CounterService] Failed to poll the counter service.");
         } finally {
@@ -88,54 +85,23 @@ public static class CounterServiceJob {
         }
     }
 
-    static void recordEvents(CounterServiceResponse response) {
-        if (!string.Equals(response.guardId, _guardId, StringComparison.Ordinal)) {
-            // * Another installation numbers its events anew.
+    static async Task recordEventsAsync(CounterServiceResponse response) {
+        if (!Global.isDbReady || string.IsNullOrEmpty(response.guardId)) { return; }
+        if (!string.Equals(response.guardId, _guardId, StringComparison.Ordinal) || _lastSeq < 0) {
+            // * Another installation numbers its events anew; what is logged already is read back.
+            _lastSeq = await SystemLog.getLastCounterServiceSeq(response.guardId);
             _guardId = response.guardId;
-            _lastSeq = 0;
         }
-        if (!Global.isDbReady) { return; }
 
-        long last = _lastSeq;
         foreach (CounterServiceEvent item in (response.events ?? []).Where(e => e.seq > _lastSeq).OrderBy(e => e.seq)) {
-            last = Math.Max(last, item.seq);
+            _lastSeq = item.seq;
             CounterServiceText.Mapped? mapped = CounterServiceText.map(item);
             if (mapped == null) { continue; }
-            var codes = new Dictionary<string, int>(mapped.codes);
-            var texts = new Dictionary<string, string>(mapped.texts);
-            if (!string.IsNullOrEmpty(response.guardId)) { texts["guardId"] = response.guardId; }
+            var texts = new Dictionary<string, string>(mapped.texts) { ["guardId"] = response.guardId };
             SystemLog.write(mapped.action, texts: texts,
                 numbers: new Dictionary<string, long> { ["seq"] = item.seq },
-                codes: codes.Count > 0 ? codes : null,
+                codes: mapped.codes.Count > 0 ? mapped.codes : null,
                 recordDate: item.atMs > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(item.atMs).UtcDateTime : null);
-        }
-        if (last != _lastSeq) {
-            _lastSeq = last;
-            saveSeq();
-        }
-    }
-
-    static string seqPath => Path.Combine(wCommon.baseDirectory, _seqFileName);
-
-    static void loadSeq() {
-        _lastSeq = 0;
-        try {
-            if (!File.Exists(seqPath)) { return; }
-            string[] parts = File.ReadAllText(seqPath).Trim().Split(' ');
-            if (parts.Length == 2 && long.TryParse(parts[1], out long seq)) {
-                _guardId = parts[0];
-                _lastSeq = seq;
-            }
-        } catch (Exception e) {
-            wLogger.log(e, "[CounterService] Failed to read the last logged event.");
-        }
-    }
-
-    static void saveSeq() {
-        try {
-            File.WriteAllText(seqPath, $"{_guardId} {_lastSeq}");
-        } catch (Exception e) {
-            wLogger.log(e, "[CounterService] Failed to keep the last logged event.");
         }
     }
 }
