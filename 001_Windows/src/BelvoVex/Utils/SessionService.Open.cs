@@ -52,8 +52,9 @@ namespace BelvoVex.Utils
             session.unifiedId = account.unifiedId ?? "";
             session.sessionToken = ClientSession.issue(account._id);
 
-            if (!await insertAsync(session, client))
-                return (SessionStartResult.DbError, null);
+            SessionStartResult inserted = await insertAsync(session, client);
+            if (inserted != SessionStartResult.Ok)
+                return (inserted, null);
 
             wLogger.log($"[Session] Started. (seat={session.getSeatLabel()}, loginId={session.loginId}, rate={session.segmentRate}, " +
                 $"combo={session.comboName}, balance={plan.balance}, seatNotConnected={awaitingSeat})");
@@ -91,8 +92,9 @@ namespace BelvoVex.Utils
             session.displayName = staff.getDisplayName();
             session.sessionToken = ClientSession.issueStaff(staff._id);
 
-            if (!await insertAsync(session, client))
-                return (SessionStartResult.DbError, null);
+            SessionStartResult inserted = await insertAsync(session, client);
+            if (inserted != SessionStartResult.Ok)
+                return (inserted, null);
 
             SystemLog.write(SystemLogAction.SeatStaffOpen, session.getSeatLabel(),
                 new Dictionary<string, string> { ["staff"] = staff._id },
@@ -120,8 +122,9 @@ namespace BelvoVex.Utils
             session.isUnlock = true;
             session.sessionToken = ClientSession.issueStaff(Session.unlockSubjectId);
 
-            if (!await insertAsync(session, client))
-                return ClientUnlockOpenResult.DbError;
+            SessionStartResult inserted = await insertAsync(session, client);
+            if (inserted != SessionStartResult.Ok)
+                return inserted == SessionStartResult.AlreadyInUse ? ClientUnlockOpenResult.AlreadyInUse : ClientUnlockOpenResult.DbError;
 
             SystemLog.write(SystemLogAction.SeatUnlockOpen, session.getSeatLabel(),
                 refKind: SystemLogRef.Session, _refId: session._id);
@@ -161,21 +164,27 @@ namespace BelvoVex.Utils
             session.switchRate = combo.switchRate;
         }
 
-        private static async Task<bool> insertAsync(Session session, ClientLocal client)
+        /// <summary>Writes a new session. The one-active-session-per-seat index turns a race for the seat into AlreadyInUse.</summary>
+        private static async Task<SessionStartResult> insertAsync(Session session, ClientLocal client)
         {
             try
             {
                 await Session.insert(session);
             }
+            catch (MongoWriteException ex) when (ex.WriteError?.Category == ServerErrorCategory.DuplicateKey)
+            {
+                wLogger.log($"[Session] Another session took the seat first. (seat={session.getSeatLabel()}, loginId={session.loginId})");
+                return SessionStartResult.AlreadyInUse;
+            }
             catch (Exception ex)
             {
                 wLogger.log(ex, $"[Session] Failed to open a session. (seat={session.getSeatLabel()}, loginId={session.loginId})");
-                return false;
+                return SessionStartResult.DbError;
             }
 
             SessionCache.put(session);
             await ClientLog.transitAsync(client, session.getActiveClientState(), session.startedAtUtc, session);
-            return true;
+            return SessionStartResult.Ok;
         }
 
         // ====================================================================
