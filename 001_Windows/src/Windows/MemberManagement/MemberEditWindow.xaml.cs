@@ -34,6 +34,8 @@ public partial class MemberEditWindow : Window
         txtLoginId.Text = item.loginId;
         txtLoginId.IsReadOnly = true;
         lblPassword.Text = L.i["Member_PasswordChange"];
+        Permission.gate(lblPassword, "member.password");
+        Permission.gate(pwBox, "member.password");
         txtName.Text = item.name;
         txtPhone.Text = item.phone;
         txtEmail.Text = item.email;
