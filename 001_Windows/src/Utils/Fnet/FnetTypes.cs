@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace BelvoVex.Utils.Fnet;
 
 /// <summary>
@@ -13,6 +15,14 @@ public sealed class FnetException : Exception
 	{
 		this.key = key;
 	}
+
+	/// <summary>The text to show for a failure: a read failure's own sentence, otherwise the exception's message.</summary>
+	public static string describe(Exception problem) => problem switch
+	{
+		FnetException fnet => fnet.Message,
+		IOException or UnauthorizedAccessException => problem.Message,
+		_ => $"{problem.GetType().Name}: {problem.Message}",
+	};
 }
 
 /// <summary>What a converter reads a column as; checked against the column's MySQL type when a table opens.</summary>

@@ -207,7 +207,7 @@ public static class FnetSchema
 		FnetValueKind.Integer => isInteger(type),
 		FnetValueKind.Number => isInteger(type)
 			|| type == MySqlType.Decimal || type == MySqlType.Float || type == MySqlType.Double || type == MySqlType.NewDecimal,
-		FnetValueKind.Text => type == MySqlType.VarChar || type == MySqlType.VarString || type == MySqlType.String || MySqlType.isBlob(type),
+		FnetValueKind.Text => type == MySqlType.Varchar || type == MySqlType.VarString || type == MySqlType.String || MySqlType.isBlob(type),
 		FnetValueKind.Date => type == MySqlType.Date || type == MySqlType.NewDate,
 		FnetValueKind.Time => type == MySqlType.Time || type == MySqlType.Time2,
 		FnetValueKind.DateTime => type == MySqlType.DateTime || type == MySqlType.Timestamp
@@ -228,7 +228,7 @@ public static class FnetSchema
 		MySqlType.Decimal or MySqlType.NewDecimal => "decimal",
 		MySqlType.Float => "float",
 		MySqlType.Double => "double",
-		MySqlType.VarChar or MySqlType.VarString => "varchar",
+		MySqlType.Varchar or MySqlType.VarString => "varchar",
 		MySqlType.String => "char",
 		MySqlType.Date or MySqlType.NewDate => "date",
 		MySqlType.Time or MySqlType.Time2 => "time",
