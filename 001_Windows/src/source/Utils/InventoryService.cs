@@ -239,7 +239,7 @@ namespace BelvoVex.Utils
 
             try
             {
-                before = await updateAndGet(filter, isUpsert: false, isReturnOriginal: true, update); // Original snapshot for the log delta and rollback
+                before = await updateAndGet(filter, isUpsert: false, getBefore: true, update); // Original snapshot for the log delta and rollback
             }
             catch (Exception ex)
             {
@@ -405,7 +405,7 @@ namespace BelvoVex.Utils
                 })));
 
                 // Before-snapshot: the applied deltas are recomputed from the values the update saw.
-                ProductStock before = await updateAndGet(Fid(_productId), isUpsert: false, isReturnOriginal: true, update);
+                ProductStock before = await updateAndGet(Fid(_productId), isUpsert: false, getBefore: true, update);
 
                 if (before == null)
                 {

@@ -210,7 +210,7 @@ public static partial class ChargeRequestService
 			ChargeRequest? request									= await wCollectionBase2<ChargeRequest>.updateAndGet(
 				wCollectionBase2<ChargeRequest>.Fid<string>(chargeId) & F.Eq(i => i.state, (int)State.Pending),
 				isUpsert: false,
-				updateAndGetNew: false,
+				getBefore: false,
 				U.Set(i => i.state, (int)State.Canceled)
 					.Set(i => i.resolvedAt, DateTime.UtcNow));
 			if (request == null) return ChargeRequestResult.NotCancelable;
@@ -260,7 +260,7 @@ public static partial class ChargeRequestService
 			ChargeRequest? claimed									= await wCollectionBase2<ChargeRequest>.updateAndGet(
 				wCollectionBase2<ChargeRequest>.Fid<string>(request._id) & F.Eq(i => i.state, (int)State.Pending),
 				isUpsert: false,
-				updateAndGetNew: false,
+				getBefore: false,
 				U.Set(i => i.state, (int)State.Approving)
 					.Set(i => i.claimedAt, DateTime.UtcNow)
 					.Set(i => i._counterAccountId, Global.currentAccount?._id));
@@ -286,7 +286,7 @@ public static partial class ChargeRequestService
 				wCollectionBase2<ChargeRequest>.Fid<string>(request._id) & F.Eq(i => i.state, (int)State.Approving)
 					& F.Eq(i => i._counterAccountId, Global.currentAccount?._id),
 				isUpsert: false,
-				updateAndGetNew: false,
+				getBefore: false,
 				U.Set(i => i.state, (int)State.Pending)
 					.Unset(i => i.claimedAt)
 					.Unset(i => i._counterAccountId));
@@ -308,7 +308,7 @@ public static partial class ChargeRequestService
 			ChargeRequest? marked									= await wCollectionBase2<ChargeRequest>.updateAndGet(
 				wCollectionBase2<ChargeRequest>.Fid<string>(request._id) & F.Eq(i => i._ledgerId, (string?)null),
 				isUpsert: false,
-				updateAndGetNew: true,
+				getBefore: true,
 				U.Set(i => i.state, (int)State.Approved)
 					.Set(i => i.resolvedAt, DateTime.UtcNow)
 					.Set(i => i._ledgerId, ledgerId)
@@ -352,7 +352,7 @@ public static partial class ChargeRequestService
 			ChargeRequest? rejected									= await wCollectionBase2<ChargeRequest>.updateAndGet(
 				wCollectionBase2<ChargeRequest>.Fid<string>(request._id) & ChargeRequest.openFilter,
 				isUpsert: false,
-				updateAndGetNew: false,
+				getBefore: false,
 				U.Set(i => i.state, (int)State.Rejected)
 					.Set(i => i.resolvedAt, DateTime.UtcNow)
 					.Set(i => i._counterAccountId, Global.currentAccount?._id));
