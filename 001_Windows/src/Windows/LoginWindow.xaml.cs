@@ -331,7 +331,7 @@ public partial class LoginWindow : Window, ILocalizable, IDarkWindow
             return "Login_ErrorDbRequired";
         }
 
-        if (Global.isDbLocal && DbHealth.recovery <= DbHealth.Recovery.Observing)
+        if (Global.isDbLocal && DbHealth.recovery <= DbHealth.Recovery.Starting)
         {
             return "Login_ErrorDbRecovering";
         }
