@@ -111,7 +111,10 @@ public static partial class ProductOrderService {
       lines = lines,
       totalAmount = total,
       method = (int)(isGift ? PayMethod.None : method),
-      state = (int)ProductOrderState.Pending,
+      // 카운터가 만드는 주문은 만든 직원이 맡은 상태로 시작한다.
+      state = (int)(kind == ProductOrderKind.SeatOrder ? ProductOrderState.Pending : ProductOrderState.Claiming),
+      claimedAt = kind == ProductOrderKind.SeatOrder ? null : DateTime.UtcNow,
+      _counterAccountId = kind == ProductOrderKind.SeatOrder || isSelfService ? null : Global.currentAccount?._id,
       kind = (int)kind,
       note = kind == ProductOrderKind.CounterSale || string.IsNullOrWhiteSpace(note) ? null : note.Trim(),
       autoNotes = autoNotes == null || autoNotes.Count == 0 ? null : autoNotes,
@@ -164,13 +167,9 @@ public static partial class ProductOrderService {
 
     // 결제가 거절된 판매는 남기지 않는다.
     result.reason = prepared.reason == WalletFailReason.None ? WalletFailReason.DbError : prepared.reason;
-    try {
-      await ProductOrder.deleteOne(ProductOrder.Fid(order._id) & ProductOrder.F.Eq(i => i._ledgerId, null));
+    if (await deleteDraftAsync(order._id)) {
       ProductOrderCache.remove(order);
       result.isRolledBack = true;
-    }
-    catch (Exception ex) {
-      wLogger.log(ex, $"[Order] Failed to remove an order whose payment was refused. (orderId={order._id})");
     }
     return result;
   }

@@ -35,13 +35,15 @@ public static partial class ComboService
         {
             if (!string.IsNullOrEmpty(ticketId))
             {
+                // A retry of a sale that went through is done; an unpaid leftover of a failed try is removed.
+                var paidTicket = await getPaidTicketAsync(ticketId, accountId);
+                if (paidTicket != null)
+                    return ComboResult.alreadyDone(paidTicket);
                 var existing = await wCollectionBase2<ComboTicket>.getById(ticketId);
                 if (existing != null)
                 {
-                    if (!string.Equals(existing._accountId, accountId, StringComparison.Ordinal))
+                    if (existing.isPaid() || !string.Equals(existing._accountId, accountId, StringComparison.Ordinal))
                         return ComboResult.fail(ComboFailReason.NotFound);
-                    if (existing.isPaid())
-                        return ComboResult.alreadyDone(existing);
                     await deleteUnpaidTicketAsync(existing._id);
                 }
             }

@@ -59,6 +59,9 @@ namespace BelvoVex.Utils
             wLogger.log($"[Session] Started. (seat={session.getSeatLabel()}, loginId={session.loginId}, rate={session.segmentRate}, " +
                 $"combo={session.comboName}, balance={plan.balance}, seatNotConnected={awaitingSeat})");
 
+            // The member's reservations on other seats are freed.
+            await SeatReserve.releaseOfAccountAsync(account._id, client._id);
+
             if (bySeat)
                 raise(() => startedBySeat?.Invoke(session), session);
 
