@@ -292,12 +292,12 @@ namespace BelvoVex
 
             // Session: 타석당 활성 세션 1건을 유일 부분 인덱스로 강제하고, 미정산 세션은 부분 인덱스로 조회한다.
             if (!createPartialIndex<Models.Session>("session active seat", Models.Session.C,
-                Models.Session.I.Ascending(i => i._clientId), Models.Session.F.Eq(i => i.state, (int)CS.sessionState.active), true))
+                Models.Session.I.Ascending(i => i._clientId), Models.Session.F.Eq(i => i.state, (int)Lanrenor.SessionState.Active), true))
             {
                 failures++;
             }
             if (!createPartialIndex<Models.Session>("session pending", Models.Session.C,
-                Models.Session.I.Ascending(i => i.pendingSinceUtc), Models.Session.F.Eq(i => i.state, (int)CS.sessionState.pending), false))
+                Models.Session.I.Ascending(i => i.pendingSinceUtc), Models.Session.F.Eq(i => i.state, (int)Lanrenor.SessionState.PendingClose), false))
             {
                 failures++;
             }
