@@ -92,6 +92,6 @@ public partial class AuthKeyWindow : Window, IDarkWindow
 
     private void onDbSettingsClick(object sender, RoutedEventArgs e)
     {
-        new SystemSettingsWindow(isInitialSetup: true) { Owner = this }.ShowDialog();
+        new SystemSettingsWindow(dbOnly: true) { Owner = this }.ShowDialog();
     }
 }

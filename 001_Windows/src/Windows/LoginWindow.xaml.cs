@@ -594,7 +594,7 @@ public partial class LoginWindow : Window, ILocalizable, IDarkWindow
 
     private void onDbSettingsClick(object sender, RoutedEventArgs e)
     {
-        new SystemSettingsWindow(isInitialSetup: true) { Owner = this }.ShowDialog();
+        new SystemSettingsWindow(dbOnly: true) { Owner = this }.ShowDialog();
     }
 
     private void onIdTextChanged(object sender, TextChangedEventArgs e)

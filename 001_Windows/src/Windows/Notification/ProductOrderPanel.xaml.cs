@@ -289,7 +289,7 @@ namespace BelvoVex.Windows.Notification
                 var result = await Busy.runAsync(owner, L.i["Order_BusyDelivering"], () => ProductOrderService.markDeliveredAsync(item.source));
                 if (!result.isOk)
                 {
-                    Alert.info(owner, L.i[result.reason == ProductOrderService.DeliverResult.FailReason.NotPreparing
+                    Alert.info(owner, L.i[result.reason == WalletFailReason.None
                                           ? "Order_DeliverNotReady" : "Order_DeliverFailed"]);
                     return;
                 }
