@@ -178,46 +178,6 @@ public sealed class ServicesTests
     }
 
     [Fact]
-    public async Task walletMovesAreSignedAndNeverGoBelowTheBalance()
-    {
-        using var mongod = new LanrenorDbSetup.Tests.MongodFixture();
-        norveRio.wDB.initialize([$"127.0.0.1:{mongod.port}"], null, null, null, null, null, "LanrenorWalletTest");
-        Global.isDbReady = true;
-        try
-        {
-            Models.ClientAccount account = await Models.ClientAccount.insert("walletuser", new string('a', 64), "Kim", "", "", "", "");
-
-            WalletResult charged = await Wallet.chargeAsync(account._id!, PayMethod.Cash, 10000, "first");
-            Assert.True(charged.isOk);
-            Assert.Equal(10000, charged.mainAfter);
-
-            // 잔액보다 큰 지출은 지갑을 건드리지 않는다
-            WalletResult refused = await Wallet.applyAsync(account._id!, Models.LedgerType.ProductSale, PayMethod.Wallet, -15000, 0, null, null, null, null, false, null);
-            Assert.Equal(WalletFailReason.Insufficient, refused.reason);
-
-            WalletResult spent = await Wallet.applyAsync(account._id!, Models.LedgerType.ProductSale, PayMethod.Wallet, -4000, 0, null, null, null, null, false, null);
-            Assert.Equal(6000, spent.mainAfter);
-
-            Models.ClientAccount stored = await Models.ClientAccount.getById(account._id!);
-            Assert.Equal(6000, stored.walletMain);
-            Assert.True(Wallet.verifyWallet(stored));
-            Models.Ledger row = await Models.Ledger.getById(spent.ledgerId!);
-            Assert.Equal(-4000, row.mainDelta);
-            Assert.True(Wallet.verifyLedger(row));
-
-            // DB에서 손댄 지갑과 원장은 서명이 맞지 않는다
-            stored.walletMain = 1_000_000;
-            Assert.False(Wallet.verifyWallet(stored));
-            row.mainDelta = -1;
-            Assert.False(Wallet.verifyLedger(row));
-        }
-        finally
-        {
-            Global.isDbReady = false;
-        }
-    }
-
-    [Fact]
     public void everySeatRequestIsAnsweredOnTheNextPacketId()
     {
         foreach (PrirafenPacketId id in Enum.GetValues<PrirafenPacketId>())
@@ -229,5 +189,40 @@ public sealed class ServicesTests
         }
         Assert.Equal(19, (byte)PrirafenPacketId.ClientChargeResponse);
         Assert.Equal((byte)PrirafenPacketId.ClientLoginResponse, (byte)ClientCommand.RES__LOGIN);
+    }
+}
+
+/// <summary>지갑: 서명된 이동, 잔액 아래로는 가지 않는다 (MongoDB 대역 위에서).</summary>
+[Collection("CounterDb")]
+public sealed class WalletTests
+{
+    [Fact]
+    public async Task walletMovesAreSignedAndNeverGoBelowTheBalance()
+    {
+        Models.ClientAccount account = await Models.ClientAccount.insert("walletuser", new string('a', 64), "Kim", "", "", "", "");
+
+        WalletResult charged = await Wallet.chargeAsync(account._id!, PayMethod.Cash, 10000, "first");
+        Assert.True(charged.isOk);
+        Assert.Equal(10000, charged.mainAfter);
+
+        // 잔액보다 큰 지출은 지갑을 건드리지 않는다
+        WalletResult refused = await Wallet.applyAsync(account._id!, Models.LedgerType.ProductSale, PayMethod.Wallet, -15000, 0, null, null, null, null, false, null);
+        Assert.Equal(WalletFailReason.Insufficient, refused.reason);
+
+        WalletResult spent = await Wallet.applyAsync(account._id!, Models.LedgerType.ProductSale, PayMethod.Wallet, -4000, 0, null, null, null, null, false, null);
+        Assert.Equal(6000, spent.mainAfter);
+
+        Models.ClientAccount stored = await Models.ClientAccount.getById(account._id!);
+        Assert.Equal(6000, stored.walletMain);
+        Assert.True(Wallet.verifyWallet(stored));
+        Models.Ledger row = await Models.Ledger.getById(spent.ledgerId!);
+        Assert.Equal(-4000, row.mainDelta);
+        Assert.True(Wallet.verifyLedger(row));
+
+        // DB에서 손댄 지갑과 원장은 서명이 맞지 않는다
+        stored.walletMain = 1_000_000;
+        Assert.False(Wallet.verifyWallet(stored));
+        row.mainDelta = -1;
+        Assert.False(Wallet.verifyLedger(row));
     }
 }

@@ -332,6 +332,10 @@ public static class Wallet {
 		methodChangedAt = ledger.methodChangedAt, _methodChangedBy = ledger._methodChangedBy, recordDate = ledger.recordDate, sig = ledger.sig,
 	};
 
+	/// <summary>읽은 값 그대로인지. 0 은 저장되지 않으므로(BsonIgnoreIfDefault) 필드가 없는 것도 0 이다.</summary>
+	static FilterDefinition<ClientAccount> held(System.Linq.Expressions.Expression<Func<ClientAccount, long>> field, long value) =>
+		value == 0 ? ClientAccount.F.Eq(field, 0) | ClientAccount.F.Exists(new ExpressionFieldDefinition<ClientAccount, long>(field), false) : ClientAccount.F.Eq(field, value);
+
 	/// <summary>지갑 본문을 옮긴다. 빚(음수)이 되거나 세션 몫(reserve)을 침범하면 거부. 성공 시 바뀐 계정.</summary>
 	static async Task<(WalletFailReason, ClientAccount?)> moveAsync(string accountId, long mainDelta, long bonusDelta, long reserve, LedgerType type, bool isRevert = false) {
 		for (int attempt = 0; attempt < _retries; attempt++) {
@@ -377,7 +381,7 @@ public static class Wallet {
 
 			try {
 				UpdateResult r = await ClientAccount.updateOne(
-					ClientAccount.Fid(accountId) & ClientAccount.F.Eq(i => i.walletMain, main) & ClientAccount.F.Eq(i => i.walletBonus, bonus),
+					ClientAccount.Fid(accountId) & held(i => i.walletMain, main) & held(i => i.walletBonus, bonus),
 					false, update);
 				if (r.ModifiedCount == 1)
 					return (WalletFailReason.None, account);
