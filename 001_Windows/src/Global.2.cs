@@ -1,13 +1,15 @@
 using BelvoVex.Models;
+using BelvoVex.Models.Collections;
 using BelvoVex.Utils;
 using MongoDB.Driver;
-using SevenZip;
+using SevenZipNET;
 using System;
 using System.IO;
 using norveRio;
+using static BelvoVex.Models.AppBaseSettings;
 
 namespace BelvoVex {
-	public static partial class Global {
+	public static class Global {
 		public static async System.Threading.Tasks.Task<bool> checkMongoConnectionAsync(MongoClientSettings mongoClientSettings) {
 			try {
 				await wMongo.checkConnectionAsync(mongoClientSettings);
@@ -24,6 +26,8 @@ namespace BelvoVex {
 		#endregion Paths
 
 		#region AppSettings
+		public static AppBaseSettings? settings { get; set; } = null;
+		public static bool isDbReady { get; set; } = false;
 		/// <summary>
 		/// 집계 접두사와 중앙이 쓴 Client가 평시 이름(접두사 없음)의 DB로 건너가는 전환이 진행 중인지.
 		/// </summary>
@@ -32,6 +36,24 @@ namespace BelvoVex {
 		/// <summary>집계 접두사와 Client가 평시 이름의 DB로 건너가는 전환에 들어간다. 끝나면 Wmsc로 재시작한다.</summary>
 		public static void beginMigration() {
 			isMigrationActive = true;
+		}
+
+		/// <summary>
+		/// 설정 파일(<see cref="AppBaseSettings.localSettingsPath"/>)에 프로세스 간 잠금을 걸고 메모리 사본을 기록한다.
+		/// 사본(settings/storePath)은 라이선스에서 복원된 값이라 임대가 만료되면 무효가 된다.
+		/// 이미 연 경로에 이름 없는 잠금(CFileLock)을 거는 형식으로 다시 쓰면 파일이 0바이트로 잘린다 —
+		/// 이 함수는 단 하나의 기록 경로다.
+		/// </summary>
+		public static void saveSettings() {
+			if (settings == null) {
+				return;
+			}
+
+			lock (wCommon.getLock(settings)) {
+				using (File.Open(AppBaseSettings.localSettingsPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None)) {
+					File.WriteAllText(AppBaseSettings.localSettingsPath, wJson.serialize(settings), wCommon.defaultEncoding);
+				}
+			}
 		}
 
 		public static bool isSnackIconHide {
@@ -46,12 +68,21 @@ namespace BelvoVex {
 		} = false;
 
 		/// <summary>
+		/// 화면 표시용 카운터 정보 캐시. 서버에서 받아 갱신. 없는 경우가 대부분.
+		/// </summary>
+		public static CounterLocal? currentCounter {
+			get; set;
+		} = null;
+
+		/// <summary>
 		/// 서버 인터넷 도메인별 집계 접두사.
 		/// 에이전트는 이 접두사를 붙인 컬렉션으로만 운영 DB에 쓴다 (문서 D4).
 		/// 값은 `CollectionPrefix`. Proc/WCM은 중앙 에이전트의 DB로 전환된다.
 		/// </summary>
+		public static string domainSet { get; set; } = Domain2.kr;
 		public static string domain2Prefix => Domain2.toPrefix(Global.domainSet);
 
+		public static EncDec encDec = new EncDec();
 		public static RentalClickMonitoring rentalClickMonitoring = new RentalClickMonitoring();
 
 		/// <summary>대등통신 연결(`PeerLink`) — 프로세스 수명 유지, 끊기면 폴링 폴백.</summary>
