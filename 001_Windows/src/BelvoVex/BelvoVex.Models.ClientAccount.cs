@@ -177,7 +177,7 @@ public class ClientAccount : wCollectionBase2<ClientAccount>
 
 	/// <summary>비밀번호 해시와 레거시 해시가 모두 없는 계정에만 최초 비밀번호 설정.</summary>
 	public static Task<UpdateResult> setInitialPassword(string _id, string pwHash) =>
-		updateOne(Fid(_id) & notDeleted & (F.Eq(i => i.pwHash, "") | !F.Exists(i => i.pwHash)) & F.Eq(i => i.pwLegacy, (string?)null), false, U.Set(i => i.pwHash, pwHash));
+		updateOne(Fid(_id) & notDeleted & (F.Eq(i => i.pwHash, "") | !F.Exists(i => i.pwHash)) & (F.Eq(i => i.pwLegacy, (string?)null) | F.Eq(i => i.pwLegacy, "")), false, U.Set(i => i.pwHash, pwHash));
 
 	/// <summary>회원 그룹별 계정 수(숨김 계정 제외).</summary>
 	public static Task<Dictionary<string, int>> getMemberGroupCountMap() => Global.countByObjectIdField<ClientAccount>(C, notDeleted, nameof(_memberGroupId));
