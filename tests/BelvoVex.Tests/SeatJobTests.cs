@@ -1,0 +1,223 @@
+using BelvoVex.Models;
+using BelvoVex.Utils;
+using Lanrenor;
+using MongoDB.Bson;
+
+namespace BelvoVex.Tests;
+
+/// <summary>좌석 동작 (MongoDB 대역 위에서, 좌석 창들이 부르는 서비스): 회원/직원 로그인, 자리 이동, 예약, 팀 예약, 화면 잠금, 하드웨어, 전원, 좌석 그룹.</summary>
+[Collection("CounterDb")]
+public sealed class SeatJobTests
+{
+    private static int _nextNumber = 900;
+
+    // 요금이 걸린 좌석 그룹의 좌석 하나를 저장하고 좌석 캐시를 다시 읽는다 (카운터가 좌석 목록을 읽듯)
+    private static async Task<ClientLocal> seatAsync(string memberGroupId, int price = 6000)
+    {
+        SeatGroup group = await SeatGroup.insert(null, "g" + ObjectId.GenerateNewId());
+        await SeatGroup.updatePrices(group._id, [new SeatGroupPrice { _memberGroupId = memberGroupId, price = price }]);
+        int number = Interlocked.Increment(ref _nextNumber);
+        ClientLocal client = await ClientLocal.insert(new ClientLocal
+        {
+            _id = ObjectId.GenerateNewId().ToString(), ip = 0x0A000000 + number, number = number,
+            name = "", _seatGroupId = group._id, registerDate = DateTime.UtcNow,
+        });
+        await Prirafen.refreshClientCache();
+        return client;
+    }
+
+    private static async Task<ClientAccount> memberAsync(string memberGroupId, long balance)
+    {
+        ClientAccount account = await ClientAccount.insert("m" + Guid.NewGuid().ToString("N")[..10], new string('b', 64), "Lee", "", "", "", "");
+        await ClientAccount.updateMemberGroupByIds([account._id!], memberGroupId);
+        if (balance > 0)
+            Assert.True((await Wallet.chargeAsync(account._id!, PayMethod.Cash, balance, "seed")).isOk);
+        return account;
+    }
+
+    [Fact]
+    public async Task memberLoginAtASeatOpensAStoredSessionAndRefusesASecondSeat()
+    {
+        string memberGroup = ObjectId.GenerateNewId().ToString();
+        ClientLocal seat = await seatAsync(memberGroup), other = await seatAsync(memberGroup);
+        ClientAccount member = await memberAsync(memberGroup, 20000);
+
+        // SeatLoginWindow: 연결되지 않은 좌석에 자동 종료 30분으로 시작
+        var (result, session) = await SessionService.startAsync(seat._id, member._id!, false, 30);
+        Assert.Equal(SessionStartResult.Ok, result);
+        Session stored = await Session.getById(session._id);
+        Assert.Equal(member._id, stored._accountId);
+        Assert.Equal(seat._id, stored._clientId);
+        Assert.Equal(6000, stored.segmentRate);
+        Assert.True(stored.awaitingSeat);
+        Assert.NotNull(stored.autoEndUtc);
+        Assert.Same(session, SessionCache.getByClientId(seat._id));
+
+        // 같은 회원은 다른 좌석에서 또 시작할 수 없다
+        Assert.Equal(SessionStartResult.AlreadyInUse, (await SessionService.startAsync(other._id, member._id!, false, 0)).Item1);
+    }
+
+    [Fact]
+    public async Task staffOpensASeatAsAFreeStaffSession()
+    {
+        ClientLocal seat = await seatAsync(ObjectId.GenerateNewId().ToString());
+        Account staff = new Account { _id = "seatstaff" + Guid.NewGuid().ToString("N")[..6] };
+
+        var (result, session) = await SessionService.startStaffAsync(seat._id, staff);
+        Assert.Equal(SessionStartResult.Ok, result);
+        Session stored = await Session.getById(session._id);
+        Assert.Equal(staff._id, stored._staffId);
+        Assert.Null(stored._accountId);
+        Assert.True(stored.isStaff());
+
+        // 같은 직원이 다시 열면 그 세션을 그대로 쓴다
+        Assert.Same(session, (await SessionService.startStaffAsync(seat._id, staff)).Item2);
+        Assert.Equal(SessionStartResult.SeatNotFound, (await SessionService.startStaffAsync("000000000000000000000000", staff)).Item1);
+    }
+
+    [Fact]
+    public async Task staffMovesAMemberToAnIdleSeatAndTheStoredSessionFollows()
+    {
+        string memberGroup = ObjectId.GenerateNewId().ToString();
+        ClientLocal from = await seatAsync(memberGroup), to = await seatAsync(memberGroup, 8000);
+        ClientAccount member = await memberAsync(memberGroup, 20000);
+        Session session = (await SessionService.startAsync(from._id, member._id!, true)).Item2;
+
+        // StaffSeatMove.runAsync 가 하듯: 빼앗지 않고 옮긴다
+        var (result, moved) = await SessionService.moveSeatAsync(session, to._id, DateTime.UtcNow, bySeat: false, preferTicketId: null, allowTakeover: false);
+        Assert.Equal(SessionStartResult.Ok, result);
+        Session stored = await Session.getById(session._id);
+        Assert.Equal(to._id, stored._clientId);
+        Assert.Equal(8000, stored.segmentRate);
+        Assert.Null(SessionCache.getByClientId(from._id));
+        Assert.Equal(session._id, SessionCache.getByClientId(to._id)?._id);
+        Assert.False(StaffSeatMove.isTargetIdle(to._id));
+    }
+
+    [Fact]
+    public async Task reservingASeatHoldsItForTheMemberAndAMoveReleasesTheOldOne()
+    {
+        string memberGroup = ObjectId.GenerateNewId().ToString();
+        ClientLocal first = await seatAsync(memberGroup), second = await seatAsync(memberGroup);
+        ClientAccount member = await memberAsync(memberGroup, 0);
+
+        Assert.Equal(SeatReserve.ReserveResult.Ok, (await SeatReserve.reserveAsync(first._id, member._id!, 1)).result);
+        ClientLocal stored = await ClientLocal.getById(first._id);
+        Assert.Equal(SeatBlock.Reserved, stored.getSeatBlock());
+        Assert.Equal(member._id, stored.reservation._accountId);
+        Assert.Equal(SeatReserve.minMinutes, stored.reservation.minutes);
+        Assert.True(SeatReserve.isReservedFor(Prirafen.getClient(first._id)!, member._id!, DateTime.UtcNow));
+
+        // 다른 좌석은 옮기라고 할 때만 예약한다
+        Assert.Equal(SeatReserve.ReserveResult.ReservedElsewhere, (await SeatReserve.reserveAsync(second._id, member._id!, 30)).result);
+        Assert.Equal(SeatReserve.ReserveResult.Ok, (await SeatReserve.reserveAsync(second._id, member._id!, 30, true)).result);
+        Assert.Null((await ClientLocal.getById(first._id)).reservation);
+        Assert.Equal(member._id, (await ClientLocal.getById(second._id)).reservation._accountId);
+    }
+
+    [Fact]
+    public async Task teamReserveHoldsEverySeatUnderOneTeamAndRefusesAMemberTwice()
+    {
+        string memberGroup = ObjectId.GenerateNewId().ToString();
+        ClientLocal a = await seatAsync(memberGroup), b = await seatAsync(memberGroup), c = await seatAsync(memberGroup);
+        ClientAccount member = await memberAsync(memberGroup, 0);
+        SeatTeam.SeatInput input(ClientLocal seat, string? accountId = null) => new SeatTeam.SeatInput { clientId = seat._id, accountId = accountId };
+
+        Assert.Equal(SeatTeam.ReserveResult.TooFewSeats, (await SeatTeam.reserveAsync("", [input(a)], "x", 60)).result);
+        Assert.Equal(SeatTeam.ReserveResult.MemberDuplicate,
+            (await SeatTeam.reserveAsync("", [input(a, member._id), input(b, member._id)], "x", 60)).result);
+
+        Assert.Equal(SeatTeam.ReserveResult.Ok,
+            (await SeatTeam.reserveAsync("", [input(a, member._id), input(b)], "  Team Blue  ", 60)).result);
+        ClientLocal storedA = await ClientLocal.getById(a._id), storedB = await ClientLocal.getById(b._id);
+        Assert.Equal(storedA.reservation._teamId, storedB.reservation._teamId);
+        Assert.Equal("Team Blue", storedB.reservation.teamName);
+        Assert.Equal(member._id, storedA.reservation._accountId);
+        Assert.Equal((2, 0), SeatTeam.countAll(DateTime.UtcNow)[storedA.reservation._teamId]);
+
+        // 이미 팀 좌석을 받은 회원은 다른 팀에 넣을 수 없다
+        Assert.Equal(SeatTeam.ReserveResult.MemberTaken,
+            (await SeatTeam.reserveAsync("", [input(c, member._id), input(await seatAsync(memberGroup))], "y", 60)).result);
+    }
+
+    [Fact]
+    public async Task screenLockIsStoredOnlyForAnArrivedMemberWithinTheBalance()
+    {
+        string memberGroup = ObjectId.GenerateNewId().ToString();
+        ClientLocal seat = await seatAsync(memberGroup), offline = await seatAsync(memberGroup);
+        Session session = (await SessionService.startAsync(seat._id, (await memberAsync(memberGroup, 12000))._id!, true)).Item2;
+        Session waiting = (await SessionService.startAsync(offline._id, (await memberAsync(memberGroup, 12000))._id!, false, 0)).Item2;
+
+        // 자리에 오지 않은 세션은 잠글 수 없고, 잔액(2시간)을 넘는 자동 종료는 받지 않는다
+        Assert.Equal(ClientScreenLockResult.NotLockable, await SessionService.lockScreenAsync(waiting, DateTime.UtcNow, 0, true));
+        Assert.Equal(ClientScreenLockResult.BadTime, await SessionService.lockScreenAsync(session, DateTime.UtcNow, 180, true));
+
+        Assert.Equal(ClientScreenLockResult.Ok, await SessionService.lockScreenAsync(session, DateTime.UtcNow, 60, true));
+        Session stored = await Session.getById(session._id);
+        Assert.NotNull(stored.screenLockUtc);
+        Assert.Equal(stored.screenLockUtc!.Value.AddMinutes(60), stored.autoEndUtc);
+    }
+
+    [Fact]
+    public void hardwareViewListsRealChangesOnlyAndTellsSameModelsApartBySerial()
+    {
+        ClientHardwareInfo before = new()
+        {
+            memories = [new() { slot = "A1", manufacturer = "Kingston", partNumber = "K1", sizeBytes = 8L << 30, serial = "1" }],
+            disks = [new() { model = "SSD 1TB", sizeBytes = 1_000_000_000_000, serial = "AAAA1111" }],
+            gpus = [new() { name = "RTX", deviceId = "PCI\\1" }],
+        };
+        ClientHardwareInfo after = new()
+        {
+            memories = [new() { slot = "B2", manufacturer = "Kingston", partNumber = "K1", sizeBytes = 8L << 30, serial = "1" }],
+            disks = [new() { model = "SSD 1TB", sizeBytes = 1_000_000_000_000, serial = "BBBB2222" }],
+            failed = ["gpus"],
+        };
+
+        // 슬롯만 옮긴 메모리, 읽지 못한 그래픽카드는 바뀐 것이 아니다
+        HardwareDiffEntry disk = Assert.Single(HardwareDiff.compute(before, after));
+        Assert.Equal(HardwarePart.Disk, disk.part);
+        Assert.Equal(HardwareChangeKind.Replaced, disk.kind);
+        Assert.EndsWith("1111", disk.before);
+        Assert.EndsWith("2222", disk.after);
+
+        after.memories.Add(new() { manufacturer = "Kingston", partNumber = "K1", sizeBytes = 8L << 30, serial = "2" });
+        HardwareDiffEntry memory = HardwareDiff.compute(before, after).Single(i => i.part == HardwarePart.Memory);
+        Assert.Equal(HardwareChangeKind.Added, memory.kind);
+        Assert.NotEqual(memory.before, memory.after);
+        Assert.Empty(HardwareDiff.compute("not json", "{}"));
+    }
+
+    [Fact]
+    public void powerCommandsAreTakenOnceWhileFreshAndWakeOnLanNeedsAFullMac()
+    {
+        ClientLive live = ClientLive.get(ObjectId.GenerateNewId().ToString());
+        live.postPowerCommand(SeatPowerCommand.Restart);
+        long now = norveRio.wCommon.getTimerMsLong();
+        Assert.Equal(SeatPowerCommand.Restart, live.takePowerCommand(now));
+        Assert.Equal(SeatPowerCommand.None, live.takePowerCommand(now));
+
+        live.postPowerCommand(SeatPowerCommand.Shutdown);
+        Assert.Equal(SeatPowerCommand.None, live.takePowerCommand(now + ClientLive.powerCommandTtlMs + 1000));
+
+        Assert.Equal(new byte[] { 0x00, 0x1A, 0x2B, 0x3C, 0x4D, 0x5E }, Prirafen.parseMac("00-1a-2b-3c-4d-5e"));
+        Assert.Null(Prirafen.parseMac("00:1a:2b"));
+        Assert.False(Prirafen.sendWakeOnLan(""));
+    }
+
+    [Fact]
+    public async Task seatGroupAssignMovesTheChosenSeatsAndAnEmptyGroupUnassigns()
+    {
+        ClientLocal a = await seatAsync(ObjectId.GenerateNewId().ToString()), b = await seatAsync(ObjectId.GenerateNewId().ToString());
+        SeatGroup target = await SeatGroup.insert(null, "assign" + ObjectId.GenerateNewId());
+
+        // SeatGroupAssignWindow: 고른 좌석을 한 그룹으로, 빈 그룹은 미소속
+        await ClientLocal.updateSeatGroupByIds([a._id, b._id], target._id);
+        Assert.Equal(2, (await ClientLocal.getSeatGroupCountMap())[target._id]);
+        Assert.Equal(target._id, (await ClientLocal.getById(b._id))._seatGroupId);
+
+        await ClientLocal.updateSeatGroupByIds([a._id], null);
+        Assert.Null((await ClientLocal.getById(a._id))._seatGroupId);
+        Assert.Equal(1, (await ClientLocal.getSeatGroupCountMap())[target._id]);
+    }
+}
