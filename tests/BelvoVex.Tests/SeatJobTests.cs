@@ -220,4 +220,26 @@ public sealed class SeatJobTests
         Assert.Null((await ClientLocal.getById(a._id))._seatGroupId);
         Assert.Equal(1, (await ClientLocal.getSeatGroupCountMap())[target._id]);
     }
+
+    [Fact]
+    public async Task maintenanceBlocksOnlyAnEmptySeatAndClearsItsReservation()
+    {
+        string memberGroup = ObjectId.GenerateNewId().ToString();
+        ClientLocal empty = await seatAsync(memberGroup), used = await seatAsync(memberGroup);
+        ClientAccount member = await memberAsync(memberGroup, 20000);
+        await SeatReserve.reserveAsync(empty._id, member._id!, 30);
+        await SessionService.startAsync(used._id, (await memberAsync(memberGroup, 20000))._id!, true);
+
+        // 메인 창의 좌석 메뉴: 점검 중, 해제
+        Assert.Equal(SeatFlags.BlockResult.InUse, await SeatFlags.setBlockAsync(used._id, SeatBlock.Maintenance));
+        Assert.Equal(SeatFlags.BlockResult.NotFound, await SeatFlags.setBlockAsync("000000000000000000000000", SeatBlock.Maintenance));
+        Assert.Equal(SeatFlags.BlockResult.Ok, await SeatFlags.setBlockAsync(empty._id, SeatBlock.Maintenance));
+        ClientLocal stored = await ClientLocal.getById(empty._id);
+        Assert.Equal(SeatBlock.Maintenance, stored.getSeatBlock());
+        Assert.Null(stored.reservation);
+        Assert.Equal(ClientState.Maintenance, SeatStateResolver.resolveEmpty(Prirafen.getClient(empty._id), true));
+
+        Assert.Equal(SeatFlags.BlockResult.Ok, await SeatFlags.setBlockAsync(empty._id, SeatBlock.None));
+        Assert.Equal(SeatBlock.None, (await ClientLocal.getById(empty._id)).getSeatBlock());
+    }
 }

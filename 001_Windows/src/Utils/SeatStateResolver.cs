@@ -50,15 +50,15 @@ namespace BelvoVex.Utils
 
         /// <summary>
         /// Resolves an empty seat state from seat policy and online status.
-        /// A policy change enters the policy state as soon as the seat is empty; members stay
-        /// in-use while online and offline while disconnected.
+        /// A policy change enters the policy state as soon as the seat is empty; the seat stays
+        /// idle while online and offline while disconnected.
         /// </summary>
         public static Lanrenor.ClientState resolveEmpty(ClientLocal? client, bool isOnline)
             => client?.getSeatBlock() switch
             {
                 Lanrenor.SeatBlock.Reserved => Lanrenor.ClientState.Reserved,
                 Lanrenor.SeatBlock.Maintenance => Lanrenor.ClientState.Maintenance,
-                _ => isOnline ? Lanrenor.ClientState.InUse : Lanrenor.ClientState.Offline,
+                _ => isOnline ? Lanrenor.ClientState.Idle : Lanrenor.ClientState.Offline,
             };
 
         #endregion
