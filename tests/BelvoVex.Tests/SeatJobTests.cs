@@ -156,6 +156,12 @@ public sealed class SeatJobTests
         Session stored = await Session.getById(session._id);
         Assert.NotNull(stored.screenLockUtc);
         Assert.Equal(stored.screenLockUtc!.Value.AddMinutes(60), stored.autoEndUtc);
+
+        // 직원 해제는 잠금과 자동 종료를 함께 지운다
+        Assert.True(await SessionService.unlockScreenAsync(session, 0, SessionService.ScreenUnlockBy.Staff));
+        stored = await Session.getById(session._id);
+        Assert.Null(stored.screenLockUtc);
+        Assert.Null(stored.autoEndUtc);
     }
 
     [Fact]
@@ -241,5 +247,46 @@ public sealed class SeatJobTests
 
         Assert.Equal(SeatFlags.BlockResult.Ok, await SeatFlags.setBlockAsync(empty._id, SeatBlock.None));
         Assert.Equal(SeatBlock.None, (await ClientLocal.getById(empty._id)).getSeatBlock());
+    }
+
+    [Fact]
+    public async Task aTeamStartsTogetherOnlyOnceEverySeatIsSignedInAndOnline()
+    {
+        string memberGroup = ObjectId.GenerateNewId().ToString();
+        ClientLocal a = await seatAsync(memberGroup), b = await seatAsync(memberGroup);
+        ClientAccount first = await memberAsync(memberGroup, 20000), second = await memberAsync(memberGroup, 20000);
+        await SeatTeam.reserveAsync("", [new SeatTeam.SeatInput { clientId = a._id, accountId = first._id }, new SeatTeam.SeatInput { clientId = b._id }], "Duo", 60);
+        ClientLocal seatA = Prirafen.getClient(a._id)!, seatB = Prirafen.getClient(b._id)!;
+
+        Assert.Equal(SessionStartResult.NotYourSeat, await SeatTeam.arriveAsync(seatA, second._id!));
+        Assert.Equal(SessionStartResult.TeamWaiting, await SeatTeam.arriveAsync(seatA, first._id!));
+
+        // 먼저 들어온 자리가 꺼져 있으면 그 자리 로그인을 지우고 기다린다
+        Assert.Equal(SessionStartResult.TeamWaiting, await SeatTeam.arriveAsync(seatB, second._id!));
+        Assert.Null((await ClientLocal.getById(a._id)).reservation._arrivedAccountId);
+
+        ClientLive.get(b._id).lastLiveTime = norveRio.wCommon.getTimerMsLong();
+        Assert.Equal(SessionStartResult.Ok, await SeatTeam.arriveAsync(seatA, first._id!));
+        Assert.Equal(first._id, SessionCache.getByClientId(a._id)?._accountId);
+        Assert.Equal(second._id, SessionCache.getByClientId(b._id)?._accountId);
+        Assert.Null((await ClientLocal.getById(b._id)).reservation);
+    }
+
+    [Fact]
+    public async Task powerOffSettlesTheSeatsInUseBeforeAskingThemToShutDown()
+    {
+        string memberGroup = ObjectId.GenerateNewId().ToString();
+        ClientLocal used = await seatAsync(memberGroup), idle = await seatAsync(memberGroup);
+        Session session = (await SessionService.startAsync(used._id, (await memberAsync(memberGroup, 20000))._id!, true)).Item2;
+
+        // MainWindow 전원 끄기: 진행 중인 자리는 강제 종료·정산한 뒤에만 끈다
+        var (closed, failed, isSettleFailed) = await StaffSeatActions.closeSessionsAsync([used._id, idle._id]);
+        Assert.Equal(new[] { used._id, idle._id }, closed);
+        Assert.Empty(failed);
+        Assert.False(isSettleFailed);
+        Session stored = await Session.getById(session._id);
+        Assert.Equal((int)SessionState.Closed, stored.state);
+        Assert.True(stored.isSettled);
+        Assert.Null(SessionCache.getByClientId(used._id));
     }
 }
