@@ -16,6 +16,7 @@ const os = require('os');
 const crypto = require('crypto');
 const { BSON, EJSON, ObjectId, Long, Binary } = require('bson');
 const mingo = require('mingo');
+const { evalExpr } = require('mingo/core');
 
 // ---------------------------------------------------------------- options
 function readConfig(file) {
@@ -576,12 +577,18 @@ function findCommand(db, cmd) {
     return cursorReply(`${db}.${cmd.find}`, docs || [], cmd.batchSize || undefined, single);
 }
 
+// mingo has no $toObjectId; the counter's reports use it to join string ledger ids to ObjectId references.
+const toObjectIdContext = mingo.Context.init({ expression: {
+    $toObjectId: (obj, expr, options) => { const v = evalExpr(obj, expr, options); return v == null ? null : new ObjectId(v); }
+} });
+
 function aggregateCommand(db, cmd) {
     const name = cmd.aggregate, pipeline = [...(cmd.pipeline || [])];
     const options = {
         collation: cmd.collation, variables: cmd.let,
         // $lookup reads the other collection; it is copied so that later stages cannot change the stored documents.
-        collectionResolver: other => (collection(db, other, false)?.docs || []).map(clone)
+        collectionResolver: other => (collection(db, other, false)?.docs || []).map(clone),
+        context: toObjectIdContext
     };
     if (typeof name !== 'string') throw err(73, 'InvalidNamespace', `{aggregate: 1} is not supported by this stand-in`);
     // A leading $match only reads; the documents it lets through are copied, because mingo's stages change their input.

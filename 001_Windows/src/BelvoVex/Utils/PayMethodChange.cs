@@ -39,7 +39,7 @@ public class MethodChangeResult
 	{
 		return reason switch
 		{
-			MethodChangeFailReason.NotFound => L.i["Pay_ChangeErrorNotFound"],
+			MethodChangeFailReason.LedgerNotFound => L.i["Pay_ChangeErrorNotFound"],
 			MethodChangeFailReason.NotChangeable => L.i["Pay_ChangeErrorNotChangeable"],
 			MethodChangeFailReason.Tampered => L.i["Pay_ChangeErrorTampered"],
 			MethodChangeFailReason.Reversed => L.i["Pay_ChangeErrorReversed"],

@@ -230,7 +230,7 @@ namespace BelvoVex.Models
             {
                 { "$addFields", new BsonDocument
                     {
-                        { "saleId", new BsonDocument("$ifNull", new BsonArray { "$_refId", "$_id" }) },
+                        { "saleId", new BsonDocument("$toObjectId", new BsonDocument("$ifNull", new BsonArray { "$_refId", "$_id" })) }, // 주문의 _ledgerId 는 ObjectId
                         { "d", buildLocalDay() }
                     }
                 }
