@@ -91,12 +91,13 @@ public sealed class ReportJobTests
     [Fact]
     public async Task storeLogUtilizationCountsTheHoursMemberSessionsCross()
     {
-        await ClientLocal.insert(new ClientLocal { _id = newId(), ip = Random.Shared.NextInt64(1, uint.MaxValue), number = 901, registerDate = DateTime.UtcNow });
+        ClientLocal seat = await ClientLocal.insert(new ClientLocal { _id = newId(), ip = Random.Shared.NextInt64(1, uint.MaxValue), number = 901, registerDate = DateTime.UtcNow });
         var day = new DateTime(2001, 3, 10);
         await storeSession(newId(), atNowOffset(day.AddHours(10.5)), atNowOffset(day.AddHours(12.5)));
         await storeSession(null, day.AddHours(9), day.AddHours(15)); // 계정 없는 세션은 세지 않는다
 
         UtilizationTotals totals = await Utilization.getAsync(day, day);
+        await ClientLocal.deleteOneById(seat._id); // 좌석 수는 다른 테스트와 나눠 쓴다
 
 
         Assert.True(totals.seats >= 1);
@@ -401,7 +402,7 @@ public sealed class ReportJobTests
     {
         var now = DateTime.Now;
         var range = MobileSalesReport.resolve(MobileAppSalesPeriod.Custom, 20040601, 20040601, now)!.Value;
-        await ClientLocal.insert(new ClientLocal { _id = newId(), ip = Random.Shared.NextInt64(1, uint.MaxValue), number = 903, registerDate = DateTime.UtcNow });
+        ClientLocal seat = await ClientLocal.insert(new ClientLocal { _id = newId(), ip = Random.Shared.NextInt64(1, uint.MaxValue), number = 903, registerDate = DateTime.UtcNow });
         string member = newId();
         await storeSession(member, atNowOffset(range.from.AddHours(9)), atNowOffset(range.from.AddHours(10.5)), 91);
         await storeSession(member, atNowOffset(range.from.AddHours(20)), atNowOffset(range.from.AddHours(21)), 0);
@@ -411,6 +412,7 @@ public sealed class ReportJobTests
         Assert.Equal((20040601, 20040601), (visits.from, visits.to));
 
         MobileAppUtilization utilization = await MobileStatsReport.buildUtilizationAsync(range, now);
+        await ClientLocal.deleteOneById(seat._id);
         Assert.Equal(24, utilization.usedPoints.Count);
         Assert.Equal(1, utilization.usedPoints[10]);
         Assert.Equal(1, utilization.usedPoints[20]);
@@ -508,6 +510,7 @@ public sealed class ReportJobTests
             string later = newId();
             await storeLedger(LedgerType.Charge, PayMethod.Cash, 3000, DateTime.Now.AddHours(1), later);
             Assert.Equal(0, (await Revenue.getPeriodAsync(DateTime.Today, DateTime.Today.AddDays(1), PeriodMode.Custom, null, later)).totals.total);
+            await Ledger.deleteMany(Ledger.F.Eq(i => i._counterAccountId, later)); // 오늘 매출을 세는 다른 테스트를 위해
         }
         finally
         {
