@@ -40,7 +40,7 @@ public class Shift : wCollectionBase2<Shift>
 
     public static Task<Shift> openAsync(string? _counterAccountId, System.DateTime startUtc)
     {
-        return insert(new Shift { _counterAccountId = _counterAccountId!, startDate = startUtc });
+        return insert(new Shift { _id = MongoDB.Bson.ObjectId.GenerateNewId().ToString(), _counterAccountId = _counterAccountId!, startDate = startUtc });
     }
 
     public static async System.Threading.Tasks.Task<bool> closeAsync(string _id, System.DateTime endUtc,
