@@ -54,8 +54,11 @@ public sealed class MessageJobTests
 
         var unread = Message.buildFilter(DateTime.Today, DateTime.Today, text, null, true, true);
         Assert.Equal(1, await Message.count(unread));
+        MessageService.loadOnStartup(); // 메시지 목록이 읽는 스레드 캐시
+        Assert.Equal(1, MessageCache.getByAccountId(account._id!).counterUnread);
 
         await MessageService.markReadByCounterAsync(account._id!);
+        Assert.Equal(0, MessageCache.getByAccountId(account._id!).counterUnread);
         Assert.NotNull((await Message.getById(fromSeat._id)).readAtUtc);
         Assert.Equal(0, (await MessageThread.getById(account._id!)).counterUnread);
         Assert.Equal(0, await Message.count(unread));
@@ -114,18 +117,23 @@ public sealed class MessageJobNotificationTests
     }
 
     [Fact]
-    public async Task chargeRequestClaimedByTheCounterHoldsTheLowBalanceWaitUntilRejected()
+    public async Task chargeRequestClaimedByTheCounterHoldsTheLowBalanceWaitUntilApprovedOrRejected()
     {
         ClientAccount account = await member(0);
         string clientId = newId();
-        ChargeRequest request = new ChargeRequest
+        async Task<ChargeRequest> requested()
         {
-            _id = newId(), _accountId = account._id, _clientId = clientId.ToUpperInvariant(), loginId = account.loginId, seatNumber = 7,
-            amount = 20000, method = (int)PayMethod.Cash, requestedAt = DateTime.UtcNow,
-        };
-        await ChargeRequest.insert(request);
+            ChargeRequest request = new ChargeRequest
+            {
+                _id = newId(), _accountId = account._id, _clientId = clientId, loginId = account.loginId, seatNumber = 7,
+                amount = 20000, method = (int)PayMethod.Cash, requestedAt = DateTime.UtcNow,
+            };
+            await ChargeRequest.insert(request);
+            return request;
+        }
+        ChargeRequest request = await requested();
         int[] open = [(int)ChargeRequestState.Pending, (int)ChargeRequestState.Approving];
-        Assert.Equal(1, await ChargeRequest.count(ChargeRequest.buildFilter(request._clientId, account.loginId, DateTime.Today, DateTime.Today, open)));
+        Assert.Equal(1, await ChargeRequest.count(ChargeRequest.buildFilter(clientId, account.loginId, DateTime.Today, DateTime.Today, open)));
 
         // 잔액 부족으로 충전을 기다리는 좌석: 기한이 지났다
         Session waiting = new Session
@@ -137,7 +145,7 @@ public sealed class MessageJobNotificationTests
 
         ChargeRequest claimed = (await ChargeRequestService.claimAsync(request)).request;
         Assert.Equal((int)ChargeRequestState.Approving, (await ChargeRequest.getById(request._id)).state);
-        Assert.Same(claimed, ChargeRequestCache.getByClientId(clientId));
+        Assert.Same(claimed, ChargeRequestCache.getByClientId(clientId.ToUpperInvariant()));
         Assert.True(SessionService.isChargeWaitHeld(waiting, DateTime.UtcNow));
 
         Assert.True(await ChargeRequestService.rejectAsync(claimed));
@@ -145,7 +153,15 @@ public sealed class MessageJobNotificationTests
         Assert.Null(ChargeRequestCache.getById(request._id));
         Assert.False(SessionService.isChargeWaitHeld(waiting, DateTime.UtcNow));
         Assert.False(await ChargeRequestService.rejectAsync(claimed));
-        Assert.Equal(0, await ChargeRequest.count(ChargeRequest.buildFilter(request._clientId, null, null, null, open)));
+
+        // 승인: 충전 창이 만든 원장 행을 요청에 한 번만 묶는다
+        ChargeRequest approving = (await ChargeRequestService.claimAsync(await requested())).request;
+        WalletResult charged = await Wallet.chargeAsync(account._id!, PayMethod.Cash, 20000, null);
+        Assert.True((await ChargeRequestService.markApprovedAsync(approving, charged.ledgerId!, 20000)).isOk);
+        ChargeRequest approved = await ChargeRequest.getById(approving._id);
+        Assert.Equal(((int)ChargeRequestState.Approved, charged.ledgerId, 20000L), (approved.state, approved._ledgerId, approved.chargedAmount));
+        Assert.False((await ChargeRequestService.markApprovedAsync(approving, newId(), 20000)).isOk);
+        Assert.Equal(0, await ChargeRequest.count(ChargeRequest.buildFilter(clientId, null, null, null, open)));
     }
 
     [Fact]

@@ -95,6 +95,7 @@ public sealed class OrderJobTests
         Assert.Equal(ProductOrderState.Pending, stored.getState());
         Assert.Equal([(product._id, 2, (int?)null), (side._id, 4, 0)], stored.lines.Select(i => (i._productId, i.quantity, i.sideOf)));
         Assert.Equal(2 * 20000 + 4 * 3000, stored.totalAmount);
+        Assert.Equal($"{product.name} 2 (+{side.name} 4)", stored.getLinesText());
 
         // 연결되지 않은 사이드, 한 주문 상한(2)을 넘는 사이드는 주문 전체를 거절한다
         string refused = newId();
@@ -226,6 +227,25 @@ public sealed class OrderJobTests
         // 차단 중에도 편집하는 주문은 이미 가진 수량까지는 둘 수 있다
         Assert.NotNull((await ProductOrderService.applyLinesAsync(open, [line(product, 2)])).order);
         Assert.True((await ProductOrderService.applyLinesAsync(open, [line(product, 4)])).shortage!.isOrderBlocked);
+    }
+
+    [Fact]
+    public async Task linesOutOfShapeAreRefusedBeforeAnythingIsStored()
+    {
+        Product side = await stocked(3000, 20, ProductType.Side);
+        Product product = await stocked(20000, 5, ProductType.Product, side._id);
+        ClientAccount account = await member(0);
+
+        // 사이드 수량은 본 상품 수량의 배수여야 한다
+        ProductOrderService.CreateResult odd = await ProductOrderService.createByCounterAsync(ProductOrderKind.CounterSale,
+            account._id!, null, 0, null, [line(product, 2), line(side, 3, 0)], PayMethod.Cash, null);
+        Assert.Equal(WalletFailReason.InvalidAmount, odd.reason);
+        Assert.False(odd.isCreated);
+
+        // 본 상품 없이 앞에 선 사이드는 편집으로도 들어가지 않는다
+        ProductOrder order = await claimedSeatOrder(account, product, 1);
+        Assert.Null((await ProductOrderService.applyLinesAsync(order, [line(side, 1, 0), line(product, 1)])).order);
+        Assert.Equal([product._id], (await ProductOrder.getById(order._id)).lines.Select(i => i._productId));
     }
 
     [Fact]

@@ -51,6 +51,7 @@ public sealed class ShiftJobTests
     [Fact]
     public async Task shiftStockEditsFoldLocallyAndApplyInOrderUpToTheFirstFailure()
     {
+        DateTime opened = DateTime.UtcNow.AddSeconds(-1);
         Product shelf = await stocked(10000, 5);
         Product scarce = await stocked(10000, 2);
         List<ShiftStockEdit> edits = [];
@@ -59,10 +60,12 @@ public sealed class ShiftJobTests
         ShiftStockEdit.push(edits, new ShiftStockEdit { _productId = shelf._id, type = InventoryLogType.DisplaySet, value = 1 });
         ShiftStockEdit.push(edits, new ShiftStockEdit { _productId = shelf._id, type = InventoryLogType.DisplaySet, value = 3 });
         ShiftStockEdit.push(edits, new ShiftStockEdit { _productId = newId(), type = InventoryLogType.StockTake, value = 8 });
-        ShiftStockEdit.push(edits, new ShiftStockEdit { _productId = scarce._id, type = InventoryLogType.Return, value = 10, productName = "scarce" });
+        ShiftStockEdit.push(edits, new ShiftStockEdit { _productId = scarce._id, type = InventoryLogType.DisplaySet, value = 3, productName = "scarce" });
         ShiftStockEdit.push(edits, new ShiftStockEdit { _productId = shelf._id, type = InventoryLogType.StockTake, value = 9 });
         Assert.Equal(4, edits.Count);
         Assert.Equal((9, 3), ShiftStockEdit.simulate(edits, shelf._id, 5, 0));
+        // 교대 재고 창의 시작 재고 = 지금 재고 - 근무 시작 뒤 기록
+        Assert.Equal((5, 0), (await InventoryLog.getSumsSinceAsync(opened))[shelf._id][(int)InventoryLogType.ReceivePiece]);
 
         // 지워진 상품의 변경은 버리고, 실패한 변경에서 멈춰 그것과 뒤의 것을 남긴다
         var failed = await ShiftService.applyStockEditsAsync(edits);
