@@ -49,15 +49,14 @@ public sealed class OrderJobTests
     }
 
     [Fact]
-    public async Task counterSaleIsPaidOnDeliveryAndTakesTheStockDisplayFirst()
+    public async Task walkInCounterSaleIsPaidOnDeliveryAndTakesTheStockDisplayFirst()
     {
-        ClientAccount account = await member(0);
         Product product = await stocked(12000, 4);
         await Product.updateOneById(product._id, false, Product.U.Set(i => i.sellDeductFrom, (int)ProductSellDeduct.Display));
         await InventoryService.applyAsync(InventoryLogType.DisplaySet, product._id, 1, null);
 
         ProductOrderService.CreateResult created = await ProductOrderService.createByCounterAsync(ProductOrderKind.CounterSale,
-            account._id!, null, 0, null, [line(product, 2)], PayMethod.Cash, " paid later ");
+            ProductSellTarget.walkIn()._accountId, null, 0, null, [line(product, 2)], PayMethod.Cash, " paid later ");
         Assert.True(created.isMarked && !created.isPaid);
         Assert.Equal(ProductOrderState.Preparing, created.order.getState());
         Assert.Equal(24000, created.order.totalAmount);
@@ -75,7 +74,8 @@ public sealed class OrderJobTests
         Assert.Equal((24000, (int)LedgerType.ProductSale, (int)PayMethod.Card), (sale.amount, sale.type, sale.method));
         // 진열대 1개를 먼저, 나머지 1개는 창고에서
         Assert.Equal((2, 0), await stockOf(product));
-        Assert.Equal(0, await walletOf(account));
+        Assert.True(stored.isWalkIn());
+        Assert.Null(sale._accountId);
     }
 
     [Fact]

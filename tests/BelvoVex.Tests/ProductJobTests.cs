@@ -57,6 +57,36 @@ public sealed class ProductJobTests
     }
 
     [Fact]
+    public void productImagesKeepOnlyTheSavedRevisionAndTheGridSweepsOrphans()
+    {
+        string previous = norveRio.wCommon.baseDirectory;
+        norveRio.wCommon.baseDirectory = Path.Combine(Path.GetTempPath(), "bv-images-" + newId());
+        try
+        {
+            string id = newId(), deleted = newId();
+            Assert.True(ProductImageStore.write(id, 1, [1]));
+            Assert.True(ProductImageStore.write(id, 2, [2]));
+            Assert.True(ProductImageStore.write(deleted, 1, [3]));
+            Assert.False(ProductImageStore.write(id, 0, [4]));
+
+            // 편집 저장: 새 revision만 남긴다
+            ProductImageStore.deleteOthers(id, 2);
+            Assert.Null(ProductImageStore.read(id, 1));
+            Assert.Equal([2], ProductImageStore.read(id, 2));
+
+            // 상품 그리드: 살아 있는 상품의 현재 revision 외에는 지운다
+            ProductImageStore.sweep(new Dictionary<string, long> { [id] = 2 });
+            Assert.Null(ProductImageStore.read(deleted, 1));
+            Assert.Equal([2], ProductImageStore.read(id, 2));
+        }
+        finally
+        {
+            Directory.Delete(norveRio.wCommon.baseDirectory, true);
+            norveRio.wCommon.baseDirectory = previous;
+        }
+    }
+
+    [Fact]
     public async Task masterNamesAddRenameCountAndDeleteThroughTheCategorySource()
     {
         var source = ProductMasterSources.category();
