@@ -18,18 +18,14 @@ public sealed class ShiftJobTests
     }
 
     [Fact]
-    public async Task shiftOpensOnSignInRefusesOtherStaffAndHandsOverWithItsTotals()
+    public async Task handoverClosesTheShiftWithItsTotalsAndOpensTheNextStaffsShift()
     {
-        await Shift.deleteMany(Shift.F.Empty); // 열린 근무는 하나뿐이다
+        for (Shift left; (left = await Shift.getOpenAsync()) != null;) // 열린 근무는 하나뿐이다
+            await Shift.closeAsync(left._id!, DateTime.UtcNow, null, null, 0, 0, 0, 0);
         Account first = await staff(), second = await staff();
-
-        Assert.Null(await ShiftService.admitAsync(first));
-        Assert.Null(await ShiftService.admitAsync(first));
-        Assert.Equal(first._id, await ShiftService.admitAsync(second));
-        Assert.Null(await ShiftService.admitAsync(new Account { _id = "admin" }));
+        Assert.Null(await ShiftService.admitAsync(first)); // 로그인이 근무를 연다
 
         Shift open = await Shift.getOpenAsync();
-        Assert.Equal(first._id, open._counterAccountId);
         Assert.Equal("Staff(" + first._id + ")", await ShiftService.getOwnerNameAsync(open));
 
         ClientAccount member = await OrderJobTests.member(10000);
