@@ -190,6 +190,29 @@ public sealed class OrderJobTests
     }
 
     [Fact]
+    public async Task counterGiftIsPreparedWithoutPaymentAndItsCancelGivesTheStockBack()
+    {
+        ClientAccount account = await member(10000);
+        Product product = await stocked(15000, 3);
+        ProductOrderService.CreateResult gift = await ProductOrderService.createByCounterAsync(ProductOrderKind.CounterGift,
+            account._id!, null, 0, null, [line(product, 2)], PayMethod.Cash, " birthday ");
+        Assert.True(gift.isMarked && !gift.isPaid);
+        Assert.Equal((ProductOrderState.Preparing, (int)PayMethod.None, "birthday"), (gift.order!.getState(), gift.order.method, gift.order.note));
+        Assert.Equal(WalletFailReason.InvalidType, (await ProductOrderService.prepareAsync(gift.order, PayMethod.Wallet, null)).reason);
+
+        ProductOrderService.DeliverResult delivered = await ProductOrderService.markDeliveredAsync(gift.order);
+        Assert.True(delivered.isOk && !delivered.isPaid);
+        Assert.Equal((1L, 0L), await stockOf(product));
+        Assert.Single(await InventoryLog.getList(InventoryLog.F.Eq(i => i._orderId, gift.order._id) & InventoryLog.F.Eq(i => i.type, (int)InventoryLogType.Gift)));
+
+        ProductOrderService.CancelResult canceled = await ProductOrderService.cancelByCounterAsync(gift.order, ProductOrderCancelReason.Other, null);
+        Assert.True(canceled.isOk && !canceled.isRefunded && canceled.isStockRestored);
+        Assert.Equal((3L, 0L), await stockOf(product));
+        Assert.Single(await InventoryLog.getList(InventoryLog.F.Eq(i => i._orderId, gift.order._id) & InventoryLog.F.Eq(i => i.type, (int)InventoryLogType.GiftCancel)));
+        Assert.Equal(10000, await walletOf(account));
+    }
+
+    [Fact]
     public async Task aSeatMayCancelOnlyItsOwnOrderWhileItWaits()
     {
         ClientAccount owner = await member(0);
@@ -246,6 +269,19 @@ public sealed class OrderJobTests
         ProductOrder order = await claimedSeatOrder(account, product, 1);
         Assert.Null((await ProductOrderService.applyLinesAsync(order, [line(side, 1, 0), line(product, 1)])).order);
         Assert.Equal([product._id], (await ProductOrder.getById(order._id)).lines.Select(i => i._productId));
+    }
+
+    [Fact]
+    public async Task printedReceiptIsCountedOnTheOrderAndTheOpenList()
+    {
+        Product product = await stocked(10000, 5);
+        ProductOrder order = await claimedSeatOrder(await member(0), product, 1);
+
+        await ProductOrderService.markPrintedAsync(order);
+        ProductOrder printed = await ProductOrderService.markPrintedAsync(order);
+        Assert.Equal(2, printed.printCount);
+        Assert.NotNull((await ProductOrder.getById(order._id)).printedAt);
+        Assert.Equal(2, ProductOrderCache.getById(order._id).printCount);
     }
 
     [Fact]
