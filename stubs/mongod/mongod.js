@@ -268,7 +268,7 @@ function saslContinue(conn, cmd) {
 const actionOf = {
     find: 'read', getMore: 'read', killCursors: 'read', count: 'read', distinct: 'read', aggregate: 'read',
     listIndexes: 'read', listCollections: 'read', dbStats: 'read',
-    insert: 'write', update: 'write', delete: 'write', findAndModify: 'write', createIndexes: 'write', drop: 'write',
+    insert: 'write', update: 'write', delete: 'write', findAndModify: 'write', createIndexes: 'write', create: 'write', drop: 'write',
     dropDatabase: 'write', createUser: 'userAdmin',
     replSetInitiate: 'cluster', replSetGetStatus: 'clusterMonitor', replSetGetConfig: 'clusterMonitor'
 };
@@ -722,6 +722,12 @@ function runCommand(conn, cmd, legacy) {
                 return cursorReply(`${db}.${cmd.listIndexes}`, coll.indexes, cmd.cursor?.batchSize);
             }
             case 'listCollections': return listCollections(db, cmd);
+            case 'create': {
+                requirePrimary();
+                if (collection(db, cmd.create, false)) throw err(48, 'NamespaceExists', `Collection ${db}.${cmd.create} already exists.`);
+                collection(db, cmd.create, true);
+                return { ok: 1 };
+            }
             case 'drop': {
                 requirePrimary();
                 const coll = collection(db, cmd.drop, false);

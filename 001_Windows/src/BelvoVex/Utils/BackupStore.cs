@@ -84,6 +84,8 @@ public static class BackupStore
         if (!name.EndsWith(fileExtension, StringComparison.OrdinalIgnoreCase)) return null;
 
         string stamp = name.Substring(filePrefix.Length, name.Length - filePrefix.Length - fileExtension.Length);
+        // A second backup within the same second is written as _1, _2 (BackupService.uniquePath).
+        if (stamp.Length > StampFormat.Length && stamp[StampFormat.Length] == '_') stamp = stamp.Substring(0, StampFormat.Length);
         if (!DateTime.TryParseExact(stamp, StampFormat, CultureInfo.InvariantCulture,
             DateTimeStyles.None, out DateTime result)) return null;
 
