@@ -1,5 +1,9 @@
+using System.Buffers.Binary;
+using System.Reflection;
+using System.Text;
 using BelvoVex.Models;
 using BelvoVex.Utils;
+using BelvoVex.Utils.Fnet;
 using MongoDB.Bson;
 using MongoDB.Driver;
 
@@ -79,6 +83,228 @@ public sealed class SystemJobTests
             await raw("SystemJobProbe").DeleteManyAsync(Builders<BsonDocument>.Filter.Regex("_id", "^" + probeId));
             await raw("Store").DeleteManyAsync(FilterDefinition<BsonDocument>.Empty);
             if (stores.Count > 0) await raw("Store").InsertManyAsync(stores);
+        }
+    }
+
+    [Fact]
+    public void settingsRoundTripKeepsTheDbBlockAndTheLoginEncryptedOnDisk()
+    {
+        string path = Path.Combine(norveRio.wCommon.baseDirectory, "BelvoVex.json");
+        byte[]? previousFile = File.Exists(path) ? File.ReadAllBytes(path) : null;
+        Settings previous = Global.settings;
+        try
+        {
+            Global.settings = new Settings
+            {
+                id = "staff1", pw = "staff-pw", storeId = "store-1", counterId = "counter-1",
+                db = new DbSettings { servers = [new MongoServerSetting { host = "db-host", port = 27018 }], authId = "lanrenor", authPassword = "db-secret" },
+                receipt = new ReceiptSettings { paperMm = 58, printerName = "Receipt" },
+            };
+            Global.settings.retention.set(PurgeTarget.Message, false, 30);
+            Global.saveSettings();
+
+            string json = File.ReadAllText(path);
+            Assert.Contains("db-host", json);
+            foreach (string secret in new[] { "db-secret", "lanrenor", "staff-pw", "counter-1" })
+                Assert.DoesNotContain(secret, json);
+
+            Global.settings = new Settings();
+            Global.loadSettings();
+            Settings loaded = Global.settings;
+            Assert.Equal(("lanrenor", "db-secret", "rs0"), (loaded.db.authId, loaded.db.authPassword, loaded.db.replicaSet));
+            Assert.Equal(27018, loaded.db.servers.Single().port);
+            Assert.Equal(("staff1", "staff-pw", "store-1", "counter-1"), (loaded.id, loaded.pw, loaded.storeId, loaded.counterId));
+            Assert.Equal(58, loaded.receipt.getPaperMm());
+            Assert.False(loaded.retention.isEnabled(PurgeTarget.Message));
+        }
+        finally
+        {
+            Global.settings = previous;
+            if (previousFile == null) File.Delete(path);
+            else File.WriteAllBytes(path, previousFile);
+        }
+    }
+
+    [Fact]
+    public async Task purgeJobSweepsOnlyTheEnabledTargetsPastTheirRetention()
+    {
+        RetentionSettings previous = Global.settings.retention;
+        string previousBase = norveRio.wCommon.baseDirectory;
+        string app = Path.Combine(Path.GetTempPath(), "bv-purge-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(app, "_logs"));
+        File.WriteAllText(Path.Combine(app, "_logs", "BelvoVex 2000-01-01.log"), "old");
+        File.WriteAllText(Path.Combine(app, "_logs", "BelvoVex " + DateTime.Today.ToString("yyyy-MM-dd") + ".log"), "today");
+
+        DateTime daysAgo(int days) => DateTime.UtcNow.AddDays(-days);
+        ObjectId[] ids = Enumerable.Range(0, 7).Select(_ => ObjectId.GenerateNewId()).ToArray();
+        await raw("SystemLog").InsertOneAsync(new BsonDocument { ["_id"] = ids[0], ["type"] = 1, ["recordDate"] = daysAgo(100) });
+        await raw("ClientLog").InsertManyAsync([
+            new BsonDocument { ["_id"] = ids[1], ["enterDate"] = daysAgo(20), ["endDate"] = daysAgo(20) },
+            new BsonDocument { ["_id"] = ids[2], ["enterDate"] = daysAgo(20), ["endDate"] = BsonNull.Value }, // 아직 이용 중
+            new BsonDocument { ["_id"] = ids[3], ["enterDate"] = daysAgo(5), ["endDate"] = daysAgo(5) },
+        ]);
+        await raw("Message").InsertManyAsync([
+            new BsonDocument { ["_id"] = ids[4], ["sentAtUtc"] = daysAgo(20), ["readAtUtc"] = daysAgo(19) },
+            new BsonDocument { ["_id"] = ids[5], ["sentAtUtc"] = daysAgo(20), ["readAtUtc"] = BsonNull.Value }, // 안 읽음
+        ]);
+        await raw("ChargeRequest").InsertOneAsync(new BsonDocument { ["_id"] = ids[6], ["state"] = 3, ["requestedAt"] = daysAgo(50) });
+        try
+        {
+            norveRio.wCommon.baseDirectory = app;
+            // 시스템 로그는 끔, 좌석 기록 5일(하한 10일로), 메시지 10일, 충전 요청 0일(기본 90일로)
+            Global.settings.retention = new RetentionSettings { systemLogEnabled = false, clientLogDays = 5, messageDays = 10, chargeRequestDays = 0 };
+
+            // 작업의 한 번: 켜진 대상을 모아 정리한다
+            var targets = (PurgeTarget)typeof(PurgeJob).GetMethod("buildTargets", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null)!;
+            Assert.Equal(PurgeTarget.AppLog | PurgeTarget.ChargeRequest | PurgeTarget.ClientLog | PurgeTarget.Message, targets);
+            PurgeCounts counts = await PurgeService.runAsync(PurgeTrigger.Scheduled, targets);
+
+            async Task<bool> exists(string collection, ObjectId id) => await raw(collection).CountDocumentsAsync(new BsonDocument("_id", id)) == 1;
+            Assert.True(await exists("SystemLog", ids[0]));
+            Assert.Equal(new[] { false, true, true }, new[] { await exists("ClientLog", ids[1]), await exists("ClientLog", ids[2]), await exists("ClientLog", ids[3]) });
+            Assert.Equal(new[] { false, true }, new[] { await exists("Message", ids[4]), await exists("Message", ids[5]) });
+            Assert.True(await exists("ChargeRequest", ids[6]));
+            Assert.Equal(1, counts.appLogFiles);
+            Assert.Equal(["BelvoVex " + DateTime.Today.ToString("yyyy-MM-dd") + ".log"], Directory.GetFiles(Path.Combine(app, "_logs")).Select(Path.GetFileName));
+            Assert.True(counts.clientLogs >= 1 && counts.messages >= 1);
+        }
+        finally
+        {
+            norveRio.wCommon.baseDirectory = previousBase;
+            Global.settings.retention = previous;
+            Directory.Delete(app, true);
+            var mine = new BsonDocument("_id", new BsonDocument("$in", new BsonArray(ids)));
+            foreach (string collection in new[] { "SystemLog", "ClientLog", "Message", "ChargeRequest" })
+                await raw(collection).DeleteManyAsync(mine);
+        }
+    }
+
+    // MyISAM 고정 길이 표 하나(.frm, .MYI, .MYD)를 쓴다: 부호 있는 int(4바이트) 열들, 행마다 앞에 상태 바이트 하나.
+    private static void writeMyIsamTable(string directory, string table, string[] columns, int[][] rows, int deletedAt)
+    {
+        const int formInfo = 128;
+        int entries = formInfo + 288;
+        var frm = new byte[entries + columns.Length * 17 + 1];
+        frm[0] = 0xFE; frm[1] = 1;
+        BinaryPrimitives.WriteInt32LittleEndian(frm.AsSpan(67), formInfo);
+        BinaryPrimitives.WriteInt16LittleEndian(frm.AsSpan(formInfo + 258), (short)columns.Length);
+        for (int i = 0; i < columns.Length; i++)
+        {
+            int o = entries + i * 17;
+            frm[o + 3] = 4;                      // 길이
+            frm[o + 5] = (byte)(2 + i * 4);      // 레코드 안 위치 + 1
+            frm[o + 8] = 1;                      // 부호 있음
+            frm[o + 13] = 3;                     // MYSQL_TYPE_LONG
+        }
+        frm[^1] = 0xFF;
+        File.WriteAllBytes(Path.Combine(directory, table + ".frm"), [.. frm, .. columns.SelectMany(c => Encoding.UTF8.GetBytes(c).Append((byte)0xFF))]);
+
+        int recordLength = 1 + columns.Length * 4, records = rows.Length + 1;
+        var myi = new byte[256];
+        myi[0] = 254; myi[1] = 254;
+        BinaryPrimitives.WriteInt16BigEndian(myi.AsSpan(10), 100);
+        BinaryPrimitives.WriteInt16BigEndian(myi.AsSpan(12), 100);
+        BinaryPrimitives.WriteInt64BigEndian(myi.AsSpan(28), rows.Length);
+        BinaryPrimitives.WriteInt64BigEndian(myi.AsSpan(36), 1);
+        BinaryPrimitives.WriteInt64BigEndian(myi.AsSpan(68), records * recordLength);
+        BinaryPrimitives.WriteInt32BigEndian(myi.AsSpan(100 + 44), recordLength);
+        BinaryPrimitives.WriteInt32BigEndian(myi.AsSpan(100 + 48), recordLength);
+        BinaryPrimitives.WriteInt32BigEndian(myi.AsSpan(100 + 64), columns.Length + 1);
+        BinaryPrimitives.WriteInt16BigEndian(myi.AsSpan(200 + 2), 1); // 상태 바이트
+        for (int i = 0; i < columns.Length; i++)
+            BinaryPrimitives.WriteInt16BigEndian(myi.AsSpan(200 + (i + 1) * 7 + 2), 4);
+        File.WriteAllBytes(Path.Combine(directory, table + ".MYI"), myi);
+
+        var myd = new List<byte>();
+        var stored = rows.Select(r => (live: true, r)).ToList();
+        stored.Insert(deletedAt, (false, new int[columns.Length])); // 지운 행: 상태 바이트 0
+        foreach ((bool live, int[] row) in stored)
+        {
+            myd.Add(live ? (byte)1 : (byte)0);
+            foreach (int v in row) myd.AddRange(BitConverter.GetBytes(v));
+        }
+        File.WriteAllBytes(Path.Combine(directory, table + ".MYD"), myd.ToArray());
+    }
+
+    [Fact]
+    public void fnetWalletTableIsReadFromItsMyIsamFilesAndCheckedAgainstTheSchema()
+    {
+        string directory = Path.Combine(Path.GetTempPath(), "bv-fnet-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(directory);
+        try
+        {
+            writeMyIsamTable(directory, "wallettb", ["userid", "main", "sub"], [[7, 150000, 2000], [8, -1500, 0]], deletedAt: 1);
+            using (MyIsamTable table = MyIsamTable.open(directory, "wallettb"))
+            {
+                Assert.Empty(FnetSchema.validate(table));
+                var rows = new FnetReader(table).rows().Select(r => (r.getLong("UserId"), r.getDecimal("main"), r.getLong("sub"))).ToList();
+                Assert.Equal([(7L, 150000m, 2000L), (8L, -1500m, 0L)], rows);
+            }
+
+            // 열이 모자란 표는 스키마 검사에서 걸리고, 필요한 표가 없는 폴더는 열리지 않는다
+            writeMyIsamTable(directory, "wallettb", ["userid", "main"], [[7, 1]], deletedAt: 1);
+            using (MyIsamTable narrow = MyIsamTable.open(directory, "wallettb"))
+                Assert.Single(FnetSchema.validate(narrow));
+            Assert.False(FnetSource.tryOpen(directory, out FnetSource? source, out string message));
+            Assert.Null(source);
+            Assert.NotEmpty(message);
+        }
+        finally
+        {
+            Directory.Delete(directory, true);
+        }
+    }
+
+    [Fact]
+    public void backupJobRunsAtTheNextScheduledTimeAndSweepsOnlyOldBackupsBeyondTheNewestThree()
+    {
+        var at = new DateTime(2026, 3, 11, 10, 20, 0); // 수요일
+        Assert.Equal(new DateTime(2026, 3, 11, 11, 15, 0), BackupSchedule.getNextRunAt(BackupCycle.Hourly, 0, 15, 0, at));
+        Assert.Equal(new DateTime(2026, 3, 11, 10, 25, 0), BackupSchedule.getNextRunAt(BackupCycle.Hourly, 0, 25, 0, at));
+        Assert.Equal(new DateTime(2026, 3, 12, 3, 0, 0), BackupSchedule.getNextRunAt(BackupCycle.Daily, 3, 0, 0, new DateTime(2026, 3, 11, 3, 0, 0)));
+        Assert.Equal(new DateTime(2026, 3, 16, 2, 30, 0), BackupSchedule.getNextRunAt(BackupCycle.Weekly, 2, 30, 1, at));
+
+        string directory = Path.Combine(Path.GetTempPath(), "bv-sweep-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(directory);
+        try
+        {
+            foreach (int days in new[] { 1, 30, 31, 40, 50, -2 })
+                File.WriteAllBytes(Path.Combine(directory, BackupStore.makeFileName(DateTime.Now.AddDays(-days))), [1]);
+            File.WriteAllBytes(Path.Combine(directory, "KAFEBK_20000101_000000.7z.tmp"), [1]);
+
+            // 미래 파일(-2일)은 셈에서 빠지고, 최신 셋(1, 30, 31일)은 남고, 5일보다 오래된 나머지만 지운다
+            Assert.Equal(2, BackupStore.sweep(directory, 5));
+            Assert.Equal(4, BackupStore.list(directory).Count);
+            Assert.True(File.Exists(Path.Combine(directory, "KAFEBK_20000101_000000.7z.tmp")));
+        }
+        finally
+        {
+            Directory.Delete(directory, true);
+        }
+    }
+
+    [Fact]
+    public async Task dbHealthMarksTheDatabaseDownOnlyAfterTwoFailedPings()
+    {
+        // 다시 붙는 쪽(onReachable)은 WPF Application을 건드려 여기서는 돌지 않는다: 끊김 판정만 본다.
+        string live = string.Join(";", Global.settings.db.servers.Select(i => $"{i.host}:{i.port}"));
+        void connect(string server) => norveRio.wDB.initialize([server], null, null, "admin", "", "", Global.dbName);
+        try
+        {
+            connect("127.0.0.1:1"); // 아무도 듣지 않는 포트
+            Assert.True(await DbHealth.checkNowAsync()); // 한 번 실패는 아직 끊김이 아니다
+            Assert.False(DbHealth.isDown);
+            Assert.False(await DbHealth.checkNowAsync());
+            Assert.True(DbHealth.isDown);
+            Assert.NotNull(DbHealth.downSinceUtc);
+            Assert.Equal(DbHealth.Recovery.None, DbHealth.recovery); // 서비스 상태를 모르면 시작을 청하지 않는다
+        }
+        finally
+        {
+            connect(live);
+            typeof(DbHealth).GetProperty(nameof(DbHealth.isDown))!.SetValue(null, false);
+            typeof(DbHealth).GetProperty(nameof(DbHealth.downSinceUtc))!.SetValue(null, null);
+            typeof(DbHealth).GetField("_failures", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, 0);
         }
     }
 }
