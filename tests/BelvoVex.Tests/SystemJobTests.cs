@@ -4,6 +4,7 @@ using System.Text;
 using BelvoVex.Models;
 using BelvoVex.Utils;
 using BelvoVex.Utils.Fnet;
+using Lanrenor;
 using MongoDB.Bson;
 using MongoDB.Driver;
 
@@ -305,6 +306,106 @@ public sealed class SystemJobTests
             typeof(DbHealth).GetProperty(nameof(DbHealth.isDown))!.SetValue(null, false);
             typeof(DbHealth).GetProperty(nameof(DbHealth.downSinceUtc))!.SetValue(null, null);
             typeof(DbHealth).GetField("_failures", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, 0);
+        }
+    }
+
+    [Fact]
+    public async Task sessionJobTickClosesASessionWhoseAutoEndHasPassed()
+    {
+        uint ip = 0x0B000000u + (uint)Random.Shared.Next(1, 0xFFFFF);
+        var seat = new ClientLocal { ip = ip, number = 9500, name = "Job PC", registerDate = DateTime.UtcNow };
+        var staff = new Account { _id = "job-staff-" + Guid.NewGuid().ToString("N")[..8], registrationDate = DateTime.UtcNow };
+        await ClientLocal.insert(seat);
+        await Account.insert(staff);
+        try
+        {
+            await Prirafen.refreshClientCache();
+            var (started, session) = await SessionService.startStaffAsync(seat._id, staff);
+            Assert.Equal(SessionStartResult.Ok, started);
+
+            // 한 번의 틱: 자동 종료 시각이 지나지 않았으면 그대로, 지났으면 닫고 정산한다
+            MethodInfo tick = typeof(SessionJob).GetMethod("tickAsync", BindingFlags.NonPublic | BindingFlags.Static)!;
+            session.autoEndUtc = DateTime.UtcNow.AddMinutes(5);
+            await (Task)tick.Invoke(null, null)!;
+            Assert.Same(session, SessionCache.getByClientId(seat._id));
+
+            session.autoEndUtc = DateTime.UtcNow.AddSeconds(-1);
+            await (Task)tick.Invoke(null, null)!;
+            Assert.Null(SessionCache.getByClientId(seat._id));
+            Session stored = await Session.getById(session._id);
+            Assert.Equal((int)SessionState.Closed, stored.state);
+            Assert.Equal((int)CloseReason.ScreenLockAutoEnd, stored.closeReason);
+        }
+        finally
+        {
+            await Session.deleteMany(Session.F.Eq(i => i._clientId, seat._id));
+            await ClientLog.deleteMany(ClientLog.F.Eq(i => i._clientId, seat._id));
+            await ClientLocal.deleteOneById(seat._id);
+            await Account.deleteOneById(staff._id);
+            await Prirafen.refreshClientCache();
+        }
+    }
+
+    // 카운터 서비스(ObteRex)처럼 파이프를 받아 op마다 답한다. 취소될 때까지 몇 번이든.
+    private static async Task serveAsync(Func<CounterServiceRequest, CounterServiceResponse> answer, CancellationToken token)
+    {
+        try
+        {
+            while (!token.IsCancellationRequested)
+            {
+                using var server = new System.IO.Pipes.NamedPipeServerStream(CounterServiceProtocol.pipeName, System.IO.Pipes.PipeDirection.InOut, 1,
+                    System.IO.Pipes.PipeTransmissionMode.Byte, System.IO.Pipes.PipeOptions.Asynchronous);
+                await server.WaitForConnectionAsync(token);
+                var request = await CounterServiceProtocol.readAsync<CounterServiceRequest>(server, token);
+                await CounterServiceProtocol.writeAsync(server, answer(request!), token);
+            }
+        }
+        catch (OperationCanceledException) { }
+    }
+
+    private static async Task<Models.SystemLog?> waitForLogAsync(SystemLogAction action, string target)
+    {
+        for (int i = 0; i < 100; i++)
+        {
+            var found = await Models.SystemLog.get(Models.SystemLog.F.Eq(l => l.action, (int)action) & Models.SystemLog.F.Eq(l => l.target, target));
+            if (found != null) return found;
+            await Task.Delay(100);
+        }
+        return null;
+    }
+
+    [Fact]
+    public async Task remoteSupportJobReportsReadyWhenTheServiceFinishesAndFailedWhenItIsBusy()
+    {
+        string busyId = "m-busy-" + Guid.NewGuid().ToString("N")[..6], readyId = "m-ready-" + Guid.NewGuid().ToString("N")[..6];
+        CounterServiceResponse answer(CounterServiceRequest r) => new CounterServiceResponse
+        {
+            v = 1, nonce = r.nonce, result = (int)CounterServiceResult.Ok,
+            remoteSupportResult = r.op == "remoteSupport" && Encoding.UTF8.GetString(Convert.FromBase64String(r.remoteSupportTicket!)) == busyId
+                ? (int)CounterServiceRemoteResult.Busy : (int)CounterServiceRemoteResult.Ok,
+            remoteSupportJobId = "job-1",
+            remoteSupportState = (byte)RemoteSupportState.Ready,
+            remoteSupportSealed = Convert.ToBase64String([1, 2, 3]), rustDeskId = "123456789",
+        };
+        using var stop = new CancellationTokenSource();
+        Task serving = serveAsync(answer, stop.Token);
+        try
+        {
+            // 좌석 PC 처리기가 서명을 확인한 뒤 넘기는 자리: 표 바이트는 그대로 서비스로 간다
+            RemoteSupportJob.begin("id0", "id1", 1, Encoding.UTF8.GetBytes(readyId), [9], new RemoteSupportTicket { managerId = readyId, managerName = "Kim" });
+            Models.SystemLog? ready = await waitForLogAsync(SystemLogAction.RemoteSupportReady, $"Kim ({readyId})");
+            Assert.Equal("123456789", ready!.texts["rustdeskId"]);
+
+            for (int i = 0; i < 50 && RemoteSupportJob.liveState == RemoteSupportLiveState.Preparing; i++) await Task.Delay(100);
+            RemoteSupportJob.begin("id0", "id1", 2, Encoding.UTF8.GetBytes(busyId), [9], new RemoteSupportTicket { managerId = busyId, managerName = "Lee" });
+            Models.SystemLog? failed = await waitForLogAsync(SystemLogAction.RemoteSupportFailed, $"Lee ({busyId})");
+            Assert.Equal((int)RemoteSupportError.Busy, failed!.codes["remoteSupportError"]);
+        }
+        finally
+        {
+            stop.Cancel();
+            await serving;
+            await Models.SystemLog.deleteMany(Models.SystemLog.F.Regex(l => l.target, new BsonRegularExpression("m-(busy|ready)-")));
         }
     }
 }
