@@ -160,8 +160,9 @@ public sealed class StoreJobTests
             Assert.Equal(Money.defaultUnits, fresh.getChargeUnits());
             Assert.Equal(StoreLocal.defaultPauseMinutes, fresh.getPauseMinutes());
             Assert.Equal(CounterVoice.normalize(null), fresh.getCounterVoices());
+            Assert.Equal(StoreLocal.defaultClientLanguage, fresh.getReceiptLanguage());
 
-            // 충전 단위·요금 정책·운영·음성 패널이 StoreLocal에 모아 저장하는 값들
+            // 충전 단위·요금 정책·운영·음성·프린터 패널이 StoreLocal에 모아 저장하는 값들
             var updates = new List<UpdateDefinition<StoreLocal>>
             {
                 StoreLocal.U.Set(i => i.chargeUnits, new List<long> { 5000, 10000 }),
@@ -172,6 +173,7 @@ public sealed class StoreJobTests
                 StoreLocal.U.Set(i => i.pauseMinutes, 500),
                 StoreLocal.U.Set(i => i.clientAutoOff, false),
                 StoreLocal.U.Set(i => i.counterVoices, new List<int> { 99, (int)VoiceEvent.Message }),
+                StoreLocal.U.Set(i => i.receiptLanguage, "ko-kr"),
             };
             await StoreLocal.updateOneById(storeId, true, StoreLocal.U.Combine(updates));
 
@@ -184,6 +186,7 @@ public sealed class StoreJobTests
             Assert.Equal(StoreLocal.maxPauseMinutes, saved.getPauseMinutes());
             Assert.Equal(-1, saved.getClientAutoOffWire());
             Assert.Equal(new[] { (int)VoiceEvent.Message }, saved.getCounterVoices());
+            Assert.Equal("ko-kr", saved.getReceiptLanguage());
         });
     }
 
@@ -212,6 +215,54 @@ public sealed class StoreJobTests
         finally
         {
             await Account.deleteOneById(id);
+        }
+    }
+
+    [Fact]
+    public async Task aComboBundleNamesItsProductsAsTheyAreNowAndAComboWithIssuedTicketsIsKept()
+    {
+        string tag = Guid.NewGuid().ToString("N")[..8];
+        var product = new Product { _id = newId(), name = "Coffee " + tag, listPrice = 15000, discount = 5000, _unitId = newId(), registerDate = DateTime.UtcNow };
+        await Product.insert(product);
+        // 콤보 편집 창처럼: 상품 줄은 담을 때의 이름을 함께 적어 둔다
+        var combo = new Combo
+        {
+            name = "Bundle " + tag, price = 40000, timePrice = 30000, type = (int)ComboType.Duration, durationMinutes = 180,
+            sortOrder = await Combo.getNextSortOrder(), registerDate = DateTime.UtcNow,
+            seatGroups = [new ComboSeatGroup { _seatGroupId = newId() }],
+            products = [new ComboProduct { _productId = product._id, name = "Old coffee", quantity = 2 }],
+        };
+        await Combo.insert(combo);
+        try
+        {
+            Combo stored = await Combo.getById(combo._id);
+            Dictionary<string, Product> map = await ComboBundle.loadProductsAsync([stored]);
+            Assert.Equal($"Coffee {tag} ×2", ComboBundle.format(stored, map));
+            Assert.Equal(20000, ComboBundle.getListValue(stored.products, map));
+            Assert.Equal(30000, stored.getTimePrice());
+
+            // 고쳐 저장할 때 제 이름은 중복이 아니다
+            Assert.False(await Combo.existsName(stored.name, stored._id));
+            stored.price = 45000;
+            await Combo.replaceOne(Combo.Fid(stored._id), false, stored);
+            Assert.Equal(45000, (await Combo.getById(combo._id)).price);
+
+            // 발급된 이용권이 있으면 콤보 요금 패널은 지우지 않는다
+            Assert.Equal(0, await ComboTicket.countByComboId(combo._id));
+            await ComboTicket.C.Database.GetCollection<BsonDocument>("ComboTicket").InsertOneAsync(new BsonDocument { ["_id"] = ObjectId.GenerateNewId(), ["_comboId"] = ObjectId.Parse(combo._id), ["tag"] = tag });
+            Assert.Equal(1, await ComboTicket.countByComboId(combo._id));
+
+            // 상품이 지워지면 담을 때의 이름으로 보이고 묶음 줄에서는 빠진다
+            await Product.deleteOneById(product._id);
+            map = await ComboBundle.loadProductsAsync([stored]);
+            Assert.Equal("Old coffee ×2", ComboBundle.format(stored, map));
+            Assert.Empty(await ComboBundle.buildLinesAsync(stored));
+        }
+        finally
+        {
+            await Product.deleteOneById(product._id);
+            await Combo.deleteOneById(combo._id);
+            await ComboTicket.C.Database.GetCollection<BsonDocument>("ComboTicket").DeleteManyAsync(new BsonDocument("tag", tag));
         }
     }
 }
