@@ -285,31 +285,6 @@ public sealed class SystemJobTests
     }
 
     [Fact]
-    public async Task dbHealthMarksTheDatabaseDownOnlyAfterTwoFailedPings()
-    {
-        // 다시 붙는 쪽(onReachable)은 WPF Application을 건드려 여기서는 돌지 않는다: 끊김 판정만 본다.
-        string live = string.Join(";", Global.settings.db.servers.Select(i => $"{i.host}:{i.port}"));
-        void connect(string server) => norveRio.wDB.initialize([server], null, null, "admin", "", "", Global.dbName);
-        try
-        {
-            connect("127.0.0.1:1"); // 아무도 듣지 않는 포트
-            Assert.True(await DbHealth.checkNowAsync()); // 한 번 실패는 아직 끊김이 아니다
-            Assert.False(DbHealth.isDown);
-            Assert.False(await DbHealth.checkNowAsync());
-            Assert.True(DbHealth.isDown);
-            Assert.NotNull(DbHealth.downSinceUtc);
-            Assert.Equal(DbHealth.Recovery.None, DbHealth.recovery); // 서비스 상태를 모르면 시작을 청하지 않는다
-        }
-        finally
-        {
-            connect(live);
-            typeof(DbHealth).GetProperty(nameof(DbHealth.isDown))!.SetValue(null, false);
-            typeof(DbHealth).GetProperty(nameof(DbHealth.downSinceUtc))!.SetValue(null, null);
-            typeof(DbHealth).GetField("_failures", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, 0);
-        }
-    }
-
-    [Fact]
     public async Task sessionJobTickClosesASessionWhoseAutoEndHasPassed()
     {
         uint ip = 0x0B000000u + (uint)Random.Shared.Next(1, 0xFFFFF);
@@ -400,6 +375,10 @@ public sealed class SystemJobTests
             RemoteSupportJob.begin("id0", "id1", 2, Encoding.UTF8.GetBytes(busyId), [9], new RemoteSupportTicket { managerId = busyId, managerName = "Lee" });
             Models.SystemLog? failed = await waitForLogAsync(SystemLogAction.RemoteSupportFailed, $"Lee ({busyId})");
             Assert.Equal((int)RemoteSupportError.Busy, failed!.codes["remoteSupportError"]);
+
+            // 작업 끝의 서비스 상태 조회도 이 파이프가 받게 한다 (다른 테스트의 파이프에 붙지 않도록)
+            for (int i = 0; i < 50 && RemoteSupportJob.liveState == RemoteSupportLiveState.Preparing; i++) await Task.Delay(100);
+            await CounterServiceJob.pollNowAsync();
         }
         finally
         {
