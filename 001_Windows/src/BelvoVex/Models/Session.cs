@@ -310,7 +310,8 @@ public class Session : wCollectionBase2<Session>
             stopped = System.TimeSpan.Zero;
         }
         
-        System.DateTime newSegmentStart = segmentStartUtc + stopped;
+        // Kept on the epoch-millisecond grid bills use, so the whole minutes before the stop stay whole.
+        System.DateTime newSegmentStart = Lanrenor.Billing.fromEpochMs(Lanrenor.Billing.toEpochMs(segmentStartUtc) + (long)stopped.TotalMilliseconds);
         
         System.DateTime switchUtc = comboSwitchUtc;
         

@@ -876,6 +876,11 @@ namespace BelvoVex.Utils
             if (session.comboSwitchUtc == default || session.comboSwitchUtc != atUtc)
                 return false;
 
+            // The attached combo's run is used up to the switch before the next combo is resolved.
+            if (session.isComboActive() && !await ComboService.applyUsageAsync(session._comboTicketId, session.getComboType(),
+                    Billing.fullMinutes(Billing.toEpochMs(session.segmentStartUtc), Billing.toEpochMs(atUtc)), session._id, atUtc))
+                return false;
+
             FilterDefinition<Session> guard = Session.F.Eq(i => i.comboSwitchUtc, atUtc);
             return await foldAndResolveAsync(session, atUtc, guard, null);
         }
