@@ -449,6 +449,8 @@ public sealed class SessionJobTests
         ClientAccount member = await Stand.memberAsync(group, 1000);
         var (_, session) = await SessionService.startAsync(seat._id, member._id!, bySeat: true);
         await Stand.backdateAsync(session, 11);
+        // 캐시의 시작 시각은 DateTime.UtcNow 처럼 밀리초 아래 틱을 가진다
+        session.segmentStartUtc = session.segmentStartUtc.AddTicks(9999 - session.segmentStartUtc.Ticks % 10000);
         ClientLive live = ClientLive.get(seat._id);
         live.heldSessionId = session._id;
         live.lastSessionUtc = DateTime.UtcNow;
