@@ -37,17 +37,12 @@ internal static class Log
         }
     }
 
-    public static void write(string message)
-    {
-        append(message);
-    }
-
     public static void write(Exception exception, string message)
     {
-        append($"{message}{Environment.NewLine}{exception}");
+        write($"{message}{Environment.NewLine}{exception}");
     }
 
-    private static void append(string text)
+    public static void write(string text)
     {
         lock (gate)
         {
