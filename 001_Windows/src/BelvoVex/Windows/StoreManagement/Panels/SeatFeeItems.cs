@@ -27,38 +27,19 @@ public class FeeColumn : INotifyPropertyChanged
     public event PropertyChangedEventHandler? PropertyChanged;
 
     private void notify([CallerMemberName] string? propertyName = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+
+    public void notifyAll() => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(null));
 }
 
 /// <summary>
 /// One row of the fee grid: a seat group and its price per member group.
 /// </summary>
-public class FeeRow : INotifyPropertyChanged
+public class FeeRow : FeeColumn
 {
-    public string _id { get; init; } = "";
-
-    private string _name = "";
-
-    public string name
-    {
-        get => _name;
-        set
-        {
-            if (_name == value) return;
-            _name = value;
-            notify();
-        }
-    }
-
     public int seatCount { get; init; }
 
     /// <summary>Cells in column order.</summary>
     public ObservableCollection<FeeCell> cells { get; } = new();
-
-    public event PropertyChangedEventHandler? PropertyChanged;
-
-    private void notify([CallerMemberName] string? propertyName = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-
-    public void notifyAll() => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(null));
 }
 
 /// <summary>
@@ -113,23 +94,8 @@ public class FeeCell : INotifyPropertyChanged
 /// <summary>
 /// One seat group or member group in the group lists under the fee grid.
 /// </summary>
-public class GroupItem : INotifyPropertyChanged
+public class GroupItem : FeeColumn
 {
-    public string _id { get; init; } = "";
-
-    private string _name = "";
-
-    public string name
-    {
-        get => _name;
-        set
-        {
-            if (_name == value) return;
-            _name = value;
-            notify();
-        }
-    }
-
     /// <summary>The built-in default group, which cannot be deleted.</summary>
     public bool isDefault { get; init; }
 
@@ -139,10 +105,4 @@ public class GroupItem : INotifyPropertyChanged
     public int count { get; init; }
 
     public string countText => L.i.f(countFormatKey, count);
-
-    public event PropertyChangedEventHandler? PropertyChanged;
-
-    private void notify([CallerMemberName] string? propertyName = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-
-    public void notifyAll() => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(null));
 }
