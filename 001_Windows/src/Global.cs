@@ -13,7 +13,7 @@ using static norveRio.wCommon;
 
 namespace BelvoVex
 {
-    public static partial class Global
+    public class Global
     {
         public static Settings settings = new Settings();
         public static readonly norveRio.wEncDec encDec = new norveRio.wEncDec(20260715, "<SETTINGS_ENCRYPTION_KEY>");

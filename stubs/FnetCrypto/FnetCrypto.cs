@@ -9,13 +9,10 @@ public static class FnetCrypto
 {
 	public sealed class UserNameCipher
 	{
-		public string vid { get; }
-
 		public UserNameCipher(string vid)
 		{
 			if (string.IsNullOrWhiteSpace(vid))
 				throw new ArgumentException("An FNET vid is required.", nameof(vid));
-			this.vid = vid;
 		}
 
 		/// <summary>The plain user name of a stored ciphertext, or null when it can't be read.</summary>

@@ -13,13 +13,13 @@ using System.Text.RegularExpressions;
 
 namespace SevenZip
 {
-    public enum OutArchiveFormat { SevenZip, Zip, GZip, BZip2, Tar, XZ }
+    public enum OutArchiveFormat { SevenZip }
 
-    public enum CompressionMethod { Copy, Deflate, Deflate64, BZip2, Lzma, Lzma2, Ppmd, Default }
+    public enum CompressionMethod { Lzma2 }
 
-    public enum CompressionLevel { None, Fast, Low, Normal, High, Ultra }
+    public enum CompressionLevel { Normal }
 
-    public enum CompressionMode { Create, Append }
+    public enum CompressionMode { Create }
 
     public class SevenZipException : Exception
     {
@@ -34,17 +34,11 @@ namespace SevenZip
 
     public class FileNameEventArgs : EventArgs
     {
-        public FileNameEventArgs(string fileName, byte percentDone) { FileName = fileName; PercentDone = percentDone; }
-        public string FileName { get; }
-        public byte PercentDone { get; }
         public bool Cancel { get; set; }
     }
 
     public class FileInfoEventArgs : EventArgs
     {
-        public FileInfoEventArgs(ArchiveFileInfo fileInfo, byte percentDone) { FileInfo = fileInfo; PercentDone = percentDone; }
-        public ArchiveFileInfo FileInfo { get; }
-        public byte PercentDone { get; }
         public bool Cancel { get; set; }
     }
 
@@ -54,8 +48,6 @@ namespace SevenZip
         public string FileName { get; set; }
         public ulong Size { get; set; }
         public bool IsDirectory { get; set; }
-        public DateTime LastWriteTime { get; set; }
-        public uint Crc { get; set; }
     }
 
     public abstract class SevenZipBase
@@ -101,20 +93,9 @@ namespace SevenZip
         /// Runs 7z with -bsp1 -bb1: each "NN%" piece reports progress, each "+ name" / "- name" piece a file starting.
         /// A handler returning false stops (kills) the run.
         /// </summary>
-        internal static void run(IEnumerable<string> arguments, string workingDirectory, Action<byte> onProgress, Func<char, string, byte, bool> onFile)
+        internal static void run(IEnumerable<string> arguments, string workingDirectory, Action<byte> onProgress, Func<char, string, bool> onFile)
         {
-            ProcessStartInfo psi = new ProcessStartInfo(findTool())
-            {
-                WorkingDirectory = workingDirectory ?? Environment.CurrentDirectory,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false,
-                CreateNoWindow = true,
-                StandardOutputEncoding = Encoding.UTF8,
-                StandardErrorEncoding = Encoding.UTF8,
-            };
-            foreach (string argument in arguments)
-                psi.ArgumentList.Add(argument);
+            ProcessStartInfo psi = startInfo(arguments, workingDirectory);
             psi.ArgumentList.Add("-bsp1");
             psi.ArgumentList.Add("-bb1");
             psi.ArgumentList.Add("-y");
@@ -148,7 +129,7 @@ namespace SevenZip
                 text = text.TrimStart();
                 if (text.Length > 2 && (text[0] == '+' || text[0] == '-') && text[1] == ' ' && onFile != null)
                 {
-                    if (!onFile(text[0], text.Substring(2), percent))
+                    if (!onFile(text[0], text.Substring(2)))
                     {
                         canceled = true;
                         try { process.Kill(true); } catch { }
@@ -177,6 +158,23 @@ namespace SevenZip
             onProgress?.Invoke(100);
         }
 
+        internal static ProcessStartInfo startInfo(IEnumerable<string> arguments, string workingDirectory = null)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo(findTool())
+            {
+                WorkingDirectory = workingDirectory ?? Environment.CurrentDirectory,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                StandardOutputEncoding = Encoding.UTF8,
+                StandardErrorEncoding = Encoding.UTF8,
+            };
+            foreach (string argument in arguments)
+                psi.ArgumentList.Add(argument);
+            return psi;
+        }
+
         internal static string writeListFile(IEnumerable<string> names)
         {
             string path = Path.GetTempFileName();
@@ -187,10 +185,10 @@ namespace SevenZip
 
     public class SevenZipCompressor : SevenZipBase
     {
-        public OutArchiveFormat ArchiveFormat { get; set; } = OutArchiveFormat.SevenZip;
-        public CompressionMethod CompressionMethod { get; set; } = CompressionMethod.Default;
-        public CompressionLevel CompressionLevel { get; set; } = CompressionLevel.Normal;
-        public CompressionMode CompressionMode { get; set; } = CompressionMode.Create;
+        public OutArchiveFormat ArchiveFormat { get; set; }
+        public CompressionMethod CompressionMethod { get; set; }
+        public CompressionLevel CompressionLevel { get; set; }
+        public CompressionMode CompressionMode { get; set; }
         public bool DirectoryStructure { get; set; } = true;
         public bool PreserveDirectoryRoot { get; set; }
         public bool IncludeEmptyDirectories { get; set; }
@@ -216,15 +214,13 @@ namespace SevenZip
             }
 
             string archivePath = Path.GetFullPath(archiveName);
-            if (CompressionMode == CompressionMode.Create && File.Exists(archivePath))
+            if (File.Exists(archivePath))
                 File.Delete(archivePath);
 
             string listFile = writeListFile(names);
             try
             {
-                List<string> arguments = new List<string> { "a", "-t" + formatName(), "-mx=" + levelNumber(), "-scsUTF-8", "-spd" };
-                if (ArchiveFormat == OutArchiveFormat.SevenZip && CompressionMethod != CompressionMethod.Default)
-                    arguments.Add("-m0=" + CompressionMethod.ToString().ToLowerInvariant());
+                List<string> arguments = new List<string> { "a", "-t7z", "-mx=5", "-m0=lzma2", "-scsUTF-8", "-spd" };
                 if (!string.IsNullOrEmpty(password))
                     arguments.Add("-p" + password);
                 arguments.Add(archivePath);
@@ -232,11 +228,11 @@ namespace SevenZip
 
                 run(arguments, baseDirectory,
                     percent => Compressing?.Invoke(this, new ProgressEventArgs(percent)),
-                    (mark, name, percent) =>
+                    (mark, name) =>
                     {
                         if (mark != '+')
                             return true;
-                        FileNameEventArgs e = new FileNameEventArgs(name, percent);
+                        FileNameEventArgs e = new FileNameEventArgs();
                         FileCompressionStarted?.Invoke(this, e);
                         return !e.Cancel;
                     });
@@ -245,32 +241,6 @@ namespace SevenZip
             {
                 File.Delete(listFile);
             }
-        }
-
-        string formatName()
-        {
-            return ArchiveFormat switch
-            {
-                OutArchiveFormat.SevenZip => "7z",
-                OutArchiveFormat.Zip => "zip",
-                OutArchiveFormat.GZip => "gzip",
-                OutArchiveFormat.BZip2 => "bzip2",
-                OutArchiveFormat.Tar => "tar",
-                _ => "xz",
-            };
-        }
-
-        int levelNumber()
-        {
-            return CompressionLevel switch
-            {
-                CompressionLevel.None => 0,
-                CompressionLevel.Fast => 1,
-                CompressionLevel.Low => 3,
-                CompressionLevel.Normal => 5,
-                CompressionLevel.High => 7,
-                _ => 9,
-            };
         }
     }
 
@@ -304,18 +274,7 @@ namespace SevenZip
 
         List<ArchiveFileInfo> list()
         {
-            ProcessStartInfo psi = new ProcessStartInfo(findTool())
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false,
-                CreateNoWindow = true,
-                StandardOutputEncoding = Encoding.UTF8,
-            };
-            foreach (string argument in new[] { "l", "-slt", "-ba", "-scsUTF-8", _archivePath })
-                psi.ArgumentList.Add(argument);
-
-            using Process process = Process.Start(psi);
+            using Process process = Process.Start(startInfo(new[] { "l", "-slt", "-ba", "-scsUTF-8", _archivePath }));
             System.Threading.Tasks.Task<string> error = process.StandardError.ReadToEndAsync();
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
@@ -332,16 +291,12 @@ namespace SevenZip
                 fields.TryGetValue("Attributes", out string attributes);
                 fields.TryGetValue("Folder", out string folder);
                 ulong.TryParse(fields.GetValueOrDefault("Size"), out ulong size);
-                DateTime.TryParse(fields.GetValueOrDefault("Modified"), out DateTime modified);
-                uint.TryParse(fields.GetValueOrDefault("CRC"), System.Globalization.NumberStyles.HexNumber, null, out uint crc);
                 files.Add(new ArchiveFileInfo
                 {
                     Index = files.Count,
                     FileName = path,
                     Size = size,
                     IsDirectory = folder == "+" || (attributes ?? "").StartsWith("D", StringComparison.Ordinal),
-                    LastWriteTime = modified,
-                    Crc = crc,
                 });
                 fields.Clear();
             }
@@ -366,26 +321,21 @@ namespace SevenZip
         /// <summary>Unpacks the entries at the given indexes into directory.</summary>
         public void ExtractFiles(string directory, params int[] indexes)
         {
-            Dictionary<string, ArchiveFileInfo> byName = new Dictionary<string, ArchiveFileInfo>(StringComparer.Ordinal);
-            foreach (int index in indexes)
-            {
-                ArchiveFileInfo info = ArchiveFileData[index];
-                byName[info.FileName] = info;
-            }
-            if (byName.Count == 0)
+            HashSet<string> names = new HashSet<string>(indexes.Select(i => ArchiveFileData[i].FileName), StringComparer.Ordinal);
+            if (names.Count == 0)
                 return;
 
             Directory.CreateDirectory(directory);
-            string listFile = writeListFile(byName.Keys);
+            string listFile = writeListFile(names);
             try
             {
                 run(new[] { PreserveDirectoryStructure ? "x" : "e", "-scsUTF-8", "-spd", "-o" + Path.GetFullPath(directory), _archivePath, "@" + listFile }, null,
                     percent => Extracting?.Invoke(this, new ProgressEventArgs(percent)),
-                    (mark, name, percent) =>
+                    (mark, name) =>
                     {
-                        if (mark != '-' || !byName.TryGetValue(name, out ArchiveFileInfo info))
+                        if (mark != '-' || !names.Contains(name))
                             return true;
-                        FileInfoEventArgs e = new FileInfoEventArgs(info, percent);
+                        FileInfoEventArgs e = new FileInfoEventArgs();
                         FileExtractionStarted?.Invoke(this, e);
                         return !e.Cancel;
                     });

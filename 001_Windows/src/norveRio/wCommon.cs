@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
-using System.Windows.Threading;
 
 namespace norveRio
 {
@@ -55,16 +53,6 @@ namespace norveRio
             }
         }
 
-        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, object> _lockMap = new System.Runtime.CompilerServices.ConditionalWeakTable<object, object>();
-
-        /// <summary>
-        /// 객체별 잠금 객체
-        /// </summary>
-        public static object getLock(object target)
-        {
-            return _lockMap.GetValue(target, _ => new object());
-        }
-
         /// <summary>
         /// 바이트 수를 읽기 쉬운 단위로 (예: 1.5 MB)
         /// </summary>
@@ -109,7 +97,7 @@ namespace norveRio
         /// </summary>
         public static byte[] hexStringToBytes(string hex)
         {
-            if (hex == null || (hex.Length % 2) != 0)
+            if (hex == null)
                 return null;
 
             try
@@ -120,89 +108,6 @@ namespace norveRio
             {
                 return null;
             }
-        }
-
-        public static string getStartupPath()
-        {
-            string path = Environment.ProcessPath;
-
-            return string.IsNullOrEmpty(path) ? baseDirectory : Path.GetDirectoryName(path);
-        }
-
-        public static string? getParentPath(string path)
-        {
-            if (string.IsNullOrEmpty(path))
-                return null;
-
-            return Path.GetDirectoryName(path.TrimEnd('\\', '/'));
-        }
-
-        public static string combinePath(params string[] paths)
-        {
-            return Path.GetFullPath(Path.Combine(paths));
-        }
-
-        public static bool directoryCreate(string path)
-        {
-            try
-            {
-                Directory.CreateDirectory(path);
-                return true;
-            }
-            catch (Exception ex)
-            {
-                wLogger.log(ex, $"[wCommon] Failed to create a directory. ({path})");
-                return false;
-            }
-        }
-
-        /// <summary>
-        /// 폴더를 하위 폴더까지 복사한다.
-        /// </summary>
-        public static bool directoryCopy(string sourcePath, string destinationPath, bool overwrite)
-        {
-            try
-            {
-                DirectoryInfo source = new DirectoryInfo(sourcePath);
-
-                Directory.CreateDirectory(destinationPath);
-
-                foreach (FileInfo file in source.GetFiles())
-                {
-                    file.CopyTo(Path.Combine(destinationPath, file.Name), overwrite);
-                }
-
-                foreach (DirectoryInfo directory in source.GetDirectories())
-                {
-                    if (!directoryCopy(directory.FullName, Path.Combine(destinationPath, directory.Name), overwrite))
-                        return false;
-                }
-
-                return true;
-            }
-            catch (Exception ex)
-            {
-                wLogger.log(ex, $"[wCommon] Failed to copy a directory. ({sourcePath} -> {destinationPath})");
-                return false;
-            }
-        }
-
-        /// <summary>
-        /// 대기 중인 UI 메시지를 처리한다. UI 스레드가 아니면 잠깐 양보만 한다.
-        /// </summary>
-        public static void doEvent()
-        {
-            Dispatcher dispatcher = Dispatcher.FromThread(System.Threading.Thread.CurrentThread);
-
-            if (dispatcher == null)
-            {
-                System.Threading.Thread.Yield();
-                return;
-            }
-
-            DispatcherFrame frame = new DispatcherFrame();
-            dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => frame.Continue = false));
-            Dispatcher.PushFrame(frame);
         }
     }
 }

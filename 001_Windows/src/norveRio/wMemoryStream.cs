@@ -42,8 +42,6 @@ namespace norveRio
 
         public byte[] data() => _buffer;
         public long size() => _size;
-        public long position => _position;
-        public long remain => _size - _position;
 
         /// <summary>
         /// 최소 capacity 바이트를 담을 수 있게 미리 늘린다.
@@ -119,61 +117,60 @@ namespace norveRio
         }
 
         /// <summary>
+        /// 길이(uint)를 읽는다. null 이면 length = -1.
         /// 길이가 maxLength 를 넘거나 남은 바이트가 모자라면 false (위치는 그대로)
         /// </summary>
-        public bool readBytes(out byte[] bytes, uint maxLength = uint.MaxValue)
+        bool readLength(out int length, uint maxLength)
         {
-            bytes = null;
+            length = -1;
             int start = _position;
 
-            if (!read(out uint length))
+            if (!read(out uint value))
                 return false;
 
-            if (length == nullLength)
+            if (value == nullLength)
                 return true;
 
-            if (length > maxLength || length > _size - _position)
+            if (value > maxLength || value > _size - _position)
             {
                 _position = start;
                 return false;
             }
 
-            bytes = _buffer.AsSpan(_position, (int)length).ToArray();
-            _position += (int)length;
+            length = (int)value;
+            return true;
+        }
+
+        public bool readBytes(out byte[] bytes, uint maxLength = uint.MaxValue)
+        {
+            bytes = null;
+
+            if (!readLength(out int length, maxLength))
+                return false;
+
+            if (length >= 0)
+            {
+                bytes = _buffer.AsSpan(_position, length).ToArray();
+                _position += length;
+            }
             return true;
         }
 
         /// <summary>
-        /// maxLength 는 UTF-8 바이트 수. 넘거나 남은 바이트가 모자라면 false (위치는 그대로)
+        /// maxLength 는 UTF-8 바이트 수
         /// </summary>
         public bool readString(out string value, uint maxLength = uint.MaxValue)
         {
             value = null;
-            int start = _position;
 
-            if (!read(out uint length))
+            if (!readLength(out int length, maxLength))
                 return false;
 
-            if (length == nullLength)
-                return true;
-
-            if (length > maxLength || length > _size - _position)
+            if (length >= 0)
             {
-                _position = start;
-                return false;
+                value = Encoding.UTF8.GetString(_buffer, _position, length);
+                _position += length;
             }
-
-            try
-            {
-                value = Encoding.UTF8.GetString(_buffer, _position, (int)length);
-            }
-            catch (ArgumentException)
-            {
-                _position = start;
-                return false;
-            }
-
-            _position += (int)length;
             return true;
         }
     }

@@ -8,8 +8,6 @@ namespace norveRio
     /// </summary>
     public class wPacket2 : wMemoryStream
     {
-        public readonly byte[] sign;
-        public readonly byte version;
         public readonly byte id;
 
         /// <summary>
@@ -18,8 +16,6 @@ namespace norveRio
         public wPacket2(byte[] sign, byte version, byte id, int capacity = 256)
             : base(sign.Length + 2 + capacity)
         {
-            this.sign = sign;
-            this.version = version;
             this.id = id;
 
             sign.CopyTo(_buffer, 0);
@@ -28,13 +24,11 @@ namespace norveRio
             _size = sign.Length + 2;
         }
 
-        wPacket2(byte[] sign, byte[] bytes)
+        wPacket2(int signLength, byte[] bytes)
             : base(bytes)
         {
-            this.sign = sign;
-            version = bytes[sign.Length];
-            id = bytes[sign.Length + 1];
-            _position = sign.Length + 2;
+            id = bytes[signLength + 1];
+            _position = signLength + 2;
         }
 
         /// <summary>
@@ -50,7 +44,7 @@ namespace norveRio
             if (!bytes.AsSpan(offset, sign.Length).SequenceEqual(sign))
                 return false;
 
-            packet = new wPacket2(sign, bytes.AsSpan(offset, count).ToArray());
+            packet = new wPacket2(sign.Length, bytes.AsSpan(offset, count).ToArray());
             return true;
         }
 
