@@ -3,7 +3,7 @@
 // server takes its place for LanrenorDbSetup's bootstrap/verify and for the tests of BelvoVex's services.
 // It speaks the wire protocol MongoDB.Driver uses (OP_MSG, and OP_QUERY for the legacy first hello) and
 // answers the commands the project's code sends: hello, SCRAM-SHA-1/256 against stored users (localhost
-// exception while none exists), createUser, replSetInitiate/GetStatus/GetConfig, CRUD, aggregate, indexes.
+// exception while none exists), createUser, replSetInitiate, CRUD, aggregate, distinct, indexes, dbStats.
 // Queries, update operators and pipelines are evaluated by mingo. Data lives in memory only.
 //
 //   node mongod.js --config <mongod.cfg>                 (net.port, replication.replSetName, security.*)
@@ -38,11 +38,6 @@ function readConfig(file) {
 
 function scalar(text) {
     text = text.trim();
-    if (text.startsWith('"')) {
-        const m = /^"((?:[^"\\]|\\.)*)"/.exec(text);
-        return m ? m[1].replace(/\\(x[0-9a-fA-F]{2}|u[0-9a-fA-F]{4}|.)/g, (_, e) =>
-            e.length > 1 ? String.fromCharCode(parseInt(e.slice(1), 16)) : ({ n: '\n', t: '\t', r: '\r', 0: '\0' })[e] ?? e) : text;
-    }
     if (text.startsWith("'")) {
         const m = /^'((?:[^']|'')*)'/.exec(text);
         return m ? m[1].replace(/''/g, "'") : text;
@@ -53,11 +48,11 @@ function scalar(text) {
 function readOptions(argv) {
     const o = { port: 27017, bindIp: '127.0.0.1', replSet: '', auth: false, keyFile: '', dbPath: '' };
     // The config file is read first: options on the command line win over it, as with mongod.
-    const at = argv.findIndex(a => a === '--config' || a === '-f');
+    const at = argv.indexOf('--config');
     if (at >= 0) argv = [...argv.slice(at, at + 2), ...argv.slice(0, at), ...argv.slice(at + 2)];
     for (let i = 0; i < argv.length; i++) {
         const a = argv[i], next = () => argv[++i];
-        if (a === '--config' || a === '-f') {
+        if (a === '--config') {
             const c = readConfig(next());
             if (c['net.port']) o.port = Number(c['net.port']);
             if (c['net.bindIp']) o.bindIp = c['net.bindIp'];
@@ -67,12 +62,8 @@ function readOptions(argv) {
             if (c['storage.dbPath']) o.dbPath = c['storage.dbPath'];
         }
         else if (a === '--port') o.port = Number(next());
-        else if (a === '--bind_ip') o.bindIp = next();
         else if (a === '--replSet') o.replSet = next();
-        else if (a === '--keyFile') o.keyFile = next();
-        else if (a === '--dbpath') o.dbPath = next();
         else if (a === '--auth') o.auth = true;
-        else if (a === '--noauth') o.auth = false;
         else fail(`Unrecognized option: ${a}`);
     }
     if (!Number.isInteger(o.port) || o.port < 0 || o.port > 65535) fail(`Invalid port: ${o.port}`);
@@ -102,11 +93,10 @@ class CommandError extends Error {
 }
 const err = (code, codeName, message, extra) => new CommandError(code, codeName, message, extra);
 
-const dbs = new Map();           // db name -> Map(collection name -> { docs, indexes, uuid })
+const dbs = new Map();           // db name -> Map(collection name -> { docs, indexes })
 const cursors = new Map();       // cursor id -> { ns, docs, pos }
 let nextCursorId = 1000n, nextConnectionId = 0, nextConversationId = 0;
 let replConfig = null;           // replica set config once initiated
-const startedAt = Date.now();
 
 function collection(db, name, create) {
     let colls = dbs.get(db);
@@ -116,7 +106,7 @@ function collection(db, name, create) {
     }
     let coll = colls.get(name);
     if (!coll && create) {
-        colls.set(name, coll = { docs: [], indexes: [{ v: 2, key: { _id: 1 }, name: '_id_' }], uuid: newUuid() });
+        colls.set(name, coll = { docs: [], indexes: [{ v: 2, key: { _id: 1 }, name: '_id_' }] });
     }
     return coll || null;
 }
@@ -149,7 +139,6 @@ class UniqueGuard {
     keyOf(entry, doc) {
         if (entry.partial && !entry.partial.test(doc)) return null;
         const values = entry.fields.map(f => pathValue(doc, f));
-        if (entry.ix.sparse && values.every(v => v === undefined)) return null;
         return { values, text: canonical(values) };
     }
     check(doc, except) {
@@ -264,52 +253,19 @@ function saslContinue(conn, cmd) {
     return { conversationId: s.id, done: s.skipEmptyExchange, payload: new Binary(Buffer.from(`v=${serverSignature}`)), ok: 1 };
 }
 
-// What each command needs of the signed-in user's roles.
-const actionOf = {
-    find: 'read', getMore: 'read', killCursors: 'read', count: 'read', distinct: 'read', aggregate: 'read',
-    listIndexes: 'read', listCollections: 'read', dbStats: 'read',
-    insert: 'write', update: 'write', delete: 'write', findAndModify: 'write', createIndexes: 'write', create: 'write', drop: 'write',
-    dropDatabase: 'write', createUser: 'userAdmin',
-    replSetInitiate: 'cluster', replSetGetStatus: 'clusterMonitor', replSetGetConfig: 'clusterMonitor'
-};
-const noAuthCommands = new Set(['hello', 'isMaster', 'ismaster', 'saslStart', 'saslContinue', 'ping', 'buildInfo', 'buildinfo', 'endSessions', 'logout']);
+const noAuthCommands = new Set(['hello', 'isMaster', 'saslStart', 'saslContinue', 'ping', 'endSessions']);
 
-function roleGrants({ role, db: roleDb }, action, db) {
-    const here = roleDb === db;
-    switch (role) {
-        case 'root': case '__system': return true;
-        case 'readWriteAnyDatabase': return action === 'read' || action === 'write';
-        case 'readAnyDatabase': return action === 'read';
-        case 'userAdminAnyDatabase': return action === 'userAdmin';
-        case 'clusterAdmin': case 'clusterManager': return action === 'cluster' || action === 'clusterMonitor';
-        case 'clusterMonitor': return action === 'clusterMonitor';
-        case 'dbOwner': return here && (action === 'read' || action === 'write' || action === 'userAdmin');
-        case 'readWrite': return here && (action === 'read' || action === 'write');
-        case 'read': return here && action === 'read';
-        case 'userAdmin': return here && action === 'userAdmin';
-        default: return false;
-    }
-}
-
-function authorize(conn, name, db, cmd) {
+// The project creates only users with the root role: signed in is allowed everything.
+function authorize(conn, name) {
     if (!opts.auth || noAuthCommands.has(name) || !anyUser()) return;   // localhost exception: no user yet
     if (!conn.user) throw err(13, 'Unauthorized', `Command ${name} requires authentication`);
-    const action = actionOf[name];
-    if (action && !conn.user.roles.some(r => roleGrants(r, action, db))) {
-        throw err(13, 'Unauthorized', `not authorized on ${db} to execute command { ${name}: ${EJSON.stringify(cmd[name])} }`);
-    }
 }
 
 // ---------------------------------------------------------------- replica set
 const myHosts = () => [`127.0.0.1:${server.address().port}`, `localhost:${server.address().port}`, `${os.hostname()}:${server.address().port}`];
 const selfMember = config => config.members.find(m => myHosts().includes(String(m.host)));
 
-function isPrimary() {
-    if (!opts.replSet) return true;
-    if (!replConfig) return false;
-    const votes = replConfig.members.reduce((sum, m) => sum + (m.votes ?? 1), 0);
-    return (selfMember(replConfig).votes ?? 1) * 2 > votes;
-}
+const isPrimary = () => !opts.replSet || !!replConfig;
 
 function requirePrimary() {
     if (!isPrimary()) throw err(10107, 'NotWritablePrimary', 'not primary');
@@ -323,7 +279,7 @@ function hello(conn, cmd, legacy) {
     if (opts.replSet && replConfig) {
         const me = selfMember(replConfig);
         Object.assign(reply, {
-            hosts: replConfig.members.filter(m => !m.arbiterOnly).map(m => m.host), setName: replConfig._id, setVersion: replConfig.version,
+            hosts: replConfig.members.map(m => m.host), setName: replConfig._id, setVersion: replConfig.version,
             secondary: !primary, primary: primary ? me.host : undefined, me: me.host,
             electionId: primary ? new ObjectId('7fffffff0000000000000001') : undefined
         });
@@ -353,8 +309,7 @@ function hello(conn, cmd, legacy) {
 function replSetInitiate(cmd) {
     if (!opts.replSet) throw err(76, 'NoReplicationEnabled', 'This node was not started with replication enabled.');
     if (replConfig) throw err(23, 'AlreadyInitialized', 'already initialized');
-    const given = cmd.replSetInitiate && typeof cmd.replSetInitiate === 'object' ? cmd.replSetInitiate : null;
-    const config = given ? clone(given) : { _id: opts.replSet, members: [{ _id: 0, host: `127.0.0.1:${server.address().port}` }] };
+    const config = clone(cmd.replSetInitiate);
     if (config._id !== opts.replSet) {
         throw err(93, 'InvalidReplicaSetConfig', `Rejecting initiate with a set name that differs from command line set name, initiate set name: ${config._id}, command line set name: ${opts.replSet}`);
     }
@@ -373,24 +328,6 @@ function replSetInitiate(cmd) {
     replConfig = config;
     console.log(`replica set ${config._id} initiated; this node is ${isPrimary() ? 'PRIMARY' : 'SECONDARY'}`);
     return { ok: 1 };
-}
-
-function requireReplConfig() {
-    if (!opts.replSet) throw err(76, 'NoReplicationEnabled', 'not running with --replSet');
-    if (!replConfig) throw err(94, 'NotYetInitialized', 'no replset config has been received');
-}
-
-function replSetGetStatus() {
-    requireReplConfig();
-    const me = selfMember(replConfig), primary = isPrimary();
-    return {
-        set: replConfig._id, date: new Date(), myState: primary ? 1 : 2, term: Long.fromNumber(1),
-        heartbeatIntervalMillis: Long.fromNumber(2000),
-        members: replConfig.members.map(m => m === me
-            ? { _id: m._id, name: m.host, health: 1, state: primary ? 1 : 2, stateStr: primary ? 'PRIMARY' : 'SECONDARY', uptime: Math.floor((Date.now() - startedAt) / 1000), self: true }
-            : { _id: m._id, name: m.host, health: 0, state: 8, stateStr: '(not reachable/healthy)', uptime: 0 }),
-        ok: 1
-    };
 }
 
 // ---------------------------------------------------------------- cursors
@@ -418,8 +355,8 @@ function matching(coll, filter, sort, options) {
     return sort && Object.keys(sort).length ? found.sort(sort).all() : found.all();
 }
 
-const project = (doc, projection, options) => projection && Object.keys(projection).length
-    ? mingo.find([doc], {}, projection, options).all()[0] : doc;
+const project = (doc, projection) => projection && Object.keys(projection).length
+    ? mingo.find([doc], {}, projection).all()[0] : doc;
 
 function upsertSeed(query, out = {}) {
     // The equality parts of the filter become the fields of an upserted document.
@@ -433,8 +370,8 @@ function upsertSeed(query, out = {}) {
 }
 
 // Returns the new form of a document after update "u" (operators, a pipeline or a replacement).
-function applyUpdate(doc, u, arrayFilters, query, inserting, options) {
-    if (Array.isArray(u)) return mingo.aggregate([clone(doc)], u, options)[0];
+function applyUpdate(doc, u, query, inserting) {
+    if (Array.isArray(u)) return mingo.aggregate([clone(doc)], u)[0];
     if (!isOperatorDoc(u)) {
         if (u._id !== undefined && doc._id !== undefined && canonical(u._id) !== canonical(doc._id)) {
             throw err(66, 'ImmutableField', "After applying the update, the (immutable) field '_id' was found to have been altered");
@@ -447,18 +384,18 @@ function applyUpdate(doc, u, arrayFilters, query, inserting, options) {
         delete ops.$setOnInsert;
     }
     const next = clone(doc);
-    if (Object.keys(ops).length) mingo.update(next, ops, arrayFilters, inserting ? undefined : query, { queryOptions: options });
+    if (Object.keys(ops).length) mingo.update(next, ops, undefined, inserting ? undefined : query);
     if (!inserting && canonical(next._id) !== canonical(doc._id)) {
         throw err(66, 'ImmutableField', "Performing an update on the path '_id' would modify the immutable field '_id'");
     }
     return next;
 }
 
-function upsertDocument(query, u, arrayFilters, options) {
+function upsertDocument(query, u) {
     const { _id, ...seed } = upsertSeed(query);
     const base = _id === undefined ? {} : { _id };
     if (Object.keys(seed).length) mingo.update(base, { $set: seed });
-    const doc = applyUpdate(base, u, arrayFilters, query, true, options);
+    const doc = applyUpdate(base, u, query, true);
     return doc._id === undefined ? { _id: new ObjectId(), ...doc } : { _id: doc._id, ...doc };
 }
 
@@ -493,12 +430,10 @@ function updateCommand(db, cmd) {
     (cmd.updates || []).forEach((op, index) => {
         if (writeErrors.length && cmd.ordered !== false) return;
         try {
-            const options = { collation: op.collation, variables: cmd.let };
-            if (op.multi && !Array.isArray(op.u) && !isOperatorDoc(op.u)) throw err(9, 'FailedToParse', 'multi update is not supported for replacement-style update');
-            let targets = matching(coll, op.q, op.sort, options);
+            let targets = matching(coll, op.q);
             if (!op.multi) targets = targets.slice(0, 1);
             for (const doc of targets) {
-                const next = applyUpdate(doc, op.u, op.arrayFilters, op.q, false, options);
+                const next = applyUpdate(doc, op.u, op.q, false);
                 n++;
                 if (sameDoc(doc, next)) continue;
                 guard.replace(doc, next);
@@ -506,7 +441,7 @@ function updateCommand(db, cmd) {
                 nModified++;
             }
             if (!targets.length && op.upsert) {
-                const doc = upsertDocument(op.q, op.u, op.arrayFilters, options);
+                const doc = upsertDocument(op.q, op.u);
                 guard.check(doc);
                 guard.add(doc);
                 coll.docs.push(doc);
@@ -527,7 +462,7 @@ function deleteCommand(db, cmd) {
     const coll = collection(db, cmd.delete, false);
     let n = 0;
     for (const op of cmd.deletes || []) {
-        let targets = matching(coll, op.q, null, { collation: op.collation });
+        let targets = matching(coll, op.q);
         if (op.limit) targets = targets.slice(0, op.limit);
         const gone = new Set(targets);
         if (gone.size) coll.docs = coll.docs.filter(d => !gone.has(d));
@@ -538,18 +473,13 @@ function deleteCommand(db, cmd) {
 
 function findAndModify(db, cmd) {
     requirePrimary();
-    const name = cmd.findAndModify ?? cmd.findandmodify;
-    const coll = collection(db, name, !cmd.remove), options = { collation: cmd.collation, variables: cmd.let };
-    const target = matching(coll, cmd.query, cmd.sort, options)[0];
-    const shown = doc => doc ? project(doc, cmd.fields, options) : null;
-    if (cmd.remove) {
-        if (target) coll.docs = coll.docs.filter(d => d !== target);
-        return { lastErrorObject: { n: target ? 1 : 0 }, value: shown(target), ok: 1 };
-    }
-    if (cmd.update === undefined) throw err(9, 'FailedToParse', 'Either an update or remove=true must be specified');
+    const name = cmd.findAndModify;
+    const coll = collection(db, name, true);
+    const target = matching(coll, cmd.query, cmd.sort)[0];
+    const shown = doc => doc ? project(doc, cmd.fields) : null;
     const guard = new UniqueGuard(db, name, coll);
     if (target) {
-        const next = applyUpdate(target, cmd.update, cmd.arrayFilters, cmd.query, false, options);
+        const next = applyUpdate(target, cmd.update, cmd.query, false);
         if (!sameDoc(target, next)) {
             guard.replace(target, next);
             coll.docs[coll.docs.indexOf(target)] = next;
@@ -557,7 +487,7 @@ function findAndModify(db, cmd) {
         return { lastErrorObject: { n: 1, updatedExisting: true }, value: shown(cmd.new ? next : target), ok: 1 };
     }
     if (!cmd.upsert) return { lastErrorObject: { n: 0, updatedExisting: false }, value: null, ok: 1 };
-    const doc = upsertDocument(cmd.query, cmd.update, cmd.arrayFilters, options);
+    const doc = upsertDocument(cmd.query, cmd.update);
     guard.check(doc);
     guard.add(doc);
     coll.docs.push(doc);
@@ -565,8 +495,8 @@ function findAndModify(db, cmd) {
 }
 
 function findCommand(db, cmd) {
-    const coll = collection(db, cmd.find, false), options = { collation: cmd.collation, variables: cmd.let };
-    let docs = coll ? new mingo.Query(cmd.filter || {}, options).find(coll.docs, cmd.projection && Object.keys(cmd.projection).length ? cmd.projection : undefined) : null;
+    const coll = collection(db, cmd.find, false);
+    let docs = coll ? new mingo.Query(cmd.filter || {}).find(coll.docs, cmd.projection && Object.keys(cmd.projection).length ? cmd.projection : undefined) : null;
     if (docs) {
         if (cmd.sort && Object.keys(cmd.sort).length) docs = docs.sort(cmd.sort);
         if (cmd.skip) docs = docs.skip(cmd.skip);
@@ -585,25 +515,15 @@ const toObjectIdContext = mingo.Context.init({ expression: {
 function aggregateCommand(db, cmd) {
     const name = cmd.aggregate, pipeline = [...(cmd.pipeline || [])];
     const options = {
-        collation: cmd.collation, variables: cmd.let,
         // $lookup reads the other collection; it is copied so that later stages cannot change the stored documents.
         collectionResolver: other => (collection(db, other, false)?.docs || []).map(clone),
         context: toObjectIdContext
     };
-    if (typeof name !== 'string') throw err(73, 'InvalidNamespace', `{aggregate: 1} is not supported by this stand-in`);
     // A leading $match only reads; the documents it lets through are copied, because mingo's stages change their input.
-    if (pipeline.some(stage => stage.$out || stage.$merge)) throw err(40324, 'Location40324', '$out and $merge are not supported by this stand-in');
     const filter = pipeline[0]?.$match ? pipeline.shift().$match : {};
     const input = matching(collection(db, name, false), filter, null, options).map(clone);
     const docs = mingo.aggregate(input, pipeline, options);
     return cursorReply(`${db}.${name}`, docs, cmd.cursor?.batchSize);
-}
-
-function countCommand(db, cmd) {
-    let docs = matching(collection(db, cmd.count, false), cmd.query, null, { collation: cmd.collation });
-    if (cmd.skip) docs = docs.slice(cmd.skip);
-    if (cmd.limit) docs = docs.slice(0, Math.abs(cmd.limit));
-    return { n: docs.length, ok: 1 };
 }
 
 function distinctCommand(db, cmd) {
@@ -614,7 +534,7 @@ function distinctCommand(db, cmd) {
         return spread(v[parts[0]], parts.slice(1));
     };
     const seen = new Map();
-    for (const doc of matching(collection(db, cmd.distinct, false), cmd.query, null, { collation: cmd.collation })) {
+    for (const doc of matching(collection(db, cmd.distinct, false), cmd.query)) {
         for (const v of spread(doc, cmd.key.split('.'))) seen.set(canonical(v), v);
     }
     return { values: [...seen.values()], ok: 1 };
@@ -651,9 +571,8 @@ function checkAll(db, name, coll, index) {
 }
 
 function listCollections(db, cmd) {
-    const infos = [...(dbs.get(db) || new Map()).entries()].map(([name, coll]) => cmd.nameOnly
-        ? { name, type: 'collection' }
-        : { name, type: 'collection', options: {}, info: { readOnly: false, uuid: coll.uuid }, idIndex: { v: 2, key: { _id: 1 }, name: '_id_' } });
+    // ListCollectionNames asks for names only.
+    const infos = [...(dbs.get(db) || new Map()).keys()].map(name => ({ name, type: 'collection' }));
     return cursorReply(`${db}.$cmd.listCollections`, matching({ docs: infos }, cmd.filter), cmd.cursor?.batchSize);
 }
 
@@ -687,24 +606,19 @@ function createUser(db, cmd) {
 function runCommand(conn, cmd, legacy) {
     const name = Object.keys(cmd)[0], db = cmd.$db || 'admin';
     try {
-        authorize(conn, name, db, cmd);
+        authorize(conn, name);
         switch (name) {
-            case 'hello': case 'isMaster': case 'ismaster': return hello(conn, cmd, legacy || name !== 'hello');
+            case 'hello': case 'isMaster': return hello(conn, cmd, legacy || name !== 'hello');
             case 'ping': return { ok: 1 };
-            case 'buildInfo': case 'buildinfo':
-                return { version: '7.0.0', gitVersion: 'lanrenor-stand-in', versionArray: [7, 0, 0, 0], bits: 64, debug: false, maxBsonObjectSize: 16 * 1024 * 1024, storageEngines: ['inMemory'], ok: 1 };
             case 'endSessions': return { ok: 1 };
-            case 'logout': conn.user = null; return { ok: 1 };
             case 'saslStart': return saslStart(conn, db, cmd);
             case 'saslContinue': return saslContinue(conn, cmd);
             case 'createUser': return createUser(db, cmd);
             case 'replSetInitiate': return replSetInitiate(cmd);
-            case 'replSetGetStatus': return replSetGetStatus();
-            case 'replSetGetConfig': requireReplConfig(); return { config: replConfig, ok: 1 };
             case 'insert': return insertCommand(db, cmd);
             case 'update': return updateCommand(db, cmd);
             case 'delete': return deleteCommand(db, cmd);
-            case 'findAndModify': case 'findandmodify': return findAndModify(db, cmd);
+            case 'findAndModify': return findAndModify(db, cmd);
             case 'find': return findCommand(db, cmd);
             case 'getMore': return getMore(cmd);
             case 'killCursors': {
@@ -712,15 +626,9 @@ function runCommand(conn, cmd, legacy) {
                 const killed = ids.filter(id => cursors.delete(id));
                 return { cursorsKilled: killed.map(id => Long.fromString(id)), cursorsNotFound: ids.filter(id => !killed.includes(id)).map(id => Long.fromString(id)), cursorsAlive: [], cursorsUnknown: [], ok: 1 };
             }
-            case 'count': return countCommand(db, cmd);
             case 'distinct': return distinctCommand(db, cmd);
             case 'aggregate': return aggregateCommand(db, cmd);
             case 'createIndexes': return createIndexes(db, cmd);
-            case 'listIndexes': {
-                const coll = collection(db, cmd.listIndexes, false);
-                if (!coll) throw err(26, 'NamespaceNotFound', `ns does not exist: ${db}.${cmd.listIndexes}`);
-                return cursorReply(`${db}.${cmd.listIndexes}`, coll.indexes, cmd.cursor?.batchSize);
-            }
             case 'listCollections': return listCollections(db, cmd);
             case 'create': {
                 requirePrimary();
@@ -734,7 +642,6 @@ function runCommand(conn, cmd, legacy) {
                 if (coll) dbs.get(db).delete(cmd.drop);
                 return coll ? { nIndexesWas: coll.indexes.length, ns: `${db}.${cmd.drop}`, ok: 1 } : { ok: 1 };
             }
-            case 'dropDatabase': requirePrimary(); dbs.delete(db); return { dropped: db, ok: 1 };
             case 'dbStats': return dbStats(db);
             default:
                 console.error(`[mongod stand-in] no such command: '${name}'`);

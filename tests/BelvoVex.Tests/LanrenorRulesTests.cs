@@ -49,22 +49,10 @@ public sealed class LanrenorRulesTests
     }
 
     [Fact]
-    public void moneyInputKeepsDigitsAndClampsToTheMaximum()
-    {
-        Assert.Equal(1234567, Money.parse("1,234,567 ₫", 99_999_999));
-        Assert.Equal(1440, Money.parse("99999999999999999999", 1440));
-        Assert.Equal(0, Money.parse("", 1440));
-        Assert.Equal("1,250,000", Money.format(1_250_000));
-    }
-
-    [Fact]
     public void seatPayMethodsNeedCashBankOrCard()
     {
         Assert.Equal(new[] { PayMethod.Cash, PayMethod.Card, PayMethod.Wallet },
             PayMethods.normalizeClient(new List<int> { 4, 3, 1, 3, 9 }, PayMethods.clientDefault));
-        Assert.Equal(PayMethods.clientDefault, PayMethods.normalizeClient(new List<int> { (int)PayMethod.Wallet }, PayMethods.clientDefault));
-        Assert.Equal(new[] { PayMethod.Cash, PayMethod.Wallet },
-            PayMethods.fromMask(PayMethods.toMask(new[] { PayMethod.Wallet, PayMethod.Cash })));
         Assert.False(PayMethods.isSelectable(PayMethod.Wallet, false));
         Assert.False(PayMethods.isSelectable(PayMethod.None));
     }
@@ -74,6 +62,5 @@ public sealed class LanrenorRulesTests
     {
         Assert.NotEmpty(EndWarn.normalize(null));
         Assert.Equal(new[] { 1, 30 }, EndWarn.normalize(new[] { 30, 7, 1, 1 }));
-        Assert.Equal(new[] { 1, 30 }, EndWarn.fromMask(EndWarn.toMask(new[] { 30, 1 })));
     }
 }

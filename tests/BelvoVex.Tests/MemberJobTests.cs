@@ -173,22 +173,6 @@ public sealed class MemberJobTests
     }
 
     [Fact]
-    public async Task aComboInUseAtASeatIsNotCanceled()
-    {
-        MemberGroup group = await Stand.memberGroupAsync();
-        SeatGroup seats = await Stand.seatGroupAsync((group, 6000));
-        ClientLocal seat = await Stand.seatAsync(seats);
-        ClientAccount member = await Stand.memberAsync(group, 10000);
-        ComboTicket ticket = (await ComboService.sellAsync(member._id!, await Stand.comboAsync(8000, 60, seats), PayMethod.Wallet, null)).ticket!;
-        Assert.Equal(SessionStartResult.Ok, (await SessionService.startAsync(seat._id, member._id!, bySeat: true)).Item1);
-
-        Assert.True(ComboService.isAttached(ticket));
-        Assert.Equal(ComboFailReason.InUse, (await ComboService.cancelAsync(ticket)).reason);
-        Assert.Equal(ComboTicketState.Active, (await ComboTicket.getById(ticket._id)).getState());
-        Assert.Equal(2000, (await ClientAccount.getById(member._id!)).walletMain);
-    }
-
-    [Fact]
     public async Task groupAssignMovesTheChosenMembersButNotDeletedOnes()
     {
         MemberGroup target = await Stand.memberGroupAsync();

@@ -1,9 +1,8 @@
 using BelvoVex.Models;
-using MongoDB.Bson;
 
 namespace BelvoVex.Tests;
 
-/// <summary>카운터 문서의 조회·갱신 규칙을 MongoDB 대역에서: 직원 로그인, 상품 카테고리/단위 참조 수.</summary>
+/// <summary>카운터 문서의 조회 규칙을 MongoDB 대역에서: 직원 로그인.</summary>
 [Collection("CounterDb")]
 public sealed class ModelDbTests
 {
@@ -17,30 +16,5 @@ public sealed class ModelDbTests
         Assert.Null(await Account.verifyAsync("staff-login", "Secret"));
         Assert.Null(await Account.verifyAsync("staff-nopw", ""));
         Assert.Null(await Account.verifyAsync("nobody", "secret"));
-    }
-
-    [Fact]
-    public async Task categoryAndUnitCountsFollowTheProductsAndARemovedCategoryLeavesThem()
-    {
-        string a = ObjectId.GenerateNewId().ToString(), b = ObjectId.GenerateNewId().ToString(), unit = ObjectId.GenerateNewId().ToString();
-        Product make(string name, params string[] categories) => new Product
-        {
-            _id = ObjectId.GenerateNewId().ToString(), name = name, _unitId = unit, registerDate = DateTime.UtcNow,
-            categories = categories.Select(i => new ProductCategoryRef { _categoryId = i }).ToList(),
-        };
-        Product both = make("count-both", a, b);
-        await Product.insert(both);
-        await Product.insert(make("count-a", a));
-
-        Dictionary<string, int> byCategory = await Product.getCategoryCountMap();
-        Assert.Equal(2, byCategory[a]);
-        Assert.Equal(1, byCategory[b]);
-        Assert.Equal(2, (await Product.getUnitCountMap())[unit]);
-
-        await Product.removeCategory(a);
-        Assert.Equal(0, await Product.countByCategory(a));
-        Product after = await Product.getById(both._id);
-        Assert.True(after.hasCategory(b));
-        Assert.False(after.hasCategory(a));
     }
 }

@@ -5,7 +5,7 @@ using MongoDB.Bson;
 
 namespace BelvoVex.Tests;
 
-/// <summary>좌석 동작 (MongoDB 대역 위에서, 좌석 창들이 부르는 서비스): 회원/직원 로그인, 자리 이동, 예약, 팀 예약, 화면 잠금, 하드웨어, 전원, 좌석 그룹.</summary>
+/// <summary>좌석 동작 (MongoDB 대역 위에서, 좌석 창들이 부르는 서비스): 직원 로그인, 자리 이동, 예약, 팀 예약, 화면 잠금, 하드웨어, 전원, 좌석 그룹.</summary>
 [Collection("CounterDb")]
 public sealed class SeatJobTests
 {
@@ -33,28 +33,6 @@ public sealed class SeatJobTests
         if (balance > 0)
             Assert.True((await Wallet.chargeAsync(account._id!, PayMethod.Cash, balance, "seed")).isOk);
         return account;
-    }
-
-    [Fact]
-    public async Task memberLoginAtASeatOpensAStoredSessionAndRefusesASecondSeat()
-    {
-        string memberGroup = ObjectId.GenerateNewId().ToString();
-        ClientLocal seat = await seatAsync(memberGroup), other = await seatAsync(memberGroup);
-        ClientAccount member = await memberAsync(memberGroup, 20000);
-
-        // SeatLoginWindow: 연결되지 않은 좌석에 자동 종료 30분으로 시작
-        var (result, session) = await SessionService.startAsync(seat._id, member._id!, false, 30);
-        Assert.Equal(SessionStartResult.Ok, result);
-        Session stored = await Session.getById(session._id);
-        Assert.Equal(member._id, stored._accountId);
-        Assert.Equal(seat._id, stored._clientId);
-        Assert.Equal(6000, stored.segmentRate);
-        Assert.True(stored.awaitingSeat);
-        Assert.NotNull(stored.autoEndUtc);
-        Assert.Same(session, SessionCache.getByClientId(seat._id));
-
-        // 같은 회원은 다른 좌석에서 또 시작할 수 없다
-        Assert.Equal(SessionStartResult.AlreadyInUse, (await SessionService.startAsync(other._id, member._id!, false, 0)).Item1);
     }
 
     [Fact]

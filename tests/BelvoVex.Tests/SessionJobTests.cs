@@ -106,7 +106,7 @@ public sealed class SessionJobTests
     {
         MemberGroup normal = await Stand.memberGroupAsync(), vip = await Stand.memberGroupAsync();
         SeatGroup seats = await Stand.seatGroupAsync((normal, 6000), (vip, 12000));
-        ClientLocal seat = await Stand.seatAsync(seats);
+        ClientLocal seat = await Stand.seatAsync(seats), other = await Stand.seatAsync(seats);
         ClientAccount member = await Stand.memberAsync(vip, 5000);
 
         var (result, session) = await SessionService.startAsync(seat._id, member._id!, bySeat: true);
@@ -117,6 +117,8 @@ public sealed class SessionJobTests
         Assert.Equal(12000, stored.segmentRate);
         Assert.Equal(5000, stored.walletMain);
         Assert.Same(session, SessionCache.getByClientId(seat._id));
+        // 같은 회원은 다른 좌석에서 또 시작할 수 없다
+        Assert.Equal(SessionStartResult.AlreadyInUse, (await SessionService.startAsync(other._id, member._id!, false, 0)).Item1);
     }
 
     [Fact]
@@ -427,6 +429,8 @@ public sealed class SessionJobTests
 
         var (_, session) = await SessionService.startAsync(seat._id, member._id!, bySeat: true);
         Assert.Equal((sold.ticket!._id, 0L, 6000L), (session._comboTicketId, session.segmentRate, session.switchRate));
+        // 좌석에서 쓰는 중인 콤보는 취소되지 않는다
+        Assert.Equal(ComboFailReason.InUse, (await ComboService.cancelAsync(sold.ticket)).reason);
         // 콤보 60분이 끝나고 10분 더 앉았다
         await Stand.backdateAsync(session, 70);
 
