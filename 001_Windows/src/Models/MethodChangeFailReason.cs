@@ -4,7 +4,6 @@ namespace BelvoVex.Models;
 public enum MethodChangeFailReason
 {
     None,
-    NotFound,
     LedgerNotFound,
     NotChangeable,
     InvalidMethod,

@@ -4,5 +4,4 @@ namespace BelvoVex.Models;
 public enum ProductOrderCanceledBy
 {
     Customer = 1,
-    Counter = 2,
 }
