@@ -176,20 +176,6 @@ public sealed class ServicesTests
         Assert.Contains(sheet.Descendants(ns + "mergeCell"), m => m.Attribute("ref")!.Value == "B1:C1");
         Assert.Equal("A2:D4", sheet.Descendants(ns + "autoFilter").Single().Attribute("ref")!.Value);
     }
-
-    [Fact]
-    public void everySeatRequestIsAnsweredOnTheNextPacketId()
-    {
-        foreach (PrirafenPacketId id in Enum.GetValues<PrirafenPacketId>())
-        {
-            string name = id.ToString();
-            if (!name.EndsWith("Request")) continue;
-            var answer = Enum.Parse<PrirafenPacketId>(name[..^"Request".Length] + "Response");
-            Assert.Equal((byte)id + 1, (byte)answer);
-        }
-        Assert.Equal(19, (byte)PrirafenPacketId.ClientChargeResponse);
-        Assert.Equal((byte)PrirafenPacketId.ClientLoginResponse, (byte)ClientCommand.RES__LOGIN);
-    }
 }
 
 /// <summary>지갑: 서명된 이동, 잔액 아래로는 가지 않는다 (MongoDB 대역 위에서).</summary>

@@ -23,9 +23,6 @@ public static class CounterServiceJob {
     /// <summary>The last answer of the service. <c>null</c> before the first poll.</summary>
     public static CounterServiceLink.Reply? latest { get; private set; }
 
-    /// <summary>Raised after each poll.</summary>
-    public static event Action? changed;
-
     public static void start() {
         if (_loop is { IsCompleted: false }) { return; }
         _cts = new CancellationTokenSource();
@@ -65,8 +62,6 @@ public static class CounterServiceJob {
         } finally {
             _pollGate.Release();
         }
-
-        try { changed?.Invoke(); } catch (Exception e) { wLogger.log(e, "[CounterService] A watcher failed to handle the change."); }
     }
 
     /// <summary>Logs the service becoming unusable once per change of the reason.</summary>

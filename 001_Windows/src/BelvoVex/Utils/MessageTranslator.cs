@@ -9,7 +9,6 @@ namespace BelvoVex.Utils;
 public static class MessageTranslator
 {
     private const int _requestTimeoutMs = 8000;
-    private const int _maxTextLength = 500;
 
     /// <summary>The target language of a UI language code: "vi-vn" → "vi", "zh-cn" stays "zh-CN".</summary>
     public static string toTarget(string languageCode)
@@ -27,7 +26,7 @@ public static class MessageTranslator
     public static async Task<string?> translateAsync(string text, string target)
     {
         text = (text ?? "").Trim();
-        if (text.Length == 0 || text.Length > _maxTextLength)
+        if (text.Length == 0 || text.Length > MessageService.maxTextLength)
             return null;
 
         string content = "text=" + CentralRequest.encrypt(text) + "&target=" + CentralRequest.encrypt(target);
