@@ -30,9 +30,5 @@ namespace BelvoVex.Models
 		public DateTime lastAuthDate { get; set; } = DateTime.MinValue;
 
 		public string leaseToken { get; set; }
-
-		// 백업 루트 경로 (상대 경로는 설치 루트 기준)
-		[BsonIgnoreIfNull]
-		public string backupPath { get; set; }
 	}
 }
