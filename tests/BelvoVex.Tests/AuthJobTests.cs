@@ -92,7 +92,8 @@ public sealed class AuthJobTests
         ClientLive offline = ClientLive.get(ObjectId.GenerateNewId().ToString());
         Session pending(PendingReason reason) => new Session { state = (int)SessionState.PendingClose, pendingReason = (int)reason };
 
-        Assert.Equal(ClientState.Idle, SeatStateResolver.resolve(null, online, new ClientLocal(), timer));
+        // 켜진 빈 좌석: 좌석 타일의 로그인·직원 사용·업데이트는 Booted 로 묻는다
+        Assert.Equal(ClientState.Booted, SeatStateResolver.resolve(null, online, new ClientLocal(), timer));
         Assert.Equal(ClientState.Offline, SeatStateResolver.resolve(null, offline, new ClientLocal(), timer));
         Assert.Equal(ClientState.Reserved, SeatStateResolver.resolve(null, online, new ClientLocal { seatBlock = (int)SeatBlock.Reserved }, timer));
         Assert.Equal(ClientState.InUse, SeatStateResolver.resolve(new Session { state = (int)SessionState.Active }, offline, null, timer));

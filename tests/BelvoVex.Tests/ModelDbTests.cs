@@ -7,14 +7,21 @@ namespace BelvoVex.Tests;
 public sealed class ModelDbTests
 {
     [Fact]
-    public async Task staffLoginMatchesOnlyTheStoredPasswordHash()
+    public async Task staffLoginRefusesAWrongPasswordAndMovesAnImportedLegacyHashToTheCurrentOne()
     {
         await Account.insert(new Account { _id = "staff-login", pw = Account.hashPassword("secret"), registrationDate = DateTime.UtcNow });
         await Account.insert(new Account { _id = "staff-nopw", registrationDate = DateTime.UtcNow });
+        // FNET 이관 직원: 레거시 해시만
+        await Account.insert(new Account { _id = "staff-fnet", pwLegacy = "5ebe2294ecd0e0f08eab7690d2a6ee69", registrationDate = DateTime.UtcNow });
 
-        Assert.Equal("staff-login", (await Account.verifyAsync("staff-login", "secret"))?._id);
         Assert.Null(await Account.verifyAsync("staff-login", "Secret"));
         Assert.Null(await Account.verifyAsync("staff-nopw", ""));
         Assert.Null(await Account.verifyAsync("nobody", "secret"));
+        Assert.Null(await Account.verifyAsync("staff-fnet", "Secret"));
+
+        Assert.Equal("staff-fnet", (await Account.verifyAsync("staff-fnet", "secret"))?._id);
+        Account moved = await Account.getById("staff-fnet");
+        Assert.Equal((Account.hashPassword("secret"), null), (moved.pw, moved.pwLegacy));
+        Assert.NotNull(await Account.verifyAsync("staff-fnet", "secret"));
     }
 }

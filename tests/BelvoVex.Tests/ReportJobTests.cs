@@ -480,6 +480,8 @@ public sealed class ReportJobTests
         Assert.Equal(MethodChangeFailReason.Reversed, (await PayMethodChange.applyAsync(sale, PayMethod.Card)).reason);
         await Ledger.updateOne(Ledger.Fid(charge), false, Ledger.U.Set(i => i.mainDelta, 50000));
         Assert.Equal(MethodChangeFailReason.Tampered, (await PayMethodChange.applyAsync(charge, PayMethod.Cash)).reason);
+        // PayMethodChangeWindow 의 사전 확인 사유도 문구가 있다
+        Assert.DoesNotContain("", new[] { MethodChangeFailReason.WalletPunishment, MethodChangeFailReason.HasRefundLedger }.Select(r => MethodChangeResult.fail(r).getMessage()));
     }
 
     [Fact]

@@ -15,6 +15,13 @@ namespace Lanrenor
             return Convert.ToHexString(digest).ToLowerInvariant();
         }
 
+        // 이전 프로그램의 비밀번호 해시(MD5, 소문자 hex 32자)
+        public static string legacyHash(string password)
+        {
+            byte[] digest = MD5.HashData(Encoding.UTF8.GetBytes(password ?? ""));
+            return Convert.ToHexString(digest).ToLowerInvariant();
+        }
+
         // 이전 프로그램에서 옮겨 온 비밀번호 해시(MD5 hex 32자)인지
         public static bool isLegacyHash(string? value)
         {

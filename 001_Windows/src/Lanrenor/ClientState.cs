@@ -4,8 +4,8 @@ namespace Lanrenor
     public enum ClientState : byte
     {
         Offline,            // 0 꺼짐(연결 없음)
-        Booted,             // 1 켜짐(로그인 화면)
-        Idle,               // 2 빈 좌석
+        Idle = 2,           // 2 빈 좌석(켜짐, 로그인 화면)
+        Booted = Idle,      // 켜짐 - 빈 좌석과 같은 상태
         InUse,              // 3 사용중
         Pending,            // 4 종료 대기(연결 끊김 유예)
         StaffInUse,         // 5 직원 사용중(좌석 잠금 해제 포함)
@@ -26,7 +26,6 @@ namespace Lanrenor
             switch (state)
             {
                 case ClientState.Offline: return Localize.t("State_ClientOffline", "꺼짐");
-                case ClientState.Booted: return Localize.t("State_ClientBooted", "켜짐");
                 case ClientState.Idle: return Localize.t("State_ClientIdle", "빈 좌석");
                 case ClientState.InUse: return Localize.t("State_ClientInUse", "사용중");
                 case ClientState.Pending: return Localize.t("State_ClientPending", "종료 대기");

@@ -59,9 +59,19 @@ public class Account : wCollectionBase2<Account>
         if (string.IsNullOrEmpty(id) || string.IsNullOrEmpty(pw))
             return null;
         Account account = await getById(id);
-        if (account == null || string.IsNullOrEmpty(account.pw))
+        if (account == null)
             return null;
-        return account.pw == hashPassword(pw) ? account : null;
+        string pwHash = hashPassword(pw);
+        if (account.pw == pwHash)
+            return account;
+        // 이관 계정은 레거시 해시로 맞추고, 맞으면 현재 해시로 옮긴다 (회원과 같이)
+        string legacyHash = Lanrenor.ClientAccountCredential.legacyHash(pw);
+        if (string.IsNullOrEmpty(account.pwLegacy) || !string.Equals(account.pwLegacy, legacyHash, StringComparison.OrdinalIgnoreCase))
+            return null;
+        await updateOne(Fid(id) & F.Eq(i => i.pwLegacy, account.pwLegacy), false, U.Set(i => i.pw, pwHash).Unset(i => i.pwLegacy));
+        account.pw = pwHash;
+        account.pwLegacy = null;
+        return account;
     }
 
     public string getName() => Global.encDec.decryptStr(name);

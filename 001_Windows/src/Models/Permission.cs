@@ -113,12 +113,14 @@ public static class Permission
 
     public static bool hasAny(params string[] keys) => keys.Any(has);
 
-    /// <summary>권한이 없으면 숨긴다.</summary>
+    /// <summary>권한이 없으면 숨기고 누를 수 없게 한다.</summary>
     public static void gate(UIElement element, string key) => gate(element, has(key));
 
     public static void gate(UIElement element, bool isAllowed)
     {
-        if (!isAllowed) element.Visibility = Visibility.Collapsed;
+        if (isAllowed) return;
+        element.Visibility = Visibility.Collapsed;
+        element.IsEnabled = false;
     }
 
     /// <summary>보이되 누를 수 없게 한다.</summary>

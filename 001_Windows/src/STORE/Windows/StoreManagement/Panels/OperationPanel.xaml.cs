@@ -86,6 +86,8 @@ namespace BelvoVex.Windows.StoreManagement
             _saved = store ?? new StoreLocal();
 
             fill();
+            // The preview follows the saved default (fill does not raise it).
+            clientDefaultLanguageChanged?.Invoke(clientDefaultLanguage);
         }
 
         /// <summary>
