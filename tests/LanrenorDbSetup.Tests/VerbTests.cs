@@ -8,7 +8,7 @@ using LanrenorDbSetup;
 
 namespace LanrenorDbSetup.Tests;
 
-/// <summary>DB 없이 도는 동사들: prepare, writeconfig, inspect, probe, genpw.</summary>
+/// <summary>DB 없이 도는 동사들: prepare, writeconfig, inspect, probe, genpw, --version, --help.</summary>
 public sealed class VerbTests : IDisposable
 {
     private readonly string root = Path.Combine(Path.GetTempPath(), "lanrenor-dbsetup-" + Guid.NewGuid().ToString("N"));
@@ -120,5 +120,25 @@ public sealed class VerbTests : IDisposable
         var password = output.ToString().Trim();
         Assert.Equal(24, password.Length);
         Assert.DoesNotContain(password, c => "0Oo1lIi".Contains(c) || !char.IsAsciiLetterOrDigit(c));
+    }
+
+    [Fact]
+    public void versionAndHelpAnswerOkWithTheirFirstLine()
+    {
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(output);
+        try
+        {
+            Assert.Equal(Program.exitOk, Program.Main(["--version"]));
+            Assert.Equal(Program.exitOk, Program.Main(["--help"]));
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        var lines = new StringReader(output.ToString());
+        Assert.Equal($"LanrenorDbSetup {typeof(Program).Assembly.GetName().Version} on .NET {Environment.Version}", lines.ReadLine());
+        Assert.Equal("LanrenorDbSetup — LANRENOR 카운터 로컬 데이터베이스 준비 도구", lines.ReadLine());
     }
 }

@@ -47,6 +47,13 @@ namespace BelvoVex
             }
         }
 
+        // The seat PC login screen texts that LoginPreview binds.
+        public string seatNumber => this["ClientScreen_PreviewSeatNumber"];
+        public string loginField => this["ClientScreen_PreviewLoginField"];
+        public string passwordField => this["ClientScreen_PreviewPasswordField"];
+        public string loginButton => this["ClientScreen_PreviewLoginButton"];
+        public string serverSetting => this["ClientScreen_PreviewServerSetting"];
+
         /// <summary>
         /// key = "SaveCompleted"
         /// map[key] = "{0} file(s) saved."
@@ -89,6 +96,8 @@ namespace BelvoVex
             try { culture = CultureInfo.GetCultureInfo(code); }
             catch { culture = CultureInfo.InvariantCulture; }
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item[]"));
+            foreach (string name in new[] { nameof(seatNumber), nameof(loginField), nameof(passwordField), nameof(loginButton), nameof(serverSetting) })
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
             return true;
         }
     }

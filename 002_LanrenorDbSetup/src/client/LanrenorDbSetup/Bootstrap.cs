@@ -12,7 +12,7 @@ namespace LanrenorDbSetup;
 /// </summary>
 internal static class Bootstrap
 {
-    private static readonly TimeSpan retryInterval = TimeSpan.FromSeconds(1);
+    private static readonly TimeSpan _retryInterval = TimeSpan.FromSeconds(1);
 
     public static int run(Args args)
     {
@@ -142,7 +142,7 @@ internal static class Bootstrap
             {
                 return null;
             }
-            Thread.Sleep(retryInterval);
+            Thread.Sleep(_retryInterval);
         }
     }
 }

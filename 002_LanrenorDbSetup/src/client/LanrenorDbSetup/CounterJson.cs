@@ -27,14 +27,14 @@ internal static class CounterJson
     public const int inspectRemote = 2;
     public const int inspectUnreadable = 3;
 
-    private static readonly JsonDocumentOptions readOptions = new()
+    private static readonly JsonDocumentOptions _readOptions = new()
     {
         AllowTrailingCommas = true,
         CommentHandling = JsonCommentHandling.Skip
     };
 
     // norveRio.wJson.serialize 와 같은 출력(들여쓰기, 한글 등을 이스케이프하지 않음).
-    private static readonly JsonSerializerOptions writeOptions = new()
+    private static readonly JsonSerializerOptions _writeOptions = new()
     {
         Encoder = JavaScriptEncoder.Create(new TextEncoderSettings(UnicodeRanges.All)),
         WriteIndented = true
@@ -73,7 +73,7 @@ internal static class CounterJson
             }
             try
             {
-                root = JsonNode.Parse(File.ReadAllText(path), documentOptions: readOptions)!.AsObject();
+                root = JsonNode.Parse(File.ReadAllText(path), documentOptions: _readOptions)!.AsObject();
             }
             catch (Exception problem) when (problem is JsonException or InvalidOperationException or NullReferenceException)
             {
@@ -106,7 +106,7 @@ internal static class CounterJson
         }
 
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, root.ToJsonString(writeOptions), Encoding.UTF8);
+        File.WriteAllText(path, root.ToJsonString(_writeOptions), Encoding.UTF8);
         Log.write($"[WriteConfig] Wrote the db block of {path}. (server={db.servers[0].host}:{db.servers[0].port}, replicaSet={db.replicaSet}, authDb={db.authDb}, user={user})");
         return Program.exitOk;
     }
@@ -177,7 +177,7 @@ internal static class CounterJson
 
     private static DbBlock readDb(string path)
     {
-        var root = JsonNode.Parse(File.ReadAllText(path), documentOptions: readOptions)!.AsObject();
+        var root = JsonNode.Parse(File.ReadAllText(path), documentOptions: _readOptions)!.AsObject();
         return root["db"]?.Deserialize<DbBlock>() ?? new DbBlock();
     }
 

@@ -11,17 +11,17 @@ internal static class Log
     public const string fileName = "LanrenorDbSetup.log";
     private const string mask = "********";
 
-    private static readonly object gate = new();
-    private static readonly List<string> secrets = [];
-    private static string verbName = "";
-    private static string? logPath;
+    private static readonly object _gate = new();
+    private static readonly List<string> _secrets = [];
+    private static string _verbName = "";
+    private static string? _logPath;
 
     public static void initialize(string verb, string? root)
     {
-        lock (gate)
+        lock (_gate)
         {
-            verbName = verb;
-            logPath = string.IsNullOrWhiteSpace(root) ? null : Path.Combine(root, "log", fileName);
+            _verbName = verb;
+            _logPath = string.IsNullOrWhiteSpace(root) ? null : Path.Combine(root, "log", fileName);
         }
     }
 
@@ -31,9 +31,9 @@ internal static class Log
         {
             return;
         }
-        lock (gate)
+        lock (_gate)
         {
-            secrets.Add(secret);
+            _secrets.Add(secret);
         }
     }
 
@@ -44,23 +44,23 @@ internal static class Log
 
     public static void write(string text)
     {
-        lock (gate)
+        lock (_gate)
         {
-            foreach (var secret in secrets)
+            foreach (var secret in _secrets)
             {
                 text = text.Replace(secret, mask);
             }
-            var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [{verbName}] {text}";
+            var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [{_verbName}] {text}";
 
-            if (logPath == null)
+            if (_logPath == null)
             {
                 Console.WriteLine(line);
                 return;
             }
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(logPath)!);
-                File.AppendAllText(logPath, line + Environment.NewLine);
+                Directory.CreateDirectory(Path.GetDirectoryName(_logPath)!);
+                File.AppendAllText(_logPath, line + Environment.NewLine);
             }
             catch (Exception problem) when (problem is IOException or UnauthorizedAccessException)
             {
