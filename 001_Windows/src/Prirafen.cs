@@ -364,15 +364,17 @@ public static partial class Prirafen
         var hasMore = false;
         var unreadCount = 0;
         var stamp = 0L;
+        var text = "";
         try
         {
             if (recvPacket.read(out byte modeRaw)
                 && recvPacket.readString(out string sessionToken)
                 && recvPacket.readString(out string sessionId)
                 && recvPacket.readString(out string loginId)
-                && recvPacket.read(out long after))
+                && recvPacket.read(out long after)
+                && (modeRaw != (byte)Lanrenor.MessageMode.Send || recvPacket.readString(out text)))
             {
-                var res = await MessageService.handleAsync((Lanrenor.MessageMode)modeRaw, id1, sessionToken, sessionId, loginId, after);
+                var res = await MessageService.handleAsync((Lanrenor.MessageMode)modeRaw, id1, sessionToken, sessionId, loginId, after, text);
                 result = res.result;
                 list = res.list;
                 hasMore = res.hasMore;

@@ -217,6 +217,35 @@ public sealed class SeatRequestTests
     }
 
     [Fact]
+    public async Task memberMessagesFromTheSeatAreStoredInOrderAndReachTheCounterButAnEmptyOneIsRefused()
+    {
+        string seat = await addSeat();
+        var (_, _, account) = await addMember(0);
+        string token = ClientSession.issue(account._id!);
+        async Task send(uint requestId, string text) => await request(seat, PrirafenPacketId.ClientMessageRequest, p =>
+        {
+            p.write(requestId); p.write((byte)MessageMode.Send); p.writeString(token); p.writeString(""); p.writeString(""); p.write(0L); p.writeString(text);
+        });
+        var arrived = new List<string>();
+        Action<Message> onAdded = m => { if (m._accountId == account._id) lock (arrived) arrived.Add(m.text); };
+        MessageCache.added += onAdded;
+        try
+        {
+            await send(1u, "first");
+            await Task.Delay(5);
+            await send(2u, "second");
+            await send(3u, "   ");
+        }
+        finally { MessageCache.added -= onAdded; }
+
+        var (messages, _) = await MessageService.getPageAsync(account._id!, null);
+        Assert.Equal(["first", "second"], messages.Select(i => i.text));
+        Assert.All(messages, m => Assert.Equal((int)MessageSender.Member, m.sender));
+        Assert.Equal(2, MessageCache.getByAccountId(account._id!)!.counterUnread);
+        Assert.Equal(["first", "second"], arrived);
+    }
+
+    [Fact]
     public async Task seatReportsItsHardwareAndHeartbeatAndOpensAnUnlockSession()
     {
         string seat = await addSeat();

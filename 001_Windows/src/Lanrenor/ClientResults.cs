@@ -168,6 +168,7 @@ namespace Lanrenor
     {
         List,       // after 이후 메시지 목록
         Read,       // 읽음 처리 후 목록
+        Send,       // 회원 메시지 저장 후 목록 (after 뒤에 본문)
     }
 
     public enum MessageResult : byte

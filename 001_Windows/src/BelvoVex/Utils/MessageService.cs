@@ -42,9 +42,9 @@ public static class MessageService
 
     /// <summary>
     /// A seat asks for its member's messages: the latest page, or those after <paramref name="afterMs"/>.
-    /// Read marks the counter's messages read first.
+    /// Read marks the counter's messages read first; Send stores the member's <paramref name="text"/> first.
     /// </summary>
-    public static async Task<SeatResult> handleAsync(MessageMode mode, string clientId, string sessionToken, string sessionId, string loginId, long afterMs)
+    public static async Task<SeatResult> handleAsync(MessageMode mode, string clientId, string sessionToken, string sessionId, string loginId, long afterMs, string text = null)
     {
         if (!Global.isDbReady)
             return new SeatResult { result = MessageResult.DbError };
@@ -57,6 +57,15 @@ public static class MessageService
         {
             if (mode == MessageMode.Read)
                 await markReadAsync(accountId, MessageSender.Counter);
+            else if (mode == MessageMode.Send)
+            {
+                text = (text ?? "").Trim();
+                ClientAccount account = text.Length == 0 || text.Length > maxTextLength ? null : await ClientAccount.getById(accountId);
+                if (account == null)
+                    return new SeatResult { result = MessageResult.InvalidRequest };
+                await storeAsync(account, text, MessageSender.Member);
+                wLogger.log($"[Message] Received a member message. (loginId={account.loginId}, length={text.Length})");
+            }
             else if (mode != MessageMode.List)
                 return new SeatResult { result = MessageResult.InvalidRequest };
 
@@ -122,42 +131,7 @@ public static class MessageService
             if (account == null)
                 return MessageResult.InvalidRequest;
 
-            Session session = SessionCache.getByAccountId(accountId);
-            Message message = new Message
-            {
-                _id = ObjectId.GenerateNewId().ToString(),
-                _storeId = string.IsNullOrEmpty(Global.settings.storeId) ? null : Global.settings.storeId,
-                _accountId = accountId,
-                _clientId = session?._clientId,
-                text = text,
-                sender = (int)MessageSender.Counter,
-                sentAtUtc = DateTime.UtcNow,
-                _counterAccountId = Global.currentAccount?._id,
-                seatNumber = session?.seatNumber ?? 0,
-                seatName = session?.seatName,
-                loginId = account.loginId,
-            };
-            await Message.insert(message);
-
-            UpdateDefinition<MessageThread> update = MessageThread.U
-                .Set(i => i._storeId, message._storeId)
-                .Set(i => i.loginId, account.loginId)
-                .Set(i => i.lastText, Message.summarize(text))
-                .Set(i => i.lastAtUtc, message.sentAtUtc)
-                .Set(i => i.lastSender, message.sender)
-                .Inc(i => i.clientUnread, 1);
-            if (session != null)
-            {
-                update = update
-                    .Set(i => i._clientId, session._clientId)
-                    .Set(i => i.seatNumber, session.seatNumber)
-                    .Set(i => i.seatName, session.seatName);
-            }
-
-            MessageThread thread = await MessageThread.updateAndGet(MessageThread.Fid(accountId), true, false, update);
-            if (thread != null)
-                MessageCache.put(thread, message);
-
+            await storeAsync(account, text, MessageSender.Counter);
             wLogger.log($"[Message] Sent a counter message. (loginId={account.loginId}, length={text.Length})");
             return MessageResult.Ok;
         }
@@ -166,6 +140,46 @@ public static class MessageService
             wLogger.log(ex, "[Message] Failed to send a counter message. (accountId=" + accountId + ")");
             return MessageResult.DbError;
         }
+    }
+
+    /// <summary>Stores a message of <paramref name="sender"/> on the account's thread and raises the other side's unread count.</summary>
+    private static async Task storeAsync(ClientAccount account, string text, MessageSender sender)
+    {
+        Session session = SessionCache.getByAccountId(account._id);
+        Message message = new Message
+        {
+            _id = ObjectId.GenerateNewId().ToString(),
+            _storeId = string.IsNullOrEmpty(Global.settings.storeId) ? null : Global.settings.storeId,
+            _accountId = account._id,
+            _clientId = session?._clientId,
+            text = text,
+            sender = (int)sender,
+            sentAtUtc = DateTime.UtcNow,
+            _counterAccountId = sender == MessageSender.Counter ? Global.currentAccount?._id : null,
+            seatNumber = session?.seatNumber ?? 0,
+            seatName = session?.seatName,
+            loginId = account.loginId,
+        };
+        await Message.insert(message);
+
+        UpdateDefinition<MessageThread> update = MessageThread.U
+            .Set(i => i._storeId, message._storeId)
+            .Set(i => i.loginId, account.loginId)
+            .Set(i => i.lastText, Message.summarize(text))
+            .Set(i => i.lastAtUtc, message.sentAtUtc)
+            .Set(i => i.lastSender, message.sender);
+        update = sender == MessageSender.Member ? update.Inc(i => i.counterUnread, 1) : update.Inc(i => i.clientUnread, 1);
+        if (session != null)
+        {
+            update = update
+                .Set(i => i._clientId, session._clientId)
+                .Set(i => i.seatNumber, session.seatNumber)
+                .Set(i => i.seatName, session.seatName);
+        }
+
+        MessageThread thread = await MessageThread.updateAndGet(MessageThread.Fid(account._id), true, false, update);
+        if (thread != null)
+            MessageCache.put(thread, message);
     }
 
     /// <summary>Rebuilds a thread's last message and unread counts from its messages (after a purge).</summary>
