@@ -1,3 +1,6 @@
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text.Json;
 using Lanrenor;
 using ObteRex;
 
@@ -66,5 +69,35 @@ public class ServiceTests
         Assert.Equal("", args.get("force"));
         Assert.Equal(7, args.getIntOr("port", 7));
         Assert.Equal("--pid is required.", Assert.Throws<ArgumentException>(() => args.require("pid")).Message);
+    }
+
+    [Fact]
+    public void A_remote_support_ticket_is_checked_against_central_pub_in_the_counter_folder()
+    {
+        using var central = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var device = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
+        var counterDir = Directory.CreateTempSubdirectory("obterex-counter").FullName;
+        var readTicket = typeof(RustDeskGuard).GetMethod("readTicket", BindingFlags.NonPublic | BindingFlags.Static)!;
+        RemoteSupportError check(ECDsa signer)
+        {
+            var body = JsonSerializer.SerializeToUtf8Bytes(new
+            {
+                kind = "remoteSupport", nonce = CounterServiceProtocol.newNonce(), expiresAtMs = CounterServiceProtocol.nowMs() + 60_000,
+                counterId = "counter-1", managerId = "manager-1", sealKey = Convert.ToBase64String(device.ExportSubjectPublicKeyInfo()),
+            });
+            var request = new CounterServiceRequest
+            {
+                remoteSupportTicket = Convert.ToBase64String(body),
+                remoteSupportSignature = Convert.ToBase64String(signer.SignData(body, HashAlgorithmName.SHA256)),
+            };
+            return (RemoteSupportError)readTicket.Invoke(null, [request, counterDir, null])!;
+        }
+
+        Assert.Equal(RemoteSupportError.Rejected, check(central));   // no central.pub yet
+        File.WriteAllText(Path.Combine(counterDir, "central.pub"), Convert.ToBase64String(central.ExportSubjectPublicKeyInfo()));
+        Assert.Equal(RemoteSupportError.Rejected, check(other));
+        Assert.Equal(RemoteSupportError.None, check(central));
+        Directory.Delete(counterDir, true);
     }
 }

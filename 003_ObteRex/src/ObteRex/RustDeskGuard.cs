@@ -18,9 +18,6 @@ namespace ObteRex;
 /// </summary>
 internal static class RustDeskGuard
 {
-    /// <summary>The public key (SubjectPublicKeyInfo, base64) that remote support tickets are signed with.</summary>
-    private const string _ticketPublicKey = "YOUR_TICKET_PUBLIC_KEY";
-
     private const int _pollMs = 5_000;
     private const long _unusedMs = 10 * 60_000;   // Ready, but nobody connected
     private const long _idleMs = 3 * 60_000;      // the connection ended and nobody came back
@@ -156,7 +153,7 @@ internal static class RustDeskGuard
     {
         if (isBusy) return new Reply { result = CounterServiceRemoteResult.Busy };
 
-        RemoteSupportError reason = readTicket(request, out Ticket? ticket);
+        RemoteSupportError reason = readTicket(request, Config.counterDir, out Ticket? ticket);
         if (ticket == null) return new Reply { result = CounterServiceRemoteResult.Rejected, error = reason };
 
         Job job = new() { id = CounterServiceProtocol.newNonce() };
@@ -397,10 +394,11 @@ internal static class RustDeskGuard
     }
 
     /// <summary>
-    /// The ticket is UTF-8 JSON signed with ECDSA P-256 / SHA-256 (64-byte r||s).
-    /// Null ticket with the reason when it is refused.
+    /// The ticket is UTF-8 JSON signed with ECDSA P-256 / SHA-256 (64-byte r||s), checked against the
+    /// central server's public key (SubjectPublicKeyInfo, base64) in central.pub in the counter folder,
+    /// the one BelvoVex reads. Null ticket with the reason when it is refused.
     /// </summary>
-    private static RemoteSupportError readTicket(CounterServiceRequest request, out Ticket? ticket)
+    private static RemoteSupportError readTicket(CounterServiceRequest request, string? counterDir, out Ticket? ticket)
     {
         ticket = null;
         byte[] bytes;
@@ -415,17 +413,24 @@ internal static class RustDeskGuard
             return RemoteSupportError.Rejected;
         }
 
+        string path = Path.Combine(counterDir ?? "", "central.pub");
+        if (string.IsNullOrEmpty(counterDir) || !File.Exists(path))
+        {
+            wLogger.log($"[RustDesk] The central public key is missing. Tickets are refused. (file={path})");
+            return RemoteSupportError.Rejected;
+        }
+
         try
         {
             using ECDsa key = ECDsa.Create();
-            key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(_ticketPublicKey), out _);
+            key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(File.ReadAllText(path).Trim()), out _);
             if (!key.VerifyData(bytes, signature, HashAlgorithmName.SHA256))
             {
                 wLogger.log("[RustDesk] Refused a ticket with a bad signature.");
                 return RemoteSupportError.Rejected;
             }
         }
-        catch (Exception ex) when (ex is FormatException or CryptographicException)
+        catch (Exception ex) when (ex is FormatException or CryptographicException or IOException or UnauthorizedAccessException)
         {
             wLogger.log($"[RustDesk] Could not check the ticket's signature. ({ex.Message})");
             return RemoteSupportError.Rejected;
