@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Data;
+using System.Windows.Controls.Primitives;
 using BelvoVex.Controls;
 using BelvoVex.Models;
 using MongoDB.Driver;
@@ -18,6 +18,7 @@ namespace BelvoVex.Windows.StoreManagement
     /// left, the picked account (or a new one) and its permissions on the right.
     /// Account details are applied with their own button (a pending edit);
     /// permission changes are kept per account until the window is saved.
+    /// The staff mobile logins are kept by the central server and changed there at once.
     /// </summary>
     public partial class WorkerPanel : UserControl, ILocalizable
     {
@@ -32,20 +33,19 @@ namespace BelvoVex.Windows.StoreManagement
         /// <summary>Permissions ticked for the new account.</summary>
         private List<string> _newPermissions = Permission.defaults.ToList();
 
-        private readonly Dictionary<string, CheckBox> _permissionBoxes = new Dictionary<string, CheckBox>(StringComparer.Ordinal);
+        /// <summary>The permission tree: each group row followed by its permission rows.</summary>
+        private readonly List<PermissionRow> _permissionRows = new List<PermissionRow>();
 
         private string _formId = "";
         private string _formName = "";
         private string _formPhone = "";
-
-        private bool _isFilling;
 
         public WorkerPanel()
         {
             InitializeComponent();
 
             listWorkers.ItemsSource = _items;
-            buildPermissionBoxes();
+            buildPermissionRows();
             setNewMode();
 
             Loaded += onLoaded;
@@ -60,7 +60,7 @@ namespace BelvoVex.Windows.StoreManagement
         private async void onIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             // Left exactly as it is, until it is saved or cancelled.
-            if (!IsVisible || !IsLoaded || hasDirty || hasPendingEdit)
+            if (!IsVisible || !IsLoaded || hasDirty || hasPendingEdit || hasPendingMobileInput)
             {
                 return;
             }
@@ -72,6 +72,10 @@ namespace BelvoVex.Windows.StoreManagement
             foreach (WorkerItem item in _items)
             {
                 item.refreshMobileText();
+            }
+            foreach (PermissionRow row in _permissionRows)
+            {
+                row.refreshLabel();
             }
             lblFormTitle.Text = _editing == null ? L.i["Worker_NewTitle"] : WorkerItem.format(_editing.account);
         }
@@ -115,30 +119,67 @@ namespace BelvoVex.Windows.StoreManagement
             {
                 setNewMode();
             }
+
+            await loadMobileAsync();
         }
 
         /// <summary>
-        /// One checkbox per permission, grouped as the permission tree is.
+        /// Asks the central server for the store's staff mobile logins. A login counts for the
+        /// account it was bound to only while the account's registration time still matches.
+        /// When central can't be reached, the rows stay unknown and the panel says so.
         /// </summary>
-        private void buildPermissionBoxes()
+        private async Task loadMobileAsync()
+        {
+            List<StaffMobile.Binding> bindings = await StaffMobile.getListAsync();
+            lblMobileError.Visibility = bindings == null ? Visibility.Visible : Visibility.Collapsed;
+            if (bindings == null)
+            {
+                return;
+            }
+            foreach (WorkerItem item in _items)
+            {
+                StaffMobile.Binding bound = bindings.FirstOrDefault(i => i.accountId == item.account._id
+                    && i.regMs == MobileAccountGateway.regMs(item.account));
+                item.setMobile(true, bound?.loginId);
+            }
+        }
+
+        /// <summary>
+        /// The permission tree: a row per group, and under it a row per permission.
+        /// </summary>
+        private void buildPermissionRows()
         {
             foreach (PermissionNode group in Permission.tree)
             {
-                TextBlock header = new TextBlock { Margin = new Thickness(0, 6, 0, 2), FontWeight = FontWeights.SemiBold };
-                header.SetBinding(TextBlock.TextProperty, new Binding("[" + group.labelKey + "]") { Source = L.i });
-                permissionPanel.Children.Add(header);
-
-                WrapPanel boxes = new WrapPanel();
+                PermissionRow groupRow = new PermissionRow(group, null);
+                _permissionRows.Add(groupRow);
                 foreach (PermissionNode leaf in group.children)
                 {
-                    CheckBox box = new CheckBox { Margin = new Thickness(0, 0, 16, 4), Tag = leaf.key };
-                    box.SetBinding(ContentControl.ContentProperty, new Binding("[" + leaf.labelKey + "]") { Source = L.i });
-                    box.Checked += onPermissionChanged;
-                    box.Unchecked += onPermissionChanged;
-                    _permissionBoxes[leaf.key] = box;
-                    boxes.Children.Add(box);
+                    PermissionRow row = new PermissionRow(leaf, groupRow);
+                    groupRow.children.Add(row);
+                    _permissionRows.Add(row);
                 }
-                permissionPanel.Children.Add(boxes);
+            }
+            permissionList.ItemsSource = _permissionRows;
+        }
+
+        /// <summary>
+        /// Ticks the given permissions and clears the rest; a permission whose required one is not
+        /// ticked is cleared, as Permission.normalize does on save. Group states and counts follow.
+        /// </summary>
+        private void setPermissionRows(IEnumerable<string> keys)
+        {
+            HashSet<string> set = new HashSet<string>(Permission.normalize(keys), StringComparer.Ordinal);
+            foreach (PermissionRow group in _permissionRows.Where(i => i.isGroup))
+            {
+                int on = 0;
+                foreach (PermissionRow row in group.children)
+                {
+                    row.setChecked(set.Contains(row.node.key));
+                    on += row.isChecked == true ? 1 : 0;
+                }
+                group.setCount(on, group.children.Count);
+                group.setChecked(on == 0 ? false : on == group.children.Count ? true : null);
             }
         }
 
@@ -151,6 +192,8 @@ namespace BelvoVex.Windows.StoreManagement
             listWorkers.SelectedItem = null;
             fillForm("", "", "", _newPermissions, isAdmin: false);
             txtId.IsReadOnly = false;
+            mobilePanel.DataContext = null;
+            mobilePanel.Visibility = Visibility.Collapsed;
             lblFormTitle.Text = L.i["Worker_NewTitle"];
         }
 
@@ -163,6 +206,8 @@ namespace BelvoVex.Windows.StoreManagement
                 : Permission.normalize(account.permissions);
             fillForm(account._id, account.getName() ?? "", account.getPhone() ?? "", permissions, Permission.isAdmin(account));
             txtId.IsReadOnly = true;
+            mobilePanel.DataContext = item;
+            mobilePanel.Visibility = Visibility.Visible;
             lblFormTitle.Text = WorkerItem.format(account);
         }
 
@@ -172,39 +217,57 @@ namespace BelvoVex.Windows.StoreManagement
             _formName = name;
             _formPhone = phone;
 
-            _isFilling = true;
-            try
-            {
-                txtId.Text = id;
-                pwBox.Password = "";
-                txtName.Text = name;
-                txtPhone.Text = phone;
+            txtId.Text = id;
+            pwBox.Password = "";
+            txtName.Text = name;
+            txtPhone.Text = phone;
+            txtMobileId.Text = "";
+            pwMobile.Password = "";
 
-                HashSet<string> set = new HashSet<string>(permissions, StringComparer.Ordinal);
-                foreach (KeyValuePair<string, CheckBox> pair in _permissionBoxes)
-                {
-                    // The admin has every permission.
-                    pair.Value.IsChecked = isAdmin || set.Contains(pair.Key);
-                    pair.Value.IsEnabled = !isAdmin;
-                }
-            }
-            finally
-            {
-                _isFilling = false;
-            }
+            // The admin has every permission.
+            setPermissionRows(isAdmin ? Permission.leaves.Select(i => i.key) : permissions);
+            permissionList.IsEnabled = !isAdmin;
         }
 
         private List<string> checkedPermissions()
         {
-            return Permission.normalize(_permissionBoxes.Where(i => i.Value.IsChecked == true).Select(i => i.Key));
+            return Permission.normalize(_permissionRows.Where(i => !i.isGroup && i.isChecked == true).Select(i => i.node.key));
         }
 
-        private void onPermissionChanged(object sender, RoutedEventArgs e)
+        private void onPermissionExpandClick(object sender, RoutedEventArgs e)
         {
-            if (_isFilling)
+            if (sender is Button { Tag: PermissionRow row })
+            {
+                row.toggleExpanded();
+            }
+        }
+
+        /// <summary>
+        /// A group ticks or clears all its permissions; a permission is ticked or cleared alone.
+        /// </summary>
+        private void onPermissionClick(object sender, RoutedEventArgs e)
+        {
+            if (sender is not CheckBox { Tag: PermissionRow row } box)
             {
                 return;
             }
+            HashSet<string> set = new HashSet<string>(checkedPermissions(), StringComparer.Ordinal);
+            bool isOn = row.isChecked != true;
+            foreach (PermissionRow target in row.isGroup ? row.children : new List<PermissionRow> { row })
+            {
+                if (isOn)
+                {
+                    set.Add(target.node.key);
+                }
+                else
+                {
+                    set.Remove(target.node.key);
+                }
+            }
+            setPermissionRows(set);
+            // The box shows the row again, even when the rule left it as it was.
+            box.SetCurrentValue(ToggleButton.IsCheckedProperty, row.isChecked);
+
             if (_editing == null)
             {
                 _newPermissions = checkedPermissions();
@@ -348,17 +411,104 @@ namespace BelvoVex.Windows.StoreManagement
         }
 
         // ---------------------------------------------------------------------
-        // Mobile login
+        // Mobile login (central server)
 
         /// <summary>
-        /// Whether a mobile login was typed and not linked. This panel holds no mobile
-        /// login input: binding a staff account to the mobile app goes through the
-        /// host's mobile relay, which this tree does not include.
+        /// Whether a mobile login id or password was typed for the picked account and not applied.
         /// </summary>
-        public bool hasPendingMobileInput => false;
+        public bool hasPendingMobileInput => _editing != null && (txtMobileId.Text.Trim().Length > 0 || pwMobile.Password.Length > 0);
 
-        /// <summary>The account a pending mobile login is for (none, see hasPendingMobileInput).</summary>
-        public string pendingMobileTarget => "";
+        /// <summary>The account a pending mobile login is for.</summary>
+        public string pendingMobileTarget => _editing != null ? WorkerItem.format(_editing.account) : "";
+
+        private async void onMobileCreateClick(object sender, RoutedEventArgs e)
+        {
+            await applyMobileAsync(isCreate: true);
+        }
+
+        private async void onMobileLinkClick(object sender, RoutedEventArgs e)
+        {
+            await applyMobileAsync(isCreate: false);
+        }
+
+        /// <summary>
+        /// Creates a mobile login for the picked account, or links an existing one, with the typed login id and password.
+        /// </summary>
+        private async Task applyMobileAsync(bool isCreate)
+        {
+            WorkerItem item = _editing;
+            if (item == null)
+            {
+                return;
+            }
+            string loginId = txtMobileId.Text.Trim();
+            string pw = pwMobile.Password.Trim();
+            if (loginId.Length == 0 || pw.Length == 0)
+            {
+                Alert.info(Window.GetWindow(this), L.i["Login_ErrorIdPwRequired"]);
+                return;
+            }
+
+            mobilePanel.IsEnabled = false;
+            Lanrenor.ClientAccountResult result = isCreate
+                ? await StaffMobile.createAsync(item.account, loginId, Account.hashPassword(pw))
+                : await StaffMobile.linkAsync(item.account, loginId, Account.hashPassword(pw));
+            mobilePanel.IsEnabled = true;
+            if (!showMobileResult(result))
+            {
+                return;
+            }
+
+            item.setMobile(true, loginId);
+            SystemLog.write(isCreate ? SystemLogAction.StaffMobileCreated : SystemLogAction.StaffMobileLinked, item.account._id);
+            norveRio.wLogger.log($"[Worker] {(isCreate ? "Created" : "Linked")} a staff mobile login. (id={item.account._id}, loginId={loginId})");
+            if (item == _editing)
+            {
+                txtMobileId.Text = "";
+                pwMobile.Password = "";
+            }
+        }
+
+        private async void onMobileUnlinkClick(object sender, RoutedEventArgs e)
+        {
+            WorkerItem item = _editing;
+            if (item == null || !item.isMobileBound
+                || !Alert.confirm(Window.GetWindow(this), L.i.f("Mobile_UnlinkConfirmFormat", item.displayName)))
+            {
+                return;
+            }
+
+            mobilePanel.IsEnabled = false;
+            Lanrenor.ClientAccountResult result = await StaffMobile.unlinkAsync(item.account);
+            mobilePanel.IsEnabled = true;
+            if (!showMobileResult(result))
+            {
+                return;
+            }
+
+            item.setMobile(true, null);
+            SystemLog.write(SystemLogAction.StaffMobileUnlinked, item.account._id);
+            norveRio.wLogger.log($"[Worker] Unlinked a staff mobile login. (id={item.account._id})");
+        }
+
+        /// <summary>Says why central refused or could not be reached; true when it was done.</summary>
+        private bool showMobileResult(Lanrenor.ClientAccountResult result)
+        {
+            string key = result switch
+            {
+                Lanrenor.ClientAccountResult.Ok => null,
+                Lanrenor.ClientAccountResult.CentralUnreachable => "Main_WarnCentralOffline",
+                Lanrenor.ClientAccountResult.Duplicate => "Worker_ErrorIdDuplicate",
+                Lanrenor.ClientAccountResult.NotFoundOrBadPassword => "Login_ErrorInvalid",
+                Lanrenor.ClientAccountResult.Conflict => "Mobile_ErrorConflict",
+                _ => "Store_SaveFailed",
+            };
+            if (key != null)
+            {
+                Alert.info(Window.GetWindow(this), L.i[key]);
+            }
+            return key == null;
+        }
 
         // ---------------------------------------------------------------------
         // Permissions (saved with the window)
