@@ -81,8 +81,6 @@ public static class FnetImportService
     static readonly SemaphoreSlim _gate = new(1, 1);
     const int _insertBatch = 1000;
 
-    public static bool isRunning => _gate.CurrentCount == 0;
-
     public static FnetImportPreview readPreview(string directory)
     {
         if (!FnetSource.tryOpen(directory, out FnetSource? source, out string message) || source == null)
