@@ -189,6 +189,11 @@ public static class FnetImportService
                     isRolledBack = rolledBack,
                 };
             }
+            if (plan.stats.receiptPrinter != null)
+            {
+                Global.settings.receipt = new ReceiptSettings { printerName = plan.stats.receiptPrinter, paperMm = plan.stats.receiptPaperMm };
+                Global.saveSettings();
+            }
 
             int images = copyImages(plan, progress);
             report(progress, L.i["SysRestore_ProgIndexes"], 96, false);
