@@ -411,6 +411,7 @@ public sealed class FnetMapper
             pwHash = "",
             // Old hashes are kept under their own field; `pwHash` stays empty.
             pwLegacy = hasLegacyHash ? pw : null,
+            unifiedId = null!, // No unified account; an empty id can't be stored as an ObjectId.
             name = reencryptPii(row.getText("firstname")) ?? "",
             phone = reencryptPii(row.getText("Phone")),
             email = reencryptPii(row.getText("Email")),
