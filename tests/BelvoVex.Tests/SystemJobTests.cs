@@ -180,28 +180,39 @@ public sealed class SystemJobTests
         }
     }
 
-    // MyISAM 고정 길이 표 하나(.frm, .MYI, .MYD)를 쓴다: 부호 있는 int(4바이트) 열들, 행마다 앞에 상태 바이트 하나.
-    private static void writeMyIsamTable(string directory, string table, string[] columns, int[][] rows, int deletedAt)
+    // MyISAM 고정 길이 표 하나(.frm, .MYI, .MYD)를 쓴다: 정수와 수는 int(4바이트), 글은 char(32), 날짜와 시각은 비어 있는 0.
+    // 행마다 앞에 상태 바이트 하나, 첫 행 뒤에는 지운 행(상태 바이트 0) 하나.
+    private static void writeMyIsamTable(string directory, string table, (string name, FnetValueKind kind)[] columns, Dictionary<string, object>[] rows)
     {
+        static (byte type, int length) storage(FnetValueKind kind) => kind switch
+        {
+            FnetValueKind.Integer or FnetValueKind.Number => (3, 4), // MYSQL_TYPE_LONG
+            FnetValueKind.Text => (254, 32),                         // MYSQL_TYPE_STRING
+            FnetValueKind.Date => (14, 3),
+            FnetValueKind.Time => (11, 3),
+            _ => (12, 8),                                            // MYSQL_TYPE_DATETIME
+        };
         const int formInfo = 128;
         int entries = formInfo + 288;
         var frm = new byte[entries + columns.Length * 17 + 1];
         frm[0] = 0xFE; frm[1] = 1;
         BinaryPrimitives.WriteInt32LittleEndian(frm.AsSpan(67), formInfo);
         BinaryPrimitives.WriteInt16LittleEndian(frm.AsSpan(formInfo + 258), (short)columns.Length);
+        int recordLength = 1;
         for (int i = 0; i < columns.Length; i++)
         {
             int o = entries + i * 17;
-            frm[o + 3] = 4;                      // 길이
-            frm[o + 5] = (byte)(2 + i * 4);      // 레코드 안 위치 + 1
-            frm[o + 8] = 1;                      // 부호 있음
-            frm[o + 13] = 3;                     // MYSQL_TYPE_LONG
+            (frm[o + 13], int length) = storage(columns[i].kind);
+            frm[o + 3] = (byte)length;                                                              // 길이
+            BinaryPrimitives.WriteInt16LittleEndian(frm.AsSpan(o + 5), (short)(recordLength + 1)); // 레코드 안 위치 + 1
+            frm[o + 8] = 1;                                                                         // 부호 있음
+            recordLength += length;
         }
         frm[^1] = 0xFF;
-        File.WriteAllBytes(Path.Combine(directory, table + ".frm"), [.. frm, .. columns.SelectMany(c => Encoding.UTF8.GetBytes(c).Append((byte)0xFF))]);
+        File.WriteAllBytes(Path.Combine(directory, table + ".frm"), [.. frm, .. columns.SelectMany(c => Encoding.UTF8.GetBytes(c.name).Append((byte)0xFF))]);
 
-        int recordLength = 1 + columns.Length * 4, records = rows.Length + 1;
-        var myi = new byte[256];
+        int records = rows.Length + 1;
+        var myi = new byte[Math.Max(256, 200 + (columns.Length + 1) * 7)];
         myi[0] = 254; myi[1] = 254;
         BinaryPrimitives.WriteInt16BigEndian(myi.AsSpan(10), 100);
         BinaryPrimitives.WriteInt16BigEndian(myi.AsSpan(12), 100);
@@ -213,46 +224,105 @@ public sealed class SystemJobTests
         BinaryPrimitives.WriteInt32BigEndian(myi.AsSpan(100 + 64), columns.Length + 1);
         BinaryPrimitives.WriteInt16BigEndian(myi.AsSpan(200 + 2), 1); // 상태 바이트
         for (int i = 0; i < columns.Length; i++)
-            BinaryPrimitives.WriteInt16BigEndian(myi.AsSpan(200 + (i + 1) * 7 + 2), 4);
+            BinaryPrimitives.WriteInt16BigEndian(myi.AsSpan(200 + (i + 1) * 7 + 2), (short)storage(columns[i].kind).length);
         File.WriteAllBytes(Path.Combine(directory, table + ".MYI"), myi);
 
         var myd = new List<byte>();
         var stored = rows.Select(r => (live: true, r)).ToList();
-        stored.Insert(deletedAt, (false, new int[columns.Length])); // 지운 행: 상태 바이트 0
-        foreach ((bool live, int[] row) in stored)
+        stored.Insert(Math.Min(1, rows.Length), (false, new Dictionary<string, object>()));
+        foreach ((bool live, Dictionary<string, object> row) in stored)
         {
             myd.Add(live ? (byte)1 : (byte)0);
-            foreach (int v in row) myd.AddRange(BitConverter.GetBytes(v));
+            foreach ((string name, FnetValueKind kind) in columns)
+            {
+                var field = new byte[storage(kind).length];
+                object? value = row.GetValueOrDefault(name);
+                if (kind == FnetValueKind.Text) Encoding.UTF8.GetBytes(((value as string) ?? "").PadRight(field.Length)).CopyTo(field, 0);
+                else if (value is int number) BinaryPrimitives.WriteInt32LittleEndian(field, number);
+                myd.AddRange(field);
+            }
         }
         File.WriteAllBytes(Path.Combine(directory, table + ".MYD"), myd.ToArray());
     }
 
     [Fact]
-    public void fnetWalletTableIsReadFromItsMyIsamFilesAndCheckedAgainstTheSchema()
+    public async Task fnetImportBringsMembersProductsAndSettingsInAfterASafetyBackupAndRefusesAFolderWithoutFnetTables()
     {
-        string directory = Path.Combine(Path.GetTempPath(), "bv-fnet-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(directory);
+        // FNET 폴더: FnetSchema 가 읽는 표를 모두 쓴다(사용자 이름은 평문). 회원 둘, 상품 하나, 충전 단위와 최소 요금, 영수증 프린터.
+        var schema = (Dictionary<string, (string name, FnetValueKind kind)[]>)typeof(FnetSchema).GetField("_required", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        var rows = new Dictionary<string, Dictionary<string, object>[]>
+        {
+            // bob 의 음수 잔액은 0으로 들어온다: 부호를 잘못 읽으면 큰 양수가 된다
+            ["usertb"] = [new() { ["UserId"] = 7, ["UserName"] = "Alice", ["CType"] = 6, ["UserType"] = 2, ["Status"] = 1, ["RemainMoney"] = 150000 },
+                new() { ["UserId"] = 8, ["UserName"] = "bob", ["CType"] = 6, ["UserType"] = 2, ["Status"] = 1, ["RemainMoney"] = -1500 }],
+            ["wallettb"] = [new() { ["userid"] = 7, ["main"] = 148000, ["sub"] = 2000 }],
+            ["servicetb"] = [new() { ["ServiceId"] = 1, ["ServiceName"] = "Coffee", ["ServicePrice"] = 15000, ["Active"] = 1 }],
+            ["intoptiontb"] = [new() { ["OptionName"] = "vid", ["Value"] = "test-vid" }, new() { ["OptionName"] = "moneyunits", ["Value"] = "20000,10000" },
+                new() { ["OptionName"] = "PriceMin", ["Value"] = "5000" }],
+            ["printertb"] = [new() { ["PrinterName"] = "Receipt58", ["Type"] = 2, ["Active"] = 1 }],
+        };
+        string root = Path.Combine(Path.GetTempPath(), "bv-fnet-" + Guid.NewGuid().ToString("N"));
+        string fnet = Path.Combine(root, "fnet"), empty = Path.Combine(root, "empty");
+        Directory.CreateDirectory(fnet);
+        Directory.CreateDirectory(empty);
+        foreach ((string table, (string name, FnetValueKind kind)[] columns) in schema)
+            writeMyIsamTable(fnet, table, columns, rows.GetValueOrDefault(table) ?? []);
+
+        // 가져오기는 매장 데이터를 통째로 갈아 끼운다: 모든 컬렉션과 설정 파일을 들고 있다가 끝나면 되돌린다
+        IMongoDatabase db = norveRio.wDB.getDatabase(Global.dbName);
+        var saved = new Dictionary<string, List<BsonDocument>>();
+        foreach (string name in await (await db.ListCollectionNamesAsync()).ToListAsync())
+            saved[name] = await raw(name).Find(FilterDefinition<BsonDocument>.Empty).ToListAsync();
+        string settingsPath = Path.Combine(norveRio.wCommon.baseDirectory, "BelvoVex.json");
+        byte[]? previousFile = File.Exists(settingsPath) ? File.ReadAllBytes(settingsPath) : null;
+        ReceiptSettings previousReceipt = Global.settings.receipt;
+        string previousStore = Global.settings.storeId, storeId = ObjectId.GenerateNewId().ToString();
         try
         {
-            writeMyIsamTable(directory, "wallettb", ["userid", "main", "sub"], [[7, 150000, 2000], [8, -1500, 0]], deletedAt: 1);
-            using (MyIsamTable table = MyIsamTable.open(directory, "wallettb"))
+            await StoreLocal.insert(new StoreLocal { _id = storeId, name = "Fnet store" });
+            Global.settings.storeId = storeId;
+            await withBackupFolderAsync(async backups =>
             {
-                Assert.Empty(FnetSchema.validate(table));
-                var rows = new FnetReader(table).rows().Select(r => (r.getLong("UserId"), r.getDecimal("main"), r.getLong("sub"))).ToList();
-                Assert.Equal([(7L, 150000m, 2000L), (8L, -1500m, 0L)], rows);
-            }
+                FnetImportOutcome outcome = await FnetImportService.runAsync(new FnetImportOptions { sourceDirectory = fnet }, _ => true, null, CancellationToken.None);
+                Assert.True(outcome.result == FnetImportResult.Success, outcome.message);
+                Assert.True(File.Exists(Path.Combine(backups, outcome.safetyFileName!)));
 
-            // 열이 모자란 표는 스키마 검사에서 걸리고, 필요한 표가 없는 폴더는 열리지 않는다
-            writeMyIsamTable(directory, "wallettb", ["userid", "main"], [[7, 1]], deletedAt: 1);
-            using (MyIsamTable narrow = MyIsamTable.open(directory, "wallettb"))
-                Assert.Single(FnetSchema.validate(narrow));
-            Assert.False(FnetSource.tryOpen(directory, out FnetSource? source, out string message));
-            Assert.Null(source);
-            Assert.NotEmpty(message);
+                List<ClientAccount> members = await ClientAccount.getList(ClientAccount.F.Empty);
+                Assert.Equal([("alice", 148000L, 2000L), ("bob", 0L, 0L)], members.OrderBy(i => i.loginId).Select(i => (i.loginId, i.walletMain, i.walletBonus)));
+                Assert.Equal(("Coffee", 15000L), (await Product.getList(Product.F.Empty)).Select(i => (i.name, i.listPrice)).Single());
+                StoreLocal store = (await StoreLocal.getById(storeId))!;
+                Assert.Equal([10000L, 20000L], store.chargeUnits);
+                Assert.Equal(5000, store.minimumCharge);
+                Assert.Equal(("Receipt58", 58), (Global.settings.receipt.printerName, Global.settings.receipt.paperMm));
+                Assert.Contains("Receipt58", File.ReadAllText(settingsPath));
+
+                // FNET 표가 없는 폴더는 묻기 전에 거절되고, 안전 백업도 DB 쓰기도 없다
+                bool asked = false;
+                FnetImportOutcome refused = await FnetImportService.runAsync(new FnetImportOptions { sourceDirectory = empty }, _ => asked = true, null, CancellationToken.None);
+                Assert.Equal(FnetImportResult.Failed, refused.result);
+                Assert.NotEmpty(refused.message);
+                Assert.False(asked);
+                Assert.Single(BackupStore.list(backups));
+                Assert.Equal(2, (await ClientAccount.getList(ClientAccount.F.Empty)).Count);
+
+                // 열이 모자란 표가 있는 폴더는 미리 보기에서 읽을 수 없다고 나온다
+                writeMyIsamTable(fnet, "wallettb", schema["wallettb"][..2], []);
+                Assert.False(FnetImportService.readPreview(fnet).isReadable);
+            });
         }
         finally
         {
-            Directory.Delete(directory, true);
+            Global.settings.storeId = previousStore;
+            Global.settings.receipt = previousReceipt;
+            if (previousFile == null) File.Delete(settingsPath);
+            else File.WriteAllBytes(settingsPath, previousFile);
+            foreach (string name in await (await db.ListCollectionNamesAsync()).ToListAsync())
+            {
+                await raw(name).DeleteManyAsync(FilterDefinition<BsonDocument>.Empty);
+                if (saved.TryGetValue(name, out List<BsonDocument>? documents) && documents.Count > 0)
+                    await raw(name).InsertManyAsync(documents);
+            }
+            Directory.Delete(root, true);
         }
     }
 
