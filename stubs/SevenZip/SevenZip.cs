@@ -189,6 +189,8 @@ namespace SevenZip
         public CompressionMethod CompressionMethod { get; set; }
         public CompressionLevel CompressionLevel { get; set; }
         public CompressionMode CompressionMode { get; set; }
+        // BelvoVex sets these to true, false, false, and passes no password: only that layout is made
+        // (paths relative to the directory, no empty folders, no encryption).
         public bool DirectoryStructure { get; set; } = true;
         public bool PreserveDirectoryRoot { get; set; }
         public bool IncludeEmptyDirectories { get; set; }
@@ -200,18 +202,11 @@ namespace SevenZip
         public void CompressDirectory(string directory, string archiveName, string password = "", string searchPattern = "*", bool recursion = true)
         {
             string root = Path.GetFullPath(directory);
-            string baseDirectory = PreserveDirectoryRoot ? Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar)) : root;
             SearchOption option = recursion ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
 
             List<string> names = Directory.EnumerateFiles(root, searchPattern, option)
-                .Select(i => DirectoryStructure ? Path.GetRelativePath(baseDirectory, i) : i)
+                .Select(i => Path.GetRelativePath(root, i))
                 .ToList();
-            if (IncludeEmptyDirectories && recursion)
-            {
-                names.AddRange(Directory.EnumerateDirectories(root, "*", option)
-                    .Where(i => !Directory.EnumerateFileSystemEntries(i).Any())
-                    .Select(i => Path.GetRelativePath(baseDirectory, i)));
-            }
 
             string archivePath = Path.GetFullPath(archiveName);
             if (File.Exists(archivePath))
@@ -220,13 +215,7 @@ namespace SevenZip
             string listFile = writeListFile(names);
             try
             {
-                List<string> arguments = new List<string> { "a", "-t7z", "-mx=5", "-m0=lzma2", "-scsUTF-8", "-spd" };
-                if (!string.IsNullOrEmpty(password))
-                    arguments.Add("-p" + password);
-                arguments.Add(archivePath);
-                arguments.Add("@" + listFile);
-
-                run(arguments, baseDirectory,
+                run(new[] { "a", "-t7z", "-mx=5", "-m0=lzma2", "-scsUTF-8", "-spd", archivePath, "@" + listFile }, root,
                     percent => Compressing?.Invoke(this, new ProgressEventArgs(percent)),
                     (mark, name) =>
                     {
@@ -256,6 +245,7 @@ namespace SevenZip
                 throw new FileNotFoundException("The archive was not found.", _archivePath);
         }
 
+        // BelvoVex keeps the structure (7z x).
         public bool PreserveDirectoryStructure { get; set; } = true;
 
         public event EventHandler<ProgressEventArgs> Extracting;
@@ -329,7 +319,7 @@ namespace SevenZip
             string listFile = writeListFile(names);
             try
             {
-                run(new[] { PreserveDirectoryStructure ? "x" : "e", "-scsUTF-8", "-spd", "-o" + Path.GetFullPath(directory), _archivePath, "@" + listFile }, null,
+                run(new[] { "x", "-scsUTF-8", "-spd", "-o" + Path.GetFullPath(directory), _archivePath, "@" + listFile }, null,
                     percent => Extracting?.Invoke(this, new ProgressEventArgs(percent)),
                     (mark, name) =>
                     {

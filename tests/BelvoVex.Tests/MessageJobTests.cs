@@ -98,7 +98,8 @@ public sealed class MessageJobNotificationTests
         };
         await ProductOrder.insert(order);
 
-        await ProductOrderService.reloadCacheAsync();
+        // 카운터를 켜기 전에 들어와 있던 주문: 시작할 때 캐시에 읽힌다
+        ProductOrderService.loadOnStartup();
         Assert.Contains(ProductOrderCache.all(), i => i._id == order._id);
 
         ProductOrder claimed = (await ProductOrderService.claimAsync(order)).order;

@@ -607,7 +607,7 @@ public static partial class Prirafen
         _updateHosts = buildUpdateHosts(counter);
         wLogger.log($"[Update] Share started. (port=2155, hosts={_updateHosts})");
 
-        refreshClientCache();
+        refreshClientCacheAsync();
     }
 
     public static void deinitialize()
@@ -670,10 +670,20 @@ public static partial class Prirafen
         return ((uint)v).ToString("X8");
     }
 
-    // The client cache, the store's seat settings, the unlock key and the relay's id map are refreshed together.
-    public static Task refreshClientCache()
+    public static async Task refreshClientCache()
     {
-        return refreshClientCacheAsync();
+        Stopwatch sw = Stopwatch.StartNew();
+        List<ClientLocal> list = await ClientLocal.getByCounterId(Global.settings.counterId);
+        Dictionary<string, ClientLocal> dic = [];
+        for (int i = 0; i < list.Count; i ++)
+        {
+            ClientLocal client = list[i];
+            string key = client._id.ToUpperInvariant();
+            dic[key] = client;
+        }
+        _clientMap = dic;
+        wLogger.log($"[ClientCache] Refreshed clients. (count={dic.Count}, elapsed={sw.ElapsedMilliseconds} ms, counterId={Global.settings.counterId})");
+        clientCacheRefreshed?.Invoke();
     }
 
     private static void onReceivedData(string id0, string id1, nint buffer, int bufferSize)

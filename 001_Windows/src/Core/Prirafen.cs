@@ -218,7 +218,7 @@ namespace BelvoVex
         {
             try
             {
-                using wPacket2 reply = new wPacket2(sign, 1, (byte)PrirafenPacketId.ClientWallpaperResponse);
+                using wPacket2 reply = new wPacket2(sign, 1, (byte)Lanrenor.ServerSender.onClientWallpaper);
                 if (image != null)
                     reply.reserve(image.Length + 64);
                 reply.write(requestId);

@@ -15,8 +15,8 @@ public enum LedgerType
     Adjust,
     ProductSale,
     ComboSale,
-    ComboSaleCancel,
-    ProductSaleCancel,
+    ComboSaleCancel = 23,
+    ProductSaleCancel = 24,
     ComboExchange,
     WalkInFee,
 }

@@ -13,8 +13,8 @@ namespace norveRio
         /// <summary>
         /// 보낼 패킷. 헤더를 먼저 쓴다.
         /// </summary>
-        public wPacket2(byte[] sign, byte version, byte id, int capacity = 256)
-            : base(sign.Length + 2 + capacity)
+        public wPacket2(byte[] sign, byte version, byte id)
+            : base(sign.Length + 2 + 256)
         {
             this.id = id;
 

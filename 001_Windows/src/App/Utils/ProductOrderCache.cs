@@ -262,12 +262,6 @@ namespace BelvoVex.Utils
         }
       }
 
-      // 캐시에 없던 열린 주문을 넣는다(도착 알림은 띄우지 않는다).
-      foreach (var (id, fresh) in freshById)
-      {
-        if (_byId.TryAdd(id, fresh)) { bumpStamp(fresh._accountId); modified = true; }
-      }
-
       if (modified) notifyChanged();
     }
 

@@ -37,7 +37,7 @@ public static class ClientSync
             wLogger.log(ex, "[ClientSync] Failed to bump client revision.");
         }
 
-        Prirafen.refreshClientCache();
+        Prirafen.refreshClientCacheAsync();
 
         _ = pushAsync(allowEmpty: true);
     }

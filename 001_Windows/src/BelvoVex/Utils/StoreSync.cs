@@ -140,7 +140,7 @@ namespace BelvoVex.Utils {
                     if (_isRunning && !Global.isShuttingDown) {
                         Prirafen.initialize();
                     }
-                    await Prirafen.refreshClientCache();
+                    await Prirafen.refreshClientCacheAsync();
                 }
 
                 return result;

@@ -100,7 +100,7 @@ namespace BelvoVex
             }
         }
 
-        private static async Task refreshClientCacheAsync()
+        public static async Task refreshClientCacheAsync()
         {
             //The counter's bound client IPs.
             refreshSendSlots(Global.currentCounter?.bindIpSet?.Select(ipLongToString));

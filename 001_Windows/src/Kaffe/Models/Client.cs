@@ -218,6 +218,19 @@ namespace BelvoVex.Models
         }
 
         /// <summary>
+        /// カウンターに紐付いた席（bindIpSet の IP）を IP 順で返す。紐付けがなければ全席。
+        /// </summary>
+        public static async Task<List<ClientLocal>> getByCounterId(string counterId)
+        {
+            CounterLocal counter = string.IsNullOrEmpty(counterId) ? null : await wCollectionBase2<CounterLocal>.getById(counterId);
+            if (counter?.bindIpSet == null || counter.bindIpSet.Count == 0)
+            {
+                return await getListSortedByIp();
+            }
+            return await getList(F.In(i => i.ip, counter.bindIpSet), S.Ascending(i => i.ip));
+        }
+
+        /// <summary>
         /// 名称、番号の順で比較する。
         /// </summary>
         public static int compareByLabel(ClientLocal a, ClientLocal b)

@@ -53,7 +53,7 @@ public partial class MainWindow
             return false;
         }
         wLogger.log($"[Layout] Saved the seat positions. (count={items.Count}, reason={reason})");
-        Prirafen.refreshClientCache();
+        Prirafen.refreshClientCacheAsync();
         return true;
     }
 

@@ -427,7 +427,7 @@ namespace BelvoVex.Windows.StoreManagement
             _store.wallpaperFit = fit;
 
             wLogger.log($"[Wallpaper] Saved the wallpaper fit. (fit={fit})");
-            Prirafen.refreshClientCache();
+            Prirafen.refreshClientCacheAsync();
             return true;
         }
 
@@ -491,7 +491,7 @@ namespace BelvoVex.Windows.StoreManagement
             _editImage = null;
 
             wLogger.log($"[Wallpaper] Saved the wallpaper. (remove={isRemove}, revision={revision})");
-            Prirafen.refreshClientCache();
+            Prirafen.refreshClientCacheAsync();
             updateWallpaperState();
             return true;
         }
@@ -546,7 +546,7 @@ namespace BelvoVex.Windows.StoreManagement
             _store.noticeRevision = revision;
 
             wLogger.log($"[Client] Saved notice. (length={text.Length}, showNotice={show}, revision={revision})");
-            Prirafen.refreshClientCache();
+            Prirafen.refreshClientCacheAsync();
             return true;
         }
         #endregion

@@ -232,7 +232,7 @@ public partial class BillingPolicyPanel : UserControl {
         fill();
 
         if (isPayMethodsChanged) {
-            await Prirafen.refreshClientCache();
+            await Prirafen.refreshClientCacheAsync();
         }
 
         return true;

@@ -243,7 +243,7 @@ namespace BelvoVex.Windows.StoreManagement
 
             wLogger.log($"[Fee] Saved the charge unit settings. (clientMaxCharge={clientMaxCharge}, chargeUnits=[{string.Join(",", units)}])");
 
-            await Prirafen.refreshClientCache();
+            await Prirafen.refreshClientCacheAsync();
             fill();
             return true;
         }

@@ -250,7 +250,7 @@ namespace BelvoVex.Windows.StoreManagement
             _saved = next;
             norveRio.wLogger.log("[Operation] Saved the operation settings.");
 
-            Prirafen.refreshClientCache();
+            Prirafen.refreshClientCacheAsync();
 
             // Show the values just saved.
             fill();

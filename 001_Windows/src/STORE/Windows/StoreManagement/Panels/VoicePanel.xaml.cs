@@ -248,7 +248,7 @@ namespace BelvoVex.Windows.StoreManagement
             _savedEndVoiceMinutes = endVoiceMinutes;
             norveRio.wLogger.log($"[Voice] Saved the voice settings. (counter=[{string.Join(",", counterVoices)}], clientEndVoiceMinutes=[{string.Join(",", endVoiceMinutes)}])");
 
-            Prirafen.refreshClientCache();
+            Prirafen.refreshClientCacheAsync();
 
             // Show the values just saved.
             fill();
