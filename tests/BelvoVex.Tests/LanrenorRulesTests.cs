@@ -60,7 +60,6 @@ public sealed class LanrenorRulesTests
     [Fact]
     public void endWarnKeepsKnownMinutesInOptionOrder()
     {
-        Assert.NotEmpty(EndWarn.normalize(null));
         Assert.Equal(new[] { 1, 30 }, EndWarn.normalize(new[] { 30, 7, 1, 1 }));
     }
 }

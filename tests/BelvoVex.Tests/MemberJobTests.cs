@@ -75,6 +75,12 @@ public sealed class MemberJobTests
         Assert.True(Wallet.verifyWallet(stored));
         Ledger row = await Ledger.getById(refund.ledgerId!);
         Assert.Equal(((int)LedgerType.Refund, -4000L, charge.ledgerId), (row.type, row.mainDelta, row._refId));
+
+        // DB에서 손댄 지갑과 원장은 서명이 맞지 않는다
+        stored.walletMain = 1_000_000;
+        Assert.False(Wallet.verifyWallet(stored));
+        row.mainDelta = -1;
+        Assert.False(Wallet.verifyLedger(row));
     }
 
     [Fact]

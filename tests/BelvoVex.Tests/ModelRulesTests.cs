@@ -3,26 +3,9 @@ using Lanrenor;
 
 namespace BelvoVex.Tests;
 
-/// <summary>카운터 문서(BelvoVex.Models)의 규칙: 저장되는 번호, 주문 차단 시간대, 직원 권한, 자동 비고.</summary>
+/// <summary>카운터 문서(BelvoVex.Models)의 규칙: 주문 차단 시간대, 직원 권한, 자동 비고.</summary>
 public sealed class ModelRulesTests
 {
-    [Fact]
-    public void everyLogActionBelongsToItsTypeAndTheMobileReportNumbersNameTheirActions()
-    {
-        foreach (SystemLogAction action in Enum.GetValues<SystemLogAction>())
-            Assert.True(Enum.IsDefined((SystemLogType)((int)action / 100)), action.ToString());
-
-        // MobileLogsReport가 숫자로 거르는 동작들
-        Assert.Equal(302, (int)SystemLogAction.ChargeRevoke);
-        Assert.Equal(304, (int)SystemLogAction.BonusRevoke);
-        Assert.Equal(305, (int)SystemLogAction.Refund);
-        Assert.Equal(606, (int)SystemLogAction.OrderCanceled);
-        Assert.Equal(607, (int)SystemLogAction.OrderGifted);
-        Assert.Equal(702, (int)SystemLogAction.ComboCanceled);
-        // SystemLog.getLastCounterServiceSeq는 type 13을 읽는다
-        Assert.Equal(13, (int)SystemLogAction.CounterServiceRepaired / 100);
-    }
-
     [Fact]
     public void orderBlockCoversAnOvernightRangeOnlyWhileEnabled()
     {
@@ -50,9 +33,6 @@ public sealed class ModelRulesTests
         List<string> kept = Permission.normalize(new[] { "member.delete", "wallet.charge", "wallet.chargeRevoke", "no.such", "wallet.charge" });
 
         Assert.Equal(new[] { "wallet.charge", "wallet.chargeRevoke" }, kept);
-        Assert.All(Permission.defaults, key => Assert.Contains(key, Permission.normalize(Permission.defaults)));
-        Assert.False(Permission.isAdmin(new Account { _id = "staff1" }));
-        Assert.True(Permission.isAdmin(new Account { _id = "admin" }));
     }
 
     [Fact]

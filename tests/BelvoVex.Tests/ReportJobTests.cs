@@ -349,8 +349,8 @@ public sealed class ReportJobTests
         }
         var job = new ExcelExportJob<Ledger>
         {
-            sheetName = "Tx", expectedCount = scope.count, rows = rows,
-            columns = [new("Date", 20, XlsxKind.DateTime, i => i.recordDate.ToLocalTime()), new("Amount", 14, XlsxKind.Number, i => i.mainDelta)],
+            sheetName = "Tx: 11/2002", expectedCount = scope.count, rows = rows,
+            columns = [new("Date", 20, XlsxKind.DateTime, i => i.recordDate.ToLocalTime()), new("Amount", 14, XlsxKind.Number, i => i.mainDelta, "Wallet")],
         };
 
         string path = Path.Combine(Path.GetTempPath(), "bv-export-" + newId() + ".xlsx");
@@ -364,8 +364,13 @@ public sealed class ReportJobTests
             using var zip = ZipFile.OpenRead(path);
             XNamespace ns = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
             var sheet = XDocument.Load(zip.GetEntry("xl/worksheets/sheet1.xml")!.Open());
-            var amounts = sheet.Descendants(ns + "row").Skip(1).Select(r => r.Elements(ns + "c").ElementAt(1).Value);
+            var amounts = sheet.Descendants(ns + "row").Skip(2).Select(r => r.Elements(ns + "c").ElementAt(1).Value);
             Assert.Equal(["1000", "2000", "3000"], amounts);
+            // 그룹 머리줄: 그룹 없는 열은 두 머리줄을 합치고, 거르기는 아래 머리줄부터. 시트 이름에 못 쓰는 글자는 바꾼다
+            Assert.Equal("Wallet", sheet.Descendants(ns + "row").First().Elements(ns + "c").ElementAt(1).Value);
+            Assert.Equal("A1:A2", sheet.Descendants(ns + "mergeCell").Single().Attribute("ref")!.Value);
+            Assert.Equal("A2:B5", sheet.Descendants(ns + "autoFilter").Single().Attribute("ref")!.Value);
+            Assert.Equal("Tx_ 11_2002", XDocument.Load(zip.GetEntry("xl/workbook.xml")!.Open()).Descendants(ns + "sheet").Single().Attribute("name")!.Value);
         }
         finally
         {

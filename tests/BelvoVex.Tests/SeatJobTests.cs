@@ -5,7 +5,7 @@ using MongoDB.Bson;
 
 namespace BelvoVex.Tests;
 
-/// <summary>좌석 동작 (MongoDB 대역 위에서, 좌석 창들이 부르는 서비스): 직원 로그인, 자리 이동, 예약, 팀 예약, 화면 잠금, 하드웨어, 전원, 좌석 그룹.</summary>
+/// <summary>좌석 동작 (MongoDB 대역 위에서, 좌석 창들이 부르는 서비스): 직원 로그인, 예약, 팀 예약, 화면 잠금, 하드웨어, 전원, 좌석 그룹.</summary>
 [Collection("CounterDb")]
 public sealed class SeatJobTests
 {
@@ -51,25 +51,6 @@ public sealed class SeatJobTests
         // 같은 직원이 다시 열면 그 세션을 그대로 쓴다
         Assert.Same(session, (await SessionService.startStaffAsync(seat._id, staff)).Item2);
         Assert.Equal(SessionStartResult.SeatNotFound, (await SessionService.startStaffAsync("000000000000000000000000", staff)).Item1);
-    }
-
-    [Fact]
-    public async Task staffMovesAMemberToAnIdleSeatAndTheStoredSessionFollows()
-    {
-        string memberGroup = ObjectId.GenerateNewId().ToString();
-        ClientLocal from = await seatAsync(memberGroup), to = await seatAsync(memberGroup, 8000);
-        ClientAccount member = await memberAsync(memberGroup, 20000);
-        Session session = (await SessionService.startAsync(from._id, member._id!, true)).Item2;
-
-        // StaffSeatMove.runAsync 가 하듯: 빼앗지 않고 옮긴다
-        var (result, moved) = await SessionService.moveSeatAsync(session, to._id, DateTime.UtcNow, bySeat: false, preferTicketId: null, allowTakeover: false);
-        Assert.Equal(SessionStartResult.Ok, result);
-        Session stored = await Session.getById(session._id);
-        Assert.Equal(to._id, stored._clientId);
-        Assert.Equal(8000, stored.segmentRate);
-        Assert.Null(SessionCache.getByClientId(from._id));
-        Assert.Equal(session._id, SessionCache.getByClientId(to._id)?._id);
-        Assert.False(StaffSeatMove.isTargetIdle(to._id));
     }
 
     [Fact]

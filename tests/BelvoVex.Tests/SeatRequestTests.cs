@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Security.Cryptography;
 using BelvoVex.Models;
 using BelvoVex.Utils;
 using Lanrenor;
@@ -374,6 +375,100 @@ public sealed class SeatRequestTests
             Global.settings.storeId = previousStore;
             Global.settings.counterId = previousCounter;
             Directory.Delete(directory, true);
+            forgetCentralKey();
+        }
+    }
+
+    [Fact]
+    public async Task productImageIsReadIntoTheCountersImageCacheOnlyForASignedInMember()
+    {
+        string previous = wCommon.baseDirectory;
+        wCommon.baseDirectory = Path.Combine(Path.GetTempPath(), "bv-seat-img-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            string seat = await addSeat();
+            var (_, _, account) = await addMember(0);
+            Product product = await Product.insert(new Product { name = "image-cake", listPrice = 9000, hasImage = true, imageRevision = 3, registerDate = DateTime.UtcNow });
+            Assert.True(ProductImageStore.write(product._id, 3, [7, 8, 9]));
+            var images = (System.Collections.Concurrent.ConcurrentDictionary<string, Task<byte[]>>)typeof(Prirafen)
+                .GetField("_productImages", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+
+            // [요청 id][세션 토큰][상품 id]: 로그인하지 않은 좌석에는 그림을 읽지 않는다
+            await request(seat, PrirafenPacketId.ClientProductImageRequest, p => { p.write(1u); p.writeString(""); p.writeString(product._id); });
+            Assert.False(images.ContainsKey(product._id + "_3"));
+            await request(seat, PrirafenPacketId.ClientProductImageRequest, p => { p.write(2u); p.writeString(ClientSession.issue(account._id!)); p.writeString(product._id); });
+            Assert.Equal([7, 8, 9], await images[product._id + "_3"]);
+        }
+        finally
+        {
+            Directory.Delete(wCommon.baseDirectory, true);
+            wCommon.baseDirectory = previous;
+        }
+    }
+
+    [Fact]
+    public async Task managersSalesUpdateAndLogRequestsRunOnlyOnTheCentralServersSignature()
+    {
+        string keyFile = Path.Combine(AppContext.BaseDirectory, "central.pub"), tag = Guid.NewGuid().ToString("N")[..8];
+        string logFile = Path.Combine(wCommon.baseDirectory, "_logs", "seat-" + tag + ".log");
+        string previousStore = Global.settings.storeId, previousCounter = Global.settings.counterId;
+        TextWriter previousOut = Console.Out;
+        var lines = new StringWriter();
+        TextWriter console = TextWriter.Synchronized(lines);
+        try
+        {
+            using var central = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+            using var forger = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+            File.WriteAllText(keyFile, Convert.ToBase64String(central.ExportSubjectPublicKeyInfo()));
+            forgetCentralKey();
+            Global.settings.storeId = MongoDB.Bson.ObjectId.GenerateNewId().ToString();
+            Global.settings.counterId = MongoDB.Bson.ObjectId.GenerateNewId().ToString();
+            Directory.CreateDirectory(Path.GetDirectoryName(logFile)!);
+            File.WriteAllText(logFile, "hello\n");
+            // 이 처리기들의 결과는 답장으로만 가고, 흔적은 카운터 로그(wLogger)에 남는다: 콘솔로도 받아 본다
+            wLogger.log("[Test] Capturing the counter log. (tag=" + tag + ")");
+            Console.SetOut(console);
+            wLogger.setPrintConsole(true);
+
+            // 중앙 서버가 서명한 표: [요청 id][표 바이트][서명 64바이트] (판매 요청은 요청 id 없이)
+            Action<wPacket2> signed(ECDsa key, string kind, string nonce, string managerId, string action = "", string fileName = "")
+            {
+                long now = RemoteSupport.nowMs();
+                byte[] body = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new
+                {
+                    kind, nonce, issuedAtMs = now - 1000, expiresAtMs = now + 60_000, storeId = Global.settings.storeId,
+                    counterId = Global.settings.counterId, managerId, managerName = "Manager", action, fileName,
+                });
+                byte[] signature = key.SignData(body, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+                return p => { if (kind != "mobileRelay") p.write(1u); p.writeBytes(body); p.writeBytes(signature); };
+            }
+            string logged() { lock (console) return lines.ToString(); }
+
+            await request("COUNTER", PrirafenPacketId.CounterUpdateRequest, signed(forger, "counterUpdate", "f" + tag, "forged-" + tag));
+            await request("COUNTER", PrirafenPacketId.CounterUpdateRequest, signed(central, "counterUpdate", "u" + tag, "mgr-" + tag));
+            await request("COUNTER", PrirafenPacketId.CounterLogRequest, signed(central, "counterLog", "l" + tag, "mgr-" + tag, "content", "seat-" + tag + ".log"));
+            await request("COUNTER", PrirafenPacketId.SalesRequest, signed(central, "mobileRelay", "s" + tag, "", "sales"));
+            for (int i = 0; i < 300 && (Updater.isBusy || !logged().Contains("[CounterLog] Sent a log file")); i++)
+                await Task.Delay(100);
+
+            // 업데이트는 중앙 서버(Global.domainSet)에 닿지 못해 건너뛰고, 로그 파일은 그대로 읽혀 나간다
+            string log = logged();
+            Assert.Contains("[Update] Remote update requested. (by=mgr-" + tag, log);
+            Assert.Contains("[Update] Skipped the remote update. (result=", log);
+            Assert.DoesNotContain("forged-" + tag, log);
+            Assert.Contains($"(file=seat-{tag}.log, manager=mgr-{tag}, result=Ok, bytes=6, truncated=False)", log);
+            // 판매 보고는 답장으로만 간다: 받아들인 표의 nonce 는 다시 쓸 수 없다
+            var relayNonces = (RemoteSupportNonceCache)typeof(Prirafen).GetField("_relayNonces", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+            Assert.False(relayNonces.tryAdd("s" + tag, 0, 0));
+        }
+        finally
+        {
+            wLogger.setPrintConsole(false);
+            Console.SetOut(previousOut);
+            Global.settings.storeId = previousStore;
+            Global.settings.counterId = previousCounter;
+            File.Delete(keyFile);
+            File.Delete(logFile);
             forgetCentralKey();
         }
     }
