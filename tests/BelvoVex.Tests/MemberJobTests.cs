@@ -119,6 +119,13 @@ public sealed class MemberJobTests
         Assert.Equal(5000, (await ClientAccount.getById(member._id!)).walletMain);
         Ledger sale = await Ledger.getById(sold.ledgerId!);
         Assert.Equal(((int)LedgerType.ComboSale, -15000L, ticket._id), (sale.type, sale.mainDelta, sale._refId));
+
+        // 좌석의 콤보 목록(좌석 PC의 콤보 목록 요청): 그 좌석 그룹에서 파는 콤보, 쓸 수 있는 이용권, 지갑
+        Combo elsewhere = await Stand.comboAsync(1000, 60, await Stand.seatGroupAsync());
+        ComboService.SeatComboList list = (await ComboService.getSeatListAsync((await Stand.seatAsync(seats))._id, member._id!))!;
+        Assert.Contains(list.combos, i => i._id == combo._id);
+        Assert.DoesNotContain(list.combos, i => i._id == elsewhere._id);
+        Assert.Equal((ticket._id, 5000L), (Assert.Single(list.tickets)._id, list.walletMain));
     }
 
     [Fact]

@@ -22,7 +22,7 @@ public sealed class SeatJobTests
             _id = ObjectId.GenerateNewId().ToString(), ip = 0x0A000000 + number, number = number,
             name = "", _seatGroupId = group._id, registerDate = DateTime.UtcNow,
         });
-        await Prirafen.refreshClientCache();
+        await Prirafen.refreshClientCacheAsync();
         return client;
     }
 

@@ -66,7 +66,7 @@ public sealed class SeatRequestTests
             _seatGroupId = seatGroup._id, registerDate = DateTime.UtcNow,
             seatBlock = reservation == null ? 0 : (int)SeatBlock.Reserved, reservation = reservation,
         });
-        await Prirafen.refreshClientCache();
+        await Prirafen.refreshClientCacheAsync();
         return seat._id.ToUpperInvariant();
     }
 

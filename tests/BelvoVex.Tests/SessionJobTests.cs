@@ -37,7 +37,7 @@ internal static class Stand
             ip = Interlocked.Increment(ref _ip), _seatGroupId = group?._id, registerDate = DateTime.UtcNow,
         };
         await ClientLocal.insert(seat);
-        await Prirafen.refreshClientCache();
+        await Prirafen.refreshClientCacheAsync();
         if (online)
         {
             ClientLive live = ClientLive.get(seat._id);

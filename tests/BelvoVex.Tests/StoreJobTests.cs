@@ -89,9 +89,18 @@ public sealed class StoreJobTests
                 // 복원의 이미지 목록도 배경 파일을 알아본다
                 Assert.Equal([WallpaperStore.getPath(2)], RestoreService.listImageFiles(WallpaperStore.getDirectory()));
 
-                // 제거는 모든 배경 파일을 지운다
+                // 좌석 PC에 알리고 보내는 배경(Prirafen 캐시): 이 리비전의 SHA-1과 크기
+                var seatWallpaper = typeof(Prirafen).GetMethod("getWallpaperHash", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+                await Prirafen.refreshClientCacheAsync();
+                Assert.Equal((Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(new byte[] { 4, 5 })), 2L), ((string, long))seatWallpaper.Invoke(null, [2L])!);
+
+                // 제거는 모든 배경 파일을 지운다; 파일이 없는 배경 설정은 다음 갱신이 지운다
                 WallpaperStore.deleteOthers(0);
                 Assert.Empty(Directory.GetFiles(WallpaperStore.getDirectory()));
+                await StoreLocal.updateOneById(storeId, true, StoreLocal.U.Set(i => i.wallpaperRevision, 4L));
+                await Prirafen.refreshClientCacheAsync();
+                store = await StoreLocal.getById(storeId);
+                Assert.Equal((false, 5L), (store.hasWallpaper, store.wallpaperRevision));
             });
         }
         finally

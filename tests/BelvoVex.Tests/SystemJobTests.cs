@@ -364,7 +364,7 @@ public sealed class SystemJobTests
         await Account.insert(staff);
         try
         {
-            await Prirafen.refreshClientCache();
+            await Prirafen.refreshClientCacheAsync();
             var (started, session) = await SessionService.startStaffAsync(seat._id, staff);
             Assert.Equal(SessionStartResult.Ok, started);
 
@@ -387,7 +387,7 @@ public sealed class SystemJobTests
             await ClientLog.deleteMany(ClientLog.F.Eq(i => i._clientId, seat._id));
             await ClientLocal.deleteOneById(seat._id);
             await Account.deleteOneById(staff._id);
-            await Prirafen.refreshClientCache();
+            await Prirafen.refreshClientCacheAsync();
         }
     }
 
