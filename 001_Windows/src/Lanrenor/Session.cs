@@ -5,7 +5,7 @@ namespace Lanrenor
     {
         Active,
         PendingClose,
-        Closed,
+        Closed = 3,
     }
 
     // 종료 대기 사유(Session.pendingReason)

@@ -12,7 +12,7 @@ public enum ComboTicketState
 public enum ComboExchangeMode
 {
     Full,
-    Prorated,
+    Prorated = 2,
 }
 
 // 입장권 판매/취소 실패 사유

@@ -10,7 +10,7 @@ namespace BelvoVex.Models;
 public enum ProductType
 {
     Product,
-    Side,
+    Side = 2,
 }
 
 // 판매 시 재고를 빼는 곳 (Product.sellDeductFrom)
