@@ -1121,7 +1121,7 @@ namespace BelvoVex.Utils {
         /// 생성자로 받은 델리게이트를 호출한다.
         /// 진행 보고를 다른 타입으로 이어 쓸 때 쓴다.
         /// </summary>
-        class relayProgress<T> : IProgress<T> {
+        internal class relayProgress<T> : IProgress<T> {
             readonly Action<T> _action;
 
 

@@ -23,13 +23,13 @@ public static class StaffMobile
     /// <summary>Creates a new mobile login and binds it to the account.</summary>
     public static Task<ClientAccountResult> createAsync(Account account, string loginId, string pwHash)
     {
-        return requestAsync("/Counter/StaffMobileCreate", account, "&loginId=" + encrypt(loginId) + "&pwHash=" + encrypt(pwHash));
+        return requestAsync("/Counter/StaffMobileCreate", account, "&loginId=" + CentralRequest.encrypt(loginId) + "&pwHash=" + CentralRequest.encrypt(pwHash));
     }
 
     /// <summary>Binds an existing mobile login (proved by its password) to the account.</summary>
     public static Task<ClientAccountResult> linkAsync(Account account, string loginId, string pwHash)
     {
-        return requestAsync("/Counter/StaffMobileLink", account, "&loginId=" + encrypt(loginId) + "&pwHash=" + encrypt(pwHash));
+        return requestAsync("/Counter/StaffMobileLink", account, "&loginId=" + CentralRequest.encrypt(loginId) + "&pwHash=" + CentralRequest.encrypt(pwHash));
     }
 
     public static Task<ClientAccountResult> unlinkAsync(Account account)
@@ -39,7 +39,7 @@ public static class StaffMobile
 
     private static async Task<ClientAccountResult> requestAsync(string path, Account account, string content)
     {
-        content = "accountId=" + encrypt(account._id) + "&regMs=" + encrypt(MobileAccountGateway.regMs(account).ToString(System.Globalization.CultureInfo.InvariantCulture)) + content;
+        content = "accountId=" + CentralRequest.encrypt(account._id) + "&regMs=" + CentralRequest.encrypt(MobileAccountGateway.regMs(account).ToString(System.Globalization.CultureInfo.InvariantCulture)) + content;
         (CentralRequest.Outcome outcome, MobileResponse? response) =
             await CentralRequest.postAsync<MobileResponse>("StaffMobile", path, content, _requestTimeoutMs);
 
@@ -51,11 +51,6 @@ public static class StaffMobile
         };
     }
 
-    private static string encrypt(string plain)
-    {
-        return CentralRequest.encrypt(plain);
-    }
-
     private class MobileResponse
     {
         public byte result { get; set; }
@@ -65,8 +60,8 @@ public static class StaffMobile
     /// <summary>One mobile login bound to a counter account.</summary>
     public class Binding
     {
-        public string  accountId { get; set; } = "";
-        public long    regMs     { get; set; }
-        public string  loginId   { get; set; } = "";
+        public string accountId { get; set; } = "";
+        public long regMs { get; set; }
+        public string loginId { get; set; } = "";
     }
 }

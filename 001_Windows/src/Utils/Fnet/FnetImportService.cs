@@ -159,7 +159,7 @@ public static class FnetImportService
             await JobControl.waitForIdleAsync(() => report(progress, L.i["SysRestore_ProgWaitJobs"], 31, true), token);
 
             report(progress, L.i["SysRestore_ProgSafety"], 32, true);
-            BackupOutcome safe = await BackupService.runAsync(BackupTrigger.Manual, new relay<BackupProgress>(p =>
+            BackupOutcome safe = await BackupService.runAsync(BackupTrigger.Manual, new RestoreService.relayProgress<BackupProgress>(p =>
                 report(progress, L.i.f("SysRestore_ProgSafetyFormat", p.text), 32 + p.value * 0.28, true)), token);
             if (safe.result == BackupResult.Canceled)
                 throw new OperationCanceledException();
@@ -415,10 +415,5 @@ public static class FnetImportService
     static void report(IProgress<FnetImportProgress>? progress, string text, double value, bool canCancel)
     {
         progress?.Report(new FnetImportProgress { text = text, value = Math.Clamp(value, 0, 100), canCancel = canCancel });
-    }
-
-    sealed class relay<T>(Action<T> action) : IProgress<T>
-    {
-        public void Report(T value) => action(value);
     }
 }
