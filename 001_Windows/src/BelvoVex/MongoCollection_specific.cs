@@ -104,7 +104,7 @@ namespace norveRio
         /// </summary>
         public static Task<long> count(FilterDefinition<TDocument> filter = null, int skip = 0, int limit = 0)
         {
-            return C.CountDocumentsAsync(filter ?? emptyBsonDocument, (skip == 0 && limit == 0) ? null : new CountOptions() { Skip = skip, Limit = limit });
+            return C.CountDocumentsAsync(filter ?? emptyBsonDocument, (skip == 0 && limit == 0) ? null : new CountOptions() { Skip = skip, Limit = limit == 0 ? null : limit });
         }
 
         /// <summary>
@@ -365,6 +365,18 @@ namespace norveRio
             }
         }
 
+        private static async Task<T> tryWrite<T>(Func<Task<T>> write) where T : class
+        {
+            try
+            {
+                return await write();
+            }
+            catch (Exception e) when (e is not MongoWriteException && e is not MongoBulkWriteException)
+            {
+                return null;
+            }
+        }
+
         private static void bulkIncreaseTask(string bulkKey, int bulkDelay)
         {
             Task.Run(async () =>
@@ -381,7 +393,7 @@ namespace norveRio
                 if (_increaseModel is null)
                     return;
 
-                while (await increase(_increaseModel.filter, _increaseModel.fieldName, _increaseModel.amount) is null)
+                while (await tryWrite(() => increase(_increaseModel.filter, _increaseModel.fieldName, _increaseModel.amount)) is null)
                 {
                     await Task.Delay(5000);
                 }
@@ -435,7 +447,7 @@ namespace norveRio
                 if (_writeModels is null)
                     return;
 
-                while (await bulkWrite(_writeModels, false) is null)
+                while (await tryWrite(() => bulkWrite(_writeModels, false)) is null)
                 {
                     await Task.Delay(5000);
                 }
