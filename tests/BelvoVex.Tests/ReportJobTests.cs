@@ -89,6 +89,21 @@ public sealed class ReportJobTests
     }
 
     [Fact]
+    public async Task storeLogThisMonthsBaselineStopsWhereThisMonthStandsNow()
+    {
+        // 이번 달 합계는 지금까지만 센다: 전월 기준도 한 달 전 같은 시각까지만 센다.
+        string staff = newId();
+        DateTime thisMonth = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+        DateTime sameDayLastMonth = DateTime.Now.AddMonths(-1).Date;
+        await storeLedger(LedgerType.Charge, PayMethod.Cash, 1000, sameDayLastMonth, staff);
+        await storeLedger(LedgerType.Charge, PayMethod.Cash, 500, sameDayLastMonth.AddDays(1).AddMilliseconds(-1), staff);
+
+        RevenuePeriod period = await Revenue.getPeriodAsync(thisMonth, thisMonth.AddMonths(1).AddDays(-1), PeriodMode.Month, null, staff);
+
+        Assert.Equal(1000, period.baseline!.pc);
+    }
+
+    [Fact]
     public async Task storeLogUtilizationCountsTheHoursMemberSessionsCross()
     {
         ClientLocal seat = await ClientLocal.insert(new ClientLocal { _id = newId(), ip = Random.Shared.NextInt64(1, uint.MaxValue), number = 901, registerDate = DateTime.UtcNow });

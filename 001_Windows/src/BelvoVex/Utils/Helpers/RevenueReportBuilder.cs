@@ -120,7 +120,10 @@ namespace BelvoVex.Utils
             var (baseFrom, baseTo) = (mode == PeriodMode.Year)
                                      ? (from.AddYears(-1), to.AddYears(-1))
                                      : (from.AddMonths(-1), to.AddMonths(-1));
-            var rows = await Ledger.getSummary(Ledger.buildFilter(_accountIds, baseFrom, baseTo, Ledger.cashFlowTypes, _counterAccountId));
+            var nowUtc = DateTime.UtcNow;
+            var baseAsOfUtc = (mode == PeriodMode.Year) ? nowUtc.AddYears(-1) : nowUtc.AddMonths(-1);
+            var rows = await Ledger.getSummary(Ledger.buildFilter(_accountIds, baseFrom, baseTo, Ledger.cashFlowTypes, _counterAccountId)
+                                               & Ledger.F.Lt(i => i.recordDate, baseAsOfUtc));
             return fold(rows);
         }
 
