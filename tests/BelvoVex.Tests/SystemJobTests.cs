@@ -67,6 +67,9 @@ public sealed class SystemJobTests
                 // 백업 뒤의 변경은 복원으로 사라진다
                 await raw("SystemJobProbe").UpdateOneAsync(new BsonDocument("_id", probeId), new BsonDocument("$set", new BsonDocument("v", 2)));
                 await raw("SystemJobProbe").InsertOneAsync(new BsonDocument { ["_id"] = probeId + "-late", ["v"] = 3 });
+                // 압축 파일에 없는 컬렉션은 안내 창이 지울 대상으로 보여 주고, 복원이 지운다
+                await raw("SystemJobExtra").InsertOneAsync(new BsonDocument { ["_id"] = probeId });
+                Assert.Contains("SystemJobExtra", await RestoreService.getExtraCollectionsAsync(preview));
 
                 RestoreOutcome restored = await RestoreService.runAsync(archive, new RestoreOptions(), null, null, CancellationToken.None);
                 Assert.True(restored.result == RestoreResult.Success, restored.message);
@@ -75,6 +78,7 @@ public sealed class SystemJobTests
 
                 List<BsonDocument> probes = await raw("SystemJobProbe").Find(Builders<BsonDocument>.Filter.Regex("_id", "^" + probeId)).ToListAsync();
                 Assert.Equal(1, Assert.Single(probes)["v"].AsInt32);
+                Assert.DoesNotContain("SystemJobExtra", await (await raw("Store").Database.ListCollectionNamesAsync()).ToListAsync());
                 Assert.Equal(2, BackupStore.list(backups).Count);
             });
         }

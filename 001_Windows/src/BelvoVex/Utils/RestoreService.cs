@@ -746,6 +746,23 @@ namespace BelvoVex.Utils {
                 currentStoreObjectId = new BsonObjectId(parsed);
             }
 
+            // 압축 파일에 없는 컬렉션은 지운다. 안내 창에서 삭제될 대상으로 보여준 것과 맞춘다.
+            HashSet<string> inManifest = new(manifest.collections.Select(i => i.name), StringComparer.Ordinal);
+            List<string> extraNames = [];
+            using (IAsyncCursor<string> existingCursor = await database.ListCollectionNamesAsync()) {
+                while (await existingCursor.MoveNextAsync()) {
+                    foreach (string existing in existingCursor.Current) {
+                        // 시스템 컬렉션은 건드리지 않는다.
+                        if (!existing.StartsWith("system.", StringComparison.Ordinal) && !inManifest.Contains(existing)) {
+                            extraNames.Add(existing);
+                        }
+                    }
+                }
+            }
+            foreach (string extra in extraNames) {
+                await database.DropCollectionAsync(extra);
+            }
+
             long totalBytes = Math.Max(manifest.collections.Sum(i => i.bytes), 1L);
             long doneBytes  = 0L;
 
