@@ -500,11 +500,8 @@ public partial class SeatFeePanel : UserControl, ILocalizable
         btnSeatGroupSave.IsEnabled = false;
         try
         {
-            // On rename, if there are unsaved grid edits, confirm saving them first
-            if (editing != null)
-            {
-                if (!await confirmDirtyAsync(win)) return;
-            }
+            // If there are unsaved grid edits, confirm saving them first (on add, loadAsync() rebuilds the grid)
+            if (!await confirmDirtyAsync(win)) return;
 
             // Duplicate check in the store (skip the item being renamed itself)
             if (await SeatGroup.existsName(name, editing?._id))
@@ -747,11 +744,8 @@ public partial class SeatFeePanel : UserControl, ILocalizable
         btnMemberGroupSave.IsEnabled = false;
         try
         {
-            // On rename, if there are unsaved grid edits, confirm saving them first
-            if (editing != null)
-            {
-                if (!await confirmDirtyAsync(win)) return;
-            }
+            // If there are unsaved grid edits, confirm saving them first (on add, loadAsync() rebuilds the grid)
+            if (!await confirmDirtyAsync(win)) return;
 
             // Duplicate check in the store (skip the item being renamed itself)
             if (await MemberGroup.existsName(name, editing?._id))
