@@ -236,6 +236,8 @@ namespace norveRio
 				lastReregisterTime = getTimerMs();
 				if (value != 0)
 					return;
+				if (sender == null && e == null)
+					lastReregisterTime = 0;
 			}
 			Task.Run(() =>
 			{
