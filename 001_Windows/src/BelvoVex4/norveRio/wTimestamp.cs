@@ -95,7 +95,7 @@ namespace norveRio
 			ulong currentCount = (ulong)stopwatch.ElapsedTicks;
 			Time time = new()
 			{
-				currentTime = ((currentCount - initCount) * multiplier) / frequency,
+				currentTime = (currentCount - initCount) / frequency * multiplier + (currentCount - initCount) % frequency * multiplier / frequency,
 				deltaTime = ((currentCount - lastCount) * multiplier) / frequency,
 				multiplier = multiplier
 			};
@@ -105,7 +105,8 @@ namespace norveRio
 
 		private ulong getCurrent(uint multiplier)
 		{
-			return (ulong)((stopwatch.ElapsedTicks - (long)initCount) * multiplier) / frequency;
+			ulong ticks = (ulong)stopwatch.ElapsedTicks - initCount;
+			return ticks / frequency * multiplier + ticks % frequency * multiplier / frequency;
 		}
 
 		private ulong getDelta(uint multiplier)
