@@ -50,8 +50,9 @@ namespace BelvoVex {
 			}
 
 			lock (wCommon.getLock(settings)) {
-				using (File.Open(AppBaseSettings.localSettingsPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None)) {
-					File.WriteAllText(AppBaseSettings.localSettingsPath, wJson.serialize(settings), wCommon.defaultEncoding);
+				using (FileStream fs = File.Open(AppBaseSettings.localSettingsPath, FileMode.Create, FileAccess.Write, FileShare.None))
+				using (StreamWriter sw = new StreamWriter(fs, wCommon.defaultEncoding)) {
+					sw.Write(wJson.serialize(settings));
 				}
 			}
 		}
