@@ -23,9 +23,9 @@ public sealed class SeatPickGroup {
 		canScreenUnlock = seats.Any(i => i.canScreenUnlock);
 
 		// joiners can always reserve, the rest must all share one reservation
-		canTeamReserve = seats.All(i => i.canJoinNewTeam)
-			|| (seats.All(i => i.isTeamReserved)
-				&& seats.Select(i => i.teamId).Distinct(StringComparer.OrdinalIgnoreCase).Count() == 1);
+		canTeamReserve = seats.Where(i => !i.canJoinNewTeam).All(i => i.isTeamReserved)
+			&& seats.Where(i => !i.canJoinNewTeam)
+				.Select(i => i.teamId).Distinct(StringComparer.OrdinalIgnoreCase).Count() <= 1;
 	}
 
 	public List<Seat> seats { get; }
