@@ -169,6 +169,7 @@ public partial class SystemLogPanel : UserControl
     {
         if (cmbAction == null || _isFillingType) return; // InitializeComponent·옵션 재생성 중 발화분은 건너뛴다
 
+        cmbAction.SelectedIndex = -1; // 타입이 바뀌면 이전 타입의 액션 위치를 이어받지 않고 "전체"로 시작한다
         fillActionFilter();
     }
 
