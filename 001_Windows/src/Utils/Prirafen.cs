@@ -491,7 +491,18 @@ respond:
                 return;
             }
 
-            var (result, session) = await handleSeatMoveAsync((SeatMoveMode)modeByte, id1, sessionToken, sessionId);
+            SeatMoveResult result;
+            Session session;
+
+            try
+            {
+                (result, session) = await handleSeatMoveAsync((SeatMoveMode)modeByte, id1, sessionToken, sessionId);
+            }
+            catch (Exception ex)
+            {
+                wLogger.log(ex, @"[Session] Failed to handle a seat move request.");
+                (result, session) = (SeatMoveResult.DbError, null);
+            }
 
             using wPacket2 sendPacket = new wPacket2(sign, 1, (byte)PrirafenPacketId.ClientSeatMoveResponse);
             sendPacket.write(requestId);
