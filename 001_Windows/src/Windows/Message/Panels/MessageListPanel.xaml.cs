@@ -304,6 +304,7 @@ namespace BelvoVex.Windows.Message
             _query = txtSearch.Text.Trim().ToLowerInvariant();
 
             _bodyHitIds = new HashSet<string>(StringComparer.Ordinal);
+            ++_searchEpoch;
 
             if (_mode == ViewMode.Thread) applyFilter(true);
 
@@ -323,7 +324,13 @@ namespace BelvoVex.Windows.Message
                 return;
             }
 
-            if (_isSearching || _query.Length == 0) return;
+            if (_query.Length == 0) return;
+
+            if (_isSearching)
+            {
+                _searchTimer.Start(); // 진행 중인 검색이 끝난 뒤 새 검색어로 다시 시도한다
+                return;
+            }
 
             int epoch = ++_searchEpoch;
             _isSearching = true;
