@@ -164,12 +164,12 @@ public partial class InventoryAdjustWindow : Window {
 		}
 
 		// Thousands separators are allowed — strip them before parsing (so pasted "1,234,567" works).
-		string digits = new string(text.Where(char.IsDigit).ToArray());
+		string digits = text.Trim().Replace(",", "");
 		if (digits.Length == 0) {
 			return false;
 		}
 
-		if (!long.TryParse(digits, out value)) {
+		if (!long.TryParse(digits, NumberStyles.None, CultureInfo.InvariantCulture, out value)) {
 			return false;
 		}
 
