@@ -186,7 +186,7 @@ namespace BelvoVex.Windows
                     i => i.row == null ? (object)L.i["Common_Total"] : i.row.rank),
 
                 new ExcelColumn<ExportRow>(L.i["RankDetail_ColName"], 50, XlsxKind.Text,
-                    i => i.row?.name ?? L.i.f("RankDetail_ItemCountFormat", count(i.totals.itemCount))),
+                    i => i.row != null ? i.row.name : L.i.f("RankDetail_ItemCountFormat", count(i.totals.itemCount))),
                 new ExcelColumn<ExportRow>(L.i["RankDetail_ColUnitPrice"], 18, XlsxKind.Number, i => i.row?.unitPrice),
                 new ExcelColumn<ExportRow>(L.i["RankDetail_ColQuantity"], 16, XlsxKind.Number,
                     i => i.row?.quantity ?? i.totals.quantity),
