@@ -176,7 +176,7 @@ namespace BelvoVex.Windows.StoreManagement
         }
 
         /// <summary>
-        /// 1920×1080 JPEG로 변환한다. 파일이 없거나 비었거나 크기 상한을 넘으면 null.
+        /// 비율을 유지한 채 1920×1080 이내(원본보다 키우지 않음)의 JPEG로 변환한다. 파일이 없거나 비었거나 크기 상한을 넘으면 null.
         /// 회원 화면에서의 실제 배치는 <see cref="Lanrenor.WallpaperFit"/>이 정한다.
         /// </summary>
         static byte[] encode(string fileName)
@@ -188,7 +188,7 @@ namespace BelvoVex.Windows.StoreManagement
                     return null;
 
                 // 원본 파일 핸들을 붙잡지 않도록 바이트로 읽어 넘긴다.
-                if (!wImage.resizeImage(File.ReadAllBytes(fileName), out byte[] im, ImageFormat.Jpeg, _wallpaperWidth, _wallpaperHeight, keepRatio: false, limitToOriginal: false))
+                if (!wImage.resizeImage(File.ReadAllBytes(fileName), out byte[] im, ImageFormat.Jpeg, _wallpaperWidth, _wallpaperHeight, keepRatio: true, limitToOriginal: true))
                     return null;
 
                 return im;
