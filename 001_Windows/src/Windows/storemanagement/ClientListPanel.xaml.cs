@@ -177,6 +177,7 @@ namespace BelvoVex.Windows.StoreManagement {
 			} catch (Exception ex) {
 				wLogger.log(ex, $"[Client] Failed to delete clients. (count={targets.Count})");
 				Alert.info(win, L.i["ClientList_DeleteError"]);
+				return;
 			}
 			try {
 				await ClientHardware.deleteMany(ClientHardware.F.In(i => i._id, targets.Select(i => i._id)));
