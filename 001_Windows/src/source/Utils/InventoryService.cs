@@ -287,6 +287,7 @@ namespace BelvoVex.Utils
         {
             // Applied lines (warehouse/display applied values per productId): used for rolling back on mid-course failure
             List<(string _productId, long warehouseDelta, long displayDelta)> applied = new();
+            DateTime startDate = DateTime.UtcNow;
 
             InventoryLogType type = kind switch
             {
@@ -306,6 +307,21 @@ namespace BelvoVex.Utils
                     foreach ((string appliedProductId, long appliedWarehouseDelta, long appliedDisplayDelta) in applied)
                         await rollbackIncBothAsync(appliedProductId, appliedWarehouseDelta, appliedDisplayDelta); // Roll back up to the point of failure
 
+                    if (applied.Count > 0)
+                    {
+                        try
+                        {
+                            await LogCollection.C.DeleteManyAsync(LogCollection.F.Eq(i => i._orderId, emptyToNull(_orderId))
+                                & LogCollection.F.Eq(i => i.type, (int)type)
+                                & LogCollection.F.In(i => i._productId, applied.Select(a => a._productId))
+                                & LogCollection.F.Gte(i => i.recordDate, startDate));
+                        }
+                        catch (Exception ex)
+                        {
+                            wLogger.log(ex, $"[Inventory] Failed to remove sale logs of rolled back lines. Reconcile this order. (orderId={_orderId})");
+                        }
+                    }
+
                     return false;
                 }
 
@@ -317,7 +333,7 @@ namespace BelvoVex.Utils
 
         /// <summary>
         /// Reverses stock for each cancelled line of the order, using the deltas recorded by the original deduction.
-        /// If logs of the same order already exist with a cancel type, it is considered already applied and is skipped (it must not be done twice).
+        /// Lines whose cancel-type log of the same order already exists are considered already applied and are skipped (they must not be done twice).
         /// </summary>
         public static async Task<bool> reverseSaleAsync(string _orderId)
         {
@@ -325,14 +341,11 @@ namespace BelvoVex.Utils
 
             // Skip duplicates
             List<InventoryLog> logs;
+            List<InventoryLog> cancelLogs;
 
             try
             {
-                if (await LogCollection.exists(LogCollection.F.Eq(i => i._orderId, _orderId) & LogCollection.F.In(i => i.type, _cancelTypes)))
-                {
-                    wLogger.log($"[Inventory] Skipped a duplicate sale reversal. (orderId={_orderId})");
-                    return true;
-                }
+                cancelLogs = await LogCollection.getList(LogCollection.F.Eq(i => i._orderId, _orderId) & LogCollection.F.In(i => i.type, _cancelTypes));
 
                 // Take the delta from the deduction log (accurately reverses the deduction that actually applied, warehouse first/display first
                 // and insufficient stock included)
@@ -351,6 +364,16 @@ namespace BelvoVex.Utils
             foreach (InventoryLog log in logs)
             {
                 if (string.IsNullOrEmpty(log._productId) || (log.warehouseDelta == 0 && log.displayDelta == 0)) continue;
+
+                int doneIndex = cancelLogs.FindIndex(c => c._productId == log._productId
+                    && c.warehouseDelta == -log.warehouseDelta && c.displayDelta == -log.displayDelta);
+
+                if (doneIndex >= 0)
+                {
+                    cancelLogs.RemoveAt(doneIndex);
+                    wLogger.log($"[Inventory] Skipped a duplicate sale reversal. (orderId={_orderId}, productId={log._productId})");
+                    continue;
+                }
 
                 InventoryLogType cancelType = (InventoryLogType)log.type switch
                 {
