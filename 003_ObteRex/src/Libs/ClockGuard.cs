@@ -148,6 +148,7 @@ static class ClockGuard
 		if( !canCorrect( ) )
 		{
 			norveRio.wLogger.log( $"[Clock] Too many corrections in an hour. Waiting. (offset={formatOffset( result.offsetMs )})" );
+			reanchor( );
 			return true;
 		}
 
