@@ -70,6 +70,7 @@ internal static class ServiceHost
             return;
         }
 
+        int exitCode = Native.NO_ERROR;
         try
         {
             report(Native.SERVICE_RUNNING);
@@ -100,12 +101,13 @@ internal static class ServiceHost
         catch (Exception ex)
         {
             wLogger.log(ex, "[Service] Stopped by an error.");
+            exitCode = Native.ERROR_SERVICE_SPECIFIC_ERROR;
         }
 
         try { mutex.ReleaseMutex(); }
         catch (ApplicationException) { }
 
-        report(Native.SERVICE_STOPPED);
+        report(Native.SERVICE_STOPPED, exitCode: exitCode);
     }
 
     private static int handler(int control, int eventType, IntPtr eventData, IntPtr context)
