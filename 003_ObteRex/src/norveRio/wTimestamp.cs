@@ -102,8 +102,8 @@ public class wTimestamp
 		var count = (ulong)stopwatch.ElapsedTicks;
 
 		var time = new Time();
-		time.currentTime = (count - initCount) * multiplier / frequency;
-		time.deltaTime = (count - lastCount) * multiplier / frequency;
+		time.currentTime = scaleTicks(count - initCount, multiplier);
+		time.deltaTime = scaleTicks(count - lastCount, multiplier);
 		time.multiplier = multiplier;
 
 		lastCount = count;
@@ -111,9 +111,14 @@ public class wTimestamp
 		return time;
 	}
 
+	private ulong scaleTicks(ulong ticks, uint multiplier)
+	{
+		return ticks / frequency * multiplier + ticks % frequency * multiplier / frequency;
+	}
+
 	private ulong getCurrent(uint multiplier)
 	{
-		return (ulong)((stopwatch.ElapsedTicks - (long)initCount) * multiplier) / frequency;
+		return scaleTicks((ulong)(stopwatch.ElapsedTicks - (long)initCount), multiplier);
 	}
 
 	private ulong getDelta(uint multiplier)
