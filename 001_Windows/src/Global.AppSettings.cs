@@ -9,7 +9,7 @@ using norveRio;
 using static BelvoVex.Models.AppBaseSettings;
 
 namespace BelvoVex {
-	public static class Global {
+	public static partial class Global {
 		public static async System.Threading.Tasks.Task<bool> checkMongoConnectionAsync(MongoClientSettings mongoClientSettings) {
 			try {
 				await wMongo.checkConnectionAsync(mongoClientSettings);
