@@ -116,7 +116,7 @@ public static class ChargeRequestCache
 
         foreach (ChargeRequest i in _byId.Values)
         {
-            if (i.state != 2) continue;
+            if (i.state != (int)Lanrenor.ChargeRequestState.Approving) continue;
             if (string.Equals(i._accountId, accountId, StringComparison.OrdinalIgnoreCase)) return true;
         }
         return false;

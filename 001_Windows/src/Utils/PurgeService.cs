@@ -67,7 +67,7 @@ namespace BelvoVex.Utils
         public static FilterDefinition<ChargeRequest> chargeRequestFilter(DateTime cutoffUtc)
         {
             return ChargeRequest.F.Lt(i => i.requestedAt, cutoffUtc) &
-                   ChargeRequest.F.Gte(i => i.state, 3);
+                   ChargeRequest.F.Gte(i => i.state, (int)ChargeRequestState.Approved);
         }
 
         public static FilterDefinition<SystemLog> systemLogFilter(DateTime cutoffUtc)

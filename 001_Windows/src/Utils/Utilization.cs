@@ -66,7 +66,7 @@ public static class Utilization
     private static async Task<Dictionary<long, int>> getClosedPointsAsync(DateTime fromUtc, DateTime toUtc,
         DateTime nowUtc, long offsetMs)
     {
-        FilterDefinition<Session> closedFilter = wCollectionBase2<Session>.F.Eq(i => i.state, 3)
+        FilterDefinition<Session> closedFilter = wCollectionBase2<Session>.F.Eq(i => i.state, (int)Lanrenor.SessionState.Closed)
             & wCollectionBase2<Session>.F.Ne(i => i._accountId, null)
             & wCollectionBase2<Session>.F.Gt(i => i.closedAtUtc, fromUtc)
             & wCollectionBase2<Session>.F.Lt(i => i.startedAtUtc, toUtc);

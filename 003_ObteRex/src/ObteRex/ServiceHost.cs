@@ -66,7 +66,7 @@ internal static class ServiceHost
             // Parking here instead would leave this instance reporting Running
             // while doing nothing.
             wLogger.log("[Service] Another instance is running. Stopping.");
-            report(Native.SERVICE_STOPPED, exitCode: 1066); // ERROR_SERVICE_SPECIFIC_ERROR
+            report(Native.SERVICE_STOPPED, exitCode: Native.ERROR_SERVICE_SPECIFIC_ERROR);
             return;
         }
 

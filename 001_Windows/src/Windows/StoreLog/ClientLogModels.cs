@@ -11,7 +11,7 @@ public class ClientLogItem : INotifyPropertyChanged {
     public bool isUnlock { get; init; }
 
     public string stateText =>
-        isUnlock ? (state != 6 ? L.i["ClientLog_StateUnlockInUse"] : L.i["ClientLog_StateUnlockPending"]) : ClientLog.getStateName(state);
+        isUnlock ? (state != (int)Lanrenor.ClientState.StaffPending ? L.i["ClientLog_StateUnlockInUse"] : L.i["ClientLog_StateUnlockPending"]) : ClientLog.getStateName(state);
 
     public string enterText { get; init; } = "";
     public string endText { get; init; } = "";
