@@ -2,7 +2,7 @@ using BelvoVex.Models;
 using BelvoVex.Models.Collections;
 using BelvoVex.Utils;
 using MongoDB.Driver;
-using SevenZipNET;
+using SevenZip;
 using System;
 using System.IO;
 using norveRio;
