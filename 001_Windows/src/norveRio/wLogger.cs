@@ -120,17 +120,17 @@ namespace norveRio
 		{
 			if (message == null)
 				return;
-			DateTime dateTime1 = DateTime.Now;
+			DateTime time = DateTime.Now;
 			ulong microSeconds = timestamp.getDeltaMicro();
 			if (elapsedMs > 0)
 			{
-				dateTime1 = dateTime1.AddMilliseconds(-elapsedMs);
+				time = time.AddMilliseconds(-elapsedMs);
 				microSeconds = 0;
 			}
-			string str1 = string.Format("{0:D2}:{1:D2}:{2:D2}.{3:D3} {4:D4}.{5:D3}.{6:D3} {7}{8}", dateTime1.Hour, dateTime1.Minute, dateTime1.Second, dateTime1.Millisecond, microSeconds / 1000000, microSeconds / 1000 % 1000, microSeconds % 1000, message, Environment.NewLine);
+			string line = string.Format("{0:D2}:{1:D2}:{2:D2}.{3:D3} {4:D4}.{5:D3}.{6:D3} {7}{8}", time.Hour, time.Minute, time.Second, time.Millisecond, microSeconds / 1000000, microSeconds / 1000 % 1000, microSeconds % 1000, message, Environment.NewLine);
 			if (printConsole)
-				Console.Write(str1);
-			byte[] bytes = Encoding.UTF8.GetBytes(str1);
+				Console.Write(line);
+			byte[] bytes = Encoding.UTF8.GetBytes(line);
 			lock (logQueue)
 			{
 				if (logQueue.Length + bytes.Length > bufferSize)

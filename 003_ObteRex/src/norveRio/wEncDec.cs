@@ -57,13 +57,13 @@ public class wEncDec : IDisposable
 
 		try
 		{
-			var it1 = Encoding.UTF8.GetBytes(str);
-			var it2 = encrypt(it1);
+			var plain = Encoding.UTF8.GetBytes(str);
+			var cipher = encrypt(plain);
 
-			if (it2 == null)
+			if (cipher == null)
 				return null;
 
-			return bytesToHexString(it2);
+			return bytesToHexString(cipher);
 		}
 		catch
 		{
@@ -136,13 +136,13 @@ public class wEncDec : IDisposable
 
 		try
 		{
-			var it1 = hexStringToBytes(str);
-			var it2 = decrypt(it1);
+			var cipher = hexStringToBytes(str);
+			var plain = decrypt(cipher);
 
-			if (it2 == null)
+			if (plain == null)
 				return null;
 
-			return Encoding.UTF8.GetString(it2);
+			return Encoding.UTF8.GetString(plain);
 		}
 		catch
 		{

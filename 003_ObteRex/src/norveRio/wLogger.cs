@@ -127,9 +127,9 @@ public class wLogger : wThread
 
 		foreach (var it in exceptions)
 		{
-			var str1 = $"0x{it.HResult:X8} {it.GetType()}: {it.Message}{Environment.NewLine}{it.StackTrace}";
+			var text = $"0x{it.HResult:X8} {it.GetType()}: {it.Message}{Environment.NewLine}{it.StackTrace}";
 
-			_log((message == null ? "" : message + Environment.NewLine) + str1, elapsedMs);
+			_log((message == null ? "" : message + Environment.NewLine) + text, elapsedMs);
 		}
 	}
 
@@ -139,25 +139,25 @@ public class wLogger : wThread
 			return;
 
 		var dt = DateTime.Now;
-		var mc = timestamp.getDeltaMicro();
+		var microSeconds = timestamp.getDeltaMicro();
 
 		if (elapsedMs > 0)
 		{
 			dt = dt.AddMilliseconds(-elapsedMs);
-			mc = 0;
+			microSeconds = 0;
 		}
 
-		var str1 = $"{dt.Hour:D2}:{dt.Minute:D2}:{dt.Second:D2}.{dt.Millisecond:D3}" +
-			$" {mc / 1000000:D4}.{(mc / 1000) % 1000:D3}.{mc % 1000:D3}" +
+		var line = $"{dt.Hour:D2}:{dt.Minute:D2}:{dt.Second:D2}.{dt.Millisecond:D3}" +
+			$" {microSeconds / 1000000:D4}.{(microSeconds / 1000) % 1000:D3}.{microSeconds % 1000:D3}" +
 			$" {message}{Environment.NewLine}";
 
 		if (printConsole)
-			Console.Write(str1);
+			Console.Write(line);
 
 		if (printDebug)
-			Debug.WriteLine(str1);
+			Debug.WriteLine(line);
 
-		var bytes = Encoding.UTF8.GetBytes(str1);
+		var bytes = Encoding.UTF8.GetBytes(line);
 
 		lock (logQueue)
 		{
