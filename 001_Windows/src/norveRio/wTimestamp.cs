@@ -95,7 +95,7 @@ namespace norveRio
 			ulong currentCount = (ulong)stopwatch.ElapsedTicks;
 			Time time = new()
 			{
-				currentTime = (currentCount - initCount) / frequency * multiplier + (currentCount - initCount) % frequency * multiplier / frequency,
+				currentTime = scaleTicks(currentCount - initCount, multiplier),
 				deltaTime = ((currentCount - lastCount) * multiplier) / frequency,
 				multiplier = multiplier
 			};
@@ -103,10 +103,14 @@ namespace norveRio
 			return time;
 		}
 
+		private ulong scaleTicks(ulong ticks, uint multiplier)
+		{
+			return ticks / frequency * multiplier + ticks % frequency * multiplier / frequency;
+		}
+
 		private ulong getCurrent(uint multiplier)
 		{
-			ulong ticks = (ulong)stopwatch.ElapsedTicks - initCount;
-			return ticks / frequency * multiplier + ticks % frequency * multiplier / frequency;
+			return scaleTicks((ulong)stopwatch.ElapsedTicks - initCount, multiplier);
 		}
 
 		private ulong getDelta(uint multiplier)
