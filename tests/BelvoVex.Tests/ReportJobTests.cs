@@ -385,6 +385,8 @@ public sealed class ReportJobTests
             Assert.Equal("Wallet", sheet.Descendants(ns + "row").First().Elements(ns + "c").ElementAt(1).Value);
             Assert.Equal("A1:A2", sheet.Descendants(ns + "mergeCell").Single().Attribute("ref")!.Value);
             Assert.Equal("A2:B5", sheet.Descendants(ns + "autoFilter").Single().Attribute("ref")!.Value);
+            // 시트 요소 순서: 거르기(autoFilter)가 합친 칸(mergeCells)보다 앞이어야 엑셀이 파일을 고치지 않는다
+            Assert.Equal(["autoFilter", "mergeCells"], sheet.Root!.Elements().SkipWhile(e => e.Name.LocalName != "sheetData").Skip(1).Select(e => e.Name.LocalName));
             Assert.Equal("Tx_ 11_2002", XDocument.Load(zip.GetEntry("xl/workbook.xml")!.Open()).Descendants(ns + "sheet").Single().Attribute("name")!.Value);
         }
         finally

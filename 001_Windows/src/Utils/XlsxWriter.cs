@@ -121,14 +121,14 @@ namespace BelvoVex.Utils
             _xml.WriteEndElement(); // sheetData
 
             int lastRow = _headerRows + Math.Max(rowCount, 0);
-            if (_headerRows == 2)
-                writeGroupMerges();
             if (_hasAutoFilter)
             {
                 _xml.WriteStartElement("autoFilter");
                 _xml.WriteAttributeString("ref", $"{cellRef(0, _headerRows)}:{cellRef(_columns.Count - 1, lastRow)}");
                 _xml.WriteEndElement();
             }
+            if (_headerRows == 2)
+                writeGroupMerges();
 
             _xml.WriteEndElement(); // worksheet
             _xml.WriteEndDocument();
