@@ -7,7 +7,7 @@ using Lanrenor;
 
 namespace BelvoVex.Tests;
 
-/// <summary>BelvoVex 서비스: 카운터 서비스 파이프, 서명된 원격 요청, 모바일 보고 기간, 좌석 PC 패킷 번호.</summary>
+/// <summary>BelvoVex 서비스: 카운터 서비스 파이프, 서명된 원격 요청, 다음 도메인으로 넘기는 HTTP 요청, 모바일 보고 기간, 좌석 PC 패킷 번호.</summary>
 public sealed class ServicesTests
 {
     // 카운터 서비스(ObteRex)처럼 파이프 한 번을 받아 답한다. 답을 만들 때 요청을 넘겨준다.
@@ -93,6 +93,36 @@ public sealed class ServicesTests
             norveRio.wCommon.baseDirectory = previous;
             Directory.Delete(directory, true);
         }
+    }
+
+    [Fact]
+    public async Task httpRequestFallsBackToTheNextDomainWithTheCallersBody()
+    {
+        static int freePort()
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+        int closed = freePort(), open = freePort();
+        using var listener = new System.Net.HttpListener();
+        listener.Prefixes.Add($"http://localhost:{open}/");
+        listener.Start();
+        var serving = Task.Run(async () =>
+        {
+            var call = await listener.GetContextAsync();
+            string body = await new StreamReader(call.Request.InputStream).ReadToEndAsync();
+            call.Response.StatusCode = body == "a=1" ? 200 : 400;
+            call.Response.Close();
+        });
+
+        // 첫 도메인은 닿지 않는다. 호출자가 준 본문(HttpContent)을 다음 도메인에 그대로 보낸다
+        var domains = new norveRio.wDomainSet(false, [$"localhost:{closed}", $"localhost:{open}"]);
+        var context = new norveRio.wHttpClientContext { requestContent = new System.Net.Http.StringContent("a=1"), requestTimeout = 10_000 };
+        Assert.True(await norveRio.wHttpClient.request("http", domains, "/", status => status == System.Net.HttpStatusCode.OK, context));
+        await serving;
     }
 
     [Fact]

@@ -55,7 +55,8 @@ namespace norveRio
 
                 using HttpClient client = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
                 using CancellationTokenSource cts = new CancellationTokenSource(context.requestTimeout);
-                using HttpRequestMessage message = new HttpRequestMessage(context.requestMethod ?? (context.requestContent != null ? HttpMethod.Post : HttpMethod.Get), context.requestUri);
+                // * 메시지를 dispose 하면 본문도 dispose 되어, 호출자가 준 HttpContent 를 다음 도메인에 다시 보낼 수 없다.
+                HttpRequestMessage message = new HttpRequestMessage(context.requestMethod ?? (context.requestContent != null ? HttpMethod.Post : HttpMethod.Get), context.requestUri);
 
                 if (context.requestUserAgent != null)
                     message.Headers.TryAddWithoutValidation("User-Agent", context.requestUserAgent);
