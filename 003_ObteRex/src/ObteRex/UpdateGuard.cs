@@ -376,20 +376,28 @@ internal static class UpdateGuard
             return false;
         }
 
+        var aside = live + ".rejected";
+        var isAside = false;
         try
         {
-            var aside = live + ".rejected";
             if (File.Exists(aside))
             {
                 File.Delete(aside);
             }
 
             File.Move(live, aside);
+            isAside = true;
             File.Copy(previous, live);
         }
         catch (Exception exception)
         {
             wLogger.log(exception, "[Update] Failed to put the previous version back.");
+            if (isAside)
+            {
+                // 이전 판을 놓지 못했으면 치워 둔 exe 를 제자리로 돌려 서비스가 다시 시작할 수 있게 한다.
+                File.Move(aside, live, true);
+            }
+
             return false;
         }
 
