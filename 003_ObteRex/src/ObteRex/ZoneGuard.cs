@@ -89,14 +89,15 @@ internal static class ZoneGuard
     /// </summary>
     public static void checkAndFix(string moment)
     {
-        var desired = Config.timeZoneId;
-        if (!isValidZone(desired))
-        {
-            return;
-        }
-
         lock (_lock)
         {
+            // 고정값은 잠근 뒤에 읽는다. 먼저 읽으면 그사이 끝난 pin 을 옛 시간대로 되돌린다.
+            var desired = Config.timeZoneId;
+            if (!isValidZone(desired))
+            {
+                return;
+            }
+
             var state = read(desired);
             if (state.isOk)
             {
