@@ -185,7 +185,7 @@ public static partial class Prirafen
                 }
                 else
                 {
-                    (start, var session) = await SessionService.startAsync(id1, login.accountId);
+                    (start, var session) = await SessionService.startAsync(id1, login.accountId, bySeat: true);
                     if (start == Lanrenor.SessionStartResult.Ok && session is not null)// Success to login
                     {
                         if (session.isScreenLocked())

@@ -101,6 +101,8 @@ public sealed class SeatRequestTests
         Assert.NotNull(session);
         Assert.Equal(account._id, session._accountId);
         Assert.Equal(SessionState.Active, (await Session.getById(session._id))!.getState());
+        // 좌석에서 연 세션은 PC를 기다리지 않는다(직원이 연 세션만 기다린다)
+        Assert.False(session.awaitingSeat);
 
         string token = ClientSession.issue(account._id!);
         await request(seat, PrirafenPacketId.ClientPauseRequest, p => { p.write(2u); p.writeString(token); p.writeString(session._id); });
