@@ -98,15 +98,7 @@ public sealed class ServicesTests
     [Fact]
     public async Task httpRequestFallsBackToTheNextDomainWithTheCallersBody()
     {
-        static int freePort()
-        {
-            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-        int closed = freePort(), open = freePort();
+        int closed = LanrenorDbSetup.Tests.MongodFixture.freePort(), open = LanrenorDbSetup.Tests.MongodFixture.freePort();
         using var listener = new System.Net.HttpListener();
         listener.Prefixes.Add($"http://localhost:{open}/");
         listener.Start();
